@@ -1,0 +1,88 @@
+using QualeZo.Windows;
+using LorroVel.ModuleContracts;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace LorroVel.Store;
+
+public sealed class StoreModuleEntryPoint : ICartridgeModuleEntryPoint
+{
+    public int ApiVersion => 1;
+
+    public string PackageId => "cartridge.store";
+
+    public string Version => typeof(StoreModuleEntryPoint).Assembly.GetName().Version!.ToString(3);
+
+    public void RegisterServices(IServiceCollection services, CartridgeModuleEnvironment environment)
+    {
+        if (environment.Process is not (CartridgeModuleProcess.Server or CartridgeModuleProcess.UserSession))
+            throw new InvalidOperationException("module_process_invalid");
+        // ModuleMode is registered before the UserSession early return, so ReadinessAsync can
+        // resolve it in both processes.
+        services.AddSingleton(new ModuleMode(environment));
+        // The user session process gets only ModuleMode. None of the store services below are
+        // registered there.
+        if (environment.Process == CartridgeModuleProcess.UserSession) return;
+        var root = Path.GetFullPath(environment.DataRoot);
+        var preview = environment.Preview;
+        services.AddSingleton<StoreHttpClients>();
+        services.AddSingleton(provider => new FitGirlCatalogProvider(provider.GetRequiredService<StoreHttpClients>().Catalog, provider.GetRequiredService<StoreCatalog>()));
+        services.AddSingleton(provider => new TorBoxClient(provider.GetRequiredService<StoreHttpClients>().TorBox, root));
+        // The interface forwards to the concrete TorBoxClient singleton, so both resolve to one
+        // instance.
+        services.AddSingleton<ITorBoxClient>(provider => provider.GetRequiredService<TorBoxClient>());
+        services.AddSingleton<IDirectDownloadClient>(provider => new DirectDownloadClient(provider.GetRequiredService<StoreHttpClients>().Direct));
+        services.AddSingleton<ITransferEngine>(_ => new Aria2TransferEngine(CartridgePaths.ProgramFile("cartridge.aria2", "aria2c.exe", Path.Combine(CartridgePaths.ApplicationRoot, "Transfer", "aria2c.exe")), root));
+        services.AddSingleton(provider => new DownloadManager(root, provider.GetRequiredService<ITorBoxClient>(), provider.GetRequiredService<ITransferEngine>(), provider.GetRequiredService<GameCatalog>(), provider.GetRequiredService<ArchiveLibrary>(), provider.GetRequiredService<StoreCatalog>(), provider.GetRequiredService<IDirectDownloadClient>()));
+        // This forwards to the DownloadManager singleton, so the lifecycle view and the manager
+        // share state.
+        services.AddSingleton<IDownloadLifecycle>(provider => provider.GetRequiredService<DownloadManager>());
+        services.AddSingleton<CartridgeStoreService>();
+        services.AddSingleton<StoreReleaseMetadataService>();
+        if (!preview)
+        {
+            // The hosted service resolves the registered singleton instead of creating a second
+            // instance. Preview mode registers the services but never starts them.
+            services.AddHostedService(provider => provider.GetRequiredService<CartridgeStoreService>());
+            services.AddHostedService(provider => provider.GetRequiredService<StoreReleaseMetadataService>());
+        }
+        services.AddSingleton<ICartridgeStoreService>(provider => provider.GetRequiredService<CartridgeStoreService>());
+    }
+
+    public ValueTask<CartridgeModuleStatus> ReadinessAsync(IServiceProvider services, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var environment = services.GetRequiredService<ModuleMode>().Environment;
+        if (environment.Process == CartridgeModuleProcess.UserSession)
+            return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Ready));
+        // In preview the services exist but no background work runs, so the module reports
+        // Degraded.
+        if (environment.Preview) return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Degraded, "preview"));
+        // Resolving the store service builds its dependency graph, so a missing registration or a
+        // throwing constructor fails readiness here.
+        _ = services.GetRequiredService<ICartridgeStoreService>();
+        return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Ready));
+    }
+
+    private sealed record ModuleMode(CartridgeModuleEnvironment Environment);
+
+    internal sealed class StoreHttpClients : IDisposable
+    {
+        public HttpClient Catalog { get; } = new() { Timeout = TimeSpan.FromSeconds(30) };
+        public HttpClient TorBox { get; } = new() { Timeout = TimeSpan.FromSeconds(30) };
+        /// <summary>
+        /// Redirects are not followed automatically, so the caller sees each redirect response
+        /// itself.
+        /// </summary>
+        public HttpClient Direct { get; } = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(30) };
+        /// <summary>
+        /// The container disposes this singleton, which releases all three clients together.
+        /// </summary>
+        public void Dispose()
+        {
+            Direct.Dispose();
+            TorBox.Dispose();
+            Catalog.Dispose();
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using System.Net;
+using QualeZo;
+using QualeZo.Windows;
+using LorroVel.ModuleContracts;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LorroVel.Sharing;
+
+public sealed class SharingModuleEntryPoint : ICartridgeModuleEntryPoint
+{
+    private sealed record ModuleMode(CartridgeModuleEnvironment Environment);
+
+    public int ApiVersion => 1;
+    public string PackageId => "cartridge.sharing";
+    public string Version => typeof(SharingModuleEntryPoint).Assembly.GetName().Version!.ToString(3);
+
+    public void RegisterServices(IServiceCollection services, CartridgeModuleEnvironment environment)
+    {
+        if (environment.Process is not CartridgeModuleProcess.Api and not CartridgeModuleProcess.Worker)
+            throw new InvalidOperationException("module_process_invalid");
+        services.AddSingleton(new ModuleMode(environment));
+        // The Api process gets only ModuleMode, so ReadinessAsync must return before resolving the
+        // catalog service there.
+        if (environment.Process == CartridgeModuleProcess.Api) return;
+        // A relative data root is fixed against the current directory at registration time.
+        var dataRoot = Path.GetFullPath(environment.DataRoot);
+        var preview = environment.Preview;
+        services.AddSingleton(_ => {
+            var stores = _.GetRequiredService<StoreCatalog>();
+            var games = _.GetRequiredService<GameCatalog>();
+            // Redirects are not followed; responses time out after 30 seconds.
+            var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip }) { Timeout = TimeSpan.FromSeconds(30) };
+            return new SharedCatalogService(stores, games, http, null, dataRoot);
+        });
+        // The hosted service resolves the same singleton, so the background loop and
+        // ISharedCatalogService share one instance; in preview it is built on demand but never
+        // started.
+        if (!preview) services.AddHostedService(_ => _.GetRequiredService<SharedCatalogService>());
+        services.AddSingleton<ISharedCatalogService>(_ => _.GetRequiredService<SharedCatalogService>());
+    }
+
+    public ValueTask<CartridgeModuleStatus> ReadinessAsync(IServiceProvider services, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var environment = services.GetRequiredService<ModuleMode>().Environment;
+        if (environment.Process == CartridgeModuleProcess.Api)
+            return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Ready));
+        if (environment.Preview) return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Degraded, "preview"));
+        return ValueTask.FromResult(new CartridgeModuleStatus(services.GetRequiredService<ISharedCatalogService>().Enabled ? CartridgeModuleReadiness.Ready : CartridgeModuleReadiness.Degraded));
+    }
+}

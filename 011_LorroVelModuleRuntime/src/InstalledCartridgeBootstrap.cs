@@ -1,0 +1,228 @@
+using LorroVel.ModuleContracts;
+using LorroVel.Packaging;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+namespace LorroVel.ModuleRuntime;
+public sealed class InstalledCartridgeBootstrap : IDisposable
+{
+    private readonly string _storeRoot, _dataRoot, _applicationRoot;
+    private readonly PackageCatalogVerifier _verifier;
+    private readonly PackageCompatibility _compatibility;
+    private readonly PackageRegistry _registry;
+    private readonly string _expectedChannel;
+    private PackageProcessLease? _owner;
+    private InstalledPackageLifecycle? _packages;
+    private int _attempted;
+   public InstalledCartridgeBootstrap(
+       string storeRoot,
+       string dataRoot,
+       string applicationRoot,
+       PackageCatalogVerifier verifier,
+       PackageCompatibility compatibility,
+       string? expectedChannel = null)
+    {
+        if (!Path.IsPathFullyQualified(dataRoot) || !Path.IsPathFullyQualified(applicationRoot))
+            throw new PackageException("application_root_invalid");
+        _storeRoot = Path.GetFullPath(storeRoot);
+        _dataRoot = Path.GetFullPath(dataRoot);
+        _applicationRoot = Path.GetFullPath(applicationRoot);
+        _verifier = verifier;
+        _compatibility = compatibility;
+        _registry = new(storeRoot, verifier);
+        if (expectedChannel is not null and not ("stable" or "preview"))
+            throw new PackageException("installation_channel_invalid");
+        _expectedChannel = expectedChannel!;
+    }
+    private string AcceptReplacement(string argument, PackageActiveRegistry active)
+    {
+        const string setup = "--resume-setup=";
+        if (argument is null || _owner is null)
+            throw new PackageException("package_startup_review");
+        var id = argument[setup.Length..];
+        var scope = Path.Combine(_dataRoot, "setup-restart");
+        var pointer = PackageJson.Read<JsonElement>(
+            ReadBounded(Path.Combine(scope, "active.json"), 16384), 16384);
+        if (pointer.GetProperty("formatVersion").GetInt32() != 1 ||
+            pointer.GetProperty("id").GetString() != id)
+            throw new PackageException("package_startup_review");
+        var root = PackageJson.Read<JsonElement>(
+            ReadBounded(Path.Combine(scope, id, "intent.json"), 65536), 65536);
+        if (root.GetProperty("formatVersion").GetInt32() != 1 ||
+            root.GetProperty("id").GetString() != id ||
+            root.GetProperty("packageActivationId").GetString() != active.OperationId)
+            throw new PackageException("package_startup_review");
+        var state = root.GetProperty("state").GetString();
+        if (state is not ("launching" or "started"))
+            throw new PackageException("package_startup_review");
+        var owner = _owner.Identity;
+        var parent = new PackageProcessIdentity(
+            root.GetProperty("parentId").GetInt32(),
+            root.GetProperty("parentStartedUtcTicks").GetInt64(),
+            root.GetProperty("executable").GetString()!,
+            root.GetProperty("executableSha256").GetString()!.ToLowerInvariant());
+        // The operating system can reuse PIDs after the old parent has exited.
+        // The restart manifest binds the old parent's process-start identity and
+        // executable digest; a matching PID from another process, executable, or
+        // the current host is never authority to adopt an incomplete operation.
+        if (parent.ProcessId == owner.ProcessId
+            || !string.Equals(parent.Executable, owner.Executable,
+                OperatingSystem.IsWindows()
+                    ? StringComparison.OrdinalIgnoreCase
+                    : StringComparison.Ordinal)
+            || parent.ExecutableSha256 != owner.ExecutableSha256
+            || PackageProcessLease.IsAlive(parent))
+            throw new PackageException("package_startup_review");
+        if (root.TryGetProperty("childId", out var replacementChild) &&
+            replacementChild.ValueKind != JsonValueKind.Null &&
+            (replacementChild.GetInt32() != owner.ProcessId ||
+             root.GetProperty("childStartedUtcTicks").GetInt64() != owner.StartedUtcTicks))
+            throw new PackageException("package_startup_review");
+        return active.OperationId;
+    }
+    private async Task<string?> InitializeAsync(CartridgeModuleProcess process)
+    {
+        if (process == CartridgeModuleProcess.Host)
+            new PackageStore(_storeRoot, _verifier).DiscardAbandonedDownloads();
+        var active = await _registry.ActiveAsync(_compatibility);
+        var seed = Path.Combine(_applicationRoot, "PackageSeed");
+        var explicitChannelUnblock = active is not null &&
+                                     _expectedChannel == "stable" &&
+                                     active.Plan.Catalog.Catalog.Channel == "preview" &&
+                                     RalnodorInstallation.Same(_applicationRoot, RalnodorInstallation.Profile("stable").InstallationRoot) &&
+                                     RalnodorInstallation.Same(_dataRoot, RalnodorInstallation.Profile("stable").DeviceRoot);
+        if (active is not null && _expectedChannel is not null && active.Plan.Catalog.Catalog.Channel != _expectedChannel)
+        {
+            if (!explicitChannelUnblock ||
+                process != CartridgeModuleProcess.Host ||
+                !File.Exists(Path.Combine(seed, "catalog.signed.json")))
+                throw new PackageException("installation_catalog_channel_mismatch");
+        }
+        if (active is not null &&
+            (process != CartridgeModuleProcess.Host ||
+             !File.Exists(Path.Combine(seed, "catalog.signed.json"))))
+            return null;
+        if (active is null && _registry.Status() is not null)
+            throw new PackageException("package_startup_review");
+        if (process != CartridgeModuleProcess.Host)
+            throw new PackageException("package_host_initialization_required");
+        var signed = ReadBounded(Path.Combine(seed, "catalog.signed.json"), 4194304);
+        var newer = _verifier.VerifyInstalled(signed);
+        if (_expectedChannel is not null && newer.Catalog.Channel != _expectedChannel)
+            throw new PackageException("installation_catalog_channel_mismatch");
+        if (active is not null && !explicitChannelUnblock &&
+            newer.Catalog.Sequence <= active.Plan.Catalog.Catalog.Sequence)
+            return null;
+        var mask = active is null ? ReadModuleMask(_dataRoot) : 0;
+        var fresh = PackagePlan.Select(newer,
+            active?.Plan.Combination.Id ?? $"features-{mask}", _compatibility);
+        if (active is not null)
+        {
+            var state = active.ActivationState;
+            if (state is not ("ready" or "rollback_ready") ||
+                _registry.Status()?.State is not ("ready" or "rollback_ready"))
+                throw new PackageException("package_startup_review");
+            if (!explicitChannelUnblock &&
+                fresh.Packages.Select(p => (p.Manifest.Id, p.Manifest.Version))
+                    .Order()
+                    .SequenceEqual(active.Plan.Packages.Select(p => (p.Manifest.Id, p.Manifest.Version))
+                    .Order()))
+                return null;
+            foreach (var previous in active.Plan.Packages)
+            {
+                var current = fresh.Packages.SingleOrDefault(p => p.Manifest.Id == previous.Manifest.Id);
+                if (current is null || Version.Parse(current.Manifest.Version) <
+                    Version.Parse(previous.Manifest.Version))
+                    throw new PackageException("package_update_downgrade");
+            }
+        }
+
+        using var lease = PackageProcessLease.Acquire(_storeRoot, PackageProcess.Backend);
+        var stoppedDownloads = ReadStoppedDownloads();
+        await new PackageStore(_storeRoot, _verifier).ImportSeedAsync(fresh, seed);
+        var status = await _registry.PrepareAsync(fresh, _compatibility, active?.Registry.Revision ?? 0, stoppedDownloads);
+        var input = new byte[signed.Length + 1];
+        signed.CopyTo(input, 0); input[signed.Length] = (byte)mask;
+        var quiescence = new PackageQuiescence(
+            QuiescentRuntimeEstablished: true,
+            _compatibility.DataSchema,
+            Convert.ToHexStringLower(SHA256.HashData(input)),
+            DateTimeOffset.UtcNow,
+            stoppedDownloads);
+        _registry.BeginQuiesce(status.Id);
+        _registry.ConfirmQuiescence(status.Id, quiescence);
+        await _registry.PublishAsync(status.Id, quiescence);
+        _registry.BeginRestart(status.Id);
+        return status.Id;
+    }
+    public static int ReadModuleMask(string dataRoot)
+    {
+        var path = Path.Combine(dataRoot, "cartridge-modules.json");
+        if (!File.Exists(path))
+            return File.Exists(Path.Combine(dataRoot, "catalog.sqlite")) ||
+                   File.Exists(Path.Combine(dataRoot, "profiles.sqlite"))
+                ? 15 : 0;
+        var choice = PackageJson.Read<ModuleChoice>(ReadBounded(path, 16384), 16384);
+        if (choice.FormatVersion != 1 || choice.Enabled is null ||
+            choice.Enabled.Length > 4 ||
+            choice.Enabled.Distinct(StringComparer.Ordinal).Count() != choice.Enabled.Length)
+            throw new PackageException("package_module_choice_invalid");
+        return choice.Enabled.Aggregate(0, (value, id) => value | id switch
+            {
+                "sofa" => 1,
+                "store" => 2,
+                "sharing" => 4,
+                "home-assistant" => 8,
+                _ => throw new PackageException("package_module_choice_invalid")
+            });
+    }
+    private static byte[] ReadBounded(string path, int maximum)
+    {
+        // Never follow an injected symlink or junction while reading.
+        for (var current = Path.GetFullPath(path); current is not null;
+             current = Path.GetDirectoryName(current))
+            if ((File.Exists(current) || Directory.Exists(current)) &&
+                File.GetAttributes(current).HasFlag(FileAttributes.ReparsePoint))
+                throw new PackageException("package_path_reparse");
+        using var input = new FileStream(
+            path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (input.Length <= 0 || input.Length > maximum)
+            throw new PackageException("package_json_size");
+        var result = new byte[(int)input.Length];
+        input.ReadExactly(result);
+        if (input.ReadByte() != -1) throw new PackageException("package_json_size");
+        return result;
+    }
+    private IReadOnlyList<PackageJobCheckpoint> ReadStoppedDownloads()
+    {
+        // Parse the single bounded JSON file directly; never enumerate user contents.
+        var path = Path.Combine(_dataRoot, "downloads.json");
+        if (!File.Exists(path)) return [];
+        var jobs = PackageJson.Read<JsonElement>(
+            ReadBounded(path, 4 * 1024 * 1024), 4 * 1024 * 1024);
+        if (jobs.ValueKind != JsonValueKind.Array)
+            throw new PackageException("package_jobs_review");
+        var result = new List<PackageJobCheckpoint>();
+        foreach (var job in jobs.EnumerateArray())
+        {
+            var state = job.GetProperty("State").GetString();
+            if (state is not ("paused" or "complete" or "cancelled"))
+                throw new PackageException("package_jobs_review");
+            if (state == "paused" && job.GetProperty("CreationStarted").GetBoolean())
+                throw new PackageException("package_jobs_review");
+            result.Add(new PackageJobCheckpoint(
+                "download", job.GetProperty("Id").GetString()!,
+                state == "paused" ? "paused" : "completed",
+                state == "paused" && job.GetProperty("Intent").GetString() == "paused",
+                Convert.ToHexStringLower(SHA256.HashData(
+                    Encoding.UTF8.GetBytes(job.GetRawText())))));
+        }
+        return result;
+    }
+    public void Dispose()
+    {
+        _packages?.Dispose();
+        Interlocked.Exchange(ref _owner, null)?.Dispose();
+    }
+    private sealed record ModuleChoice(int FormatVersion, string[]? Enabled);
+}

@@ -1,0 +1,17 @@
+namespace QualeZo.Windows;
+
+public interface IWindowsPlatform
+{
+    bool IsInteractiveSession { get; }
+    /// <summary>
+    /// The list can include connected but inactive outputs and TVs.
+    /// </summary>
+    IReadOnlyList<LocalDisplay> GetDisplays();
+    Task<string> StartOrFocusPlayniteAsync(CancellationToken ct);
+    Task<string> StartOrFocusCodexAsync(CancellationToken ct);
+    Task<string> ExecuteApplicationActionAsync(ApplicationProfileAction action, string buttonName, CancellationToken ct);
+    /// <summary>
+    /// Requests a sleep of the machine through the platform.
+    /// </summary>
+    Task RequestS3Async(CancellationToken ct);
+}
