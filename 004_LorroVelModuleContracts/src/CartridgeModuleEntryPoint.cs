@@ -15,7 +15,7 @@ public sealed record CartridgeModuleEnvironment(
 public enum CartridgeModuleReadiness
 {
     Ready,
-    Setup,
+    SetupRequired,
     Unavailable
 }
 
@@ -45,7 +45,7 @@ public interface ICartridgePackageLifecycle
     /// Returns an id that the later CancelPrepared, BeginStop, PublishStoppedAsync and BeginRestart
     /// calls take.
     /// </summary>
-    Task<string> PrepareSelectionAsync(int features, IReadOnlyList<CartridgeJobCheckpoint> jobs, CancellationToken ct);
+    Task<string?> PrepareSelectionAsync(int features, IReadOnlyList<CartridgeJobCheckpoint> jobs, CancellationToken ct);
 
     void CancelPrepared(string id);
 
@@ -58,7 +58,7 @@ public interface ICartridgePackageLifecycle
     Task PublishStoppedAsync(
         string id,
         IReadOnlyList<CartridgeJobCheckpoint> jobs,
-        string? dataSha256,
+        string dataSha256,
         CancellationToken ct);
 
     void BeginRestart(string id);
@@ -70,6 +70,6 @@ public interface ICartridgePackageLifecycle
     Task<CartridgePackageUpdate> CheckForUpdatesAsync(CancellationToken ct)
         => throw new NotSupportedException();
 
-    Task<string> PrepareUpdateAsync(IReadOnlyList<CartridgeJobCheckpoint> jobs, CancellationToken ct)
+    Task<string?> PrepareUpdateAsync(IReadOnlyList<CartridgeJobCheckpoint> jobs, CancellationToken ct)
         => throw new NotSupportedException();
 }
