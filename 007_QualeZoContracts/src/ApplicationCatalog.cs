@@ -13,7 +13,7 @@ public sealed record ApplicationDeviceAction(
     ApplicationTargetType TargetType,
     string TargetId,
     ApplicationTargetAction Action,
-    string Source,
+    string? Source,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     CartridgeTelevisionPreparation? TelevisionPreparation = null);
 

@@ -59,9 +59,10 @@ namespace QualeZo.Contracts
             catch (JsonException ex) { throw new ProtocolException("invalid_json", ex); }
             if (command.ProtocolVersion != 1) throw new ProtocolException("unsupported_version");
             if (command.CommandId == Guid.Empty) throw new ProtocolException("invalid_command_id");
-            // Only the three power actions are accepted, so enum values outside that set,
-            // including numeric ones the serializer may let through, end up here.
-            if (command.Action is not (AgentAction.Sleep or AgentAction.Restart or AgentAction.Shutdown)) throw new ProtocolException("unsupported_action");
+            // Only the three actions the agent handler carries out are accepted (open the
+            // cartridge, open Codex, sleep), so enum values outside that set, including numeric
+            // ones the serializer may let through, end up here.
+            if (command.Action is not (AgentAction.StartContinue or AgentAction.OpenCodex or AgentAction.Sleep)) throw new ProtocolException("unsupported_action");
             // The checks run in order: ordering of the two times, then clock skew, then expiry,
             // then window length. Example: issued at 10:00 with expiry 10:20 and now 10:05 passes
             // the first three and then fails with expiry_too_long.
@@ -204,9 +205,7 @@ namespace QualeZo.Contracts
                 ValidateTargetId(action.TargetId);
                 if (action.TelevisionPreparation is { } television)
                 {
-                    // Television preparation is only accepted on a cartridge open step. The
-                    // cartridge branch below accepts only Hide or Show, so any action that carries
-                    // television preparation is rejected by one check or the other.
+                    // Television preparation is only accepted on a cartridge open step.
                     if (action.TargetType != ApplicationTargetType.Cartridge || action.Action != ApplicationTargetAction.Open) throw new ProtocolException("television_preparation_requires_cartridge_open");
                     ValidateTargetId(television.EntityId);
                     if (!television.EntityId.StartsWith("media_player.", StringComparison.Ordinal)) throw new ProtocolException("invalid_media_target");
@@ -215,27 +214,25 @@ namespace QualeZo.Contracts
                 switch (action.TargetType)
                 {
                     case ApplicationTargetType.Computer:
-                        if (action.Action is not (ApplicationTargetAction.On or ApplicationTargetAction.Sleep)) throw new ProtocolException("invalid_computer_action");
+                        if (action.Action is not (ApplicationTargetAction.PowerOn or ApplicationTargetAction.Sleep)) throw new ProtocolException("invalid_computer_action");
                         if (action.Source is not null) throw new ProtocolException("computer_source_not_allowed");
                         break;
                     case ApplicationTargetType.MediaPlayer:
-                        if (action.Action is not (ApplicationTargetAction.On or ApplicationTargetAction.Off)) throw new ProtocolException("invalid_media_action");
+                        if (action.Action is not (ApplicationTargetAction.PowerOn or ApplicationTargetAction.PowerOff)) throw new ProtocolException("invalid_media_action");
                         ValidateOptionalSource(action.Source);
-                        if (action.Action is not ApplicationTargetAction.On && action.Source is not null) throw new ProtocolException("source_requires_power_on");
+                        if (action.Action is not ApplicationTargetAction.PowerOn && action.Source is not null) throw new ProtocolException("source_requires_power_on");
                         break;
                     case ApplicationTargetType.Cartridge or ApplicationTargetType.Kit or ApplicationTargetType.Application:
                         // A cartridge step must target the literal id "cartridge", and a kit step
-                        // the literal id "kit"; for both only Hide and Show are accepted.
-                        if (action.TargetType == ApplicationTargetType.Cartridge && (action.TargetId != "cartridge" || action.Action is not (ApplicationTargetAction.Hide or ApplicationTargetAction.Show))) throw new ProtocolException("invalid_cartridge_action");
-                        if (action.TargetType == ApplicationTargetType.Kit && (action.TargetId != "kit" || action.Action is not (ApplicationTargetAction.Hide or ApplicationTargetAction.Show))) throw new ProtocolException("invalid_kit_action");
-                        if (action.TargetType == ApplicationTargetType.Application && action.Action is not (ApplicationTargetAction.Hide or ApplicationTargetAction.Show)) throw new ProtocolException("invalid_local_application_action");
+                        // the literal id "kit"; for all three only Open and Close are accepted.
+                        if (action.TargetType == ApplicationTargetType.Cartridge && (action.TargetId != "cartridge" || action.Action is not (ApplicationTargetAction.Open or ApplicationTargetAction.Close))) throw new ProtocolException("invalid_cartridge_action");
+                        if (action.TargetType == ApplicationTargetType.Kit && (action.TargetId != "kit" || action.Action is not (ApplicationTargetAction.Open or ApplicationTargetAction.Close))) throw new ProtocolException("invalid_kit_action");
+                        if (action.TargetType == ApplicationTargetType.Application && action.Action is not (ApplicationTargetAction.Open or ApplicationTargetAction.Close)) throw new ProtocolException("invalid_local_application_action");
                         if (action.Source is not null) throw new ProtocolException("application_source_not_allowed");
                         // Cartridge, kit and application steps share one set of target ids, so the
                         // same id may not appear twice among them. Computer and media player steps
                         // are not tracked here and may repeat.
                         if (!steps.Add(action.TargetId)) throw new ProtocolException("duplicate_application_step");
-                        // Open never passes the action checks above, so this count stays at zero
-                        // with the current rules.
                         if (action.Action == ApplicationTargetAction.Open) localOpens += 1;
                         break;
                     default:
