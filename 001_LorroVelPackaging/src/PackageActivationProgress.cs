@@ -7,6 +7,6 @@ internal sealed record PackageActivationProgress(
     int FormatVersion,
     string HeaderSha256,
     string State,
-    PackageQuiescence Quiescence,
+    PackageQuiescence? Quiescence,
     IReadOnlyList<PackageJobCheckpoint> OriginalJobs,
     IReadOnlyList<PackageRuntimeReadiness> Readiness);

@@ -5,10 +5,10 @@ public sealed record PackageRuntimeReadiness(string Id, string Version, string S
 public sealed record PackageActivationStatus(
     string Id,
     string State,
-    PackageActiveRegistry Previous,
+    PackageActiveRegistry? Previous,
     PackageActiveRegistry Desired,
     IReadOnlyList<PackageJobCheckpoint> OriginalJobs,
-    PackageQuiescence Quiescence,
+    PackageQuiescence? Quiescence,
     IReadOnlyList<PackageRuntimeReadiness> Readiness);
 
 public sealed record PackageActiveSelection(
@@ -35,7 +35,7 @@ public sealed class PackageActiveLease : IDisposable
     public void Dispose() => Interlocked.Exchange(ref _lease, null)?.Dispose();
 }
 
-internal sealed record PackageActivationHeader(int FormatVersion, string Id, PackageActiveRegistry Previous, PackageActiveRegistry Desired, PackageCompatibility Compatibility);
+internal sealed record PackageActivationHeader(int FormatVersion, string Id, PackageActiveRegistry? Previous, PackageActiveRegistry Desired, PackageCompatibility Compatibility);
 /// <summary>
 /// Refers to a stored header by its SHA-256 text, so the header it names can be checked against
 /// that hash.

@@ -1,4 +1,3 @@
-using LorroVel.Catalog;
 using System.Security.Cryptography;
 using System.Text.Json;
 

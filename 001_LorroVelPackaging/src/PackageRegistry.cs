@@ -358,8 +358,8 @@ public sealed class PackageRegistry(
     static void ValidateReadiness(
         PackagePlan plan, IReadOnlyList<PackageRuntimeReadiness>? readiness)
     {
-        var expected = plan.Packages.Where(p => p.Manifest.Kind is PackageKind.Cartridge or
-            PackageKind.Emulator)
+        var expected = plan.Packages.Where(p => p.Manifest.Kind is PackageKind.Base or
+            PackageKind.Module)
             .Select(p => p.Manifest).ToArray();
         if (readiness is null || readiness.Count != expected.Length ||
             readiness.Any(r => r is null || r.State is not ("ready" or "setup" or "unavailable") ||

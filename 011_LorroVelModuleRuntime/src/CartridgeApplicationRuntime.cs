@@ -123,19 +123,19 @@ public sealed class CartridgeApplicationRuntime
 
     async Task<LoadedCartridgeApplication> LoadCoreAsync(CartridgeModuleProcess process, PackageActiveRegistry? expected, CancellationToken ct)
     {
-        // Only the web and user overlay processes may host the main program.
-        if (process is not (CartridgeModuleProcess.Web or CartridgeModuleProcess.UserOverlay)) throw new PackageException("application_process_invalid");
+        // Only the host and shell processes may host the main program.
+        if (process is not (CartridgeModuleProcess.Host or CartridgeModuleProcess.Shell)) throw new PackageException("application_process_invalid");
         // One load attempt per runtime instance, counted before any work, so a failed load also
         // needs a process restart.
         if (Interlocked.Exchange(ref _attempted,1)!=0) throw new PackageException("application_restart_required");
         using var lease = await _registry.AcquireActiveAsync(_compatibility, ct) ?? throw new PackageException("module_active_selection_missing");
-        // Reference comparison: a selection from the lease that is not the caller's registry
-        // object counts as changed, even if its contents match.
+        // Value comparison: a selection from the lease whose registry differs from the caller's
+        // counts as changed.
         var selection = lease.Selection; if (expected != null && selection.Registry != expected) throw new PackageException("package_registry_changed");
         var prepared = _modules.Prepare(selection, process, ct);
         // Throws unless exactly one installed package is a program.
-        var program = selection.Installed.Single(p=>p.Manifest.Kind==PackageKind.Program);
-        var entry = program.Manifest.EntryPoints.SingleOrDefault(e=>e.Process==process) ?? throw new PackageException("application_entry_missing");
+        var program = selection.Installed.Single(p=>p.Manifest.Kind==PackageKind.Base);
+        var entry = program.Manifest.EntryPoints.SingleOrDefault(e=>(int)e.Process==(int)process) ?? throw new PackageException("application_entry_missing");
         // References are checked before the entry assembly is loaded, so a bad dependency fails
         // before any package code runs.
         var loader = new VerifiedModuleLoadContext(program, selection.Installed, _shared); loader.PreflightReferences(); ct.ThrowIfCancellationRequested();

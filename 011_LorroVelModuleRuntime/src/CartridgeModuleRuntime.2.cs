@@ -56,16 +56,16 @@ public sealed class CartridgeModuleRuntime
         var modules = new List<(InstalledPackage Package, PackageEntryPoint Entry, VerifiedModuleLoadContext Context)>();
         // Modules are ordered by ordinal id, so contexts and construction always follow the same
         // order.
-        foreach (var p in active.Installed.Where(p => p.Manifest.Kind == PackageKind.CartridgeModule).OrderBy(p => p.Manifest.Id, StringComparer.Ordinal))
+        foreach (var p in active.Installed.Where(p => p.Manifest.Kind == PackageKind.Module).OrderBy(p => p.Manifest.Id, StringComparer.Ordinal))
         {
             // SingleOrDefault throws when a manifest lists more than one entry for the same
             // process.
-            var entry = p.Manifest.EntryPoints.SingleOrDefault(e => e.Process == process);
+            var entry = p.Manifest.EntryPoints.SingleOrDefault(e => (int)e.Process == (int)process);
             if (entry is null)
             {
-                // Only the Media process may skip a module that has no entry for it. For any other
+                // Only the Worker process may skip a module that has no entry for it. For any other
                 // process, a missing entry fails the whole load.
-                if (process != CartridgeModuleProcess.Media) throw new PackageException("module_entry_missing");
+                if (process != CartridgeModuleProcess.Worker) throw new PackageException("module_entry_missing");
                 continue;
             }
             ct.ThrowIfCancellationRequested();

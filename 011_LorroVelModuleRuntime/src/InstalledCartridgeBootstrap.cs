@@ -34,6 +34,101 @@ public sealed class InstalledCartridgeBootstrap : IDisposable
             throw new PackageException("installation_channel_invalid");
         _expectedChannel = expectedChannel!;
     }
+    /// <summary>
+    /// Starts the installed program once per process: takes the process lock, brings the store up
+    /// to date from the seed, adopts a setup restart, loads the shared libraries and the program
+    /// package and runs it. Synchronous on purpose: the program's Main needs the caller's (STA)
+    /// thread, so the asynchronous steps are waited for here instead of awaited across the run.
+    /// </summary>
+    public int Run(CartridgeModuleProcess process, string[] arguments, bool preview)
+    {
+        ArgumentNullException.ThrowIfNull(arguments);
+        if (Interlocked.Exchange(ref _attempted, 1) != 0)
+            throw new PackageException("application_restart_required");
+        if (process is not (CartridgeModuleProcess.Host or CartridgeModuleProcess.Shell))
+            throw new PackageException("application_process_invalid");
+        var resumes = arguments.Where(a => a is not null && a.StartsWith("--resume-setup=", StringComparison.Ordinal)).ToArray();
+        if (resumes.Length > 1) throw new PackageException("package_startup_review");
+        var resume = resumes.SingleOrDefault();
+        var deadline = DateTime.UtcNow + ParentExitWait;
+        // After a setup restart the old parent still holds its lock until it exits, and Acquire
+        // fails at once on a held lock, so a sharing conflict is retried until the deadline.
+        while (_owner is null)
+        {
+            try
+            {
+                _owner = PackageProcessLease.Acquire(_storeRoot,
+                    process == CartridgeModuleProcess.Host ? PackageProcess.Host : PackageProcess.Shell);
+            }
+            catch (IOException error) when (error is not (PackageException or FileNotFoundException
+                or DirectoryNotFoundException) && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(250);
+            }
+        }
+        var activationId = InitializeAsync(process).GetAwaiter().GetResult();
+        if (resume is not null && activationId is null)
+        {
+            // A restart that changed no packages carries no activation: nothing to acknowledge.
+            var intent = ReadResumeIntent(resume["--resume-setup=".Length..]);
+            if (intent.TryGetProperty("packageActivationId", out var activation) &&
+                activation.ValueKind != JsonValueKind.Null)
+            {
+                // AcceptReplacement refuses while the parent lives; it may release its lock a
+                // moment before it has exited.
+                var parent = new PackageProcessIdentity(
+                    intent.GetProperty("parentId").GetInt32(),
+                    intent.GetProperty("parentStartedUtcTicks").GetInt64(),
+                    intent.GetProperty("executable").GetString()!,
+                    intent.GetProperty("executableSha256").GetString()!.ToLowerInvariant());
+                while (DateTime.UtcNow < deadline && PackageProcessLease.IsAlive(parent))
+                    Thread.Sleep(100);
+                var active = _registry.ActiveAsync(_compatibility).GetAwaiter().GetResult()
+                    ?? throw new PackageException("module_active_selection_missing");
+                activationId = AcceptReplacement(resume, active.Registry);
+            }
+        }
+        IReadOnlyList<System.Reflection.Assembly> shared;
+        PackageActiveRegistry expected;
+        using (var lease = _registry.AcquireActiveAsync(_compatibility).GetAwaiter().GetResult()
+                   ?? throw new PackageException("module_active_selection_missing"))
+        {
+            shared = VerifiedSharedAssemblyLoader.Load(lease.Selection);
+            expected = lease.Selection.Registry;
+        }
+        var application = new CartridgeApplicationRuntime(_registry, _compatibility, shared)
+            .LoadFromSelectionAsync(process, expected).GetAwaiter().GetResult();
+        // Only the host changes packages; the shell holds shell.lock itself, which the stop
+        // publication of the lifecycle has to take.
+        if (process == CartridgeModuleProcess.Host)
+            _packages = new InstalledPackageLifecycle(_storeRoot, _applicationRoot, _registry, _verifier,
+                _compatibility, application.Registry);
+        // A preview run never acknowledges an activation: its readiness is not the real start.
+        Func<IReadOnlyList<PackageRuntimeReadiness>, CancellationToken, Task>? reportStarted =
+            activationId is null || preview ? null
+                : (readiness, ct) => _registry.AcknowledgeReadyAsync(activationId, true, true,
+                    application.Registry.Revision, readiness, ct);
+        return application.Run(arguments, _dataRoot, _applicationRoot, preview, reportStarted, _packages);
+    }
+    private static readonly TimeSpan ParentExitWait = TimeSpan.FromSeconds(30);
+    /// <summary>
+    /// Reads setup-restart/&lt;id&gt;/intent.json, but only for the id that setup-restart/active.json
+    /// names, so the argument cannot point at any other file.
+    /// </summary>
+    private JsonElement ReadResumeIntent(string id)
+    {
+        var scope = Path.Combine(_dataRoot, "setup-restart");
+        var pointer = PackageJson.Read<JsonElement>(
+            ReadBounded(Path.Combine(scope, "active.json"), 16384), 16384);
+        if (pointer.GetProperty("formatVersion").GetInt32() != 1 ||
+            pointer.GetProperty("id").GetString() != id)
+            throw new PackageException("package_startup_review");
+        var root = PackageJson.Read<JsonElement>(
+            ReadBounded(Path.Combine(scope, id, "intent.json"), 65536), 65536);
+        if (root.GetProperty("formatVersion").GetInt32() != 1 || root.GetProperty("id").GetString() != id)
+            throw new PackageException("package_startup_review");
+        return root;
+    }
     private string AcceptReplacement(string argument, PackageActiveRegistry active)
     {
         const string setup = "--resume-setup=";
@@ -137,14 +232,14 @@ public sealed class InstalledCartridgeBootstrap : IDisposable
             }
         }
 
-        using var lease = PackageProcessLease.Acquire(_storeRoot, PackageProcess.Backend);
+        using var lease = PackageProcessLease.Acquire(_storeRoot, PackageProcess.Shell);
         var stoppedDownloads = ReadStoppedDownloads();
         await new PackageStore(_storeRoot, _verifier).ImportSeedAsync(fresh, seed);
         var status = await _registry.PrepareAsync(fresh, _compatibility, active?.Registry.Revision ?? 0, stoppedDownloads);
         var input = new byte[signed.Length + 1];
         signed.CopyTo(input, 0); input[signed.Length] = (byte)mask;
         var quiescence = new PackageQuiescence(
-            QuiescentRuntimeEstablished: true,
+            WritersStopped: true,
             _compatibility.DataSchema,
             Convert.ToHexStringLower(SHA256.HashData(input)),
             DateTimeOffset.UtcNow,

@@ -95,9 +95,9 @@ internal sealed class InstalledPackageLifecycle : ICartridgePackageLifecycle, ID
     {
         var active = await registry.ActiveAsync(compatibility, ct)
             ?? throw new PackageException("module_active_selection_missing");
-        // The selection must come from the very registry instance that is loaded, otherwise a
-        // prepared change could target a different state.
-        if (!ReferenceEquals(active.Registry, loaded)) throw new PackageException("package_registry_changed");
+        // The active registry must equal the one that is loaded (record value comparison; every
+        // read yields a new object), otherwise a prepared change could target a different state.
+        if (active.Registry != loaded) throw new PackageException("package_registry_changed");
         if (active.Plan.Catalog.Catalog.Channel != RalnodorInstallation.Current.CatalogChannel)
             throw new PackageException("package_installation_channel_mismatch");
         return active;
@@ -112,7 +112,7 @@ internal sealed class InstalledPackageLifecycle : ICartridgePackageLifecycle, ID
         {
             var active = await registry.ActiveAsync(compatibility, ct)
                 ?? throw new PackageException("module_active_selection_missing");
-            if (!ReferenceEquals(active.Registry, loaded)) throw new PackageException("package_registry_changed");
+            if (active.Registry != loaded) throw new PackageException("package_registry_changed");
             if (active.Plan.Catalog.Catalog.Channel != RalnodorInstallation.Current.CatalogChannel)
                 throw new PackageException("package_installation_channel_mismatch");
             var plan = PackagePlan.Select(active.Plan.Catalog, "features-" + features.ToString(System.Globalization.CultureInfo.InvariantCulture), compatibility);

@@ -109,7 +109,7 @@ internal sealed class VerifiedModuleLoadContext : AssemblyLoadContext
         {
             string name = $"{assembly.GetName().Name}.dll";
             ContentFile[] matches = installed
-                .Where(p => p.Manifest.Kind is PackageKind.Language or PackageKind.Library)
+                .Where(p => p.Manifest.Kind == PackageKind.Shared)
                 .SelectMany(p => p.Manifest.Files
                     .Where(f => Path.GetFileName(f.Path).Equals(name, StringComparison.OrdinalIgnoreCase))
                     .Select(f => new ContentFile(p, f))).ToArray();
@@ -281,9 +281,9 @@ internal sealed class VerifiedModuleLoadContext : AssemblyLoadContext
             InstalledPackage dependency = installed.Single(p => p.Manifest.Id == reference.Id
                 && p.Manifest.Version == reference.Version);
             foreach (PackageReference next in dependency.Manifest.Dependencies) pending.Push(next);
-            // Dependencies are followed through every package kind, but only libraries contribute
-            // native files.
-            if (dependency.Manifest.Kind == PackageKind.Library) yield return dependency;
+            // Dependencies are followed through every package kind, but only shared libraries
+            // contribute native files.
+            if (dependency.Manifest.Kind == PackageKind.Shared) yield return dependency;
         }
     }
 

@@ -14,7 +14,7 @@ public static class VerifiedSharedAssemblyLoader {
     Dictionary<string,(string Path, AssemblyName Name)> paths=new(StringComparer.OrdinalIgnoreCase);
     List<AssemblyName> references=[];
     Dictionary<string,(string Path,PackageFile File)> native=new(StringComparer.OrdinalIgnoreCase);
-    foreach(var package in selection.Installed.Where(p=>p.Manifest.Kind==PackageKind.SharedNetLibrary))
+    foreach(var package in selection.Installed.Where(p=>p.Manifest.Kind==PackageKind.Shared))
       foreach(var file in package.Manifest.Files.Where(f=>f.Path.StartsWith("native/",StringComparison.Ordinal) && !f.Path[7..].Contains('/'))){
         string fileName=Path.GetFileName(file.Path), name;
         if(fileName.EndsWith(".dll",StringComparison.OrdinalIgnoreCase)) name=fileName[..^4];
@@ -26,7 +26,7 @@ public static class VerifiedSharedAssemblyLoader {
         if(name.StartsWith("lib",StringComparison.Ordinal)) name=name[3..];
         if(!native.TryAdd(name,(Path.Combine(package.ContentRoot,file.Path.Replace('/',Path.DirectorySeparatorChar)),file))) throw new PackageException("module_shared_inventory_invalid");
       }
-    foreach(var package in selection.Installed.Where(p=>p.Manifest.Kind==PackageKind.SharedNetLibrary))
+    foreach(var package in selection.Installed.Where(p=>p.Manifest.Kind==PackageKind.Shared))
       foreach(var file in package.Manifest.Files.Where(f=>f.Path.EndsWith(".dll",StringComparison.OrdinalIgnoreCase))) {
         string path=Path.Combine(package.ContentRoot,file.Path.Replace('/',Path.DirectorySeparatorChar));
         // 67,108,864 bytes is 64 MiB; the size must fit the int array allocated below.
