@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Runtime.Versioning;
 namespace LorroVel;
-public sealed record PackageManifest(int Format, string PackageId, string JobId, long PostId, string Title, string Kind, string Version, string Variant, IReadOnlyList<DownloadFile> Files, string? GameId = null, string? RequiredVersion = null);
+public sealed record PackageManifest(int Format, string PackageId, string JobId, long PostId, string Title, string Kind, string? Version, string Variant, IReadOnlyList<DownloadFile> Files, string? GameId = null, string? RequiredVersion = null);
 public static class PackagePaths
 {
 	public const string Incoming = ".cartridge-incoming", Manifest = "cartridge-package.json";

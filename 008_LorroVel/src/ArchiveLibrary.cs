@@ -89,7 +89,7 @@ public sealed class ArchiveLibrary
             Root,
             Catalog,
             new StoreCatalog(Root));
-        found.AddRange(folderLibrary.Scan(source, ct, persist: true));
+        found.AddRange(folderLibrary.Scan(source, ct, deferImport: true));
         var existing = All();
         foreach (var path in PublishedArchiveFiles(source, ct))
         {

@@ -2,8 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using SharingPackageAdapters =
-    LorroVel.Sharing.SharingPackageAdapters;
 
 namespace LorroVel;
 

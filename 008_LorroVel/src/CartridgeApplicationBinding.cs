@@ -34,7 +34,7 @@ public sealed class CartridgeApplicationBinding
         ArgumentNullException.ThrowIfNull(context);
         // Every field of the verified context must match this start exactly, including canonical
         // version text and fully qualified roots, or the start is refused.
-        if (process is not (CartridgeModuleProcess.Preview or CartridgeModuleProcess.LiveUi) ||
+        if (process is not (CartridgeModuleProcess.Host or CartridgeModuleProcess.Shell) ||
             context.Process != process ||
             context.PackageId != "cartridge.base" ||
             context.Version != applicationVersion ||

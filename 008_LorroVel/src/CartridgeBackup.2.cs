@@ -28,36 +28,36 @@ public sealed partial class CartridgeBackup
             var snapshot=includeSharedPlayerData?files.Scan():CachedSnapshot(index,location.LibraryId);
             if(snapshot.LibraryId!=location.LibraryId)throw new InvalidDataException("Spillerroden tilhører et andet bibliotek.");
             var missing=new List<BackupMissing>();if(!includeSharedPlayerData)missing.Add(new("shared_data_unavailable","Spillerdata"));var saves=ReadLocalSaves(recovery,location.LibraryId);
-            // Counts each document once plus the bytes of playthrough and local save files, and
-            // reserves 2 entries under MaximumFiles, presumably for the manifest and tombstones
-            // file written later.
-            if(snapshot.Documents.Length+snapshot.Documents.Where(p=>p.Kind=="playthrough").Sum(p=>p.Bytes)+saves.Sum(p=>p.Intent.Files.Sum(f=>f.Bytes))>MaximumFiles-2L)throw new InvalidDataException("Savesættet er for stort til en samlet backup.");
+            // Counts each document once plus the progress files of every playthrough and every
+            // local save file, and reserves 2 entries under MaximumFiles for the manifest and the
+            // tombstones file written later.
+            if(snapshot.Documents.Length+snapshot.Documents.Where(p=>p.Kind=="playthrough").Sum(p=>PlayerDataFormat.Deserialize<PlayerPlaythroughDocument>(p.Json).Progress.Sum(q=>(long)q.Files.Length))+saves.Sum(p=>(long)p.Intent.Files.Length)>MaximumFiles-2L)throw new InvalidDataException("Savesættet er for stort til en samlet backup.");
             var saveGroups=saves.Where(p=>p.Intent.Files.Length!=0).ToDictionary(p=>p.PlaythroughId,StringComparer.Ordinal);
             foreach(var document in snapshot.Documents)
             {
                 if(PlayerDataFormat.Parse(document.RelativePath,document.Json)!=document)throw new InvalidDataException("Den lokale metadataoversigt er inkonsistent.");
-                WriteNew(Child(capture,"Spillerdata/"+document.RelativePath),document.Json);
+                WriteNew(Child(content,"Spillerdata/"+document.RelativePath),document.Json);
                 if(document.Kind=="playthrough"){
                     var playthrough=PlayerDataFormat.Deserialize<PlayerPlaythroughDocument>(document.Json);
                     var folder="Spillerdata/"+document.RelativePath[..document.RelativePath.LastIndexOf('/')];
                     foreach(var local in playthrough.Progress)foreach(var file in local.Files)
                         {var source=folder+"/"+local.SavePath+"/"+file.Path;
-                            if(includeSharedPlayerData)CopyHeld(files.Child(document.RelativePath[..document.RelativePath.LastIndexOf('/')]+"/"+local.SavePath+"/"+file.Path),Child(capture,source),file);
+                            if(includeSharedPlayerData)CopyHeld(files.Child(document.RelativePath[..document.RelativePath.LastIndexOf('/')]+"/"+local.SavePath+"/"+file.Path),Child(content,source),file);
                             else if(saveGroups.TryGetValue(playthrough.Id,out var save)&&PlayerDataFormat.Deserialize<PlayerPlaythroughDocument>(save.Intent.Payload).Progress[0] is {} progress&&progress.Id==local.Id&&PlayerSaveOutbox.FilesFingerprint(progress.Files)==PlayerSaveOutbox.FilesFingerprint(local.Files))
-                                CopyLocalIfPresent(save.Intent,file,capture,source,missing,"remote_save");
+                                CopyLocalIfPresent(save.Intent,file,content,source,missing,"remote_save");
                             else missing.Add(new("remote_save",source));
                             if(missing.Count>MaximumFiles)throw new InvalidDataException("Backupoversigten er for stor.");
                         }
                 }
             }
-            WriteNew(Child(capture,"Spillerdata/.cartridge/tombstones.json"),PlayerDataFormat.Serialize(snapshot.Tombstones));
+            WriteNew(Child(content,"Spillerdata/.cartridge/tombstones.json"),PlayerDataFormat.Serialize(snapshot.Tombstones));
             foreach(var save in saves)
             {
                 var target="Lokale fremskridt/"+save.Intent.OperationId;
-                WriteNew(Child(capture,target+"/intent.json"),PlayerDataFormat.Serialize(save.Intent));
-                if(!save.JournalOnly)foreach(var file in save.Intent.Files)CopyLocalIfPresent(save.Intent,file,capture,target+"/Saves/"+file.Path,missing,"local_save");
+                WriteNew(Child(content,target+"/intent.json"),PlayerDataFormat.Serialize(save.Intent));
+                if(!save.JournalOnly)foreach(var file in save.Intent.Files)CopyLocalIfPresent(save.Intent,file,content,target+"/Saves/"+file.Path,missing,"local_save");
             }
-            CaptureMetadata(capture,recovery,missing,snapshot.Documents.Where(p=>p.Kind is "library" or "playthrough" or "episode").Select(p=>p.RelativePath).ToArray(),includeSharedPlayerData);
+            CaptureMetadata(content,recovery,missing,snapshot.Documents.Where(p=>p.Kind is "library" or "playthrough" or "episode").Select(p=>p.RelativePath).ToArray(),includeSharedPlayerData);
             Boundary?.Invoke("backup_content_copied");
             if(includeSharedPlayerData)
             {
@@ -69,12 +69,12 @@ public sealed partial class CartridgeBackup
             }
             // The inventory is taken before the manifest is written, so the manifest describes
             // every captured file except itself.
-            var inventoryBeforeManifest=LegacyPlayerDataExport.Inventory(capture);
-            var manifest=new CartridgeBackupManifest(1,id,location.LibraryId,DateTimeOffset.UtcNow,includeSharedPlayerData?"source_and_local":"local_only",saves.Select(p=>new BackupLocalHead(p.Intent.OperationId,p.PlaythroughId,p.Intent.State,p.Intent.SetAt,p.Intent.PayloadHash,p.Intent.PreviousLocalOperationId,p.Intent.Fingerprint??"",p.Intent.PreviousSaveHash,p.Intent.TransferFingerprint,p.Intent.Files,p.JournalOnly,p.Intent.Files.Sum(f=>f.Bytes))).ToArray(),missing.ToArray(),inventoryBeforeManifest);
+            var inventoryBeforeManifest=LegacyPlayerDataExport.Inventory(content);
+            var manifest=new CartridgeBackupManifest(1,id,location.LibraryId,DateTimeOffset.UtcNow,includeSharedPlayerData?"source_and_local":"local_only",saves.Select(p=>new BackupLocalHead(p.Intent.OperationId,p.PlaythroughId,p.IsHead,p.JournalOnly)).ToArray(),missing.ToArray(),inventoryBeforeManifest);
             // The manifest is size-checked before writing and the content is verified before the
             // journal says "ready"; its hash in the journal lets Status detect a replaced manifest
             // later.
-            var manifestJson=PlayerDataFormat.Serialize(manifest);if(Encoding.UTF8.GetByteCount(manifestJson)>MaximumManifestBytes)throw new InvalidDataException("Backupoversigten er for stor.");WriteNew(Path.Combine(capture,ManifestName),manifestJson);Verify(capture);
+            var manifestJson=PlayerDataFormat.Serialize(manifest);if(Encoding.UTF8.GetByteCount(manifestJson)>MaximumManifestBytes)throw new InvalidDataException("Backupoversigten er for stor.");WriteNew(Path.Combine(content,ManifestName),manifestJson);Verify(content);
             Boundary?.Invoke("backup_verified");intent=intent with{State="ready",ManifestHash=PlayerDataFormat.Hash(manifestJson)};Persist(intent,true);Boundary?.Invoke("backup_ready");return manifest;
         }
         catch
@@ -213,7 +213,7 @@ public sealed partial class CartridgeBackup
     private static void RequireId(string id){if(!Guid.TryParseExact(id,"N",out _)||id!=id.ToLowerInvariant())throw new InvalidDataException("Vælg en kendt backupidentitet.");}
     private static string Child(string root,string relative)
     {PlayerDataFormat.RelativePath(relative);return PlaythroughLibrary.SafeChild(root,relative);}
-    private static string ReadHeld(string path,int limit)
+    private static string ReadHeld(string path,int limit=PlayerDataFormat.MaximumDocumentBytes)
     {using var supplied=new MigrationReadFile(path,false);if(supplied.Stream.Length>limit)throw new InvalidDataException("Backupfilen er for stor.");using var reader=new StreamReader(supplied.Stream,Encoding.UTF8,true);return reader.ReadToEnd();}
     private static void WriteNew(string path,string json)
     {
@@ -257,6 +257,18 @@ public sealed partial class CartridgeBackup
         using var copy=new FileStream(target,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None);
         MigrationDataRead.Copy(supplied.Stream,copy,ct);copy.Flush(true);copy.Position=0;
         if(copy.Length!=expected.Bytes||Hash(copy,ct)!=expected.Sha256.ToLowerInvariant())throw new IOException("Backupkopien er ufuldstændig. Den er ikke publiceret.");
+    }
+    /// <summary>
+    /// Copies one file of a local save's payload (current-player-data/operations/&lt;id&gt;/Saves) into
+    /// the capture. A payload file that is gone, for example pruned after publication, is recorded
+    /// as missing instead; a present file must still match its size and hash.
+    /// </summary>
+    private void CopyLocalIfPresent(PendingCurrentSave intent,CurrentSaveFile file,string captureRoot,string relativeTarget,List<BackupMissing> missing,string missingKind)
+    {
+        RequireId(intent.OperationId);
+        var source=Child(_storageRoot,"current-player-data/operations/"+intent.OperationId+"/Saves/"+file.Path);
+        if(File.Exists(source))CopyHeld(source,Child(captureRoot,relativeTarget),file);
+        else missing.Add(new(missingKind,relativeTarget));
     }
     private static CurrentSaveFile Describe(string path,string relative,CancellationToken ct=default)
     {using var supplied=new MigrationReadFile(path,false);return new(relative,Hash(supplied.Stream,ct),supplied.Stream.Length);}

@@ -81,6 +81,8 @@ public sealed partial class CartridgeBackup
         var inherited = runtime is null
             ? new HashSet<string>()
             : RestorationStatus(runtime.ImportId).Missing.Where(p => p.Kind == "asset").Select(p => p.RelativePath).ToHashSet(StringComparer.Ordinal);
+        string? CaptureAsset(string? sourcePath, string assetName) =>
+            CaptureImage(sourcePath, assetName, root, missing, includeNetworkAssets, inherited);
         var identities = new HashSet<string>(StringComparer.Ordinal);
         var paths = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var (name, path, specs) in new[]
@@ -193,7 +195,7 @@ public sealed partial class CartridgeBackup
                 var data = ReadLegacy<GameDlcCatalog>(ReadHeld(dlc, 1024 * 1024));
                 if (data.GameId != id || data.Items is null || data.Items.Length > 2500 || data.Items.Any(p => p is null))
                     throw new InvalidDataException("DLC-metadata kræver gennemgang.");
-                WriteLegacy(root, $"Bibliotek/Dlc/{key}.json", data with { Items = data.Items.Select(p => p with { ArtworkPath = CaptureAsset(p.ArtworkPath, $"dlc/{key}-{p.AppId}.jpg") }).ToArray() });
+                WriteLegacy(root, $"Bibliotek/Dlc/{key}.json", data with { Items = data.Items.Select(p => p with { ArtworkPath = CaptureAsset(p.ArtworkPath, $"dlc/{key}-{p.Id}.jpg") }).ToArray() });
             }
             var trailer = Path.Combine(_storageRoot, "trailers", key + ".json");
             if (File.Exists(trailer))
@@ -308,6 +310,11 @@ public sealed partial class CartridgeBackup
         bool includeNetworkAssets)
     {
         var galleryRoot = Path.Combine(metadataRoot, key + "-gallery");
+        // Gallery images are public web images cached in the gallery folder. Each is captured
+        // under its file name; an image that cannot be captured keeps its entry without a file.
+        GameArtworkCandidate[] CapturePublicImages(GameArtworkCandidate[] images) =>
+            images?.Select(p => p with { Path = CaptureImage(p.Path, $"gallery/{key}/{Path.GetFileName(p.Path)}", root, missing,
+                includeNetworkAssets, new HashSet<string>()) ?? "" }).ToArray();
         foreach (var name in new[] { "gallery.json", "steam-gallery.json", "LaunchBox.json", "TheGamesDB.json", "MobyGames.json" })
         {
             var file = Path.Combine(galleryRoot, name);
@@ -324,6 +331,32 @@ public sealed partial class CartridgeBackup
                 WriteLegacy(root, $"Bibliotek/Gallery/{key}/{name}", value with { Images = CapturePublicImages(value.Images) });
             }
         }
+    }
+
+    /// <summary>
+    /// Copies one local image into the capture as Assets/images/&lt;assetName&gt; and returns that
+    /// manifest path. A source that is absent, not a local file path (a web address, say), or on a
+    /// network path while network assets are excluded becomes a missing "asset" entry and null. No
+    /// source gives null; an asset the restored backup behind this runtime already lacked stays
+    /// recorded as missing. The same asset name captured twice must have the same content.
+    /// </summary>
+    private static string? CaptureImage(string? source, string assetName, string root, List<BackupMissing> missing,
+        bool includeNetworkAssets, IReadOnlySet<string> inherited)
+    {
+        var relative = "Assets/images/" + assetName;
+        void Missing() { if (!missing.Contains(new("asset", relative))) missing.Add(new("asset", relative)); }
+        if (string.IsNullOrWhiteSpace(source)) { if (inherited.Contains(relative)) Missing(); return null; }
+        var usable = Path.IsPathFullyQualified(source) && (includeNetworkAssets || !NetworkPath(source)) && File.Exists(source);
+        var target = Child(root, relative);
+        if (File.Exists(target))
+        {
+            if (usable && Describe(source, relative) != Describe(target, relative))
+                throw new InvalidDataException("To billeder har samme plads i backuppen. Originalerne er bevaret.");
+            return relative;
+        }
+        if (!usable) { Missing(); return null; }
+        CopyHeld(source, target, Describe(source, relative));
+        return relative;
     }
 
     /// <summary>Læser snapshotet uden brug af det kørende bibliotek.</summary>

@@ -9,7 +9,7 @@ namespace LorroVel;
 
 public sealed partial class CartridgeBackup
 {
-    static BackupMetadataTable ExportTable(SqliteConnection db,string database,TableSpec spec)
+    static BackupMetadataTable? ExportTable(SqliteConnection db,string database,TableSpec spec)
     {
         using SqliteCommand exists=db.CreateCommand();
         exists.CommandText="SELECT name FROM sqlite_schema WHERE type='table' AND name=$name";

@@ -43,14 +43,26 @@ public sealed partial class CartridgeBackup
         foreach(var asset in assets){string target=asset.Kind=="store_artwork"?"store-artwork/"+asset.Name:"metadata/"+asset.Name;CopyHeld(Child(source,asset.RelativePath),Child(runtime,target),checksums[asset.RelativePath]);}
         // A crop stays beside metadata only when its source image was restored as a crop_source
         // asset. Otherwise it moves under imported media.
-        foreach(var(name,raw)in metadata){string item=name;var parts=item.Split('/');if(parts.Length==3&&parts[1]=="Metadata"){if(parts[2].EndsWith(".crop.json",StringComparison.Ordinal)){var crop=ReadLegacy<GameMetadataStore.CropSelection>(raw);if(assets.Any(p=>p.Kind=="crop_source"&&p.Name==crop.SourceFile))WriteLegacy(runtime,"metadata/"+parts[2],crop);else WriteLegacy(runtime,"imported-media/crops/"+parts[2],crop);}else{var metadataItem=ReadLegacy<GameMetadata>(raw);WriteLegacy(runtime,"metadata/"+parts[2],metadataItem with{ArtworkPath=Media(metadataItem.ArtworkPath)});}}
-            else if(parts.Length==4&&parts[1]=="Gallery"){string key="metadata/"+parts[2]+"-gallery/"+parts[3];if(parts[3] is "gallery.json"or"steam-gallery.json"){var gal=ReadLegacy<GameArtworkGallery>(raw);WriteLegacy(runtime,key,gal with{Images=Media(gal.Images)});}else{var gal=ReadLegacy<WebArtworkGallery>(raw);WriteLegacy(runtime,key,gal with{Images=Media(gal.Images)});}}
-            else if(parts.Length==3&&parts[1]=="Dlc"){var dlc=ReadLegacy<GameDlcCatalog>(raw);WriteLegacy(runtime,"dlc/"+parts[2],dlc with{Items=dlc.Items.Select(item=>item with{ArtworkPath=Media(item.ArtworkPath)}).ToArray()});}
+        foreach(var(name,raw)in metadata){string item=name;var parts=item.Split('/');if(parts.Length==3&&parts[1]=="Metadata"){if(parts[2].EndsWith(".crop.json",StringComparison.Ordinal)){var crop=ReadLegacy<GameMetadataStore.CropSelection>(raw);if(assets.Any(p=>p.Kind=="crop_source"&&p.Name==crop.SourceFile))WriteLegacy(runtime,"metadata/"+parts[2],crop);else WriteLegacy(runtime,"imported-media/crops/"+parts[2],crop);}else{var metadataItem=ReadLegacy<GameMetadata>(raw);WriteLegacy(runtime,"metadata/"+parts[2],metadataItem with{ArtworkPath=Media(runtime,metadataItem.ArtworkPath)});}}
+            else if(parts.Length==4&&parts[1]=="Gallery"){string key="metadata/"+parts[2]+"-gallery/"+parts[3];if(parts[3] is "gallery.json"or"steam-gallery.json"){var gal=ReadLegacy<GameArtworkGallery>(raw);WriteLegacy(runtime,key,gal with{Images=Media(runtime,gal.Images)});}else{var gal=ReadLegacy<WebArtworkGallery>(raw);WriteLegacy(runtime,key,gal with{Images=Media(runtime,gal.Images)});}}
+            else if(parts.Length==3&&parts[1]=="Dlc"){var dlc=ReadLegacy<GameDlcCatalog>(raw);WriteLegacy(runtime,"dlc/"+parts[2],dlc with{Items=dlc.Items.Select(item=>item with{ArtworkPath=Media(runtime,item.ArtworkPath)}).ToArray()});}
             else if(parts.Length==3&&parts[1]=="Trailers")WriteLegacy(runtime,"trailers/"+parts[2],ReadLegacy<TrailerChoice>(raw));
             else if(parts.Length==3&&parts[1]=="Music")WriteNew(Child(runtime,"imported-media/music/"+parts[2]),raw);
             else if(item=="Bibliotek/arkiver.json")WriteNew(Child(runtime,"imported-media/archives.json"),raw);
         }
     }
+    /// <summary>
+    /// Maps a bundle image path Assets/images/x to the restored copy &lt;runtime&gt;/backup-assets/images/x
+    /// made while preparing the runtime. An empty path stays empty.
+    /// </summary>
+    private static string? Media(string runtime,string? assetPath)
+    {
+        if(string.IsNullOrEmpty(assetPath))return assetPath;
+        if(!assetPath.StartsWith("Assets/images/",StringComparison.Ordinal))throw InvalidRestore();
+        return Child(runtime,"backup-assets/images/"+assetPath["Assets/images/".Length..]);
+    }
+    private static GameArtworkCandidate[] Media(string runtime,GameArtworkCandidate[] images)=>
+        images.Select(p=>p with{Path=Media(runtime,p.Path)!}).ToArray();
     private static void RestoreLibraryBlobs(string source,SqliteConnection db,CartridgeBackupManifest manifest)
     {
         // Length and the 64000000-byte cap are checked before allocating, which also keeps the int
@@ -59,11 +71,19 @@ public sealed partial class CartridgeBackup
     }
     private static Dictionary<string,string> ReadRestorationMetadata(string root,CartridgeBackupManifest manifest)
     {
-        // The running total counts each file before it is opened, so the 256 MiB limit fails fast.
+        // Reads the Bibliotek files plus the player documents, the tombstones and the local save
+        // intents. The running total counts each file before it is opened, so the 256 MiB limit fails fast.
         // Each file may be at most 64 MiB. Example: five 60 MiB files pass individually but the
         // fifth pushes the total to 300 MiB and throws.
-        Dictionary<string,string> result=new(StringComparer.Ordinal);long total=0;foreach(var row in manifest.Files.Where(p=>p.Path.StartsWith("Bibliotek/",StringComparison.Ordinal))){total+=row.Bytes;if(row.Bytes>64L*1024*1024||total>256L*1024*1024)throw InvalidRestore();using var input=new MigrationReadFile(Child(root,row.Path));if(input.Stream.Length!=row.Bytes||Hash(input.Stream,default)!=row.Sha256.ToLowerInvariant())throw InvalidRestore();input.Stream.Position=0;using var reader=new StreamReader(input.Stream,Encoding.UTF8,true);result.Add(row.Path,reader.ReadToEnd());}return result;
+        Dictionary<string,string> result=new(StringComparer.Ordinal);long total=0;foreach(var row in manifest.Files.Where(p=>p.Path.StartsWith("Bibliotek/",StringComparison.Ordinal)||PlayerDocument(p.Path)||p.Path=="Spillerdata/.cartridge/tombstones.json"||p.Path.StartsWith("Lokale fremskridt/",StringComparison.Ordinal)&&p.Path.EndsWith("/intent.json",StringComparison.Ordinal)&&p.Path.Split('/').Length==3)){total+=row.Bytes;if(row.Bytes>64L*1024*1024||total>256L*1024*1024)throw InvalidRestore();using var input=new MigrationReadFile(Child(root,row.Path));if(input.Stream.Length!=row.Bytes||Hash(input.Stream,default)!=row.Sha256.ToLowerInvariant())throw InvalidRestore();input.Stream.Position=0;using var reader=new StreamReader(input.Stream,Encoding.UTF8,true);result.Add(row.Path,reader.ReadToEnd());}return result;
     }
+    /// <summary>
+    /// A player document sits where PlayerDataFormat.Parse places one: cartridge.json at the root,
+    /// profile, group and settings files three segments deep and playthroughs six deep. Save files
+    /// lie deeper, below their playthrough's save folder, and tombstones under .cartridge.
+    /// </summary>
+    private static bool PlayerDocument(string path)=>path.StartsWith("Spillerdata/",StringComparison.Ordinal)&&path.Split('/') is{Length:2 or 4 or 7}parts&&
+        parts[^1] is "cartridge.json" or "profil.json" or "gruppe.json" or "indstillinger.json" or "gennemspilning.json";
     private static BackupMetadataTable[] ReadRestoreTables(IReadOnlyDictionary<string,string> metadata)
     {
         // Each file under Databaser holds one serialized table.

@@ -70,45 +70,45 @@ public sealed partial class CartridgeBackup
                 string key = "";
                 // Most catalog tables are keyed by id, while history, aliases and titles use their
                 // own columns; history pairs a profile with a game.
-                if (table.Database == "catalog") key = table.Table switch { "profile_history" => Col(row, "profile_id", false, ref columns) + "\0" + Col(row, "game_id", false, ref columns), "game_aliases" => Col(row, "alias_id", false, ref columns), "game_titles" => Col(row, "game_id", false, ref columns), _ => Col(row, "id", false, ref columns) };
+                if (table.Database == "catalog") key = table.Table switch { "profile_history" => Value(row, "profile_id", columns, false) + "\0" + Value(row, "game_id", columns, false), "game_aliases" => Value(row, "alias_id", columns, false), "game_titles" => Value(row, "game_id", columns, false), _ => Value(row, "id", columns, false) };
                 if (table.Database == "catalog" && table.Table == "games")
                 {
-                    var id = Col(row, "id", false, ref columns);
+                    var id = Value(row, "id", columns, false);
                     // Game ids go into referencedGames so that gallery, crop and asset files below
                     // can require a known game.
                     PlayerDataFormat.Identifier(id, 512); referencedGames.Add(id);
-                    PlayerDataFormat.Name(Col(row, "name", false, ref columns), 2000);
-                    PlayerDataFormat.Identifier(Col(row, "provider", false, ref columns), 128);
+                    PlayerDataFormat.Name(Value(row, "name", columns, false), 2000);
+                    PlayerDataFormat.Identifier(Value(row, "provider", columns, false), 128);
                     // Calls made only for their checks ensure the column is present and, given
                     // false as the third argument, is checked as non-nullable.
-                    Col(row, "provider_id", false, ref columns);
-                    Col(row, "save_status", false, ref columns);
+                    Value(row, "provider_id", columns, false);
+                    Value(row, "save_status", columns, false);
                 }
                 else if (table.Database == "catalog")
                 {
-                    PlayerDataFormat.Identifier(Col(row, "game_id", false, ref columns), 512);
-                    if (table.Table == "profile_history") { PlayerDataFormat.Identifier(Col(row, "profile_id", false, ref columns), 128); Col(row, "last_played_utc", false, ref columns); }
-                    if (table.Table == "game_aliases") PlayerDataFormat.Identifier(Col(row, "alias_id", false, ref columns), 512);
-                    if (table.Table == "game_titles") { PlayerDataFormat.Name(Col(row, "source_title", false, ref columns), 2000); Col(row, "user_title", true, ref columns); Col(row, "sort_name", true, ref columns); }
+                    PlayerDataFormat.Identifier(Value(row, "game_id", columns, false), 512);
+                    if (table.Table == "profile_history") { PlayerDataFormat.Identifier(Value(row, "profile_id", columns, false), 128); Value(row, "last_played_utc", columns, false); }
+                    if (table.Table == "game_aliases") PlayerDataFormat.Identifier(Value(row, "alias_id", columns, false), 512);
+                    if (table.Table == "game_titles") { PlayerDataFormat.Name(Value(row, "source_title", columns, false), 2000); Value(row, "user_title", columns, true); Value(row, "sort_name", columns, true); }
                 }
                 else if (table.Database == "store")
                 {
-                    var json = Col(row, "data", false, ref columns);
+                    var json = Value(row, "data", columns, false);
                     if (table.Table == "posts")
                     {
                         // Store posts are keyed by their numeric id, and the JSON payload must
                         // repeat the same id and title as the row.
-                        var id = Int(row, "id", ref columns); key = id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        var id = Integer(row, "id", columns); key = id.ToString(System.Globalization.CultureInfo.InvariantCulture);
                         var entry = ReadLegacy<StoreEntry>(json, true);
                         // A restored post may carry no embedded sources and may not be marked as
                         // installed in the library.
-                        if (id <= 0 || entry.Id != id || entry.Title != Col(row, "title", false, ref columns) || entry.Sources != null || entry.LibraryInstalled) throw InvalidRestore();
+                        if (id <= 0 || entry.Id != id || entry.Title != Value(row, "title", columns, false) || entry.Sources != null || entry.LibraryInstalled) throw InvalidRestore();
                         PlayerDataFormat.Name(entry.Title, 2000); PublicUrl(entry.Url, true); PublicUrl(entry.CoverUrl); if (entry.Information is not null) ValidateInformation(entry.Information);
                         ValidateIdentity(entry.ReleaseSource);
                     }
                     else
                     {
-                        key = Col(row, "id", false, ref columns); PlayerDataFormat.Identifier(key, 1024);
+                        key = Value(row, "id", columns, false); PlayerDataFormat.Identifier(key, 1024);
                         if (table.Table == "sources")
                         {
                             var source = ReadLegacy<GameSource>(json, true);
@@ -124,24 +124,24 @@ public sealed partial class CartridgeBackup
                 {
                     // The information id is parsed from the JSON payload and must equal the row
                     // id, so the payload cannot describe a different game.
-                    if (table.Table == "games") { key = Col(row, "id", false, ref columns); var information = ReadLegacy<GameInformation>(Col(row, "data", false, ref columns), true); if (information.Id != key) throw InvalidRestore(); ValidateInformation(information); }
-                    else if (table.Table == "contributions") { var provider = Col(row, "provider", false, ref columns); key = Col(row, "game_id", false, ref columns) + "\0" + provider; var contribution = ReadLegacy<MetadataContribution>(Col(row, "data", false, ref columns), true); if (contribution.Provider != provider) throw InvalidRestore(); ValidateContribution(contribution); PlayerDataFormat.Identifier(Col(row, "game_id", false, ref columns), 512); }
-                    else if (table.Table == "references_map") { key = Col(row, "provider", false, ref columns) + "\0" + Col(row, "external_id", false, ref columns); PlayerDataFormat.Identifier(Col(row, "provider", false, ref columns), 128); PlayerDataFormat.Identifier(Col(row, "external_id", false, ref columns), 512); PlayerDataFormat.Identifier(Col(row, "game_id", false, ref columns), 512); }
-                    else { var id = Int(row, "post_id", ref columns); key = id.ToString(System.Globalization.CultureInfo.InvariantCulture); PlayerDataFormat.Identifier(Col(row, "game_id", false, ref columns), 512); Col(row, "checked", false, ref columns); }
+                    if (table.Table == "games") { key = Value(row, "id", columns, false); var information = ReadLegacy<GameInformation>(Value(row, "data", columns, false), true); if (information.Id != key) throw InvalidRestore(); ValidateInformation(information); }
+                    else if (table.Table == "contributions") { var provider = Value(row, "provider", columns, false); key = Value(row, "game_id", columns, false) + "\0" + provider; var contribution = ReadLegacy<MetadataContribution>(Value(row, "data", columns, false), true); if (contribution.Provider != provider) throw InvalidRestore(); ValidateContribution(contribution); PlayerDataFormat.Identifier(Value(row, "game_id", columns, false), 512); }
+                    else if (table.Table == "references_map") { key = Value(row, "provider", columns, false) + "\0" + Value(row, "external_id", columns, false); PlayerDataFormat.Identifier(Value(row, "provider", columns, false), 128); PlayerDataFormat.Identifier(Value(row, "external_id", columns, false), 512); PlayerDataFormat.Identifier(Value(row, "game_id", columns, false), 512); }
+                    else { var id = Integer(row, "post_id", columns); key = id.ToString(System.Globalization.CultureInfo.InvariantCulture); PlayerDataFormat.Identifier(Value(row, "game_id", columns, false), 512); Value(row, "checked", columns, false); }
                 }
                 else
                 {
-                    var scope = Col(row, "scope", false, ref columns);
+                    var scope = Value(row, "scope", columns, false);
                     // Every remaining table belongs to the library database and is scoped; the
                     // scope must be a valid catalogue key.
                     if (!LibraryCatalog.ValidKey(scope)) throw InvalidRestore();
                     if (table.Table == "items")
                     {
-                        var upload = ReadLegacy<LibraryGameUpload>(Col(row, "data", false, ref columns), true);
-                        var itemKey = Col(row, "key", false, ref columns);
+                        var upload = ReadLegacy<LibraryGameUpload>(Value(row, "data", columns, false), true);
+                        var itemKey = Value(row, "key", columns, false);
                         // The upload's key must equal the row key; a null PostId passes, but a
                         // present one must be positive.
-                        if (Int(row, "id", ref columns) <= 0 || !LibraryCatalog.ValidKey(itemKey) || upload.Key != itemKey || upload.PostId is <= 0) throw InvalidRestore();
+                        if (Integer(row, "id", columns) <= 0 || !LibraryCatalog.ValidKey(itemKey) || upload.Key != itemKey || upload.PostId is <= 0) throw InvalidRestore();
                         key = scope + "\0" + itemKey;
                         PlayerDataFormat.Name(upload.Title, 2000);
                         if (upload.Metadata is { } gameMetadata)
@@ -152,11 +152,11 @@ public sealed partial class CartridgeBackup
                     }
                     else
                     {
-                        var gameKey = Col(row, "game_key", false, ref columns); var itemKey = Col(row, "key", false, ref columns); var hash = Col(row, "hash", false, ref columns);
+                        var gameKey = Value(row, "game_key", columns, false); var itemKey = Value(row, "key", columns, false); var hash = Value(row, "hash", columns, false);
                         // Artwork rows must name a known kind and point to an item with the same
                         // scope and game key collected earlier.
                         if (!LibraryCatalog.ValidKey(gameKey) || !LibraryCatalog.ValidKey(itemKey) || !LibraryCatalog.ValidKey(hash) ||
-                            Col(row, "kind", false, ref columns) is not ("cover" or "background" or "gallery") || !libraryItems.Contains((scope, gameKey))) throw InvalidRestore();
+                            Value(row, "kind", columns, false) is not ("cover" or "background" or "gallery") || !libraryItems.Contains((scope, gameKey))) throw InvalidRestore();
                         key = scope + "\0" + gameKey + "\0" + itemKey;
                     }
                 }

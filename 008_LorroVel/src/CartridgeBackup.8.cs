@@ -16,27 +16,30 @@ public sealed partial class CartridgeBackup
 {
         private static readonly JsonSerializerOptions LegacyJson =
             new() { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow, MaxDepth = 16 };
-        private sealed partial record Intent(int FormatVersion, string BackupId, string LibraryId, string State,
+        private sealed record Intent(int FormatVersion, string BackupId, string LibraryId, string State,
             string? ManifestHash = null, string? Destination = null, string? DestinationIdentity = null);
 
         private static void ValidatePortableContent(string root, CartridgeBackupManifest manifest)
         {
             var present = manifest.Files.ToDictionary(file => file.Path, StringComparer.Ordinal);
             var expected = new HashSet<string>(StringComparer.Ordinal);
-            var missing = manifest.Missing.Select(entry => (entry.Path, entry.Reason)).ToHashSet();
+            var missing = manifest.Missing.Select(entry => (entry.RelativePath, entry.Kind)).ToHashSet();
+            var claimed = new HashSet<string>(StringComparer.Ordinal);
             void Claim(string path, string type, CurrentSaveFile file)
             {
-                // The path is registered in the missing set under "Files Unreadable", so the same
-                // path claimed twice throws here. It must also not already be expected and must
-                // match a manifest file entry exactly. Absolute, backslashed, empty-segment, dot,
-                // colon and "corrupt" segments are rejected before any lookup.
-                if (type.Length > 128 || path.Length is <= 0 or > 4096 || path.StartsWith('/') || path.StartsWith('\\') || path.Contains("//") || path.Contains('\\') || path.Split('/').Any(part => part is "" or "." or ".." or "corrupt" || part.IndexOf(':') >= 0) || !Storage.Closed(path) || !missing.Add((path, "Files Unreadable")) || !expected.Add(path) || !present.TryGetValue(path, out var expectedFile) || !CartridgeUpdater.SameFile(expectedFile, file)) throw new InvalidDataException("Backup content is invalid");
+                // The same path claimed twice throws here. A path the manifest lists as missing
+                // under this kind must be absent from the files; any other path must not already
+                // be expected and must match a manifest file entry exactly. Absolute, backslashed,
+                // empty-segment, dot, colon and "corrupt" segments are rejected before any lookup.
+                if (type.Length > 128 || path.Length is <= 0 or > 4096 || path.StartsWith('/') || path.StartsWith('\\') || path.Contains("//") || path.Contains('\\') || path.Split('/').Any(part => part is "" or "." or ".." or "corrupt" || part.IndexOf(':') >= 0) || !claimed.Add(path)) throw new InvalidDataException("Backupindholdet er ugyldigt.");
+                PlayerDataFormat.RelativePath(path);
+                if (missing.Contains((path, type)) ? present.ContainsKey(path) : !expected.Add(path) || !present.TryGetValue(path, out var expectedFile) || expectedFile != file) throw new InvalidDataException("Backupindholdet er ugyldigt.");
             }
 
-            // Control files under .cartridge are excluded from player documents, and each document
-            // read is capped at 1 MiB.
-            var playerDocuments = manifest.Files.Where(file => file.Path.StartsWith("Spillerdata/", StringComparison.Ordinal) && !file.Path.EndsWith("/.cartridge/control.json", StringComparison.Ordinal))
-                .Select(file => Storage.Read<PlayerDataDocument>(Path.Combine(root, file.Path), 1024 * 1024)).ToArray();
+            // Only files placed as player documents are parsed; control files under .cartridge and
+            // the save files below a playthrough are not documents. Each document read is capped at 1 MiB.
+            var playerDocuments = manifest.Files.Where(file => PlayerDocument(file.Path) && !file.Path.EndsWith("/.cartridge/control.json", StringComparison.Ordinal))
+                .Select(file => PlayerDataFormat.Parse(file.Path["Spillerdata/".Length..], ReadHeld(Child(root, file.Path), PlayerDataFormat.MaximumDocumentBytes))).ToArray();
             // Duplicate (Kind, Id) pairs or more than 25000 player documents leave library null,
             // so both cases fail with the same error as a missing or foreign library document.
             var library = playerDocuments.Length > 25000 || playerDocuments.Select(document => (document.Kind, document.Id)).Distinct().Count() != playerDocuments.Length
@@ -103,11 +106,14 @@ public sealed partial class CartridgeBackup
             // Chains are checked only after every local intent is collected, because a link may
             // point to an operation listed later.
             ValidateLocalRelations(locals.ToArray());
-            // Any manifest file not claimed or registered above, apart from manifest.json and
-            // validation.json, rejects the backup.
-            if (manifest.Files.Any(file => file.Path is not ("manifest.json" or "validation.json") && !expected.Contains(file.Path))) throw new InvalidDataException("Backupfilerne indeholder ukendte spiller- eller journalfiler.");
+            // Any player or journal file not claimed or registered above, apart from manifest.json and
+            // validation.json, rejects the backup. Bibliotek and Assets are checked by ValidateMetadataContent.
+            if (manifest.Files.Any(file => file.Path.Split('/')[0] is "Spillerdata" or "Lokale fremskridt" && file.Path is not ("manifest.json" or "validation.json") && !expected.Contains(file.Path))) throw new InvalidDataException("Backupfilerne indeholder ukendte spiller- eller journalfiler.");
             ValidateMetadataContent(root, manifest);
         }
+
+        private static void ValidateMetadataContent(string root, CartridgeBackupManifest manifest) =>
+            ValidateRestoration(manifest, ReadRestorationMetadata(root, manifest));
 
         /// <summary>
         /// Each intent's chain is followed through PreviousLocalOperationId until it ends or

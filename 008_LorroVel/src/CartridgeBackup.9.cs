@@ -8,46 +8,6 @@ namespace LorroVel;
 
 public sealed partial class CartridgeBackup
 {
-    private sealed partial record Intent
-    {
-        /// <summary>
-        /// Equality compares the runtime record type first, then all seven stored fields, so two
-        /// intents match only when every field agrees and neither is a derived record type.
-        /// </summary>
-        public bool Equals(Intent? other) =>
-            ReferenceEquals(this, other) || other is not null && EqualityContract == other.EqualityContract && EqualityComparer<int>.Default.Equals(bwg, other.bwg) && EqualityComparer<string>.Default.Equals(bwh, other.bwh) && EqualityComparer<string>.Default.Equals(bwi, other.bwi) && EqualityComparer<string>.Default.Equals(bwj, other.bwj) && EqualityComparer<string>.Default.Equals(bwk, other.bwk) && EqualityComparer<string>.Default.Equals(bwl, other.bwl) && EqualityComparer<string>.Default.Equals(bwm, other.bwm);
-
-        /// <summary>
-        /// Copy constructor used by with-expressions; each stored field is copied one by one, so a
-        /// field added later must also be added here and in Equals.
-        /// </summary>
-        private Intent(Intent original)
-        {
-            bwg = original.bwg;
-            bwh = original.bwh;
-            bwi = original.bwi;
-            bwj = original.bwj;
-            bwk = original.bwk;
-            bwl = original.bwl;
-            bwm = original.bwm;
-        }
-
-        /// <summary>
-        /// Output order is fixed: FormatVersion, BackupId, LibraryId, State, ManifestHash,
-        /// Destination, DestinationIdentity; positional deconstruction depends on it.
-        /// </summary>
-        public void Deconstruct(out int FormatVersion, out string BackupId, out string LibraryId, out string State, out string ManifestHash, out string Destination, out string DestinationIdentity)
-        {
-            FormatVersion = this.FormatVersion;
-            BackupId = this.BackupId;
-            LibraryId = this.LibraryId;
-            State = this.State;
-            ManifestHash = this.ManifestHash;
-            Destination = this.Destination;
-            DestinationIdentity = this.DestinationIdentity;
-        }
-    }
-
     private sealed record TableSpec(string Name, string Columns, string? JsonType = null, string? Filter = null);
 
     /// <summary>
@@ -80,6 +40,4 @@ public sealed partial class CartridgeBackup
         string LibraryId,
         string SharingActivation = "unpaired",
         string Purpose = "isolated_restore_review");
-
-    private sealed partial record Owner(int FormatVersion, string OperationId, string BackupId, string ManifestHash);
 }

@@ -25,7 +25,7 @@ public sealed partial class CartridgeBackup
     private const int MaximumMetadataBytes = 64 * 1024 * 1024;
     private const string OwnerName = ".cartridge-backup-owner.json";
 
-    public BackupRestoreActivation ActivationStatus(string importId)
+    public BackupRestoreActivation? ActivationStatus(string importId)
     {
         string path = CartridgeRuntimeData.ActivationPath(_deviceRoot, importId);
         RequireId(importId);
@@ -62,7 +62,7 @@ public sealed partial class CartridgeBackup
         destinationParent = CartridgeFolderValidation.Normalize(destinationParent);
         // In the Alpha edition, activation needs a verified Alpha fork, and the destination parent
         // has to pass AlphaDataIsolation.
-        if (CarlsInstallation.Current.IsAlpha)
+        if (RalnodorInstallation.Current.IsAlpha)
         {
             AlphaDataIsolation.PlayerRoot(destinationParent);
             if (ReadAlphaFork(importId) is null)
@@ -246,7 +246,7 @@ public sealed partial class CartridgeBackup
         }
     }
     private string AlphaForkPath(string id) => Path.Combine(ImportOperation(id), "alpha-fork.json");
-    private BackupRestoreStage ReadAlphaFork(string id)
+    private BackupRestoreStage? ReadAlphaFork(string id)
     {
         if (!File.Exists(AlphaForkPath(id))) return null;
         var value = PlayerDataFormat.Deserialize<AlphaFork>(ReadHeld(AlphaForkPath(id), MaximumIntentBytes));
@@ -260,8 +260,8 @@ public sealed partial class CartridgeBackup
         return new(id, root, manifest);
     }
     public BackupRestoreStage ForkForAlpha(string importId, bool includePlayers) =>
-        ForkForAlpha(importId, includePlayers, CarlsInstallation.Current);
-    internal BackupRestoreStage ForkForAlpha(string importId, bool includePlayers, CarlsInstallationProfile installation)
+        ForkForAlpha(importId, includePlayers, RalnodorInstallation.Current);
+    internal BackupRestoreStage ForkForAlpha(string importId, bool includePlayers, RalnodorInstallationProfile installation)
     {
         if (!installation.IsAlpha) throw new InvalidOperationException("alpha_copy_only");
         // Forking can be called repeatedly: once a verified fork exists, it is returned unchanged.
@@ -306,7 +306,7 @@ public sealed partial class CartridgeBackup
         {
             // Without players, a new empty player library is created. Its scanned id becomes the
             // library id for the copy.
-            var seed = new PlayerDataIndex(Path.Combine(ImportOperation(importId), "alpha-seed-index.sqlite"), createIfMissing: true);
+            var seed = new PlayerDataIndex(Path.Combine(ImportOperation(importId), "alpha-seed-index.sqlite"), initialize: true);
             var files = new PlayerDataFiles(Path.Combine(content, "Spillerdata"), seed);
             files.Initialize("Alpha"); library = files.Scan().LibraryId;
         }

@@ -14,9 +14,9 @@ public static class CartridgeDefaults
 
     /// <summary>The setup wizard's guided profile. It never changes power or Home Assistant settings.</summary>
     public static CartridgeLifecycleSettings Lifecycle => new(
-        StartupAction: "extend", StartupEntityId: "internal", FallbackOnStartupFailure: true,
-        MoveBackOnStop: true, BackAction: CartridgeDefaults.TelevisionEntityId,
-        TelevisionPowerOffAction: "keep", BackPrompt: "PC", BackChoice: "television");
+        OnOpenDisplay: "extend", OnCloseDisplay: "internal", TurnOnTelevision: true,
+        TurnOffTelevision: true, TelevisionEntityId: CartridgeDefaults.TelevisionEntityId,
+        OnDesktopControlDisplay: "keep", TelevisionSource: "PC", OnOpenWithoutPcDisplay: "television");
 }
 
 /// <summary>Changes Windows' whole-desktop topology through its supported native display-topology API.</summary>
@@ -123,6 +123,14 @@ public sealed class CartridgeDisplayMoveStore(string root)
             return request;
         }
     }
+
+    /// <summary>
+    /// Claims, for a Cartridge window that has just opened, the pending move request made for
+    /// exactly that process in the data root. The caller moves the window to DisplayId and then
+    /// reports the outcome with Complete.
+    /// </summary>
+    public static CartridgeDisplayMove? TakeOnOpen(int processId) =>
+        new CartridgeDisplayMoveStore(CartridgePaths.DataRoot).Begin(CartridgeProcessIdentity.Read(processId));
 
     /// <summary>Lets only the matching Cartridge process apply its pending request.</summary>
     public CartridgeDisplayMove? Begin(CartridgeProcessIdentity process)

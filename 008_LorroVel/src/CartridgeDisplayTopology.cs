@@ -183,6 +183,37 @@ public static class CartridgeDisplayTopology
         throw new Win32Exception(InsufficientBuffer, "display_inventory_changed");
     }
 
+    /// <summary>
+    /// Reads every active path with its target's names and its source's desktop rectangle. The
+    /// display at desktop position (0,0) is the primary one.
+    /// </summary>
+    internal static ConnectedDisplay[] Connected(string televisionHardwareId)
+    {
+        if (!OperatingSystem.IsWindows()) return [];
+        var (paths, modes) = ReadConfiguration(OnlyActivePaths);
+        var displays = new List<ConnectedDisplay>();
+        foreach (var path in paths)
+        {
+            if (!path.Target.Available || path.Source.ModeIndex >= modes.Length || modes[path.Source.ModeIndex].Type != 1) continue;
+            var target = new TargetName { Type = 2, Size = (uint)Marshal.SizeOf<TargetName>(),
+                Adapter = path.Target.Adapter, Id = path.Target.Id };
+            Check(DisplayConfigGetDeviceInfo(ref target));
+            if (string.IsNullOrWhiteSpace(target.MonitorPath))
+                throw new Win32Exception(NotFound, "display_identity_unavailable");
+            var source = new SourceName { Type = 1, Size = (uint)Marshal.SizeOf<SourceName>(),
+                Adapter = path.Source.Adapter, Id = path.Source.Id };
+            Check(DisplayConfigGetDeviceInfo(ref source));
+            var mode = modes[path.Source.ModeIndex];
+            displays.Add(new ConnectedDisplay(CartridgeDisplayProbe.IdFor(target.MonitorPath),
+                string.IsNullOrWhiteSpace(target.FriendlyName) ? source.DeviceName : target.FriendlyName,
+                mode.X, mode.Y, (int)mode.Width, (int)mode.Height,
+                target.MonitorPath.Contains(televisionHardwareId, StringComparison.OrdinalIgnoreCase),
+                mode.X == 0 && mode.Y == 0, source.DeviceName));
+        }
+        // A cloned output lists one monitor once per path; it is one display.
+        return [.. displays.DistinctBy(display => display.Id)];
+    }
+
     static void Check(int result)
     {
         if (result != 0) throw new Win32Exception(result, $"display_configuration_failed ({result})");

@@ -1,4 +1,3 @@
-using LorroVel.Contracts;
 using Microsoft.Data.Sqlite;
 
 namespace LorroVel;

@@ -4,12 +4,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using LorroVel.Containment;
-using LorroVel.CrowNest;
-using LorroVel.GameOps;
-using LorroVel.Platform;
 using Microsoft.Data.Sqlite;
-using ModuleContracts;
 
 namespace LorroVel;
 

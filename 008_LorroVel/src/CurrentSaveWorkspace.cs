@@ -171,7 +171,6 @@ public sealed class CurrentSaveWorkspace
         IReadOnlyList<string> discovered, IReadOnlyList<string> allowedFolders,
         CancellationToken ct = default)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Det aktive save-workspace kræver Windows.");
         ValidateActive(next, next.GameId);
         using var workspaceLease = new Lease(Root(next.GameId));
         // Any leftover operation folder must be recovered or finished first. Otherwise two
@@ -279,7 +278,6 @@ public sealed class CurrentSaveWorkspace
     public Task RecordCapturedAsync(ActiveCurrentSave? expected, ActiveCurrentSave next,
         CancellationToken ct = default)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Det aktive save-workspace kræver Windows.");
         ValidateActive(next, next.GameId); if (expected is not null) ValidateActive(expected, next.GameId);
         if (expected is not null && (expected.LibraryId != next.LibraryId || expected.OwnerId != next.OwnerId
             || expected.PlaythroughId != next.PlaythroughId)) throw new InvalidOperationException(
@@ -350,7 +348,6 @@ public sealed class CurrentSaveWorkspace
     public Task RecoverAsync(string game, string operationId, IReadOnlyList<string> allowedFolders,
         CancellationToken ct = default)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Det aktive save-workspace kræver Windows.");
         using var lease = new Lease(Root(game));
         string operation = Operation(game, operationId);
         var intent = PlayerDataFormat.Deserialize<Intent>(Read(Path.Combine(operation, "intent.json")));
@@ -480,9 +477,11 @@ public sealed class CurrentSaveWorkspace
     {
         readonly SafeFileHandle? _handle;
         public FileStream? Stream { get; }
+        readonly string? _path;
         public LiveFile(string path)
         {
             path = ProfileSaveWorkspace.Validate(path);
+            if (!OperatingSystem.IsWindows()) { _path = path; Stream = OpenPortable(path); return; }
             // Opens for read plus delete access, sharing only reads, so other processes can read
             // but cannot write, rename or delete the save while the handle is held. Opening with
             // disposition 3 never creates a file, and backup-semantics and open-reparse-point
@@ -521,8 +520,29 @@ public sealed class CurrentSaveWorkspace
         [DllImport("kernel32.dll", EntryPoint = "SetFileInformationByHandle", SetLastError = true)]
         private static extern bool SetFileInformationByHandle(SafeFileHandle handle, int infoClass,
             ref Disposition info, uint size);
+        /// <summary>
+        /// Other systems have no delete disposition on a handle. There the file is held with read
+        /// sharing only, links and read-only or odd entries are refused the same way, and Remove
+        /// deletes it by path while that handle is still open.
+        /// </summary>
+        static FileStream? OpenPortable(string path)
+        {
+            if (Directory.Exists(path)) throw new IOException("Linkede, skrivebeskyttede eller ukendte savefiler kræver gennemgang.");
+            var info = new FileInfo(path);
+            if (!info.Exists) return null;
+            if (info.LinkTarget is not null || (info.Attributes & (FileAttributes.ReadOnly | FileAttributes.ReparsePoint)) != 0)
+                throw new IOException("Linkede, skrivebeskyttede eller ukendte savefiler kræver gennemgang.");
+            try { return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read); }
+            catch (FileNotFoundException) { return null; }
+            catch (DirectoryNotFoundException) { return null; }
+        }
         public void Remove()
         {
+            if (_path is not null)
+            {
+                if (Stream is null) throw new IOException("Savefilen findes ikke længere.");
+                File.Delete(_path); Dispose(); return;
+            }
             var info = new Disposition { DeleteFile = 1 };
             // Info class 4 sets the delete disposition on the open handle. The file goes away when
             // the handle closes, so the file deleted is the one that was opened and hashed, even

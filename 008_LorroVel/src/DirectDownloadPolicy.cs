@@ -27,6 +27,8 @@ public sealed class DirectDownloadInteractionException : Exception
 
 public static class DirectDownloadPolicy
 {
+    /// <summary>The supported file hosts; StoreLinks.Download accepts these and their subdomains.</summary>
+    internal static readonly string[] Hosts = ["datanodes.to", "fuckingfast.co", "filekeeper.net", "pixeldrain.com", "1fichier.com", "gofile.io", "buzzheavier.com", "rootz.so", "multiup.io", "qiwi.gg"];
     /// <summary>Browserlinket må kun bruges hos den samme filhost.</summary>
     public static bool SameProvider(string source, string target)
     {
@@ -36,7 +38,7 @@ public static class DirectDownloadPolicy
         string sourceHost = new Uri(source).Host;
         string targetHost = new Uri(target).Host;
         // Only hosts in this list can ever match; a shared host outside it returns false.
-        string[] providers = ["datanodes.to", "fuckingfast.co", "filekeeper.net", "pixeldrain.com", "1fichier.com", "gofile.io", "buzzheavier.com", "rootz.so", "multiup.io", "qiwi.gg"];
+        string[] providers = Hosts;
         // Subdomains match through the dot suffix check, so "cdn.gofile.io" and "gofile.io" share
         // a provider, while "evilgofile.io" matches neither. Comparison is ordinal and
         // case-sensitive.

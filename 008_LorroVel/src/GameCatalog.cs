@@ -10,8 +10,16 @@ public sealed class GameCatalog
     readonly object _schemaGate = new();
     bool _schemaReady;
 
-    public GameCatalog(string databasePath) => _databasePath = databasePath;
+    readonly string? _deviceRoot;
+
+    /// <summary>
+    /// The database may live in a restored runtime root; deviceRoot names the device root where
+    /// ArchiveLibrary keeps game-archives.json and the legacy installations/ receipts. Without it
+    /// both are read beside the database.
+    /// </summary>
+    public GameCatalog(string databasePath, string? deviceRoot = null) { _databasePath = databasePath; _deviceRoot = deviceRoot; }
     public string DataRoot => Path.GetDirectoryName(Path.GetFullPath(_databasePath))!;
+    string DeviceRoot => _deviceRoot ?? DataRoot;
 
     /// <summary>
     /// Each call returns a new unpooled connection that the caller owns and must dispose. Schema
@@ -152,7 +160,7 @@ ON CONFLICT(profile_id,game_id) DO UPDATE SET last_played_utc=$when";
             using var r = qAliases.ExecuteReader();
             while (r.Read()) aliases[r.GetString(0)] = r.GetString(1);
         }
-        var settings = new LegacyGameRegistrationStore(DataRoot);
+        var settings = new LegacyGameRegistrationStore(DeviceRoot);
         var adoptedSortNames = new Dictionary<string, string>(StringComparer.Ordinal);
         // An archive entry is linked only when nothing ties it to a user: it must be installed or
         // mid-install, never played by any profile, and have a recorded root. That root must hold
@@ -206,7 +214,7 @@ ON CONFLICT(profile_id,game_id) DO UPDATE SET last_played_utc=$when";
             return id;
         }
         var archiveOwners = aliases.Keys.Select(Canonical).ToHashSet(StringComparer.Ordinal);
-        var packages = PackagePaths.Read<GameArchive[]>(Path.Combine(DataRoot, "game-archives.json"))
+        var packages = PackagePaths.Read<GameArchive[]>(Path.Combine(DeviceRoot, "game-archives.json"))
             ?.GroupBy(a => Canonical(a.GameId)).ToDictionary(g => g.Key, g => g.Any(a => a.Available) ? "downloaded" : "missing") ?? [];
         // Aliased rows are dropped, so callers only ever see canonical games, ordered by display
         // name and then by id for a stable order.
@@ -386,7 +394,7 @@ ON CONFLICT(id) DO UPDATE SET install_path=$path,
         var games = All(); var existing = games.FirstOrDefault(game => game.Id == id ||
             string.Equals(game.LaunchReference, fullPath, StringComparison.OrdinalIgnoreCase));
         if (existing is not null) return existing;
-        var settings = new LegacyGameRegistrationStore(DataRoot);
+        var settings = new LegacyGameRegistrationStore(DeviceRoot);
         Game[] archives = [.. games.Where(game =>
         { var root = RecordedRoot(game, settings); return root is not null && Inside(root, fullPath); })];
         // An executable under several recorded roots cannot be assigned safely, so the user must

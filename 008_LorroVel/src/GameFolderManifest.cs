@@ -11,7 +11,7 @@ public sealed record GameFolderManifest(
     int Format,
     string GameId,
     string DisplayName,
-    string SortName,
+    string? SortName,
     string SourceTitle,
     GameFolderSource Source,
     IReadOnlyList<GameFolderPackage> Packages);

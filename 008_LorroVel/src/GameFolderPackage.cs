@@ -11,8 +11,8 @@ public sealed record GameFolderPackage(
     string PackageId,
     string Kind,
     string Path,
-    string Version,
-    string RequiredVersion,
+    string? Version,
+    string? RequiredVersion,
     string? Variant,
     IReadOnlyList<GameFolderFile> Files,
     string? BaselineInfoHash = null);

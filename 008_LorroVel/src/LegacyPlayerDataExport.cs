@@ -73,7 +73,7 @@ internal static class LegacyPlayerDataExport
             foreach (var source0 in revisions)
             {
                 var revision = source0.Revision;
-                var rs = Path.Combine(source0.Directory, "revision.json");
+                var rs = Path.Combine(source0.Folder, "revision.json");
                 files.Add(new MigrationReadFile(rs));
                 // Each revision.json is held open and re-read, then compared as serialised JSON
                 // with the scanned copy; a difference means the legacy data moved during setup.
@@ -144,7 +144,7 @@ internal static class LegacyPlayerDataExport
                 string? selectedLive = null;
                 // Each revision directory sits two levels below its profile directory, so the
                 // grandparent is where the live copy and its Aktuelt variant are looked for.
-                foreach (var profileDir in group.Select(p => Path.GetDirectoryName(Path.GetDirectoryName(p.Directory)!)!).Distinct(StringComparer.Ordinal).ToArray())
+                foreach (var profileDir in group.Select(p => Path.GetDirectoryName(Path.GetDirectoryName(p.Folder)!)!).Distinct(StringComparer.Ordinal).ToArray())
                     foreach (var live in new[] { profileDir, Path.Combine(profileDir, "Aktuelt") })
                     {
                         var marker = Path.Combine(live, ".current.json");
@@ -199,7 +199,7 @@ internal static class LegacyPlayerDataExport
         finally { foreach (var file in files.AsEnumerable().Reverse()) file.Dispose(); }
         CurrentSaveFile[] CopyInventory(PlaythroughRevision revision, string relative)
         {
-            var archive = Path.Combine(sourceRecords[revision.Id].Directory, "Ludusavi"); AuditLegacyInventory(revision, archive);
+            var archive = Path.Combine(sourceRecords[revision.Id].Folder, "Ludusavi"); AuditLegacyInventory(revision, archive);
             var result = new List<CurrentSaveFile>();
             foreach (var progress in revision.Progress)
             {
@@ -253,7 +253,7 @@ internal static class LegacyPlayerDataExport
         // Duplicate property names are rejected before deserialising, because the deserializer
         // would otherwise keep only one of them.
         using (var document = JsonDocument.Parse(text, new() { MaxDepth = 16 })) AuditKnownJson<T>(document.RootElement);
-        var value = JsonSerializer.Deserialize<T>(text, new() { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow, MaxDepth = 16 });
+        var value = JsonSerializer.Deserialize<T>(text, new JsonSerializerOptions { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow, MaxDepth = 16 });
         return value ?? throw new InvalidDataException("Legacyfilen er tom.");
     }
 

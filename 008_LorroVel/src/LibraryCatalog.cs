@@ -14,7 +14,7 @@ public sealed class LibraryCatalog(string root)
     public static MetadataContribution Seed(LibraryGameUpload game) => new("Library", game.Key, game.Title, game.Metadata?.Description,
         System.DateOnly.TryParse(game.Metadata?.Released, out var r) ? r : null, game.Metadata?.Genres,
         ExternalIds: game.Metadata?.Information?.ExternalIds.Where(p => p.Key == "Steam" && long.TryParse(p.Value, out var id) && id > 0).ToDictionary(),
-        Banner: StoreArtworkCache.Normalize(game.Metadata?.Information?.CoverUrl));
+        CoverUrl: StoreArtworkCache.Normalize(game.Metadata?.Information?.CoverUrl));
     public static string Hash(string value) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
     public static bool ValidKey(string value) => value is { Length: 64 } && value.All(c => char.IsAsciiHexDigitLower(c));
     /// <summary>

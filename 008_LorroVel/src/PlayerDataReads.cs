@@ -100,16 +100,16 @@ public sealed class PlayerDataReads
         // the current save, gets the saved games list.
         return request.Operation switch
         {
-            "profile.list" => new CartridgeReply(true, "profiles", Profiles: view.Profiles, State: view.State),
-            "players.groups.list" => new CartridgeReply(true, "player_groups", Groups: view.Groups, State: view.State),
-            "profile.settings.get" => new CartridgeReply(true, "profile_settings", Settings: view.Settings, State: view.State),
+            "profile.list" => new CartridgeReply(true, "profiles", Profiles: view.Profiles, PlayerData: view.State),
+            "players.groups.list" => new CartridgeReply(true, "player_groups", PlayerGroups: view.Groups, PlayerData: view.State),
+            "profile.settings.get" => new CartridgeReply(true, "profile_settings", PlayerSettings: view.Settings, PlayerData: view.State),
             "game.saves.current" => new CartridgeReply(
                 true,
                 "current_saved_game",
                 SavedGames: savedGames,
-                State: view.State,
-                Playback: playback),
-            _ => new CartridgeReply(true, "saved_games", SavedGames: savedGames, State: view.State),
+                PlayerData: view.State,
+                Playtime: playback),
+            _ => new CartridgeReply(true, "saved_games", SavedGames: savedGames, PlayerData: view.State),
         };
     }
 }

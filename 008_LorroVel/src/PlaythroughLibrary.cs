@@ -122,7 +122,7 @@ public sealed class PlaythroughLibrary
         root ??= Root;
         if (!Directory.Exists(root)) return Array.Empty<(PlaythroughRevision, string)>();
         CheckPath(root);
-        var result = new List<(PlaythroughRevision, string)>();
+        var result = new List<(PlaythroughRevision Revision, string Folder)>();
         foreach (var profile in Directory.EnumerateDirectories(root))
         foreach (var game in Directories(profile))
         foreach (var run in Directories(game))

@@ -58,7 +58,7 @@ public sealed partial class PublicGameInformation
         {
             seed ?? new MetadataContribution("FitGirl", entry.Id.ToString(), title,
                 entry.Description, null, entry.Genres, null, null, [entry.Title], null, null, null,
-                null, null, entry.CoverUrl, null, entry.Url, null, null, null, null, 2)
+                null, entry.CoverUrl, null, entry.Url, null, null, null, null, 2)
         };
         if (catalog.MatchProvider("LaunchBox", title) is { } launch) parts.Add(launch);
         var failed = false;
@@ -95,7 +95,7 @@ public sealed partial class PublicGameInformation
         if (!string.IsNullOrWhiteSpace(key("MobyGames"))) await Run("MobyGames", () => MobyAsync(title, ct));
         // Parts are saved in the order they were added: seed or store entry, LaunchBox, Wikipedia,
         // Steam, a second LaunchBox match, Metacritic, TheGamesDB, MobyGames.
-        var merged = catalog.Save(entry.Id, title, parts, complete: true);
+        var merged = catalog.Save(entry.Id, title, parts, checkedSources: true);
         // A retry is scheduled when any provider threw a handled error, or when the merge still
         // lacks a description, developers, publishers or a release date. The incomplete result is
         // still returned.

@@ -17,7 +17,10 @@ public sealed record TransferIdentity(long Bytes,string ResourceKey,bool RangeSu
 /// Only the identity is serialized; the ETag, URL and cookie flag are kept out of JSON.
 /// </summary>
 public sealed record TransferSource(TransferIdentity Identity,[property:JsonIgnore]string? StrongETag=null,[property:JsonIgnore]string? Url=null,[property:JsonIgnore]bool UseCookie=true);
-public sealed class DownloadSourceException(string code,string message,bool permanent=false,TimeSpan? retryAfter=null):HttpRequestException(message){public string Code{get;}=code;public bool Permanent{get;}=permanent;public TimeSpan? RetryAfter{get;}=retryAfter;}
+/// <summary>
+/// ResumePreserved tells that the partial files were kept for a later resume or review.
+/// </summary>
+public sealed class DownloadSourceException(string code,string message,bool permanent=false,TimeSpan? retryAfter=null,bool resumePreserved=false):HttpRequestException(message){public string Code{get;}=code;public bool Permanent{get;}=permanent;public TimeSpan? RetryAfter{get;}=retryAfter;public bool ResumePreserved{get;}=resumePreserved;}
 /// <summary>
 /// Placeholder used while no player-data folder is set: reads return empty, result-returning calls
 /// report failure with the status message, and actions fail with InvalidOperationException.
@@ -38,8 +41,8 @@ public sealed class UnconfiguredPlayerSaves:ICartridgePlaythroughs,ICartridgeSav
  /// Sync completes as a no-op, unlike the other actions, so background syncing does not fault.
  /// </summary>
  public Task SyncAsync(CancellationToken ct)=>Task.CompletedTask;
- public Task<string> DownloadAsync(Game game,CancellationToken ct)=>Task.FromException<string>(Pending());
- public Task<SaveResult> ConfigureAsync(Game game,string folder,CancellationToken ct)=>Task.FromResult(new SaveResult(false,Status.Message,null,null));
+ public Task<string?> DownloadAsync(Game game,CancellationToken ct)=>Task.FromException<string?>(Pending());
+ public Task<SaveResult> ConfigureAsync(Game game,string? folder,CancellationToken ct)=>Task.FromResult(new SaveResult(false,Status.Message,null,null));
  public Task<SaveDiscovery> DiscoverAsync(Game game,CancellationToken ct)=>Task.FromResult(new SaveDiscovery(false,Status.Message,Array.Empty<string>(),null));
  public Task<SaveResult> BackupAsync(Game game,CancellationToken ct=default)=>Task.FromResult(new SaveResult(false,Status.Message,null,null));
  public Task<IReadOnlyList<BackupVersion>> ListVersionsAsync(Game game,CancellationToken ct=default)=>Task.FromResult<IReadOnlyList<BackupVersion>>(Array.Empty<BackupVersion>());

@@ -103,12 +103,12 @@ public sealed class SteamGameMetadata(HttpClient http)
             detailed.Length >= low.Length ? detailed : low,
             release, [..genres],
             Names(item, "developers"), Names(item, "publishers"),
-            Score: Number(metacritic, "score"),
-            ExternalUrl: Text(metacritic, "url")?.Replace("http://", "https://"),
-            Platform: "PC",
+            Metacritic: Number(metacritic, "score"),
+            MetacriticUrl: Text(metacritic, "url")?.Replace("http://", "https://"),
+            ScorePlatform: "PC",
             CoverUrl: candidates.FirstOrDefault(SafeImage), TrailerUrl: movie,
-            ProviderUrl: "https://store.steampowered.com/app/" + id + "/",
-            Overview: low);
+            Url: "https://store.steampowered.com/app/" + id + "/",
+            ShortDescription: low);
         return new(information, candidates.Where(SafeImage).OfType<string>().Distinct().Take(8).ToArray());
     }
 

@@ -227,7 +227,7 @@ public sealed partial class StoreCatalog(string dataRoot)
         return entry;
     }
     public StoreSyncState State() => Read<StoreSyncState>("state", "sync") ?? new(1, null, null, false, null, true, 0);
-    public void Batch(IEnumerable<StoreEntry> entries, StoreSyncState? state, RemoteCatalogCheckpoint? remote = null)
+    public void Batch(IEnumerable<StoreEntry> entries, StoreSyncState? state = null, RemoteCatalogCheckpoint? remote = null)
     {
         using var db = Open();
         using var tx = db.BeginTransaction();

@@ -18,7 +18,7 @@ public interface ITorBoxClient
 {
     bool IsConfigured { get; }
     Task<RemoteDownload> CreateAsync(string source, CancellationToken ct);
-    Task<RemoteDownload> FindAsync(string source, string id, CancellationToken ct);
+    Task<RemoteDownload?> FindAsync(string source, string? id, CancellationToken ct);
     Task<string> LinkAsync(string source, string remoteId, string fileId, CancellationToken ct);
     /// <summary>
     /// Clients that don't override this throw, so callers must be ready for ZIP download to be
@@ -48,7 +48,7 @@ public interface ITransferEngine : IAsyncDisposable
     /// </summary>
     Task AddVerifiedAsync(string gid, DirectDownloadFile file, string destination, TransferSource source, CancellationToken ct) =>
         AddDirectAsync(gid, file, destination, null, ct);
-    Task<TransferStatus> StatusAsync(string gid, CancellationToken ct);
+    Task<TransferStatus?> StatusAsync(string gid, CancellationToken ct);
     Task PauseAsync(string gid, CancellationToken ct);
     Task RemoveAsync(string gid, CancellationToken ct);
 }
