@@ -206,9 +206,9 @@ public sealed class ApplicationProfileStore : IApplicationProfiles
         if (actions.Count == 0)
         {
             if (legacy.WakeTargetId is not null)
-                actions.Add(new ApplicationProfileAction(ApplicationTargetType.Display, legacy.WakeTargetId, ApplicationTargetAction.TurnOn));
+                actions.Add(new ApplicationProfileAction(ApplicationTargetType.Computer, legacy.WakeTargetId, ApplicationTargetAction.PowerOn));
             if (legacy.MediaPlayerEntityId is not null)
-                actions.Add(new ApplicationProfileAction(ApplicationTargetType.MediaPlayer, legacy.MediaPlayerEntityId, ApplicationTargetAction.TurnOn, legacy.MediaPlayerSource));
+                actions.Add(new ApplicationProfileAction(ApplicationTargetType.MediaPlayer, legacy.MediaPlayerEntityId, ApplicationTargetAction.PowerOn, legacy.MediaPlayerSource));
         }
         // Appended after any device actions, so the program opens last, after screens and media
         // are turned on.

@@ -17,11 +17,11 @@ async Task<CartridgeReply> CreateRestorePreviewAsync(string id,string backupId,C
  lock(_stateGate)if(_active is not null)return Rejected("session_already_active");
  if(_runtime.IsRunning(g))return Rejected("game_still_running");
  var plan=await _saves.PlanRestoreAsync(g,backupId,ct);
- if(!plan.Success||plan.ManifestGame is null)return new(false,"restore_preview_failed",Status:plan.Status);
+ if(!plan.Success||plan.ManifestGame is null)return new(false,"restore_preview_failed",Message:plan.Status);
  // The token expires five minutes after planning.
  var pending=new PendingRestore(Guid.NewGuid().ToString("N"),id,backupId,plan.ManifestGame,plan.ChangedItems,DateTimeOffset.UtcNow.AddMinutes(5),_saves is ICartridgeSaveProfiles profiles?profiles.CurrentProfile.Id:null);
  lock(_stateGate)_pendingRestore=pending;
- return new(true,"restore_preview_ready",Token:pending.Token,ChangedItems:plan.ChangedItems);
+ return new(true,"restore_preview_ready",ConfirmationId:pending.Token,ChangedItems:plan.ChangedItems);
  static CartridgeReply Rejected(string reason)=>new(false,reason);
 }
 IDisposable? CaptureProfile()=>(_saves as ICartridgeSaveProfiles)?.ForProfile((_saves as ICartridgeSaveProfiles)!.CurrentProfile);

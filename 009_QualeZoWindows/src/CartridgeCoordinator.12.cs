@@ -31,7 +31,7 @@ public sealed partial class CartridgeCoordinator:IDisposable
             pending.SessionId!=active?.Id||pending.Expires<DateTimeOffset.UtcNow||!pending.Games.AsSpan().SequenceEqual(runningIds)))
         {_pendingExit=new(Guid.NewGuid().ToString("N"),request.Operation,profileId,active?.Id,runningIds,DateTimeOffset.UtcNow.AddMinutes(5));
             var message=running.Length==0?"":"Åbne spil: "+string.Join(", ",running.Select(game=>game.Name))+". Husk at gemme først.\n";
-            return new(false,"activity_confirmation_required",message.Trim(),ConfirmationId:_pendingExit.Token,Activities:runningIds);}
+            return new(false,"activity_confirmation_required",message.Trim(),ConfirmationId:_pendingExit.Token,RunningGameIds:runningIds);}
         _pendingExit=null;
         var journal=new CartridgeActionJournal(Path.Combine(root,"actions.sqlite"));
         // The active session's game is excluded here because FinishLockedAsync backs it up under
@@ -49,7 +49,7 @@ public sealed partial class CartridgeCoordinator:IDisposable
         while(running.Any(_runtime.IsRunning)&&DateTimeOffset.UtcNow<deadline)await Task.Delay(200,ct).ConfigureAwait(false);
         if(running.Any(_runtime.IsRunning))return ExitCloseManually();
         if(active!=null)
-        {var result=await FinishLockedAsync(active.Game.Id,ct,journalExit:true).ConfigureAwait(false);
+        {var result=await FinishLockedAsync(active.Game.Id,ct,requireBackup:true).ConfigureAwait(false);
             if(!result.Success)return result.Code=="profile_backup_failed"
                 ?new(false,"exit_backup_failed","Spillet er lukket, men gemte spil kunne ikke sikres. Cartridge forbliver åben.")
                 :result;}

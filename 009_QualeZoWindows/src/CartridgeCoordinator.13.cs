@@ -4,8 +4,6 @@ namespace QualeZo.Windows;
 
 public sealed partial class CartridgeCoordinator : IDisposable
 {
-    private sealed partial record ActiveSession;
-
     /// <summary>
     /// Restore awaiting user confirmation; the token identifies the confirmation, and it is ignored
     /// after ExpiresUtc, which is a UTC time.

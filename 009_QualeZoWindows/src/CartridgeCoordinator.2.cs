@@ -97,7 +97,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
 			"catalog.running" => new LorroVel.CartridgeReply(
 				true,
 				"running_games",
-				runningGameIds: _catalog.All()
+				RunningGameIds: _catalog.All()
 					.Where(_runtime.HasFocusableWindow)
 					.Select(game => game.Id)
 					.ToArray()),
@@ -131,7 +131,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
 			"display.list" => new LorroVel.CartridgeReply(
 				true,
 				"displays",
-				displays: _displays.List()),
+				Displays: _displays.List()),
 			"game.status" => Status(request.GameId),
 			"game.saves.current" => await CurrentSavedGameAsync(
 				request.GameId,

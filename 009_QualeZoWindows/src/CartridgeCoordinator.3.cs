@@ -55,7 +55,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
                 true,
                 "artwork_imported",
                 $"{candidates.Count} billeder fra {request.ArtworkSource} er klar til valg.",
-                ArtworkCandidates: candidates
+                Artwork: candidates
             );
         }
         catch (Exception exception) when (
@@ -98,7 +98,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
                 images.Count == 0
                     ? "Ingen billedforslag fundet. Du kan vælge din egen billedfil."
                     : null,
-                ArtworkCandidates: images
+                Artwork: images
             );
         }
         catch (Exception exception) when (

@@ -24,7 +24,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
             // saved-game list or null playback.
             var current = (_saves as ICartridgePlaythroughs)?.CurrentSavedGame(game);
             var profileId = (_saves as ICartridgeSaveProfiles)?.CurrentProfile.Id;
-            return new(true, "current_saved_game", SavedGames: current is null ? [] : [_journal.WithPlayback(game.Id, current)], Playback: profileId is null ? null : _journal.Playback(game.Id, profileId, null));
+            return new(true, "current_saved_game", SavedGames: current is null ? [] : [_journal.WithPlayback(game.Id, current)], Playtime: profileId is null ? null : _journal.Playback(game.Id, profileId, null));
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException or JsonException) { return new(false, "current_saved_game_unavailable"); }
         finally { _effects.Release(); }

@@ -55,7 +55,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
             if (!_metadata.IsConfigured)
                 return new CartridgeReply(true, "archives_scanned",
                     $"{games.Length} spil i ZIP-biblioteket. Opsæt datakilden i Kit for at hente billeder og spiloplysninger.",
-                    matchedGames: 0);
+                    ChangedItems: 0);
             var matched = 0; var unmatched = 0;
             // The linked budget caps metadata fetching at three minutes while still following the
             // caller's ct.
@@ -77,7 +77,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
             // closing hint appears only when the budget ran out.
             return new CartridgeReply(true, "archives_scanned",
                 $"{_catalog.All().Count(game => game.CanInstallFromArchive)} spil i ZIP-biblioteket. Oplysninger hentet for {matched} spil.{(unmatched == 0 ? "" : $" {unmatched} spil kræver et rettet navn eller et nyt forsøg.")}{(budget.IsCancellationRequested ? " Hent flere spiloplysninger ved at opdatere biblioteket igen." : "")}",
-                matchedGames: matched);
+                ChangedItems: matched);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         { return new CartridgeReply(false, "archive_scan_failed", ex.Message); }

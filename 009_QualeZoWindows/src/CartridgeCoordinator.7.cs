@@ -12,9 +12,6 @@ using Avalonia.Threading;
 using QualeZo.Contracts;
 using QualeZo.Desktop;
 using LorroVel;
-using LorroVel.Core;
-using LorroVel.Core.StartMenu;
-using LorroVel.Core.Stores;
 using Microsoft.Extensions.Logging;
 
 namespace QualeZo.Windows;

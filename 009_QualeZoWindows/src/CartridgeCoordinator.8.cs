@@ -1,5 +1,4 @@
 using LorroVel;
-using LorroVel.HostContracts;
 
 namespace QualeZo.Windows;
 
@@ -22,10 +21,10 @@ public sealed partial class CartridgeCoordinator : IDisposable
         if (game is null) return new(false, "game_not_found");
         // The profile check runs before the running check, so a game open under another profile
         // reports the profile conflict rather than "not running".
-        if (_saves is ICartridgeSaveProfiles profiles && !profiles.CanResume(game)) return new(false, "different_profile_running", UserMessage: "Spillet kører med en anden profil. Luk spillet før du skifter fremskridt.");
+        if (_saves is ICartridgeSaveProfiles profiles && !profiles.CanResume(game)) return new(false, "different_profile_running", Message: "Spillet kører med en anden profil. Luk spillet før du skifter fremskridt.");
         if (!_runtime.IsRunning(game)) return new(false, "game_not_running");
-        if (!_runtime.FocusRunning(game)) return new(false, "game_focus_failed", UserMessage: "Spilvinduet kunne ikke vises. Prøv via proceslinjen.");
-        return new(true, "game_focused", UserMessage: "Spillet er vist igen.", State: "running");
+        if (!_runtime.FocusRunning(game)) return new(false, "game_focus_failed", Message: "Spilvinduet kunne ikke vises. Prøv via proceslinjen.");
+        return new(true, "game_focused", Message: "Spillet er vist igen.", SessionState: "running");
     }
 
     CartridgeReply AcknowledgeUnknown(string id)

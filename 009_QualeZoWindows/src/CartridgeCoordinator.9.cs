@@ -23,7 +23,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
         if (_runtime.IsRunning(active.Game)) return new(false, "game_still_running");
         // The session is marked exited only after the running check above, so a still-running game
         // leaves the journal untouched and the call can be retried.
-        _journal.ObservePlayback(active.Id, exited: true, clean: true);
+        _journal.ObservePlayback(active.Id, ended: true, confirmed: true);
         if (active.Profile is not null)
             _catalog.RecordPlayed(active.Profile.Id, active.Game.Id, DateTimeOffset.UtcNow);
         _journal.SetState(active.Id, "stopped", "game_exit_confirmed");
@@ -65,7 +65,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
     {
         using var profileScope = CaptureProfile();
         var game = FindGame(id); if (game is null) return new(false, "game_not_found");
-        return new(true, "versions", BackupVersions: await _saves.ListVersionsAsync(game, ct));
+        return new(true, "versions", Versions: await _saves.ListVersionsAsync(game, ct));
     }
     private async Task<CartridgeReply> RestorePreviewAsync(string id, string backupId, CancellationToken ct)
     {

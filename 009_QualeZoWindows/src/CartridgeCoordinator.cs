@@ -1,6 +1,4 @@
 using LorroVel;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
 using System.Buffers;
 using System.IO.Compression;
 using System.Net.Http;

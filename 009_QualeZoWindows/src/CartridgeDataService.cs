@@ -138,12 +138,7 @@ public sealed class CartridgeDataService(
         Reply(false, code, message, null);
 
     private static CartridgeReply Reply(bool ok, string code, string message, CartridgeDataSnapshot? data) =>
-        new(ok, code, message,
-            null, null, null, null, null, null, null, null, null,
-            null, null, null, null, null, null, null, null, null, null,
-            null, null, null, null, null, null, null, null, null, null,
-            null, null, null, null, null, null, null, null, null,
-            data, null);
+        new(ok, code, message, Data: data);
 
     private sealed record Work(string Id, bool Resume);
 
@@ -197,7 +192,7 @@ public sealed class CartridgeDataService(
             if (RalnodorInstallation.Current.IsAlpha)
                 stage = backup.ForkForAlpha(transfer.Id, transfer.AlphaIncludePlayers);
             Boundary?.Invoke("data_copy_complete");
-            Transfers.Finish(transfer.Id, true, manifest: stage.Manifest, root: stage.Root);
+            Transfers.Finish(transfer.Id, true, manifest: stage.Manifest, destination: stage.Root);
         }
     }
 

@@ -15,7 +15,7 @@ namespace QualeZo.Windows;
 /// </summary>
 public sealed class CartridgeLauncher(IWindowsPlatform platform) : ICartridgeLauncher
 {
-    public string Open(string displayId) => Open(displayId, dataStatus: false);
+    public string Open(string? displayId = null) => Open(displayId, dataStatus: false);
     public string OpenDataStatus() => Open(displayId: null, dataStatus: true);
     /// <summary>
     /// Static so concurrent launchers in this process cannot both see no running instance and start

@@ -201,7 +201,7 @@ public sealed class CartridgeSettingsBackend(
             null,
             null,
             1,
-            Profile: id), CancellationToken.None)).GetAwaiter().GetResult();
+            ProfileId: id), CancellationToken.None)).GetAwaiter().GetResult();
         // The profile_game_running code gets its own message, because the player has to close the
         // game first. Other failures use the coordinator's message.
         if (!result.Success)

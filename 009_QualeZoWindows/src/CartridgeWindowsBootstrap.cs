@@ -32,7 +32,7 @@ public static class CartridgeWindowsBootstrap
         {
             var verified = CartridgeApplicationBinding.Prepare(
                 application,
-                CartridgeModuleProcess.Application,
+                CartridgeModuleProcess.Host,
                 new CartridgeWindowsEntryPoint().Version);
             CartridgeApplicationBinding.RequireImplementedModules(application);
             // A verified application is only accepted when its data root, preview flag and active

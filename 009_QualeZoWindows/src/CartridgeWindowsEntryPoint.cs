@@ -21,7 +21,7 @@ public sealed class CartridgeWindowsEntryPoint : ICartridgeApplicationEntryPoint
 
     public int Run(ICartridgeApplicationContext context, string[] arguments)
     {
-        CartridgeApplicationBinding.Prepare(context, CartridgeModuleProcess.Ui, Version);
+        CartridgeApplicationBinding.Prepare(context, CartridgeModuleProcess.Host, Version);
         CartridgeApplicationBinding.RequireImplementedModules(context);
 
         // The preview flag is matched case-insensitively and must agree with the verified context,
@@ -32,7 +32,7 @@ public sealed class CartridgeWindowsEntryPoint : ICartridgeApplicationEntryPoint
         if (!OperatingSystem.IsWindows())
             throw new PlatformNotSupportedException("Carl's Cartridge kræver Windows.");
 
-        CartridgeApplicationBinding.Bind(context, CartridgeModuleProcess.Ui, Version);
+        CartridgeApplicationBinding.Bind(context, CartridgeModuleProcess.Host, Version);
         // The module check runs only for exactly these two arguments in this order; any other set
         // opens the interface.
         if (arguments.SequenceEqual(["--cartridge-preview", "--verify-modules"]))

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using LorroVel.LocalAccess;
 
 namespace QualeZo.Windows;
 

@@ -34,6 +34,19 @@ public sealed class PublicGameMetadataClient : IDisposable, IPublicGameMetadata
     /// makes at the same time.
     /// </summary>
     private readonly SemaphoreSlim _metadataGate = new(1);
+    /// <summary>
+    /// Owns its HTTP client. Selections are saved to the metadata store, gallery images go under
+    /// the metadata folder of dataRoot (the device's data root when null), and a selection is
+    /// supplemented from the keyless public sources (LaunchBox, Wikipedia, Metacritic).
+    /// </summary>
+    public PublicGameMetadataClient(string? dataRoot)
+        : this(CreateHttpClient(), GameMetadataStore.Save, null, MetadataRoot(dataRoot), null)
+    {
+        _ownsHttpClient = true;
+        var information = new PublicGameInformation(_http, new MetadataCatalog(dataRoot ?? CartridgePaths.DataRoot), _ => null);
+        _supplement = information.KeylessSupplementAsync;
+    }
+    private static HttpClient CreateHttpClient() => new() { Timeout = TimeSpan.FromSeconds(30) };
     internal PublicGameMetadataClient(HttpClient http, Action<GameMetadata> save, Func<string, GameMetadata?>? load = null, string? galleryRoot = null, Func<MetadataContribution, CancellationToken, Task<IReadOnlyList<MetadataContribution>>>? supplement = null)
     {
         _http = http;

@@ -45,4 +45,41 @@ internal static class UpdateRestartState
         try { File.Delete(Path.Combine(root, FileName)); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
     }
+
+    /// <summary>How long after the installer started a restart still counts as that update's.</summary>
+    internal static readonly TimeSpan MaximumAge = TimeSpan.FromMinutes(30);
+
+    /// <summary>
+    /// Reads the snapshot once and deletes it. It is returned only when the installed version has
+    /// reached the version the update was started for and the snapshot is recent, so a failed or
+    /// abandoned update never restores an old page on a later start.
+    /// </summary>
+    internal static UpdateRestartSnapshot? Consume(string root, Version installedVersion, DateTimeOffset now)
+    {
+        string path = Path.Combine(root, FileName);
+        UpdateRestartSnapshot? snapshot;
+        try
+        {
+            if (!File.Exists(path)) return null;
+            snapshot = JsonSerializer.Deserialize<UpdateRestartSnapshot>(File.ReadAllText(path));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            snapshot = null;
+        }
+        finally
+        {
+            Cancel(root);
+        }
+        if (snapshot is null || snapshot.KitPage is null
+            || !Version.TryParse(snapshot.TargetVersion, out var target)
+            || Normalize(installedVersion) < Normalize(target))
+            return null;
+        var age = now - snapshot.CreatedAtUtc;
+        return age >= -TimeSpan.FromMinutes(5) && age <= MaximumAge ? snapshot : null;
+    }
+
+    /// <summary>Missing components count as zero, so 0.2.1 and 0.2.1.0 compare equal.</summary>
+    private static Version Normalize(Version version) =>
+        new(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
 }

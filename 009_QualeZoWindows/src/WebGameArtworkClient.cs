@@ -24,6 +24,10 @@ public sealed class WebGameArtworkClient(HttpClient http, string? metadataRoot =
     private readonly bool _ownsHttpClient;
     private readonly SemaphoreSlim _gate = new(1);
 
+    /// <summary>Owns its HTTP client; images go under metadataRoot (the default metadata folder when null).</summary>
+    public WebGameArtworkClient(string? metadataRoot = null)
+        : this(new HttpClient { Timeout = TimeSpan.FromSeconds(30) }, metadataRoot) => _ownsHttpClient = true;
+
     public void Dispose() { _gate.Dispose(); if (_ownsHttpClient) http.Dispose(); }
     public async Task<IReadOnlyList<ArtworkPageChoice>> SearchAsync(string source, string query, CancellationToken ct)
     {

@@ -59,8 +59,8 @@ public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
         var environment = _environment?.Snapshot() ?? HomeAssistantEnvironmentDefaults.NotSelected;
         var displays = _platform.GetDisplays();
         var displayChoices = displays.Select(display => new DesktopChoice(display.Id, DisplayName(display, environment), DisplayDetail(display))).ToArray();
-        var deviceChoices = environment.WakeTargets.Select(target => new DesktopTargetChoice(target.EntityId, WakeDeviceName(target.Name), DesktopTargetKind.Device, "Computer"))
-            .Concat(environment.MediaTargets.Select(target => new DesktopTargetChoice(target.EntityId, target.Name, DesktopTargetKind.Television, "Skærm", SortInputs(target.Sources))))
+        var deviceChoices = environment.WakeTargets.Select(target => new DesktopTargetChoice(target.EntityId, WakeDeviceName(target.Name), DesktopTargetKind.Computer, "Computer"))
+            .Concat(environment.MediaTargets.Select(target => new DesktopTargetChoice(target.EntityId, target.Name, DesktopTargetKind.MediaPlayer, "Skærm", SortInputs(target.Sources))))
             .OrderBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToArray();
         var installed = _applications.Where(application => !OwnApplicationPath.IsOwn(application.ExecutablePath))
@@ -69,7 +69,7 @@ public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
         // The two Cartridge entries always appear in the application catalog, whether or not any
         // module is enabled.
         installed.Add(new DesktopTargetChoice("cartridge", "Selmenex's Cartridge", DesktopTargetKind.Cartridge));
-        installed.Add(new DesktopTargetChoice("kit", "Cartridge-indstillinger", DesktopTargetKind.CartridgeSettings));
+        installed.Add(new DesktopTargetChoice("kit", "Cartridge-indstillinger", DesktopTargetKind.Kit));
         // Executables referenced by saved workflows but not found among installed applications are
         // added to the catalog, so those steps still have a choice to show. Matching is
         // case-insensitive on the path, and paths belonging to this application are excluded on
@@ -88,7 +88,7 @@ public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
         return new DesktopState(new DesktopRuntimeSnapshot(snapshot.Connected, snapshot.ConnectionDetail, Local(snapshot.StartedAt),
             snapshot.LastHeartbeatAt is { } heartbeat ? RelativeTime(heartbeat) : "ikke endnu",
             snapshot.LastCommandAt is { } lastCommand ? $"{TranslateAction(snapshot.LastAction ?? string.Empty)} · {RelativeTime(lastCommand)}" : "Ingen siden opstart",
-            CarlsInstallation.Current.DisplayVersion(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version)), workflows, summaries, _dashboard.Buttons(), history,
+            RalnodorInstallation.Current.DisplayVersion(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version)), workflows, summaries, _dashboard.Buttons(), history,
             new DesktopCatalog(deviceChoices, installed.OrderBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase).ToArray(), displayChoices),
             _dashboard.Sections(),
             (_modules.Has("sofa") ? CartridgeFeatures.Sofa : 0) |
@@ -118,7 +118,7 @@ public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
         // Update gates are checked in order: the legacy game-installation guard, which alpha
         // builds skip, then the quiescence check on the data root. Either one refuses the update
         // before any package check or installer runs.
-        if (!CarlsInstallation.Current.IsAlpha && LegacyGameInstallationGuard.Active()) return new DesktopUpdateResult(false, "Gennemgå spilinstallationen fra den tidligere version, før Selmenex's Cartridge opdateres.");
+        if (!RalnodorInstallation.Current.IsAlpha && LegacyGameInstallationGuard.Active()) return new DesktopUpdateResult(false, "Gennemgå spilinstallationen fra den tidligere version, før Selmenex's Cartridge opdateres.");
         var quiescenceReason = InstallationQuiescence.BlockReason(CartridgePaths.DataRoot);
         if (quiescenceReason is not null) return new DesktopUpdateResult(false, quiescenceReason);
         if (_packages is not null)
@@ -194,20 +194,20 @@ public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
     /// ToApplicationAction uses in the other direction.
     /// </summary>
     private static DesktopWorkflow ToDesktopWorkflow(ApplicationProfile profile) => new(profile.Id, profile.Name, profile.Actions.Select(action =>
-        new DesktopWorkflowStep(action.TargetId, action.TargetType switch { ApplicationTargetType.Computer => DesktopTargetKind.Device, ApplicationTargetType.Television => DesktopTargetKind.Television, ApplicationTargetType.Cartridge => DesktopTargetKind.Cartridge, ApplicationTargetType.CartridgeSettings => DesktopTargetKind.CartridgeSettings, _ => DesktopTargetKind.Application }, action.TargetId, ActionKey(action.Action), action.Source, action.ExecutablePath, action.LocalDisplayId, action.ApplicationUserModelId)).ToArray());
+        new DesktopWorkflowStep(action.TargetId, action.TargetType switch { ApplicationTargetType.Computer => DesktopTargetKind.Computer, ApplicationTargetType.MediaPlayer => DesktopTargetKind.MediaPlayer, ApplicationTargetType.Cartridge => DesktopTargetKind.Cartridge, ApplicationTargetType.Kit => DesktopTargetKind.Kit, _ => DesktopTargetKind.Application }, action.TargetId, ActionKey(action.Action), action.Source, action.ExecutablePath, action.LocalDisplayId, action.ApplicationUserModelId)).ToArray());
 
     /// <summary>
     /// The target kind and action are mapped back to the profile model. An unknown action string
     /// throws, so a step with an empty or unrecognised action cannot be saved.
     /// </summary>
-    private static ApplicationProfileAction ToApplicationAction(DesktopWorkflowStep step) => new(step.Kind switch { DesktopTargetKind.Device => ApplicationTargetType.Computer, DesktopTargetKind.Television => ApplicationTargetType.Television, DesktopTargetKind.Cartridge => ApplicationTargetType.Cartridge, DesktopTargetKind.CartridgeSettings => ApplicationTargetType.CartridgeSettings, _ => ApplicationTargetType.Application },
+    private static ApplicationProfileAction ToApplicationAction(DesktopWorkflowStep step) => new(step.Kind switch { DesktopTargetKind.Computer => ApplicationTargetType.Computer, DesktopTargetKind.MediaPlayer => ApplicationTargetType.MediaPlayer, DesktopTargetKind.Cartridge => ApplicationTargetType.Cartridge, DesktopTargetKind.Kit => ApplicationTargetType.Kit, _ => ApplicationTargetType.Application },
         step.TargetId, step.Action switch { "power_on" => ApplicationTargetAction.PowerOn, "power_off" => ApplicationTargetAction.PowerOff, "sleep" => ApplicationTargetAction.Sleep, "open" => ApplicationTargetAction.Open, "close" => ApplicationTargetAction.Close, _ => throw new InvalidOperationException("Vælg en gyldig handling.") }, step.Input, step.ExecutablePath, step.DisplayId, step.ApplicationUserModelId);
 
     private static string StepDescription(DesktopWorkflowStep step, HomeAssistantEnvironmentCatalog environment, IReadOnlyList<DesktopChoice> displays)
     {
         if (step.Kind == DesktopTargetKind.Cartridge)
             return step.Action == "close" ? "Luk Cartridge" : $"Åbn Cartridge på {displays.FirstOrDefault(item => item.Id == step.DisplayId)?.Name ?? "valgt skærm"}";
-        if (step.Kind == DesktopTargetKind.CartridgeSettings)
+        if (step.Kind == DesktopTargetKind.Kit)
             return step.Action == "close" ? "Luk Cartridge-indstillinger" : $"Åbn Cartridge-indstillinger";
         if (step.Kind == DesktopTargetKind.Application)
         {
@@ -216,7 +216,7 @@ public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
         }
         // Falls back to the raw entity id when the target is no longer in the environment. For a
         // device, the Wake-on-LAN prefix is also removed.
-        var target = step.Kind == DesktopTargetKind.Device ? WakeDeviceName(environment.WakeTargets.FirstOrDefault(item => item.EntityId == step.TargetId)?.Name ?? step.TargetId) : environment.MediaTargets.FirstOrDefault(item => item.EntityId == step.TargetId)?.Name ?? step.TargetId;
+        var target = step.Kind == DesktopTargetKind.Computer ? WakeDeviceName(environment.WakeTargets.FirstOrDefault(item => item.EntityId == step.TargetId)?.Name ?? step.TargetId) : environment.MediaTargets.FirstOrDefault(item => item.EntityId == step.TargetId)?.Name ?? step.TargetId;
         var action = step.Action switch { "power_on" => "Tænd", "power_off" => "Sluk", "sleep" => "Slumr", _ => step.Action };
         return $"{action} {target}" + (string.IsNullOrEmpty(step.Input) ? "" : $" · {step.Input}");
     }

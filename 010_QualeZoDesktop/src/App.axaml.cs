@@ -49,13 +49,15 @@ public sealed class App : DesktopApplication
                 "Desktop backend has not been configured.");
             var viewModel = new MainWindowViewModel(backend);
             _viewModel = viewModel;
-            if (InitialPage is { } page) viewModel.NavigateCommand.Execute(page);
             ApplyTheme(viewModel.Theme);
             viewModel.PropertyChanged += (_, eventArgs) =>
             {
                 if (eventArgs.PropertyName == nameof(MainWindowViewModel.Theme)) ApplyTheme(viewModel.Theme);
             };
             _window = new MainWindow { DataContext = viewModel };
+            // The initial page is opened only once the window observes the view model; "setup"
+            // raises SetupRequested, which nothing would hear before the window exists.
+            if (InitialPage is { } page) viewModel.NavigateCommand.Execute(page);
             // The view model's visibility starts out matching StartHidden, before the window has
             // raised any property change.
             viewModel.SetVisible(!StartHidden);
@@ -136,10 +138,14 @@ public sealed class App : DesktopApplication
                 });
             _refreshTimer.Start();
             // A named handle lets other processes see that the desktop shell is up. It is reset on
-            // exit or restart and set again if a restart fails.
-            _ready = new EventWaitHandle(false, EventResetMode.ManualReset,
-                RalnodorInstallation.Current.Scope("QualeZo.Desktop.Ready"));
-            _ready.Set();
+            // exit or restart and set again if a restart fails. Named events exist only on
+            // Windows; elsewhere no other process waits for it.
+            if (OperatingSystem.IsWindows())
+            {
+                _ready = new EventWaitHandle(false, EventResetMode.ManualReset,
+                    RalnodorInstallation.Current.Scope("QualeZo.Desktop.Ready"));
+                _ready.Set();
+            }
             desktop.Exit += (_, _) => { _ready?.Dispose(); _ready = null; };
             if (OpenCartridgeOnStartup)
             {

@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using LorroVel.Core.Models;
 
 namespace QualeZo.Desktop;
 
@@ -18,15 +17,15 @@ public sealed record DesktopCartridgeTelevision(
 public sealed record DesktopCartridgeProfile(string Id, string Name);
 
 public sealed record DesktopCartridgeSettings(
-    string DisplayId,
+    string? DisplayId,
     string WindowMode,
     string OnOpenDisplay,
     string OnCloseDisplay,
     string OnDesktopControlDisplay,
     bool TurnOnTelevision,
     bool TurnOffTelevision,
-    string TelevisionEntityId,
-    string TelevisionSource,
+    string? TelevisionEntityId,
+    string? TelevisionSource,
     IReadOnlyList<DesktopCartridgeDisplay> Displays,
     IReadOnlyList<DesktopCartridgeTelevision> Televisions,
     IReadOnlyList<DesktopCartridgeProfile> Profiles,
@@ -39,7 +38,7 @@ public sealed record DesktopCartridgeSettings(
 
 public sealed record DesktopCartridgeSettingChoice(
     string Key,
-    string Value,
+    string? Value,
     string Name,
     bool Selected,
     string Detail = "")

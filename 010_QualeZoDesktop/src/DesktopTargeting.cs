@@ -33,10 +33,10 @@ public sealed record DesktopWorkflowStep(
     DesktopTargetKind Kind,
     string TargetId,
     string Action,
-    string? Input,
-    string? ExecutablePath,
-    string? DisplayId,
-    string? ApplicationUserModelId);
+    string? Input = null,
+    string? ExecutablePath = null,
+    string? DisplayId = null,
+    string? ApplicationUserModelId = null);
 
 /// <summary>
 /// Steps is an ordered list.

@@ -75,10 +75,9 @@ namespace QualeZo.Desktop {
                 StringFormat = "Flyt sektionen {0} op",
             });
             // The command lives on the window's view model, not on the section, so it is reached
-            // through the element named "Root"; without that name in the window the button has no
-            // command.
+            // through the enclosing MainWindow; outside a MainWindow the button has no command.
             moveUp.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.MoveSectionUpCommand") {
-                ElementName = "Root",
+                RelativeSource = WindowAncestor(),
             });
             // An empty binding passes the section itself as the parameter, telling the shared
             // command which section to move.
@@ -94,7 +93,7 @@ namespace QualeZo.Desktop {
                 StringFormat = "Flyt sektionen {0} ned",
             });
             moveDown.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.MoveSectionDownCommand") {
-                ElementName = "Root",
+                RelativeSource = WindowAncestor(),
             });
             moveDown.Bind(Button.CommandParameterProperty, new ReflectionBinding());
 
@@ -103,7 +102,7 @@ namespace QualeZo.Desktop {
             buttons.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Buttons"));
             // Each button row gets a fresh editor from the template; the lambda ignores the item
             // because the editor binds through its inherited data context.
-            buttons.ItemTemplate = new FuncDataTemplate<DashboardButtonViewModel>((_, _) => CreateButtonEditor());
+            buttons.ItemTemplate = new FuncDataTemplate<DashboardButtonViewModel>((_, _) => BuildDashboardButtonEditor());
 
             Button newButton = new Button();
             section.Children.Add(newButton);
@@ -114,7 +113,7 @@ namespace QualeZo.Desktop {
                 StringFormat = "Opret ny knap under {0}",
             });
             newButton.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.NewWorkflowCommand") {
-                ElementName = "Root",
+                RelativeSource = WindowAncestor(),
             });
             newButton.Bind(Button.CommandParameterProperty, new ReflectionBinding());
 
@@ -131,7 +130,7 @@ namespace QualeZo.Desktop {
                 StringFormat = "Slet den tomme sektion {0}",
             });
             removeEmpty.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.RemoveEmptySectionCommand") {
-                ElementName = "Root",
+                RelativeSource = WindowAncestor(),
             });
             removeEmpty.Bind(Button.CommandParameterProperty, new ReflectionBinding());
 

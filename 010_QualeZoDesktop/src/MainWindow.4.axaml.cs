@@ -3,9 +3,9 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using LorroVel.Core;
 using LorroVel.ModuleContracts;
 
 namespace QualeZo.Desktop;
@@ -105,22 +105,22 @@ public sealed partial class MainWindow : Window
 
         // Each action button's accessible name is built from the item's Name, e.g. "Rediger {0}"
         // with Name "Lys" is read as "Rediger Lys".
-        var editButton = CreateGhostButton("Rediger", "Rediger {0}");
+        var editButton = CreateCardGhostButton("Rediger", "Rediger {0}");
         editButton.Bind(Button.CommandProperty, new ReflectionBinding("ToggleExpandedCommand"));
         actions.Children.Add(editButton);
 
-        var moveUpButton = CreateGhostButton("↑", "Flyt knappen {0} op");
+        var moveUpButton = CreateCardGhostButton("↑", "Flyt knappen {0} op");
         moveUpButton.Width = 40;
         // Enabled state comes from the item rather than from the command, so the first and last
         // items must report CanMoveUp and CanMoveDown as false themselves.
         moveUpButton.Bind(InputElement.IsEnabledProperty, new ReflectionBinding("CanMoveUp"));
         // The move commands live on the window's view model, not on the item, so the binding walks
-        // to the element named Root; the empty binding passes the whole item as parameter.
+        // up to the enclosing MainWindow; the empty binding passes the whole item as parameter.
         moveUpButton.Bind(Button.CommandProperty, RootCommand("MoveDashboardButtonUpCommand"));
         moveUpButton.Bind(Button.CommandParameterProperty, new ReflectionBinding());
         actions.Children.Add(moveUpButton);
 
-        var moveDownButton = CreateGhostButton("↓", "Flyt knappen {0} ned");
+        var moveDownButton = CreateCardGhostButton("↓", "Flyt knappen {0} ned");
         moveDownButton.Width = 40;
         moveDownButton.Bind(InputElement.IsEnabledProperty, new ReflectionBinding("CanMoveDown"));
         moveDownButton.Bind(Button.CommandProperty, RootCommand("MoveDashboardButtonDownCommand"));
@@ -179,19 +179,19 @@ public sealed partial class MainWindow : Window
         workflowActions.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!IsDefault"));
         settings.Children.Add(workflowActions);
 
-        var editWorkflowButton = CreateGhostButton("Rediger navn og handlinger", "Rediger navn og handlinger for {0}");
+        var editWorkflowButton = CreateCardGhostButton("Rediger navn og handlinger", "Rediger navn og handlinger for {0}");
         editWorkflowButton.Bind(Button.CommandProperty, RootCommand("EditWorkflowCommand"));
         // Editing takes only the workflow id, while duplicate and delete below receive the whole
         // item; the root commands must accept those parameter types.
         editWorkflowButton.Bind(Button.CommandParameterProperty, new ReflectionBinding("WorkflowId"));
         workflowActions.Children.Add(editWorkflowButton);
 
-        var duplicateButton = CreateGhostButton("Duplikér", "Duplikér {0}");
+        var duplicateButton = CreateCardGhostButton("Duplikér", "Duplikér {0}");
         duplicateButton.Bind(Button.CommandProperty, RootCommand("DuplicateWorkflowCommand"));
         duplicateButton.Bind(Button.CommandParameterProperty, new ReflectionBinding());
         workflowActions.Children.Add(duplicateButton);
 
-        var deleteButton = CreateGhostButton("Slet", "Slet {0}");
+        var deleteButton = CreateCardGhostButton("Slet", "Slet {0}");
         deleteButton.Classes.Add("Danger");
         deleteButton.Bind(Button.CommandProperty, RootCommand("DeleteWorkflowCommand"));
         deleteButton.Bind(Button.CommandParameterProperty, new ReflectionBinding());
@@ -227,7 +227,7 @@ public sealed partial class MainWindow : Window
         return panel;
     }
 
-    private static Button CreateGhostButton(object content, string automationNameFormat)
+    private static Button CreateCardGhostButton(object content, string automationNameFormat)
     {
         var button = new Button { Content = content };
         button.Classes.Add("Ghost");
@@ -236,11 +236,14 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Binds to a command on the window's DataContext by name; this depends on an element named
-    /// Root being in scope, which for these card templates is the window itself.
+    /// Binds to a command on the window's DataContext by name. Code-built templates have no name
+    /// scope of their own, so the window is found as the nearest MainWindow ancestor, not by name.
     /// </summary>
     private static ReflectionBinding RootCommand(string commandName)
     {
-        return new ReflectionBinding("DataContext." + commandName) { ElementName = "Root" };
+        return new ReflectionBinding("DataContext." + commandName) { RelativeSource = WindowAncestor() };
     }
+
+    private static RelativeSource WindowAncestor() =>
+        new(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) };
 }

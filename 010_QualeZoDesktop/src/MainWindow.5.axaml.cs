@@ -167,9 +167,8 @@ public sealed partial class MainWindow : Window
     private static void BindRootCommand(Button button, string commandPath)
     {
         // The command lives on the window's view model, not on the step, so it is resolved through
-        // the element named "Root". The window markup must give that name to an element whose
-        // DataContext holds these commands.
-        button.Bind(Button.CommandProperty, new ReflectionBinding(commandPath) { ElementName = "Root" });
+        // the enclosing MainWindow, whose DataContext holds these commands.
+        button.Bind(Button.CommandProperty, new ReflectionBinding(commandPath) { RelativeSource = WindowAncestor() });
         // An empty binding passes the step itself as the parameter, which tells the shared command
         // which step to move or remove.
         button.Bind(Button.CommandParameterProperty, new ReflectionBinding());

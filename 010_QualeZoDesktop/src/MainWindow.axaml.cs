@@ -25,8 +25,8 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        Title=CarlsInstallation.Current.KitName;
-        if(CarlsInstallation.Current.IsAlpha)
+        Title=RalnodorInstallation.Current.KitName;
+        if(RalnodorInstallation.Current.IsAlpha)
             Title+=" "+
                 typeof(MainWindow).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         Focusable=true;

@@ -4,10 +4,10 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.Templates;
-using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -18,10 +18,15 @@ namespace QualeZo.Desktop;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
+    /// The window has no markup; its tree is built in code by PopulateLayout.
+    /// </summary>
+    private void InitializeComponent() => PopulateLayout(this);
+
+    /// <summary>
     /// Builds the whole window tree in code and registers the named elements in one name scope.
     /// Elements created by the item templates are not part of this scope.
     /// </summary>
-    private static unsafe void PopulateLayout(IServiceProvider serviceProvider, MainWindow window)
+    private static void PopulateLayout(MainWindow window)
     {
         var nameScope = new NameScope();
 
@@ -255,10 +260,10 @@ public sealed partial class MainWindow : Window
 
         var sections = new ItemsControl();
         BindPath(sections, ItemsControl.ItemsSourceProperty, "DashboardSections");
-        // The templates are built lazily from a function pointer, so a template only creates
-        // controls when an item of the matching DataType is shown. An item of another type does
-        // not match this template.
-        sections.ItemTemplate = CreateTemplate(typeof(DashboardSectionViewModel), &XamlClosure_2.Build_1, serviceProvider);
+        // The templates call their builder lazily, so a template only creates controls when an
+        // item of the matching type is shown. An item of another type does not match this
+        // template.
+        sections.ItemTemplate = CreateTemplate<DashboardSectionViewModel>(CreateSectionEditor);
         dashboard.Children.Add(sections);
 
         var addSectionButton = new Button
@@ -317,7 +322,7 @@ public sealed partial class MainWindow : Window
 
         var steps = new ItemsControl();
         BindPath(steps, ItemsControl.ItemsSourceProperty, "EditingSteps");
-        steps.ItemTemplate = CreateTemplate(typeof(WorkflowStepViewModel), &XamlClosure_2.Build_3, serviceProvider);
+        steps.ItemTemplate = CreateTemplate<WorkflowStepViewModel>(BuildStepItem);
         editor.Children.Add(steps);
 
         var stepActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -351,7 +356,7 @@ public sealed partial class MainWindow : Window
 
         var devices = new ItemsControl();
         BindPath(devices, ItemsControl.ItemsSourceProperty, "Devices");
-        devices.ItemTemplate = CreateTemplate(typeof(DesktopTargetChoice), &XamlClosure_2.Build_4, serviceProvider);
+        devices.ItemTemplate = CreateTemplate<DesktopTargetChoice>(BuildHomeAssistantCard);
         devicesPage.Children.Add(devices);
 
         var separator = new Border
@@ -390,7 +395,7 @@ public sealed partial class MainWindow : Window
 
         var applications = new ItemsControl();
         BindPath(applications, ItemsControl.ItemsSourceProperty, "FilteredApplications");
-        applications.ItemTemplate = CreateTemplate(typeof(ApplicationRowViewModel), &XamlClosure_2.Build_5, serviceProvider);
+        applications.ItemTemplate = CreateTemplate<ApplicationRowViewModel>(BuildDetailRow);
         applicationsPanel.Children.Add(applications);
 
         // History page
@@ -412,7 +417,7 @@ public sealed partial class MainWindow : Window
 
         var history = new ItemsControl();
         BindPath(history, ItemsControl.ItemsSourceProperty, "History");
-        history.ItemTemplate = CreateTemplate(typeof(DesktopHistoryItem), &XamlClosure_2.Build_6, serviceProvider);
+        history.ItemTemplate = CreateTemplate<DesktopHistoryItem>(BuildEntryCard);
         historyPage.Children.Add(history);
 
         // Settings page
@@ -520,16 +525,11 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The function pointer is passed as a native integer into the deferred factory. It must point
-    /// to a static method that takes IServiceProvider and returns a Control, or the cast will fail
-    /// at run time.
+    /// Every item gets a fresh control tree from the builder, because one control cannot sit in two
+    /// places in the tree. The template matches only items of type T.
     /// </summary>
-    private static unsafe DataTemplate CreateTemplate(Type dataType, delegate*<IServiceProvider, object> build, IServiceProvider serviceProvider)
+    private static FuncDataTemplate<T> CreateTemplate<T>(Func<Control> build)
     {
-        return new DataTemplate
-        {
-            DataType = dataType,
-            Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)build, serviceProvider)
-        };
+        return new FuncDataTemplate<T>((_, _) => build());
     }
 }

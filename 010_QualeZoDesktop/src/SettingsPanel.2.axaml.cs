@@ -11,11 +11,6 @@ namespace QualeZo.Desktop;
 
 public sealed partial class SettingsPanel : UserControl
 {
-    public SettingsPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Every item gets a new button, because one control cannot sit in two places in the tree.
     /// </summary>
@@ -24,13 +19,12 @@ public sealed partial class SettingsPanel : UserControl
 
     /// <summary>
     /// The command lives on the panel's DataContext, not the item's, so the binding reaches it
-    /// through the element named SettingsRoot; the name scope is what lets a code-built template
-    /// resolve that name.
+    /// through the element named SettingsRoot. Code-built templates have no name scope of their
+    /// own, so the element is looked up in the panel's name scope and used as the binding source.
     /// </summary>
     private ReflectionBinding BindToSettingsRoot(string path) => new(path)
     {
-        ElementName = "SettingsRoot",
-        NameScope = new WeakReference<INameScope?>(this.FindNameScope()),
+        Source = this.FindControl<Control>("SettingsRoot"),
     };
 
     private Button CreateSettingChoiceButton()

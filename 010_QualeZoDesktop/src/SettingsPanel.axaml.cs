@@ -8,11 +8,11 @@ namespace QualeZo.Desktop;
 public sealed partial class SettingsPanel : UserControl
 {
     /// <summary>
-    /// Code-behind for the settings panel; its layout is defined in markup.
+    /// Code-behind for the settings panel; its layout is built in code (SettingsPanel.cs).
     /// </summary>
     public SettingsPanel()
     {
-        // Must run first so the markup-defined controls exist before use.
+        // Must run first so the code-built controls exist before use.
         InitializeComponent();
     }
 }

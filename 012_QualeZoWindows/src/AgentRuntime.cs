@@ -11,13 +11,13 @@ public sealed record AgentRuntimeSnapshot(
     /// <summary>A human-readable connection detail.</summary>
     string ConnectionDetail,
     /// <summary>The last observed heartbeat, or null when none has been observed.</summary>
-    DateTimeOffset? LastHeartbeatAt,
+    DateTimeOffset? LastHeartbeatAt = null,
     /// <summary>The most recent command, or null before any command.</summary>
-    Guid? LastCommandId,
-    /// <summary>The most recent action name.</summary>
-    string LastAction,
+    Guid? LastCommandId = null,
+    /// <summary>The most recent action name, or null before any command.</summary>
+    string? LastAction = null,
     /// <summary>When the most recent command was handled.</summary>
-    DateTimeOffset? LastCommandAt);
+    DateTimeOffset? LastCommandAt = null);
 
 /// <summary>The pure cartridge television automation decisions: which action a session-opening or session-closing device command takes.</summary>
 public static class CartridgeTelevisionPolicy

@@ -17,11 +17,11 @@ public sealed record ApplicationProfileAction(
     /// <summary>The relayed action.</summary>
     ApplicationTargetAction Action,
     /// <summary>The originating source identifier.</summary>
-    string Source,
+    string? Source = null,
     /// <summary>The local application executable path (or null).</summary>
-    string? ExecutablePath,
+    string? ExecutablePath = null,
     /// <summary>The local display identifier (or null).</summary>
-    string? LocalDisplayId,
+    string? LocalDisplayId = null,
     /// <summary>The application user model identifier (or null).</summary>
     string? ApplicationUserModelId = null)
 {

@@ -24,5 +24,5 @@ public interface IHomeAssistantTelevision
     /// The entity id names the TV chosen on the hub; powerOn and source describe the state to
     /// publish.
     /// </summary>
-    Task PublishCartridgeTelevisionAsync(string entityId, bool powerOn, string source, CancellationToken ct);
+    Task PublishCartridgeTelevisionAsync(string entityId, bool powerOn, string? source, CancellationToken ct);
 }

@@ -11,7 +11,7 @@ public interface ICartridgeLauncher
     /// <summary>
     /// A null display id leaves display choice to the launcher.
     /// </summary>
-    string Open(string? displayId);
+    string Open(string? displayId = null);
     /// <summary>
     /// Stops Cartridge when an agent owns it and reports whether detached Cartridge support is
     /// installed for the desktop default. It never invokes a portable-store maintenance

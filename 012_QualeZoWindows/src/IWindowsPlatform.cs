@@ -14,4 +14,9 @@ public interface IWindowsPlatform
     /// Requests a sleep of the machine through the platform.
     /// </summary>
     Task RequestS3Async(CancellationToken ct);
+    /// <summary>
+    /// Moves the running Cartridge window of <paramref name="processId"/> onto the display with
+    /// <paramref name="displayId"/>; a television destination fills the whole display.
+    /// </summary>
+    Task MoveCartridgeWindowAsync(int processId, string displayId, bool isTelevision, CancellationToken ct);
 }

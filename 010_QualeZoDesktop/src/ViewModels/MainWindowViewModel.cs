@@ -600,7 +600,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     [RelayCommand] private void ToggleApplications() => ApplicationsExpanded = !ApplicationsExpanded;
     [RelayCommand] private void AddDeviceStep() => EditingSteps.Add(NewDeviceStep());
-    [RelayCommand] private void AddApplicationStep() { var application = _catalog.Applications.FirstOrDefault(); EditingSteps.Add(new WorkflowStepViewModel(_catalog, new DesktopWorkflowStep(_backend.CreateStepId(), DesktopTargetKind.Application, string.Empty, "open", ExecutablePath: application?.ExecutablePath, TargetDisplayId: _catalog.Displays.FirstOrDefault()?.Id, ApplicationUserModelId: application?.ApplicationUserModelId))); }
+    [RelayCommand] private void AddApplicationStep() { var application = _catalog.Applications.FirstOrDefault(); EditingSteps.Add(new WorkflowStepViewModel(_catalog, new DesktopWorkflowStep(_backend.CreateStepId(), DesktopTargetKind.Application, string.Empty, "open", ExecutablePath: application?.ExecutablePath, DisplayId: _catalog.Displays.FirstOrDefault()?.Id, ApplicationUserModelId: application?.ApplicationUserModelId))); }
     [RelayCommand] private void RemoveStep(WorkflowStepViewModel step) => EditingSteps.Remove(step);
     [RelayCommand] private void MoveStepUp(WorkflowStepViewModel step) { var i = EditingSteps.IndexOf(step); if (i > 0) EditingSteps.Move(i, i - 1); }
     [RelayCommand] private void MoveStepDown(WorkflowStepViewModel step) { var i = EditingSteps.IndexOf(step); if (i >= 0 && i < EditingSteps.Count - 1) EditingSteps.Move(i, i + 1); }
@@ -922,7 +922,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         try
         {
             // Only configure sends the entered endpoint; the other operations send none.
-            var reply = await _backend.SetupAsync(new CartridgeRequest(1, operation, HubEndpoint: operation == "hub.configure" ? HubEndpoint : null), _lifetime.Token);
+            var reply = await _backend.SetupAsync(new CartridgeRequest(1, operation, Source: operation == "hub.configure" ? HubEndpoint : null), _lifetime.Token);
             // Results are discarded when the user has left the hub page or the view model is
             // disposed.
             if (SettingsCategory != "hub" || _disposed) return;

@@ -74,7 +74,7 @@ public sealed partial class WorkflowStepViewModel : ObservableObject
     public ObservableCollection<DesktopChoice> DisplayOptions { get; }
     public string KindLabel => IsApplication ? "App" : "Enhed";
     public bool IsApplication => Kind is DesktopTargetKind.Application or DesktopTargetKind.VideoApp or
-        DesktopTargetKind.CameraApp;
+        DesktopTargetKind.CameraApp or DesktopTargetKind.Cartridge or DesktopTargetKind.Kit;
     public bool IsDevice => !IsApplication;
     /// <summary>
     /// InputOptions is filled only for power_on on a target with inputs, so the count check hides
@@ -110,9 +110,8 @@ public sealed partial class WorkflowStepViewModel : ObservableObject
         foreach (var choice in (IsApplication ? _catalog.Applications : _catalog.Devices)
                      .Where(choice => IsApplication
                          ? choice.Kind is DesktopTargetKind.Application or DesktopTargetKind.VideoApp or
-                             DesktopTargetKind.CameraApp
-                         : choice.Kind is not DesktopTargetKind.Application and not DesktopTargetKind.VideoApp and
-                             not DesktopTargetKind.CameraApp))
+                             DesktopTargetKind.CameraApp or DesktopTargetKind.Cartridge or DesktopTargetKind.Kit
+                         : choice.Kind is DesktopTargetKind.Computer or DesktopTargetKind.MediaPlayer))
             TargetOptions.Add(choice);
         // The custom .exe entry is appended once, at the end of the application list.
         if (IsApplication && TargetOptions.All(item => item.Id != "__custom__"))

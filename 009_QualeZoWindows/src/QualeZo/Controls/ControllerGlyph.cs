@@ -1,7 +1,7 @@
 using Avalonia.Automation;
 using Avalonia.Media;
 namespace QualeZo.Controls;
-internal sealed class ControllerGlyph : SvgSprite {
+public sealed class ControllerGlyph : SvgSprite {
 	private readonly string? _keyboardKey;
 	public string Input { get; }
 	public InputFamily Family { get; private set; }
@@ -38,7 +38,7 @@ internal sealed class ControllerGlyph : SvgSprite {
 		AutomationProperties.SetName(this, family == InputFamily.Keyboard ? asset["keyboard_".Length..].Replace('_', ' ') : Input switch { "accept" => PlayStation ? "Kryds" : "A", "back" => PlayStation ? "Cirkel" : "B", "west" => PlayStation ? "Firkant" : "X", "north" => PlayStation ? "Trekant" : "Y", "l1" => PlayStation ? "L1" : "LB", "r1" => PlayStation ? "R1" : "RB", "l2" => PlayStation ? "L2" : "LT", "r2" => PlayStation ? "R2" : "RT", "desktop" => PlayStation ? "Options" : "Menu", _ => Input });
 	}
 }
-internal static class KeyboardAppearance {
+public static class KeyboardAppearance {
 	public static readonly IBrush Panel = new SolidColorBrush(Color.Parse("#222733"));
 	public static readonly IBrush Key = new SolidColorBrush(Color.Parse("#343B49"));
 	public static readonly IBrush Ink = new SolidColorBrush(Color.Parse("#0C111C"));

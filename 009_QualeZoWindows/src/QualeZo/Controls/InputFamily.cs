@@ -1,6 +1,6 @@
 namespace QualeZo.Controls;
 
-internal enum InputFamily
+public enum InputFamily
 {
     /// <summary>
     /// Explicit values keep stored or passed numbers stable if members are reordered.

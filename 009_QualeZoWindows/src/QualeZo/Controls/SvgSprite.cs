@@ -8,7 +8,7 @@ using Avalonia;
 using Avalonia.Media;
 using Avalonia.Controls;
 namespace QualeZo.Controls;
-internal class SvgSprite : Control {
+public class SvgSprite : Control {
 	private static readonly ConcurrentDictionary<string, Sprite> Sprites = new();
 	private Sprite? _sprite;
 	public string Asset { get; private set; } = "";
