@@ -20,6 +20,16 @@ public static class CartridgeDisplayProbe
     }
 
     /// <summary>
+    /// Monitors that are connected but switched out of the desktop, so they can be offered for
+    /// putting back. Their position and size are zero and they have no device name.
+    /// </summary>
+    public static IReadOnlyList<ConnectedDisplay> Inactive(string televisionHardwareId)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(televisionHardwareId);
+        return CartridgeDisplayTopology.Inactive(televisionHardwareId);
+    }
+
+    /// <summary>
     /// A display's stable id: "monitor_" and the first 16 hex digits of the SHA-256 of its
     /// monitor device path, which stays the same across ports and reboots for one monitor.
     /// </summary>

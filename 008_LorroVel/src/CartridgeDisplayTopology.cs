@@ -214,6 +214,30 @@ public static class CartridgeDisplayTopology
         return [.. displays.DistinctBy(display => display.Id)];
     }
 
+    /// <summary>
+    /// Monitors that are plugged in and available but have no active path: a panel Windows has
+    /// taken out of the desktop. They have no desktop rectangle and no source device.
+    /// </summary>
+    internal static ConnectedDisplay[] Inactive(string televisionHardwareId)
+    {
+        if (!OperatingSystem.IsWindows()) return [];
+        var all = Read();
+        var active = all.Where(display => (display.Path.Flags & Active) != 0)
+            .Select(display => display.MonitorPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var displays = new List<ConnectedDisplay>();
+        foreach (var display in all.Where(display => !active.Contains(display.MonitorPath)))
+        {
+            var target = new TargetName { Type = 2, Size = (uint)Marshal.SizeOf<TargetName>(),
+                Adapter = display.Path.Target.Adapter, Id = display.Path.Target.Id };
+            Check(DisplayConfigGetDeviceInfo(ref target));
+            displays.Add(new ConnectedDisplay(CartridgeDisplayProbe.IdFor(display.MonitorPath),
+                string.IsNullOrWhiteSpace(target.FriendlyName) ? "Skærm" : target.FriendlyName, 0, 0, 0, 0,
+                IsTelevision(display, televisionHardwareId), false, ""));
+        }
+        // Every connector that can drive a monitor lists it once; it is one display.
+        return [.. displays.DistinctBy(display => display.Id)];
+    }
+
     static void Check(int result)
     {
         if (result != 0) throw new Win32Exception(result, $"display_configuration_failed ({result})");

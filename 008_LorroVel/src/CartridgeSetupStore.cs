@@ -191,6 +191,7 @@ public sealed class CartridgeSetup
         if (packages.Root is not null && packages.Mode is not ("later" or "unselected"))
         {
             // The chosen folder becomes the archive folder only where none was chosen before.
+            // Settings and Configure touch only the settings file, never the game catalog.
             var archives = new ArchiveLibrary(DeviceRoot, null!);
             if (archives.Settings().SourceFolder is null) archives.Configure(packages.Root);
         }

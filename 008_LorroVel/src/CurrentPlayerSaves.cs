@@ -153,12 +153,22 @@ public sealed class CurrentPlayerSaves(
     /// </summary>
     private string GameKey(Game game) => Index.GameId(game.Id) ?? game.Id;
 
-    public SavedGameChoice? CurrentSavedGame(Game game) =>
-        Index.SavedGames(game.Id, CurrentProfile.Id, true).SingleOrDefault();
+    /// <summary>
+    /// Reads register the game too: the host registers only the games in the catalogue when it
+    /// starts, and an unregistered game would be looked up under its device id.
+    /// </summary>
+    public SavedGameChoice? CurrentSavedGame(Game game)
+    {
+        RegisterGame(game);
+        return Index.SavedGames(game.Id, CurrentProfile.Id, true).SingleOrDefault();
+    }
 
-    public IReadOnlyList<SavedGameChoice> List(Game game) =>
-        Index.SavedGames(game.Id, null, false).OrderByDescending(p => p.ProfileId == CurrentProfile.Id)
+    public IReadOnlyList<SavedGameChoice> List(Game game)
+    {
+        RegisterGame(game);
+        return Index.SavedGames(game.Id, null, false).OrderByDescending(p => p.ProfileId == CurrentProfile.Id)
             .ThenBy(p => p.ProfileName).ThenBy(p => p.Name).ToArray();
+    }
 
     /// <summary>
     /// Resuming is blocked by any interrupted switch, and by active saves that belong to another

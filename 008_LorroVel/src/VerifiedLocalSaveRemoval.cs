@@ -18,7 +18,7 @@ public sealed class VerifiedLocalSaveRemoval : IDisposable
 
     public VerifiedLocalSaveRemoval(string root, IReadOnlyList<CurrentSaveFile> files, IReadOnlyCollection<string>? keepFolders = null)
     {
-        _root = ProfileSaveWorkspace.Validate(root);
+        _root = Path.TrimEndingDirectorySeparator(ProfileSaveWorkspace.Validate(root));
         _keep = (keepFolders ?? []).Select(folder => PlaythroughLibrary.SafeChild(_root, folder))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         if (files.Select(file => file.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count() != files.Count)
@@ -51,7 +51,9 @@ public sealed class VerifiedLocalSaveRemoval : IDisposable
             // disappears for good once the handle closes right after.
             File.Delete(path);
             stream.Dispose();
-            for (var folder = Path.GetDirectoryName(path); folder is not null && !folder.Equals(_root, StringComparison.OrdinalIgnoreCase);
+            // Only folders strictly below the root; nothing above it is ever looked at.
+            for (var folder = Path.GetDirectoryName(path);
+                 folder is not null && folder.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
                  folder = Path.GetDirectoryName(folder))
                 folders.Add(folder);
             afterEachFile?.Invoke();

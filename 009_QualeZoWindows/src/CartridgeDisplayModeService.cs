@@ -302,13 +302,38 @@ public sealed class CartridgeDisplayModeService : BackgroundService, ICartridgeP
         }
     }
 
-    private Task ApplyDisplayMoveAsync(int processId, CancellationToken ct)
+    private async Task ApplyDisplayMoveAsync(int processId, CancellationToken ct)
     {
-        // A pending move request is taken for this process id and applied once.
-        var move = CartridgeDisplayMoveStore.TakeOnOpen(processId);
-        return move is null
-            ? Task.CompletedTask
-            : _platform.MoveCartridgeWindowAsync(processId, move.Target, move.Preference, ct);
+        // A pending move request is taken for this process id and applied once; its outcome is
+        // published so the requester sees whether the window moved.
+        CartridgeDisplayMove? move;
+        try
+        {
+            move = CartridgeDisplayMoveStore.TakeOnOpen(processId);
+        }
+        catch (ArgumentException)
+        {
+            // The process ended between the poll and the claim.
+            return;
+        }
+        if (move is null)
+        {
+            return;
+        }
+        var moved = false;
+        try
+        {
+            await _platform.MoveCartridgeWindowAsync(processId, move.DisplayId, move.IsTelevision, ct);
+            moved = true;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            _logger.LogWarning(ex, "Could not move Cartridge to display {Display}", move.DisplayId);
+        }
+        finally
+        {
+            new CartridgeDisplayMoveStore(CartridgePaths.DataRoot).Complete(move, moved);
+        }
     }
 
     private void StartDisplaySession()

@@ -136,7 +136,6 @@ public sealed class SavesTests : IDisposable
         Assert.Equal("synchronized", Assert.Single(a.Saves.List(game)).SyncState);
 
         await b.Sync.SyncAsync();
-        b.Saves.RegisterGame(game); // as the host does for every catalogue game
         Assert.Equal("Anna", Assert.Single(b.Saves.List(game)).ProfileName);
         await b.Saves.PrepareAsync(game, default);
         Assert.Equal("første", File.ReadAllText(bSave));
