@@ -36,28 +36,28 @@ public sealed partial class CartridgeBackup
             foreach(var document in snapshot.Documents)
             {
                 if(PlayerDataFormat.Parse(document.RelativePath,document.Json)!=document)throw new InvalidDataException("Den lokale metadataoversigt er inkonsistent.");
-                WriteNew(Child(content,"Spillerdata/"+document.RelativePath),document.Json);
+                WriteNew(Child(capture,"Spillerdata/"+document.RelativePath),document.Json);
                 if(document.Kind=="playthrough"){
                     var playthrough=PlayerDataFormat.Deserialize<PlayerPlaythroughDocument>(document.Json);
                     var folder="Spillerdata/"+document.RelativePath[..document.RelativePath.LastIndexOf('/')];
                     foreach(var local in playthrough.Progress)foreach(var file in local.Files)
                         {var source=folder+"/"+local.SavePath+"/"+file.Path;
-                            if(includeSharedPlayerData)CopyHeld(files.Child(document.RelativePath[..document.RelativePath.LastIndexOf('/')]+"/"+local.SavePath+"/"+file.Path),Child(content,source),file);
+                            if(includeSharedPlayerData)CopyHeld(files.Child(document.RelativePath[..document.RelativePath.LastIndexOf('/')]+"/"+local.SavePath+"/"+file.Path),Child(capture,source),file);
                             else if(saveGroups.TryGetValue(playthrough.Id,out var save)&&PlayerDataFormat.Deserialize<PlayerPlaythroughDocument>(save.Intent.Payload).Progress[0] is {} progress&&progress.Id==local.Id&&PlayerSaveOutbox.FilesFingerprint(progress.Files)==PlayerSaveOutbox.FilesFingerprint(local.Files))
-                                CopyLocalIfPresent(save.Intent,file,content,source,missing,"remote_save");
+                                CopyLocalIfPresent(save.Intent,file,capture,source,missing,"remote_save");
                             else missing.Add(new("remote_save",source));
                             if(missing.Count>MaximumFiles)throw new InvalidDataException("Backupoversigten er for stor.");
                         }
                 }
             }
-            WriteNew(Child(content,"Spillerdata/.cartridge/tombstones.json"),PlayerDataFormat.Serialize(snapshot.Tombstones));
+            WriteNew(Child(capture,"Spillerdata/.cartridge/tombstones.json"),PlayerDataFormat.Serialize(snapshot.Tombstones));
             foreach(var save in saves)
             {
                 var target="Lokale fremskridt/"+save.Intent.OperationId;
-                WriteNew(Child(content,target+"/intent.json"),PlayerDataFormat.Serialize(save.Intent));
-                if(!save.JournalOnly)foreach(var file in save.Intent.Files)CopyLocalIfPresent(save.Intent,file,content,target+"/Saves/"+file.Path,missing,"local_save");
+                WriteNew(Child(capture,target+"/intent.json"),PlayerDataFormat.Serialize(save.Intent));
+                if(!save.JournalOnly)foreach(var file in save.Intent.Files)CopyLocalIfPresent(save.Intent,file,capture,target+"/Saves/"+file.Path,missing,"local_save");
             }
-            CaptureMetadata(content,recovery,missing,snapshot.Documents.Where(p=>p.Kind is "library" or "playthrough" or "episode").Select(p=>p.RelativePath).ToArray(),includeSharedPlayerData);
+            CaptureMetadata(capture,recovery,missing,snapshot.Documents.Where(p=>p.Kind is "library" or "playthrough" or "episode").Select(p=>p.RelativePath).ToArray(),includeSharedPlayerData);
             Boundary?.Invoke("backup_content_copied");
             if(includeSharedPlayerData)
             {
@@ -69,12 +69,12 @@ public sealed partial class CartridgeBackup
             }
             // The inventory is taken before the manifest is written, so the manifest describes
             // every captured file except itself.
-            var inventoryBeforeManifest=LegacyPlayerDataExport.Inventory(content);
+            var inventoryBeforeManifest=LegacyPlayerDataExport.Inventory(capture);
             var manifest=new CartridgeBackupManifest(1,id,location.LibraryId,DateTimeOffset.UtcNow,includeSharedPlayerData?"source_and_local":"local_only",saves.Select(p=>new BackupLocalHead(p.Intent.OperationId,p.PlaythroughId,p.IsHead,p.JournalOnly)).ToArray(),missing.ToArray(),inventoryBeforeManifest);
             // The manifest is size-checked before writing and the content is verified before the
             // journal says "ready"; its hash in the journal lets Status detect a replaced manifest
             // later.
-            var manifestJson=PlayerDataFormat.Serialize(manifest);if(Encoding.UTF8.GetByteCount(manifestJson)>MaximumManifestBytes)throw new InvalidDataException("Backupoversigten er for stor.");WriteNew(Path.Combine(content,ManifestName),manifestJson);Verify(content);
+            var manifestJson=PlayerDataFormat.Serialize(manifest);if(Encoding.UTF8.GetByteCount(manifestJson)>MaximumManifestBytes)throw new InvalidDataException("Backupoversigten er for stor.");WriteNew(Path.Combine(capture,ManifestName),manifestJson);Verify(capture);
             Boundary?.Invoke("backup_verified");intent=intent with{State="ready",ManifestHash=PlayerDataFormat.Hash(manifestJson)};Persist(intent,true);Boundary?.Invoke("backup_ready");return manifest;
         }
         catch

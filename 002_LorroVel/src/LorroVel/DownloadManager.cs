@@ -163,7 +163,7 @@ public sealed class DownloadManager(string dataRoot, ITorBoxClient torbox, ITran
     }
 
     public async Task<DownloadJob> EnqueueAsync(
-        StoreEntry entry, string source, string kind, string? gameId, CancellationToken ct, string requiredVersion = null, bool userRequested = true,
+        StoreEntry entry, string source, string kind, string? gameId, CancellationToken ct, string? requiredVersion = null, bool userRequested = true,
         string? transferFormat = null)
     {
         if (!StoreLinks.Magnet(source) && !StoreLinks.Download(source) && !StoreLinks.Filecrypt(source))
@@ -306,7 +306,7 @@ public sealed class DownloadManager(string dataRoot, ITorBoxClient torbox, ITran
             else if (gameId is not null) gameId = _games.ResolveId(gameId);
             var job = new DownloadJob(Guid.NewGuid().ToString("N"), packageId, entry.Id, entry.Title, source,
                 Settings().DestinationRoot, StoreLinks.Filecrypt(source) ? "captcha" : "queued", "running", null, false, null, jobs.Count, null, null, kind, gameId, entry.Version, entry.Variant, requiredVersion,
-                null, null, null, format, kind == "base" && (previous is not null || _games.Find(gameId ?? "") is { PreviouslyDownloaded: true }), previous?.Id);
+                null, null, null, format, kind == "base" && (previous is not null || entry.PreviouslyDownloaded), previous?.Id);
             jobs.Add(job); Save(jobs); return job;
         }
         finally { _gate.Release(); }
@@ -1115,6 +1115,95 @@ public sealed class DownloadManager(string dataRoot, ITorBoxClient torbox, ITran
         if (_store.Find(job.PostId) is not null && _store.Source(gameId) is null)
             _store.Link(new(gameId, job.PostId, _store.Find(job.PostId)!.Url, null, "FitGirl", false, null, null, null, null, null));
     }
+
+    /// <summary>
+    /// One scheduling pass, run by the store service's background loop. Jobs are taken in priority
+    /// order: the first ConcurrentGames jobs that are due may transfer, later ones are held with
+    /// their transfers paused. A failing job records its error and the time it is tried again
+    /// (Retry-After, or a back-off of 15 s doubling up to 30 min) without stopping the others;
+    /// failures that need the user (changed files, a refused source) stop the job in "error".
+    /// </summary>
+    public async Task TickAsync(CancellationToken ct)
+    {
+        await _tickGate.WaitAsync(ct);
+        try
+        {
+            var now = (_clock ?? (static () => DateTimeOffset.UtcNow))();
+            var settings = Settings();
+            var jobs = Jobs().OrderBy(j => j.Priority).ToArray();
+            _verification.Prune(jobs.Select(j => j.Id).ToHashSet(StringComparer.Ordinal));
+            if (settings.Paused)
+            {
+                // Global pause: transfers stop and leases are freed, but intent and order stay, so
+                // the jobs continue when the pause is lifted.
+                foreach (var job in jobs.Where(j => j.State == "transferring"))
+                {
+                    await PauseFilesAsync(job.Files ?? [], ct);
+                    ReleaseLease(job.Id);
+                    PersistJob(job with { State = "queued", Message = "Downloads er sat på pause.", Files = job.Files?.Select(f => f with { Speed = 0 }).ToArray() });
+                }
+                return;
+            }
+            int slot = 0;
+            foreach (var job in jobs)
+            {
+                ct.ThrowIfCancellationRequested();
+                // Settled and interactive states wait for the user.
+                if (job.Intent != "running" || job.State is "complete" or "cancelled" or "captcha" or "host_captcha" or "needs_key" or "unknown" or "error")
+                {
+                    ReleaseLease(job.Id);
+                    continue;
+                }
+                if (job.RetryAt is { } retryAt && retryAt > now) continue;
+                bool allowTransfer = slot++ < settings.ConcurrentGames;
+                try
+                {
+                    var result = await AdvanceAsync(job, PersistJob, allowTransfer, ct);
+                    // TorBox is asked again about a torrent it is still preparing after 5 s, and a
+                    // source that is not available yet after the back-off.
+                    var waiting = result.State == "waiting_source";
+                    PersistJob(result with
+                    {
+                        ErrorCode = waiting ? "source_waiting" : null,
+                        RetryCount = result.State is "transferring" or "complete" ? 0 : waiting ? result.RetryCount + 1 : result.RetryCount,
+                        RetryAt = result.State == "preparing" ? now.AddSeconds(5) : waiting ? now + Backoff(result.RetryCount) : null
+                    });
+                    if (result.State is not ("transferring" or "verifying" or "finalizing" or "publishing")) ReleaseLease(job.Id);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+                {
+                    RecordFailure(job.Id, "tick", ex);
+                    var current = Jobs().SingleOrDefault(j => j.Id == job.Id);
+                    if (current is null) continue;
+                    var source = ex as DownloadSourceException;
+                    // Passing faults (network, rate limits, the destination or the engine not
+                    // answering) are retried; anything else keeps the partial files for review.
+                    bool transient = source is not null
+                        ? !source.Permanent && !source.ResumePreserved
+                        : ex is HttpRequestException or IOException or TimeoutException or TaskCanceledException or InvalidOperationException or JsonException;
+                    var wait = source?.RetryAfter ?? Backoff(current.RetryCount);
+                    if (ex is DownloadRateLimitedException && wait < TimeSpan.FromMinutes(1)) wait = TimeSpan.FromMinutes(1);
+                    try { await PauseFilesAsync(current.Files ?? [], ct); }
+                    catch (Exception pause) when (pause is IOException or InvalidOperationException or HttpRequestException) { RecordFailure(job.Id, "pause", pause); }
+                    ReleaseLease(job.Id);
+                    PersistJob(current with
+                    {
+                        State = transient ? "waiting_source" : "error",
+                        ErrorCode = source?.Code ?? (ex is DownloadRateLimitedException ? "torbox_rate_limit" : transient ? "source_unavailable" : "review_required"),
+                        RetryCount = current.RetryCount + 1,
+                        RetryAt = transient ? now + wait : null,
+                        Message = ex is DownloadSourceException or DownloadRateLimitedException or InvalidDataException or ArgumentException ? ex.Message
+                            : transient ? "Kilden eller destinationen svarede ikke. Downloaden prøver igen om lidt."
+                            : "Downloaden stoppede ved en uventet fejl. Delvise filer er bevaret til gennemgang.",
+                        Files = current.Files?.Select(f => f with { Speed = 0 }).ToArray()
+                    });
+                }
+            }
+        }
+        finally { _tickGate.Release(); }
+    }
+
+    private static TimeSpan Backoff(int retries) => TimeSpan.FromSeconds(Math.Min(1800, 15 * Math.Pow(2, Math.Min(retries, 10))));
 
     public async Task SuspendAsync(CancellationToken ct)
     {

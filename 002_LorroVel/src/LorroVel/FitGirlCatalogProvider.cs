@@ -177,7 +177,7 @@ public sealed class FitGirlCatalogProvider(HttpClient http, StoreCatalog catalog
             StoreLinks.Page(item.GetProperty("link").GetString()!).AbsoluteUri,
             DateTimeOffset.Parse(item.GetProperty("modified_gmt").GetString() + "Z"), null,
             version.Length > 0 ? version : null, "FitGirl",
-            DatePublished: item.TryGetProperty("date_gmt", out var published) && DateTimeOffset.TryParse(published.GetString() + "Z", out var publishedUtc) ? publishedUtc : null);
+            PublishedUtc: item.TryGetProperty("date_gmt", out var published) && DateTimeOffset.TryParse(published.GetString() + "Z", out var publishedUtc) ? publishedUtc : null);
         return item.TryGetProperty("content", out var content) ? StorePresentation.Enrich(entry, content.GetProperty("rendered").GetString() ?? "", sources) : entry;
     }
 }
@@ -186,37 +186,26 @@ public static class ProtectedLinks
 {
     public static void SavePassword(string root, string id, string password)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
         // Passwords over 500 characters or containing a line break are rejected before anything is
         // written.
         if (password.Length > 500 || password.Contains('\n') || password.Contains('\r')) throw new ArgumentException("Ugyldigt arkivpassword.");
-        Directory.CreateDirectory(Path.Combine(root, "resolved-links"));
-        // The protected bytes can only be read back by the same Windows user.
-        File.WriteAllBytes(Path.Combine(root, "resolved-links", id + "-password.dpapi"), ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+        // The protected bytes can only be read back by the same user (see ProtectedSecret).
+        ProtectedSecret.Write(Path.Combine(root, "resolved-links", id + "-password.dpapi"), Encoding.UTF8.GetBytes(password));
     }
     public static string? Password(string root, string id)
     {
-        var file = Path.Combine(root, "resolved-links", id + "-password.dpapi");
-        // A missing password file returns null before the platform check, so callers on other
-        // systems get null instead of an exception.
-        if (!File.Exists(file)) return null;
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-        return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser));
+        // A missing password file returns null.
+        var password = ProtectedSecret.Read(Path.Combine(root, "resolved-links", id + "-password.dpapi"));
+        return password is null ? null : Encoding.UTF8.GetString(password);
     }
     public static void Save(string root, string id, IReadOnlyList<string> links)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-        Directory.CreateDirectory(Path.Combine(root, "resolved-links"));
-        var encrypted = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(links), null, DataProtectionScope.CurrentUser);
-        File.WriteAllBytes(Path.Combine(root, "resolved-links", id + ".dpapi"), encrypted);
+        ProtectedSecret.Write(Path.Combine(root, "resolved-links", id + ".dpapi"), JsonSerializer.SerializeToUtf8Bytes(links));
     }
     public static IReadOnlyList<string> Load(string root, string id)
     {
-        // Unlike Password, this throws on non-Windows systems even when no file exists.
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-        var file = Path.Combine(root, "resolved-links", id + ".dpapi");
-        if (!File.Exists(file)) return [];
-        var json = ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser);
+        var json = ProtectedSecret.Read(Path.Combine(root, "resolved-links", id + ".dpapi"));
+        if (json is null) return [];
         // A stored JSON null reads back as an empty list.
         return JsonSerializer.Deserialize<string[]>(json) ?? [];
     }

@@ -10,7 +10,7 @@ using LorroVel;
 
 namespace QualeZo.Windows;
 
-public sealed class Aria2TransferEngine(string executable, string dataRoot, long bandwidthLimit = 0, int connectionsPerFile = 4, bool allowLoopbackHttp = false) : ITransferEngine, IAsyncDisposable
+public sealed class Aria2TransferEngine(string executable, string dataRoot, long bandwidthLimit = 0, int connectionsPerFile = 4, bool allowLoopbackHttp = false, Func<HttpMessageHandler, HttpMessageHandler>? sourceHandler = null) : ITransferEngine, IAsyncDisposable
 {
     string _executable = executable;
     string _dataRoot = dataRoot;
@@ -18,7 +18,9 @@ public sealed class Aria2TransferEngine(string executable, string dataRoot, long
     int _connectionsPerFile = connectionsPerFile;
     bool _allowLoopbackHttp = allowLoopbackHttp;
     readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
-    readonly HttpClient _sourceHttp = new(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false, AutomaticDecompression = DecompressionMethods.None, MaxConnectionsPerServer = 8 }) { Timeout = Timeout.InfiniteTimeSpan };
+    // sourceHandler may wrap the connection handler (the module's endpoint settings); by default the
+    // sources are contacted directly.
+    readonly HttpClient _sourceHttp = new((sourceHandler ?? (static handler => handler))(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false, AutomaticDecompression = DecompressionMethods.None, MaxConnectionsPerServer = 8 })) { Timeout = Timeout.InfiniteTimeSpan };
     TransferSourceGateway? _gateway;
     readonly object _budget = new();
     readonly Dictionary<string, (string Host, int Count, string Destination)> _active = [];
@@ -303,8 +305,14 @@ public sealed class Aria2TransferEngine(string executable, string dataRoot, long
         {
             // Pausing all transfers before the engine goes away keeps their control files so they
             // can be resumed after a restart.
-            try { await RpcAsync("aria2.forcePause", ["all"], CancellationToken.None); } catch (InvalidOperationException) { }
+            try { await RpcAsync("aria2.forcePauseAll", [], CancellationToken.None); } catch (InvalidOperationException) { }
+            // The engine then saves its control files and exits; one that does not answer within
+            // five seconds is ended.
+            try { await RpcAsync("aria2.shutdown", [], CancellationToken.None, false); } catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TaskCanceledException) { }
+            using var exit = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            try { await _process.WaitForExitAsync(exit.Token); } catch (OperationCanceledException) { _process.Kill(); }
         }
+        if (_gateway is not null) await _gateway.DisposeAsync();
         _process?.Dispose();
         _http.Dispose();
         _sourceHttp.Dispose();

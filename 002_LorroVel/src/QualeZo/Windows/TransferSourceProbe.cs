@@ -99,7 +99,7 @@ internal sealed class TransferSourceProbe(System.Net.Http.HttpClient http, bool 
                 var wait = retry ?? ((response.Headers.RetryAfter?.Date is { } when ? when - DateTimeOffset.UtcNow :
                     TimeSpan.FromMinutes(1)));
                 throw new DownloadSourceException("source_rate_limit",
-                    "Filhosten beder om ventetid. Downloaden genoptages efter pausen.", retryDelay: wait <= TimeSpan.Zero
+                    "Filhosten beder om ventetid. Downloaden genoptages efter pausen.", retryAfter: wait <= TimeSpan.Zero
                         ? TimeSpan.FromSeconds(1) : wait);
             }
             if (response.StatusCode is not (HttpStatusCode.OK or HttpStatusCode.PartialContent))
