@@ -16,12 +16,12 @@ public sealed class SharingModuleEntryPoint : ICartridgeModuleEntryPoint
 
     public void RegisterServices(IServiceCollection services, CartridgeModuleEnvironment environment)
     {
-        if (environment.Process is not CartridgeModuleProcess.Api and not CartridgeModuleProcess.Worker)
+        if (environment.Process is not CartridgeModuleProcess.Shell and not CartridgeModuleProcess.Host)
             throw new InvalidOperationException("module_process_invalid");
         services.AddSingleton(new ModuleMode(environment));
-        // The Api process gets only ModuleMode, so ReadinessAsync must return before resolving the
+        // The Shell process gets only ModuleMode, so ReadinessAsync must return before resolving the
         // catalog service there.
-        if (environment.Process == CartridgeModuleProcess.Api) return;
+        if (environment.Process == CartridgeModuleProcess.Shell) return;
         // A relative data root is fixed against the current directory at registration time.
         var dataRoot = Path.GetFullPath(environment.DataRoot);
         var preview = environment.Preview;
@@ -43,9 +43,9 @@ public sealed class SharingModuleEntryPoint : ICartridgeModuleEntryPoint
     {
         cancellationToken.ThrowIfCancellationRequested();
         var environment = services.GetRequiredService<ModuleMode>().Environment;
-        if (environment.Process == CartridgeModuleProcess.Api)
+        if (environment.Process == CartridgeModuleProcess.Shell)
             return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Ready));
-        if (environment.Preview) return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Degraded, "preview"));
-        return ValueTask.FromResult(new CartridgeModuleStatus(services.GetRequiredService<ISharedCatalogService>().Enabled ? CartridgeModuleReadiness.Ready : CartridgeModuleReadiness.Degraded));
+        if (environment.Preview) return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Ready, "preview"));
+        return ValueTask.FromResult(new CartridgeModuleStatus(services.GetRequiredService<ISharedCatalogService>().Enabled ? CartridgeModuleReadiness.Ready : CartridgeModuleReadiness.SetupRequired));
     }
 }
