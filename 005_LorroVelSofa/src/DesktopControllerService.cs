@@ -178,7 +178,7 @@ internal static class DesktopKeyboardPolicy
     public static bool BlocksDesktopInput(string? processPath, IEnumerable<Game> games) =>
         string.IsNullOrWhiteSpace(processPath) || games.Any(game => MatchesGame(processPath, game));
 
-    public static bool MatchesGame(string processPath, Game game) => WindowsGameWindow.MatchesGame(processPath, game);
+    public static bool MatchesGame(string processPath, Game game) => processPath.Equals(game.LaunchReference, StringComparison.OrdinalIgnoreCase);
 }
 
 internal sealed class GuidePressTracker

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using QualeZo.Desktop;
+using QualeZo.Windows;
 
 namespace LorroVel.Sofa;
 
@@ -83,6 +84,7 @@ public sealed class WindowsDesktopInputActions : IDesktopInputActions
         });
     }
     public bool KeyboardOpen => _keyboardOpen;
+    public void ShowKit() => host.ShowSettingsFromController();
 
     public void OpenTaskSwitcher()
     {

@@ -18,7 +18,7 @@ public sealed class SofaModuleEntryPoint : ICartridgeModuleEntryPoint
         // The runtime state is registered in every process so ReadinessAsync can always resolve
         // it.
         services.AddSingleton(new SofaRuntimeState(environment));
-        if (environment.Process != CartridgeModuleProcess.Controller) return;
+        if (environment.Process != CartridgeModuleProcess.Host) return;
 
         services.AddSingleton<WindowsDesktopInputActions>();
         services.AddSingleton<DesktopControllerService>(p => new DesktopControllerService(

@@ -6,12 +6,12 @@ internal sealed class SofaRuntimeState
 {
     private CartridgeModuleStatus _status;
     /// <summary>
-    /// The admin process gets a default status, preview is ready at once, and the controller starts
-    /// as running and pending.
+    /// The shell process gets a default status, preview is ready at once, and the host process starts
+    /// as unavailable and pending until the controller loop reports.
     /// </summary>
-    public SofaRuntimeState(CartridgeModuleEnvironment environment) => _status = environment.Process == CartridgeModuleProcess.Admin
+    public SofaRuntimeState(CartridgeModuleEnvironment environment) => _status = environment.Process == CartridgeModuleProcess.Shell
         ? new(default, null) : environment.Preview ? new(CartridgeModuleReadiness.Ready, "preview")
-        : new(CartridgeModuleReadiness.Running, "sofa_start_pending");
+        : new(CartridgeModuleReadiness.Unavailable, "sofa_start_pending");
     /// <summary>
     /// Volatile access lets readiness polls on other threads see the latest status object.
     /// </summary>

@@ -20,28 +20,35 @@ public static class CartridgePipeListener
         Action<CartridgeRequest, CartridgeReply>? replyWritten)
     {
         var connections = new List<Task>();
+        var server = Create(pipeName);
         while (!ct.IsCancellationRequested)
         {
-            var server = new NamedPipeServerStream(
-                pipeName,
-                PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous);
             try
             {
                 await server.WaitForConnectionAsync(ct);
             }
             catch (OperationCanceledException)
             {
-                await server.DisposeAsync();
                 break;
             }
+            // The next instance listens before the connected one is served. A connection can
+            // finish synchronously, and on Unix disposing the last instance closes the socket,
+            // which resets any client already queued on it.
+            var connected = server;
+            server = Create(pipeName);
             connections.RemoveAll(task => task.IsCompleted);
-            connections.Add(ServeAsync(server, handler, logger, ct, legacyInvariantJson, replyWritten));
+            connections.Add(ServeAsync(connected, handler, logger, ct, legacyInvariantJson, replyWritten));
         }
+        await server.DisposeAsync();
         await Task.WhenAll(connections);
     }
+
+    private static NamedPipeServerStream Create(string pipeName) => new(
+        pipeName,
+        PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances,
+        PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous);
 
     private static async Task ServeAsync(
         NamedPipeServerStream server,

@@ -520,6 +520,16 @@ public sealed class DownloadManager(string dataRoot, ITorBoxClient torbox, ITran
         finally { _gate.Release(); }
     }
 
+    /// <summary>
+    /// The archive password saved with a container's link list (ResolveAsync), which the user needs
+    /// to unpack the finished files; null when none was given.
+    /// </summary>
+    public string? ArchivePassword(string id)
+    {
+        if (!Jobs().Any(j => j.Id == id) && !RemovedJobs().Any(j => j.Id == id)) throw new ArgumentException("Downloaden findes ikke.");
+        return ProtectedLinks.Password(_dataRoot, id);
+    }
+
     public string InteractionSource(string id)
     {
         var job = Jobs().SingleOrDefault(j => j.Id == id && j.State == "host_captcha")

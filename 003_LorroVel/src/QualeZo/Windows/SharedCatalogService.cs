@@ -76,7 +76,7 @@ public sealed class SharedCatalogService : BackgroundService, ISharedCatalogServ
                 next = DateTimeOffset.UtcNow.AddMinutes(1);
                 try { await SyncAsync(ct); }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
-                catch (Exception error) when (error is IOException or HttpRequestException or InvalidDataException or JsonException or ArgumentException or TaskCanceledException or CryptographicException or InvalidOperationException)
+                catch (Exception error) when (error is IOException or HttpRequestException or InvalidDataException or JsonException or ArgumentException or TaskCanceledException or CryptographicException or InvalidOperationException or PlatformNotSupportedException)
                 {
                     Message = Enabled
                         ? "Appforge eller internetforbindelsen er utilgængelig. Det gemte katalog og bibliotek kan stadig bruges."

@@ -43,7 +43,7 @@ internal sealed class HomeAssistantConnection(IServiceProvider services,
     /// <summary>
     /// Before setup succeeds, callers get a faulted task rather than a null dereference.
     /// </summary>
-    public Task PublishCartridgeTelevisionAsync(string entityId, bool powerOn, string source,
+    public Task PublishCartridgeTelevisionAsync(string entityId, bool powerOn, string? source,
         CancellationToken ct) => _worker is null
             ? Task.FromException(new InvalidOperationException("home_assistant_setup_required"))
             : _worker.PublishCartridgeTelevisionAsync(entityId, powerOn, source, ct);

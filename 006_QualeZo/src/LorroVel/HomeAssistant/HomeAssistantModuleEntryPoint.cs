@@ -12,15 +12,15 @@ public sealed class HomeAssistantModuleEntryPoint : ICartridgeModuleEntryPoint
     public string Version => typeof(HomeAssistantModuleEntryPoint).Assembly.GetName().Version!.ToString(3);
 
     /// <summary>
-    /// Only Host and Agent processes are accepted; Host registers just the mode record and nothing
+    /// Only Host and Shell processes are accepted; Shell registers just the mode record and nothing
     /// else.
     /// </summary>
     public void RegisterServices(IServiceCollection services, CartridgeModuleEnvironment environment)
     {
-        if (environment.Process is not CartridgeModuleProcess.Host and not CartridgeModuleProcess.Agent)
+        if (environment.Process is not CartridgeModuleProcess.Shell and not CartridgeModuleProcess.Host)
             throw new InvalidOperationException("module_process_invalid");
         services.AddSingleton(new ModuleMode(environment));
-        if (environment.Process == CartridgeModuleProcess.Host) return;
+        if (environment.Process == CartridgeModuleProcess.Shell) return;
         // Throws on an invalid data root path before any agent service is registered.
         _ = Path.GetFullPath(environment.DataRoot);
         var preview = environment.Preview;
@@ -46,20 +46,20 @@ public sealed class HomeAssistantModuleEntryPoint : ICartridgeModuleEntryPoint
     }
 
     /// <summary>
-    /// Host is always Ready, preview is always Idle, and the agent is Ready only while the runtime
-    /// state reports a connection.
+    /// Shell is always Ready, preview is Ready with detail "preview", and the host is Ready only
+    /// while the runtime state reports a connection.
     /// </summary>
     public ValueTask<CartridgeModuleStatus> ReadinessAsync(IServiceProvider services, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         var mode = services.GetRequiredService<ModuleMode>().Environment;
-        if (mode.Process == CartridgeModuleProcess.Host)
+        if (mode.Process == CartridgeModuleProcess.Shell)
             return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Ready));
         if (mode.Preview)
-            return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Idle, "preview"));
+            return ValueTask.FromResult(new CartridgeModuleStatus(CartridgeModuleReadiness.Ready, "preview"));
         var status = services.GetRequiredService<IAgentRuntimeStatus>();
         return ValueTask.FromResult(new CartridgeModuleStatus(status.Snapshot().Connected
-            ? CartridgeModuleReadiness.Ready : CartridgeModuleReadiness.Idle));
+            ? CartridgeModuleReadiness.Ready : CartridgeModuleReadiness.Unavailable));
     }
 
     private sealed record ModuleMode(CartridgeModuleEnvironment Environment);

@@ -65,7 +65,7 @@ public sealed class AgentCommandHandler(CommandJournal journal, IApplicationProf
                 await FailAsync(command.CommandId, "session_not_interactive", publisher, identity, ct);
                 return;
             }
-            if (command.Action == AgentAction.OpenCartridge)
+            if (command.Action == AgentAction.StartContinue)
             {
                 await publisher.StatusAsync(identity.Status(command.CommandId, "waiting_for_display",
                     "accepted"), ct);
@@ -78,12 +78,19 @@ public sealed class AgentCommandHandler(CommandJournal journal, IApplicationProf
                 await publisher.ResultAsync(identity.Result(command.CommandId, "completed", detail), ct);
                 return;
             }
-            if (command.Action == AgentAction.StartCodex)
+            if (command.Action == AgentAction.OpenCodex)
             {
                 await publisher.StatusAsync(identity.Status(command.CommandId, "starting_codex", "accepted"), ct);
                 var detail = await _platform.StartOrFocusCodexAsync(ct);
                 await _journal.CompleteAsync(command.CommandId, "completed", detail, _time.GetUtcNow(), ct);
                 await publisher.ResultAsync(identity.Result(command.CommandId, "completed", detail), ct);
+                return;
+            }
+            // Only an explicit sleep command may reach S3; any other action is refused, so a
+            // restart or shutdown request can never put the PC to sleep.
+            if (command.Action != AgentAction.Sleep)
+            {
+                await FailAsync(command.CommandId, "unsupported_action", publisher, identity, ct);
                 return;
             }
             if (!_powerActionsEnabled)

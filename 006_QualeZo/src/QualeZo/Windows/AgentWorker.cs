@@ -1,3 +1,4 @@
+using System.Buffers;
 using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
@@ -8,7 +9,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 namespace QualeZo.Windows;
 
@@ -24,7 +24,7 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
     private readonly IDashboardPublication _dashboard;
     private readonly IWindowsPlatform _platform;
     private readonly CommandJournal _journal;
-    private readonly IMqttClient _client = new MqttFactory().CreateMqttClient();
+    private readonly IMqttClient _client = new MqttClientFactory().CreateMqttClient();
     private readonly SemaphoreSlim _catalogPublishGate = new(1, 1);
     private readonly MqttClientOptions _options;
 
@@ -38,7 +38,8 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
         TimeProvider time,
         AgentRuntimeState runtime,
         Microsoft.Extensions.Configuration.IConfiguration configuration,
-        ILogger<AgentWorker> logger)
+        ILogger<AgentWorker> logger,
+        Func<string>? password = null)
     {
         _handler = handler;
         _journal = journal;
@@ -55,20 +56,22 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
             time);
         var secretPath = configuration["Mqtt:ProtectedPasswordFile"] ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".homelab", "QualeZo", "mqtt-password.dpapi");
-        var password = ReadProtectedPassword(secretPath);
+        // The password comes from the DPAPI file unless the caller supplies it (DPAPI exists only
+        // on Windows).
+        var secret = password?.Invoke() ?? ReadProtectedPassword(secretPath);
         var caPath = configuration["Mqtt:CaFile"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".homelab", "QualeZo", "ca.crt");
         var ca = X509CertificateLoader.LoadCertificateFromFile(caPath);
         var offline = Availability(AvailabilityState.Offline);
         _options = new MqttClientOptionsBuilder()
-            .WithClientId("steammachine-agent-pc01")
+            .WithClientId("steammachine-agent-" + Protocol.DeviceId)
             .WithTcpServer(configuration["Mqtt:Host"] ?? "broker.example",
                 configuration.GetValue("Mqtt:Port", 8883), AddressFamily.Unspecified)
-            .WithCredentials(configuration["Mqtt:Username"] ?? "steammachine-agent-pc01", password)
+            .WithCredentials(configuration["Mqtt:Username"] ?? "steammachine-agent-" + Protocol.DeviceId, secret)
             .WithProtocolVersion(MqttProtocolVersion.V500)
             .WithTlsOptions(tls => tls.UseTls(true)
                 .WithTrustChain(new X509Certificate2Collection(ca))
                 .WithCertificateValidationHandler(context => context.SslPolicyErrors == System.Net.Security.SslPolicyErrors.None))
-            .WithWillTopic("homelab/steammachine/pc01/availability")
+            .WithWillTopic(Protocol.AvailabilityTopic)
             .WithWillPayload(MessageValidator.Serialize(offline))
             .WithWillQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
             .WithWillRetain(true)
@@ -103,25 +106,26 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
         {
             // An empty payload is how a retained message is cleared on the broker; it carries no
             // command and must not reach the parsers.
-            if (message.ApplicationMessage.PayloadSegment.Count == 0) return; /* Retained clear */
+            if (message.ApplicationMessage.Payload.IsEmpty) return; /* Retained clear */
+            var payload = message.ApplicationMessage.Payload.ToArray();
             try
             {
-                if (message.ApplicationMessage.Topic == "homelab/steammachine/pc01/command")
+                if (message.ApplicationMessage.Topic == Protocol.CommandTopic)
                 {
-                    var command = MessageValidator.ParseCommand(message.ApplicationMessage.PayloadSegment, _time.GetUtcNow());
+                    var command = MessageValidator.ParseCommand(payload, _time.GetUtcNow());
                     // Runtime state records the command before handling, so a handler that throws
                     // or hangs still shows what was last received.
                     _runtime.CommandReceived(command.CommandId, command.Action.ToString(), _time.GetUtcNow());
                     await _handler.HandleAsync(command, this, _identity, stoppingToken);
                 }
-                else if (message.ApplicationMessage.Topic == "homelab/steammachine/pc01/v2/application/command")
+                else if (message.ApplicationMessage.Topic == ApplicationProtocol.CommandTopic)
                 {
-                    var command = MessageValidator.ParseApplicationCommand(message.ApplicationMessage.PayloadSegment, _time.GetUtcNow());
+                    var command = MessageValidator.ParseApplicationCommand(payload, _time.GetUtcNow());
                     _runtime.CommandReceived(command.CommandId, "ApplicationAction:" + command.ApplicationId + ":" + command.StepId, _time.GetUtcNow());
                     await _handler.HandleApplicationAsync(command, this, _identity, stoppingToken);
                 }
-                else if (message.ApplicationMessage.Topic == "homelab/steammachine/pc01/v2/environment/catalog")
-                    await _environment.UpdateAsync(MessageValidator.ParseEnvironmentCatalog(message.ApplicationMessage.PayloadSegment), stoppingToken);
+                else if (message.ApplicationMessage.Topic == ApplicationProtocol.EnvironmentCatalogTopic)
+                    await _environment.UpdateAsync(MessageValidator.ParseEnvironmentCatalog(payload), stoppingToken);
             }
             catch (ProtocolException exception) { _logger.LogWarning("Rejected command: {Code}", exception.Code); }
             catch (Exception exception) { _logger.LogError(exception, "Command handler failed"); }
@@ -137,9 +141,9 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
                     // not assumed to keep earlier subscriptions.
                     await _client.ConnectAsync(_options, stoppingToken);
                     await _client.SubscribeAsync(new MqttClientSubscribeOptionsBuilder()
-                        .WithTopicFilter("homelab/steammachine/pc01/command", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
-                        .WithTopicFilter("homelab/steammachine/pc01/v2/application/command", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
-                        .WithTopicFilter("homelab/steammachine/pc01/v2/environment/catalog", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce).Build(), stoppingToken);
+                        .WithTopicFilter(Protocol.CommandTopic, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
+                        .WithTopicFilter(ApplicationProtocol.CommandTopic, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
+                        .WithTopicFilter(ApplicationProtocol.EnvironmentCatalogTopic, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce).Build(), stoppingToken);
                     // Online is published retained after connect so it replaces the retained
                     // offline will the broker may hold from an earlier disconnect.
                     await PublishAvailabilityAsync(AvailabilityState.Online, stoppingToken);
@@ -172,17 +176,17 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
         }
     }
 
-    public Task StatusAsync(AgentStatus status, CancellationToken ct) => PublishAsync("homelab/steammachine/pc01/status", status, false, ct);
-    public Task ResultAsync(AgentResult result, CancellationToken ct) => PublishAsync("homelab/steammachine/pc01/result", result, false, ct);
-    public Task ApplicationStatusAsync(ApplicationStatus status, CancellationToken ct) => PublishAsync("homelab/steammachine/pc01/v2/application/status", status, false, ct);
-    public Task ApplicationResultAsync(ApplicationResult result, CancellationToken ct) => PublishAsync("homelab/steammachine/pc01/v2/application/result", result, false, ct);
+    public Task StatusAsync(AgentStatus status, CancellationToken ct) => PublishAsync(Protocol.StatusTopic, status, false, ct);
+    public Task ResultAsync(AgentResult result, CancellationToken ct) => PublishAsync(Protocol.ResultTopic, result, false, ct);
+    public Task ApplicationStatusAsync(ApplicationStatus status, CancellationToken ct) => PublishAsync(ApplicationProtocol.StatusTopic, status, false, ct);
+    public Task ApplicationResultAsync(ApplicationResult result, CancellationToken ct) => PublishAsync(ApplicationProtocol.ResultTopic, result, false, ct);
 
     /// <summary>
     /// Television requests are not retained: a stale power request replayed to a later subscriber
     /// could switch the television at the wrong time.
     /// </summary>
-    public Task PublishCartridgeTelevisionAsync(string entityId, bool powerOn, string source, CancellationToken ct) =>
-        PublishAsync("homelab/steammachine/pc01/v2/cartridge/television/request",
+    public Task PublishCartridgeTelevisionAsync(string entityId, bool powerOn, string? source, CancellationToken ct) =>
+        PublishAsync(ApplicationProtocol.CartridgeTelevisionRequestTopic,
             new CartridgeTelevisionRequest(4, Guid.NewGuid(),
                 entityId, powerOn, _time.GetUtcNow(), source), false, ct);
 
@@ -236,7 +240,7 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
         try
         {
             var route = CartridgeTelevisionRouting();
-            await PublishAsync("homelab/steammachine/pc01/v2/application/catalog",
+            await PublishAsync(ApplicationProtocol.CatalogTopic,
                 _profiles.Catalog(_time.GetUtcNow(), _dashboard.PublishedLayout(),
                     route.OpensOnTelevision, route.ShouldTurnOn), true, ct);
             // Recorded only after a successful publish, so a failed publish is retried by the next
@@ -268,7 +272,7 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
     }
 
     private Task PublishAvailabilityAsync(AvailabilityState state, CancellationToken ct) =>
-        PublishAsync("homelab/steammachine/pc01/availability", Availability(state), true, ct);
+        PublishAsync(Protocol.AvailabilityTopic, Availability(state), true, ct);
 
     private AgentAvailability Availability(AvailabilityState state) =>
         new(1, state, _identity.Version, _identity.BootId, _time.GetUtcNow());

@@ -20,10 +20,6 @@ public sealed class HomeAssistantEnvironmentStore : IHomeAssistantEnvironment
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         _catalog = Load() ?? Empty(time.GetUtcNow());
     }
-    internal static HomeAssistantEnvironmentCatalog NotSelected =>
-        new(4, "not_selected", DateTimeOffset.UtcNow,
-            Array.Empty<HomeAssistantWakeTarget>(), Array.Empty<HomeAssistantMediaTarget>());
-
 
     public event Action? Changed;
     public HomeAssistantEnvironmentCatalog Snapshot()
