@@ -226,8 +226,13 @@ public sealed partial class SettingsPanel : UserControl
         page.Children.Add(refresh);
 
         page.Children.Add(Subheading("ZIP-bibliotek"));
-        page.Children.Add(Text("CartridgeArchiveFolder", "Mappe: {0}"));
-        page.Children.Add(CommandButton("Vælg mappe i Mine mapper", "SaveArchiveLibraryCommand"));
+        page.Children.Add(TextField("CartridgeArchiveFolder", "Fuld sti til mappen med ZIP-filer", "Mappe til ZIP-biblioteket"));
+        var archive = new WrapPanel();
+        var scan = CommandButton("Gem og scan mappen", "SaveArchiveLibraryCommand");
+        BindPath(scan, InputElement.IsEnabledProperty, "!IsCartridgeSettingsBusy");
+        archive.Children.Add(scan);
+        archive.Children.Add(CommandButton("Mine mapper", "ShowSetupFoldersCommand"));
+        page.Children.Add(archive);
 
         page.Children.Add(CategoryCard("Datakilder og kreditering", null, "sources", null, "Udbydere af spiloplysninger og billeder"));
         return page;
@@ -256,12 +261,12 @@ public sealed partial class SettingsPanel : UserControl
         var page = Page("IsSettingsSaves");
         page.Children.Add(Text("CartridgeSaveProfile"));
         page.Children.Add(Subheading("Backup"));
-        page.Children.Add(Text("CartridgeBackupFolder", "Backup-mappe: {0}"));
+        page.Children.Add(TextField("CartridgeBackupFolder", "Fuld sti til backup-mappen", "Backup-mappe"));
         var status = Text("CartridgeBackupStatus");
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
         page.Children.Add(status);
         var actions = new WrapPanel();
-        actions.Children.Add(CommandButton("Vælg backup-mappe", "SaveBackupFolderCommand"));
+        actions.Children.Add(CommandButton("Gem backup-mappe", "SaveBackupFolderCommand"));
         actions.Children.Add(CommandButton("Opdater status", "RefreshSaveBackupStatusCommand"));
         page.Children.Add(actions);
         return page;

@@ -55,21 +55,27 @@ internal sealed class PackageFixture : IDisposable
     public static PackageQuiescence Quiet() =>
         new(true, Compatibility.DataSchema, new string('a', 64), DateTimeOffset.UtcNow, []);
 
-    private PackageManifest Package(string id, PackageKind kind, params string[] paths)
+    private PackageManifest Package(string id, PackageKind kind, params string[] paths) =>
+        Archive(Seed, id, "1.0.0", kind, Compatibility,
+            paths.Select(path => (path, Encoding.UTF8.GetBytes($"{id}:{path}"))).ToArray(), [], []);
+
+    /// <summary>Writes &lt;seed&gt;/&lt;id&gt;-&lt;version&gt;.zip with the files and returns its manifest.</summary>
+    public static PackageManifest Archive(string seed, string id, string version, PackageKind kind,
+        PackageCompatibility compatibility, IReadOnlyList<(string Path, byte[] Content)> content,
+        PackageReference[] dependencies, PackageEntryPoint[] entryPoints)
     {
         var files = new List<PackageFile>();
-        var archive = Path.Combine(Seed, id + "-1.0.0.zip");
+        var archive = Path.Combine(seed, $"{id}-{version}.zip");
         using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
-            foreach (var path in paths)
+            foreach (var (path, bytes) in content)
             {
-                var content = Encoding.UTF8.GetBytes($"{id}:{path}");
-                using (var entry = zip.CreateEntry(path).Open()) entry.Write(content);
-                files.Add(new PackageFile(path, content.Length, Sha(content)));
+                using (var entry = zip.CreateEntry(path, CompressionLevel.Fastest).Open()) entry.Write(bytes);
+                files.Add(new PackageFile(path, bytes.Length, Sha(bytes)));
             }
-        var bytes = File.ReadAllBytes(archive);
-        return new PackageManifest(id, "1.0.0", kind, Compatibility.Platform, Compatibility.CoreContract,
-            Compatibility.PipeContract, 1, 3, 3, new string('0', 40), $"https://packages.example/{id}-1.0.0.zip",
-            bytes.Length, Sha(bytes), [], files, []);
+        var zipped = File.ReadAllBytes(archive);
+        return new PackageManifest(id, version, kind, compatibility.Platform, compatibility.CoreContract,
+            compatibility.PipeContract, 1, compatibility.DataSchema, compatibility.DataSchema, new string('0', 40),
+            $"https://packages.example/{id}-{version}.zip", zipped.Length, Sha(zipped), dependencies, files, entryPoints);
     }
 
     private static PackageCombination Combination(string id, params string[] packages) =>

@@ -14,6 +14,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// computed cartridge properties treat null as unset.
     /// </summary>
     private DesktopCartridgeSettings _cartridgeSettings;
+    private (string Id, string Name)? _loadedProfileName;
     [ObservableProperty] private string _cartridgeArchiveFolder = "";
     [ObservableProperty] private string _cartridgeBackupFolder = "";
     [ObservableProperty] private string _cartridgeBackupStatus = "";
@@ -71,9 +72,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         try
         {
             var settings = _backend.LoadCartridgeSettings();
+            var previous = _cartridgeSettings;
             _cartridgeSettings = settings;
-            CartridgeArchiveFolder = settings.ArchiveFolder ?? "";
-            CartridgeBackupFolder = settings.BackupFolder ?? "";
+            // The text fields are replaced only when the stored value changed, so the periodic
+            // refresh does not undo what the user is typing.
+            if (previous is null || previous.ArchiveFolder != settings.ArchiveFolder) CartridgeArchiveFolder = settings.ArchiveFolder ?? "";
+            if (previous is null || previous.BackupFolder != settings.BackupFolder) CartridgeBackupFolder = settings.BackupFolder ?? "";
             CartridgeBackupStatus = settings.BackupStatus;
             CartridgeSaveProfile = "Aktiv profil: " + settings.Profiles.FirstOrDefault(profile => profile.Id == settings.ActiveProfileId)?.Name;
             var primary = settings.Displays.FirstOrDefault(display => display.IsPrimary);
@@ -131,7 +135,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // falls back to the active profile.
             if (!settings.Profiles.Any(profile => profile.Id == CartridgeSelectedProfileId))
                 CartridgeSelectedProfileId = settings.ActiveProfileId;
-            CartridgeProfileName = settings.Profiles.FirstOrDefault(profile => profile.Id == CartridgeSelectedProfileId)?.Name ?? "";
+            var profileName = settings.Profiles.FirstOrDefault(profile => profile.Id == CartridgeSelectedProfileId)?.Name ?? "";
+            if (_loadedProfileName != (CartridgeSelectedProfileId, profileName)) CartridgeProfileName = profileName;
+            _loadedProfileName = (CartridgeSelectedProfileId, profileName);
         }
         catch (Exception exception) { ShowStatus("Cartridge-indstillinger kunne ikke læses: " + exception.Message, true); }
     }
@@ -214,20 +220,31 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         finally { IsCartridgeSettingsBusy = false; }
     }
 
+    /// <summary>
+    /// Saves the typed backup folder; the host refuses a folder inside its own data, the Windows
+    /// folder or an active save folder, and the typed text stays for correcting.
+    /// </summary>
     [RelayCommand]
     private void SaveBackupFolder()
     {
-        ShowSetupFolders();
+        try { _backend.SaveCartridgeSetting("backupFolder", CartridgeBackupFolder); ReloadCartridgeSettings(); ShowStatus("Backup-mappen er gemt.", false); }
+        catch (Exception exception) { ShowStatus("Backup-mappen kunne ikke gemmes: " + exception.Message, true); }
     }
 
     [RelayCommand]
     private void RefreshSaveBackupStatus() => ReloadCartridgeSettings();
 
+    /// <summary>
+    /// Saves the typed ZIP library folder and scans it, so the games in it are listed at once.
+    /// </summary>
     [RelayCommand]
-    private Task SaveArchiveLibraryAsync()
+    private async Task SaveArchiveLibraryAsync()
     {
-        ShowSetupFolders();
-        return Task.CompletedTask;
+        if (IsCartridgeSettingsBusy) return;
+        IsCartridgeSettingsBusy = true;
+        try { _backend.SaveCartridgeSetting("archiveFolder", CartridgeArchiveFolder); ShowStatus(await _backend.ScanCartridgeArchivesAsync(), false); ReloadCartridgeSettings(); }
+        catch (Exception exception) { ShowStatus("ZIP-biblioteket kunne ikke opdateres: " + exception.Message, true); }
+        finally { IsCartridgeSettingsBusy = false; }
     }
 
     [RelayCommand]
