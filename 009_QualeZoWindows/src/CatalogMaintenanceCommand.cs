@@ -34,7 +34,8 @@ public static class CatalogMaintenanceCommand
             return 0;
         }
         catch (Exception ex) when (ex is IOException or HttpRequestException or InvalidDataException or
-            OperationCanceledException or System.Text.Json.JsonException or InvalidOperationException)
+            OperationCanceledException or System.Text.Json.JsonException or InvalidOperationException or
+            PlatformNotSupportedException)
         {
             Console.WriteLine("Synkronisering kunne ikke afsluttes (" + ex.GetType().Name + "). Gemte data er bevaret.");
             return 1;

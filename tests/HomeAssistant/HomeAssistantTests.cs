@@ -19,7 +19,7 @@ using Xunit;
 
 namespace Kit.Tests;
 
-[Collection("Kit host")]
+[Collection(KitHostCollection.Name)]
 public sealed class HomeAssistantTests
 {
     /// <summary>A CA and a broker certificate for 127.0.0.1 signed by it.</summary>
@@ -60,9 +60,9 @@ public sealed class HomeAssistantTests
     [Fact]
     public async Task AgentConnectsPublishesAndHandlesHomeAssistantCommandsInObserveMode()
     {
-        var root = RunningKit.NewRoot();
         var (ca, certificate) = Certificates();
-        var caFile = Path.Combine(root, "ca.crt");
+        var folder = Directory.CreateTempSubdirectory("kit-ha-").FullName;
+        var caFile = Path.Combine(folder, "ca.crt");
         File.WriteAllText(caFile, ca.ExportCertificatePem());
         var port = FreePort();
         // The broker: MQTTnet's own server on loopback with TLS; it admits the two known users.
@@ -96,7 +96,7 @@ public sealed class HomeAssistantTests
         var settings = new Dictionary<string, string?>
         {
             ["Mqtt:Host"] = "127.0.0.1", ["Mqtt:Port"] = port.ToString(), ["Mqtt:CaFile"] = caFile,
-            ["Mqtt:Username"] = "agent", ["Agent:Database"] = Path.Combine(root, "agent", "agent.sqlite"),
+            ["Mqtt:Username"] = "agent", ["Agent:Database"] = Path.Combine(folder, "agent.sqlite"),
         };
         // A claim left open by an earlier run that stopped.
         var interrupted = Guid.NewGuid();
@@ -104,55 +104,64 @@ public sealed class HomeAssistantTests
             .ClaimAsync(interrupted, "StartContinue", DateTimeOffset.UtcNow, CancellationToken.None);
 
         // DPAPI holds the MQTT password only on Windows; the test hands the worker its password.
-        await using var kit = await RunningKit.StartAsync(root, CartridgeModules.HomeAssistant, CartridgeFeatures.HomeAssistant,
-            settings, services => services.AddSingleton(p =>
+        var kit = await KitHost.StartAsync([CartridgeModules.HomeAssistant], settings, preview: false,
+            services: services => services.AddSingleton(p =>
                 ActivatorUtilities.CreateInstance<AgentWorker>(p, (Func<string>)(() => "agent-secret"))));
-        var entry = new HomeAssistantModuleEntryPoint();
-        await RunningKit.Until(() => seen.Any(m => m.Topic == ApplicationProtocol.CatalogTopic), "the application catalogue");
-        var availability = System.Text.Json.JsonSerializer.Deserialize<AgentAvailability>(
-            seen.First(m => m.Topic == Protocol.AvailabilityTopic).Payload, ProtocolJson.Options)!;
-        Assert.Equal(AvailabilityState.Online, availability.State);
-        MessageValidator.ParseApplicationCatalog(seen.First(m => m.Topic == ApplicationProtocol.CatalogTopic).Payload);
-        await RunningKit.Until(async () => (await entry.ReadinessAsync(kit.Services, default)).State == CartridgeModuleReadiness.Ready, "readiness");
+        try
+        {
+            var entry = new HomeAssistantModuleEntryPoint();
+            await Poll.Until(() => seen.Any(m => m.Topic == ApplicationProtocol.CatalogTopic), "the application catalogue");
+            var availability = System.Text.Json.JsonSerializer.Deserialize<AgentAvailability>(
+                seen.First(m => m.Topic == Protocol.AvailabilityTopic).Payload, ProtocolJson.Options)!;
+            Assert.Equal(AvailabilityState.Online, availability.State);
+            MessageValidator.ParseApplicationCatalog(seen.First(m => m.Topic == ApplicationProtocol.CatalogTopic).Payload);
+            await Poll.Until(async () => (await entry.ReadinessAsync(kit.Services, default)).State == CartridgeModuleReadiness.Ready, "readiness");
 
-        // Open Cartridge, delivered twice, is claimed once; a workflow step; an environment catalogue.
-        var now = DateTimeOffset.UtcNow;
-        var open = new AgentCommand(1, Guid.NewGuid(), AgentAction.StartContinue, now, now.AddMinutes(5));
-        await homeAssistant.PublishAsync(Message(Protocol.CommandTopic, open));
-        await homeAssistant.PublishAsync(Message(Protocol.CommandTopic, open));
-        await homeAssistant.PublishAsync(Message(Protocol.CommandTopic, open with { CommandId = interrupted }));
-        var step = new ApplicationCommand(4, Guid.NewGuid(), "execute_application_action", "cartridge", "cartridge", now, now.AddMinutes(5));
-        await homeAssistant.PublishAsync(Message(ApplicationProtocol.CommandTopic, step));
-        await homeAssistant.PublishAsync(Message(ApplicationProtocol.EnvironmentCatalogTopic, new HomeAssistantEnvironmentCatalog(4, "r1", now, [],
-            [new HomeAssistantMediaTarget("tv", "Stue-tv", "media_player.stue", ["HDMI 1"])])));
+            // Open Cartridge, delivered twice, is claimed once; a workflow step; an environment catalogue.
+            var now = DateTimeOffset.UtcNow;
+            var open = new AgentCommand(1, Guid.NewGuid(), AgentAction.StartContinue, now, now.AddMinutes(5));
+            await homeAssistant.PublishAsync(Message(Protocol.CommandTopic, open));
+            await homeAssistant.PublishAsync(Message(Protocol.CommandTopic, open));
+            await homeAssistant.PublishAsync(Message(Protocol.CommandTopic, open with { CommandId = interrupted }));
+            var step = new ApplicationCommand(4, Guid.NewGuid(), "execute_application_action", "cartridge", "cartridge", now, now.AddMinutes(5));
+            await homeAssistant.PublishAsync(Message(ApplicationProtocol.CommandTopic, step));
+            await homeAssistant.PublishAsync(Message(ApplicationProtocol.EnvironmentCatalogTopic, new HomeAssistantEnvironmentCatalog(4, "r1", now, [],
+                [new HomeAssistantMediaTarget("tv", "Stue-tv", "media_player.stue", ["HDMI 1"])])));
 
-        AgentResult[] Results() => seen.Where(m => m.Topic == Protocol.ResultTopic)
-            .Select(m => System.Text.Json.JsonSerializer.Deserialize<AgentResult>(m.Payload, ProtocolJson.Options)!).ToArray();
-        await RunningKit.Until(() => Results().Length == 3 && seen.Any(m => m.Topic == ApplicationProtocol.ResultTopic), "the results");
-        Assert.All(Results().Where(r => r.CommandId == open.CommandId), r => Assert.Equal(("failed", "observation_mode"), (r.Phase, r.DetailCode)));
-        Assert.Equal("previous_execution_unknown", Results().Single(r => r.CommandId == interrupted).DetailCode);
-        var stepResult = System.Text.Json.JsonSerializer.Deserialize<ApplicationResult>(
-            seen.First(m => m.Topic == ApplicationProtocol.ResultTopic).Payload, ProtocolJson.Options)!;
-        Assert.Equal((step.CommandId, "failed", "observation_mode"), (stepResult.CommandId, stepResult.Phase, stepResult.DetailCode));
+            AgentResult[] Results() => seen.Where(m => m.Topic == Protocol.ResultTopic)
+                .Select(m => System.Text.Json.JsonSerializer.Deserialize<AgentResult>(m.Payload, ProtocolJson.Options)!).ToArray();
+            await Poll.Until(() => Results().Length == 3 && seen.Any(m => m.Topic == ApplicationProtocol.ResultTopic), "the results");
+            Assert.All(Results().Where(r => r.CommandId == open.CommandId), r => Assert.Equal(("failed", "observation_mode"), (r.Phase, r.DetailCode)));
+            Assert.Equal("previous_execution_unknown", Results().Single(r => r.CommandId == interrupted).DetailCode);
+            var stepResult = System.Text.Json.JsonSerializer.Deserialize<ApplicationResult>(
+                seen.First(m => m.Topic == ApplicationProtocol.ResultTopic).Payload, ProtocolJson.Options)!;
+            Assert.Equal((step.CommandId, "failed", "observation_mode"), (stepResult.CommandId, stepResult.Phase, stepResult.DetailCode));
 
-        // The environment reaches display.list, and the journal reaches the Kit backend.
-        CartridgeReply displays = null!;
-        await RunningKit.Until(async () => (displays = await kit.SendAsync(new CartridgeRequest(1, "display.list"))).Televisions?.Count == 1, "display.list");
-        Assert.Equal(["HDMI 1"], Assert.Single(displays.Televisions!).Sources);
-        var history = (await kit.Services.GetRequiredService<ICommandHistory>().ListHistoryAsync(default))
-            .Where(h => h.CommandId == open.CommandId).ToArray();
-        Assert.Equal(("failed", "observation_mode"), (Assert.Single(history).State, history[0].DetailCode));
-        var desktop = await kit.Services.GetRequiredService<WindowsDesktopBackend>().LoadAsync();
-        Assert.Equal(3, desktop.History.Count);
-        Assert.True(desktop.Runtime.Connected);
-        await homeAssistant.DisconnectAsync();
-        await broker.StopAsync();
+            // The environment reaches display.list, and the journal reaches the Kit backend.
+            CartridgeReply displays = null!;
+            await Poll.Until(async () => (displays = await kit.SendAsync(new CartridgeRequest(1, "display.list"))).Televisions?.Count == 1, "display.list");
+            Assert.Equal(["HDMI 1"], Assert.Single(displays.Televisions!).Sources);
+            var history = (await kit.Services.GetRequiredService<ICommandHistory>().ListHistoryAsync(default))
+                .Where(h => h.CommandId == open.CommandId).ToArray();
+            Assert.Equal(("failed", "observation_mode"), (Assert.Single(history).State, history[0].DetailCode));
+            var desktop = await kit.Services.GetRequiredService<WindowsDesktopBackend>().LoadAsync();
+            Assert.Equal(3, desktop.History.Count);
+            Assert.True(desktop.Runtime.Connected);
+        }
+        finally
+        {
+            await kit.DisposeAsync();
+            await homeAssistant.DisconnectAsync();
+            await broker.StopAsync();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, true);
+        }
     }
 
     [Fact]
     public async Task OnlyAnExplicitSleepCommandReachesS3()
     {
-        var root = RunningKit.NewRoot();
+        var root = Directory.CreateTempSubdirectory("kit-ha-").FullName;
         try
         {
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>

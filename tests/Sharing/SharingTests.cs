@@ -8,9 +8,20 @@ using Xunit;
 
 namespace Kit.Tests;
 
-[Collection("Kit host")]
+[Collection(KitHostCollection.Name)]
 public sealed class SharingTests
 {
+    static SharingTests()
+    {
+        // Requests to anything but loopback go to a closed loopback port, so no test reaches an
+        // outside host: the public metadata sources of local enrichment fail at once instead.
+        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var closed = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        HttpClient.DefaultProxy = new System.Net.WebProxy($"http://127.0.0.1:{closed}/", BypassOnLocal: true);
+    }
+
     private static readonly byte[] Png = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 1, 2, 3];
     private static readonly string LibraryKey = new('a', 64);
 
@@ -27,14 +38,15 @@ public sealed class SharingTests
         File.WriteAllBytes(GameMetadataStore.CustomArtworkPath("g1", true, Path.Combine(root, "metadata")), Png);
     }
 
-    private static Task<CartridgeModuleStatus> Readiness(RunningKit kit) =>
+    private static Task<CartridgeModuleStatus> Readiness(KitHost kit) =>
         new SharingModuleEntryPoint().ReadinessAsync(kit.Services, CancellationToken.None).AsTask();
 
     // DPAPI keeps the library key only on Windows; off Windows the test hands the service its key
     // through SharedCatalogService's libraryKey parameter, otherwise the module's registration stands.
-    private static void LibraryKeyOffWindows(IServiceCollection services, string root)
+    private static void LibraryKeyOffWindows(IServiceCollection services)
     {
         if (OperatingSystem.IsWindows()) return;
+        var root = CartridgePaths.DataRoot;
         services.AddSingleton(p => new SharedCatalogService(p.GetRequiredService<StoreCatalog>(),
             p.GetRequiredService<GameCatalog>(), new HttpClient(), () => LibraryKey, root));
     }
@@ -42,13 +54,11 @@ public sealed class SharingTests
     [Fact]
     public async Task HubConfigureAndRefreshOverThePipeSyncCatalogueAndUploadLibrary()
     {
-        var root = RunningKit.NewRoot();
-        using var hub = new HubStub(Path.Combine(root, "hub"));
+        await using var kit = await KitHost.StartAsync([CartridgeModules.Sharing], preview: false,
+            prepare: AddGame, services: LibraryKeyOffWindows);
+        using var hub = new HubStub(Path.Combine(kit.Root, "hub"));
         hub.Catalog.Publish([Entry(1), Entry(2)]);
         hub.Catalog.Ranking(new StoreRanking("week", $"https://{StoreLinks.StoreHost}/top/", [Entry(1).Url], DateTimeOffset.UtcNow));
-        AddGame(root);
-        await using var kit = await RunningKit.StartAsync(root, CartridgeModules.Sharing, CartridgeFeatures.Sharing,
-            adjust: services => LibraryKeyOffWindows(services, root));
         Assert.Equal(CartridgeModuleReadiness.SetupRequired, (await Readiness(kit)).State);
 
         var configured = await kit.SendAsync(new CartridgeRequest(1, "hub.configure", Source: hub.Endpoint.AbsoluteUri));
@@ -60,7 +70,7 @@ public sealed class SharingTests
         var store = kit.Services.GetRequiredService<StoreCatalog>();
         var scope = LibraryCatalog.Scope(LibraryKey)!;
         var gameKey = LibraryCatalog.Hash("g1");
-        await RunningKit.Until(() => store.Count == 2 && hub.Library.Artwork(scope, gameKey).Length > 0, "catalogue and library upload");
+        await Poll.Until(() => store.Count == 2 && hub.Library.Artwork(scope, gameKey).Length > 0, "catalogue and library upload");
         Assert.Equal(new Uri(hub.Endpoint, "api/v1/covers/1").AbsoluteUri, store.Find(1)!.CoverUrl);
         Assert.Equal(hub.Catalog.FeedState().Revision, store.RemoteCheckpoint()!.Revision);
         Assert.Equal("week", Assert.Single(store.Rankings()).Period);
@@ -72,18 +82,17 @@ public sealed class SharingTests
         var before = store.RemoteCheckpoint()!.Revision;
         hub.Catalog.Publish([Entry(3)]);
         await kit.SendAsync(new CartridgeRequest(1, "hub.refresh"));
-        await RunningKit.Until(() => store.Find(3) is not null, "the new entry");
+        await Poll.Until(() => store.Find(3) is not null, "the new entry");
         Assert.Contains(hub.Requests, r => r.StartsWith($"GET /api/v1/catalog/changes?after={before}&", StringComparison.Ordinal));
     }
 
     [Fact]
     public async Task WithoutHubLocalEnrichmentKeepsLibraryAndArtworkLocally()
     {
-        var root = RunningKit.NewRoot();
-        AddGame(root);
-        await using var kit = await RunningKit.StartAsync(root, CartridgeModules.Sharing, CartridgeFeatures.Sharing);
+        await using var kit = await KitHost.StartAsync([CartridgeModules.Sharing], preview: false, prepare: AddGame);
+        var root = kit.Root;
         CartridgeReply status = null!;
-        await RunningKit.Until(async () => (status = await kit.SendAsync(new CartridgeRequest(1, "hub.status"))).Message!.Contains("data gemmes lokalt"),
+        await Poll.Until(async () => (status = await kit.SendAsync(new CartridgeRequest(1, "hub.status"))).Message!.Contains("data gemmes lokalt"),
             "the local pass");
         Assert.Equal("hub_local", status.Code);
         Assert.False(status.Hub!.Enabled);
@@ -100,7 +109,7 @@ public sealed class SharingTests
     [Fact]
     public void CatalogMaintenanceCommandSyncsTheCatalogueFromTheHub()
     {
-        var root = RunningKit.NewRoot();
+        var root = Directory.CreateTempSubdirectory("kit-").FullName;
         var previous = Environment.GetEnvironmentVariable("QUALEZO_CARTRIDGE_PREVIEW_ROOT");
         try
         {
