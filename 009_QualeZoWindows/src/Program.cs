@@ -26,6 +26,14 @@ public static class Program
             throw new PlatformNotSupportedException("Carl's Cartridge kræver Windows.");
         }
 
+        // An installed copy loads the program and its modules from verified packages; the loaded
+        // program comes back here through its entry point with the binding set.
+        if (CartridgeApplicationBinding.Current is null && LorroVel.ModuleRuntime.InstalledCartridgeStart.Installed(AppContext.BaseDirectory))
+        {
+            Environment.ExitCode = LorroVel.ModuleRuntime.InstalledCartridgeStart.Run(args);
+            return;
+        }
+
         // Only the exact two-argument sequence in this order runs module verification; any extra
         // or reordered argument falls through to the normal startup paths below.
         if (new[] { "--cartridge-preview", "--verify-modules" }.SequenceEqual(args))

@@ -132,13 +132,15 @@ public sealed class CartridgeApplicationRuntime
         // Value comparison: a selection from the lease whose registry differs from the caller's
         // counts as changed.
         var selection = lease.Selection; if (expected != null && selection.Registry != expected) throw new PackageException("package_registry_changed");
-        var prepared = _modules.Prepare(selection, process, ct);
         // Throws unless exactly one installed package is a program.
         var program = selection.Installed.Single(p=>p.Manifest.Kind==PackageKind.Base);
         var entry = program.Manifest.EntryPoints.SingleOrDefault(e=>(int)e.Process==(int)process) ?? throw new PackageException("application_entry_missing");
         // References are checked before the entry assembly is loaded, so a bad dependency fails
         // before any package code runs.
         var loader = new VerifiedModuleLoadContext(program, selection.Installed, _shared); loader.PreflightReferences(); ct.ThrowIfCancellationRequested();
+        // The modules are prepared against the program's context: the types a module takes from
+        // the program (the host's contracts) are then the program's own.
+        var prepared = _modules.Prepare(selection, process, loader, ct);
         var assembly = loader.LoadEntry(entry.Assembly); var type = assembly.GetType(entry.Type,false,false);
         // The type must come from the entry assembly itself, not a shared or referenced one, and
         // need a public parameterless constructor for Activator.

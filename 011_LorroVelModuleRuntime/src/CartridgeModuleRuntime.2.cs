@@ -34,7 +34,7 @@ public sealed class CartridgeModuleRuntime
         // The active selection is disposed only after Construct returns, so it stays held while
         // entry types are created.
         using var active = await _registry.AcquireActiveAsync(_compatibility, ct) ?? throw new PackageException("module_active_selection_missing");
-        return PrepareCore(active.Selection, process, ct).Construct(ct);
+        return PrepareCore(active.Selection, process, null, ct).Construct(ct);
     }
     private void ReserveAttempt(CartridgeModuleProcess process)
     {
@@ -43,9 +43,9 @@ public sealed class CartridgeModuleRuntime
         // contexts stay in _contexts, so a second attempt needs a restart.
         if (Interlocked.Exchange(ref _attempted, 1) != 0) throw new PackageException("module_restart_required");
     }
-    internal PreparedCartridgeModules Prepare(PackageActiveSelection active, CartridgeModuleProcess process, CancellationToken ct)
-    { ReserveAttempt(process); return PrepareCore(active, process, ct); }
-    private PreparedCartridgeModules PrepareCore(PackageActiveSelection active, CartridgeModuleProcess process, CancellationToken ct)
+    internal PreparedCartridgeModules Prepare(PackageActiveSelection active, CartridgeModuleProcess process, VerifiedModuleLoadContext program, CancellationToken ct)
+    { ReserveAttempt(process); return PrepareCore(active, process, program, ct); }
+    private PreparedCartridgeModules PrepareCore(PackageActiveSelection active, CartridgeModuleProcess process, VerifiedModuleLoadContext? program, CancellationToken ct)
     { 
         // Accepted activation representations.
         var readySet = new HashSet<string>(StringComparer.Ordinal) { "ready", "rollback_ready", "restarting", "rollback_restarting" };
@@ -69,7 +69,11 @@ public sealed class CartridgeModuleRuntime
                 continue;
             }
             ct.ThrowIfCancellationRequested();
-            var context = new VerifiedModuleLoadContext(p, active.Installed, _shared);
+            // Only a module that declares the exact program package as a dependency sees the
+            // program's assemblies.
+            var context = new VerifiedModuleLoadContext(p, active.Installed, _shared,
+                program is not null && p.Manifest.Dependencies.Any(d => d.Id == program.Package.Manifest.Id
+                    && d.Version == program.Package.Manifest.Version) ? program : null);
             _contexts.Add(context);
             modules.Add((p, entry, context));
         }

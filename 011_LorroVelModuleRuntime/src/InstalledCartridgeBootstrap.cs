@@ -52,7 +52,8 @@ public sealed class InstalledCartridgeBootstrap : IDisposable
         var resume = resumes.SingleOrDefault();
         var deadline = DateTime.UtcNow + ParentExitWait;
         // After a setup restart the old parent still holds its lock until it exits, and Acquire
-        // fails at once on a held lock, so a sharing conflict is retried until the deadline.
+        // fails at once on a held lock, so a resumed start retries a sharing conflict until the
+        // deadline; any other start fails at once while another process holds the lock.
         while (_owner is null)
         {
             try
@@ -60,8 +61,8 @@ public sealed class InstalledCartridgeBootstrap : IDisposable
                 _owner = PackageProcessLease.Acquire(_storeRoot,
                     process == CartridgeModuleProcess.Host ? PackageProcess.Host : PackageProcess.Shell);
             }
-            catch (IOException error) when (error is not (PackageException or FileNotFoundException
-                or DirectoryNotFoundException) && DateTime.UtcNow < deadline)
+            catch (IOException error) when (resume is not null && error is not (PackageException
+                or FileNotFoundException or DirectoryNotFoundException) && DateTime.UtcNow < deadline)
             {
                 Thread.Sleep(250);
             }

@@ -29,6 +29,7 @@ internal sealed class VerifiedModuleLoadContext : AssemblyLoadContext
     };
     private const int MaximumAssemblyBytes = 64 * 1024 * 1024;
     private readonly IReadOnlyDictionary<string, Assembly> _shared;
+    private readonly VerifiedModuleLoadContext? _program;
     private readonly Dictionary<string, ManagedFile> _managed =
         new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, ManagedFile> _byPath = new(StringComparer.Ordinal);
@@ -38,11 +39,16 @@ internal sealed class VerifiedModuleLoadContext : AssemblyLoadContext
     public VerifiedModuleLoadContext(
         InstalledPackage package,
         IReadOnlyList<InstalledPackage> installed,
-        IReadOnlyDictionary<string, Assembly> shared
+        IReadOnlyDictionary<string, Assembly> shared,
+        VerifiedModuleLoadContext? program = null
     )
         : base($"{package.Manifest.Id}/{package.Manifest.Version}/{package.Manifest.ArchiveSha256[..12]}")
     {
         _shared = shared;
+        // A module built against the program resolves the program's own assemblies in the
+        // program's context, so both use the same types.
+        _program = program;
+        Package = package;
         long managedBytes = 0;
         foreach (PackageFile file in package.Manifest.Files)
         {
@@ -59,10 +65,11 @@ internal sealed class VerifiedModuleLoadContext : AssemblyLoadContext
                 }
                 managedBytes = checked(managedBytes + bytes.Length);
                 string name = managed.Identity.Name!;
-                // A package assembly may not share a name with a shared or framework assembly,
-                // because Load would resolve that name there first and the package copy would
-                // never load.
-                if (_shared.ContainsKey(name) || Framework.ContainsKey(name))
+                // A package assembly may not share a name with a shared, framework or program
+                // assembly, because Load would resolve that name there first and the package copy
+                // would never load.
+                if (_shared.ContainsKey(name) || Framework.ContainsKey(name)
+                    || _program?._managed.ContainsKey(name) == true)
                     throw new PackageException("module_shared_shadow");
                 // At most 128 managed assemblies and 256 MiB in total per package. A duplicate
                 // simple name also fails through TryAdd.
@@ -99,6 +106,8 @@ internal sealed class VerifiedModuleLoadContext : AssemblyLoadContext
             }
         }
     }
+
+    public InstalledPackage Package { get; }
 
     public static void VerifySharedAssemblies(
         IReadOnlyList<InstalledPackage> installed,
@@ -151,6 +160,7 @@ internal sealed class VerifiedModuleLoadContext : AssemblyLoadContext
         if (_shared.TryGetValue(name, out Assembly? shared)) return shared;
         if (Framework.ContainsKey(name))
             return Default.LoadFromAssemblyName(assemblyName);
+        if (!_managed.ContainsKey(name)) return _program!.LoadFromAssemblyName(assemblyName);
         using MemoryStream bytes = new(ReadVerified(_managed[name].Content), false);
         return LoadFromStream(bytes);
     }
@@ -202,6 +212,11 @@ internal sealed class VerifiedModuleLoadContext : AssemblyLoadContext
         if (_managed.TryGetValue(name, out ManagedFile? sibling))
         {
             RequireIdentity(sibling.Identity, requested, false);
+            return;
+        }
+        if (_program is not null && _program._managed.TryGetValue(name, out ManagedFile? program))
+        {
+            RequireIdentity(program.Identity, requested, false);
             return;
         }
         throw new PackageException("module_dependency_not_declared");

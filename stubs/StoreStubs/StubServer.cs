@@ -1,6 +1,6 @@
 // Stand-in infrastructure for the Store module's tests: a small HTTP server on a free loopback port
 // (HttpListener) that the stand-ins below build on. It is not any real service. It logs every
-// request ("GET /path?query") and serves files with single byte ranges, a strong ETag, optional
+// request ("GET /path?query bytes=a-b") and serves files with single byte ranges, a strong ETag, optional
 // throttling and HEAD.
 using System.Collections.Concurrent;
 using System.Net;
@@ -36,7 +36,7 @@ public abstract class StubServer : IAsyncDisposable
     /// <summary>http://127.0.0.1:&lt;port&gt;/</summary>
     public Uri Address { get; }
 
-    /// <summary>Every request seen, as "METHOD /path?query".</summary>
+    /// <summary>Every request seen, as "METHOD /path?query" followed by its Range header, if any.</summary>
     public ConcurrentQueue<string> Requests { get; } = new();
 
     protected StubServer()
@@ -79,7 +79,7 @@ public abstract class StubServer : IAsyncDisposable
     {
         try
         {
-            Requests.Enqueue(context.Request.HttpMethod + " " + context.Request.Url!.PathAndQuery);
+            Requests.Enqueue(context.Request.HttpMethod + " " + context.Request.Url!.PathAndQuery + (context.Request.Headers["Range"] is { } range ? " " + range : ""));
             await HandleAsync(context.Request, context.Response, _stop.Token);
         }
         catch (Exception ex) when (ex is HttpListenerException or IOException or ObjectDisposedException or OperationCanceledException) { }

@@ -100,7 +100,7 @@ public sealed class KitButtonsTests
             Assert.Equal(["Filmaften", "Filmaften – kopi"], model.Workflows.Select(workflow => workflow.Name));
             await model.DeleteWorkflowCommand.ExecuteAsync(model.DashboardSections[0].Buttons.Single(item => item.Name == "Filmaften – kopi"));
             Assert.False(model.StatusIsError, model.StatusMessage);
-            Assert.Equal("Åbn Cartridge på LG TV → Tænd Stue-TV · HDMI 1", Assert.Single(model.Workflows).Description);
+            Assert.Equal("Åbn Cartridge på Stue-TV → Tænd Stue-TV · HDMI 1", Assert.Single(model.Workflows).Description);
         });
         // A fresh store reads back what the host wrote to applications.json.
         var workflow = Assert.Single(new ApplicationProfileStore(kit.Services.GetRequiredService<IConfiguration>()).List());
@@ -135,7 +135,7 @@ public sealed class KitButtonsTests
 
             model.NavigateCommand.Execute("history");
             await model.RefreshAsync();
-            Assert.Equal([("Kunne ikke finde den valgte skærm", true), ("Computeren gik i slumretilstand", false)],
+            Assert.Equal([("Computeren gik i slumretilstand", false), ("Kunne ikke finde den valgte skærm", true)],
                 model.History.Select(item => (item.Title, item.Failed)).OrderBy(item => item.Title));
         });
     }

@@ -53,7 +53,7 @@ public static class KitWindow
     public static Task WithViewModel(KitHost kit, Func<MainWindowViewModel, Task> body) => Ui(async () =>
     {
         using var model = new MainWindowViewModel(kit.Services.GetRequiredService<WindowsDesktopBackend>());
-        await Until(() => model.Runtime.ConnectionDetail != "Starter" && !model.IsBusy, "the first refresh");
+        await Until(() => model.Runtime.Version != "–" && !model.IsBusy, "the first refresh " + model.StatusMessage);
         await body(model);
     });
 

@@ -123,7 +123,8 @@ public sealed class StoreModuleTests
         var done = await store.JobAsync(first.Id, j => j.State is "complete" or "error");
         Assert.Equal("complete", done.State);
         Assert.Equal(slow.Content, File.ReadAllBytes(Path.Combine(done.PublishedPath!, "slow.bin")));
-        Assert.Contains(store.Files.Requests, r => r.StartsWith("GET /api/file/slow", StringComparison.Ordinal));
+        // The resumed transfer asked the source for the rest only.
+        Assert.Contains(store.Files.Requests, r => r.StartsWith("GET /api/file/slow", StringComparison.Ordinal) && r.Contains(" bytes=") && !r.Contains("bytes=0-"));
     }
 
     // S6/S7: a source that answers 429 puts the job in waiting_source until its Retry-After has

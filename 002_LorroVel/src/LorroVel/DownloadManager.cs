@@ -1166,6 +1166,9 @@ public sealed class DownloadManager(string dataRoot, ITorBoxClient torbox, ITran
                 }
                 if (job.RetryAt is { } retryAt && retryAt > now) continue;
                 bool allowTransfer = slot++ < settings.ConcurrentGames;
+                // A job without a slot is advanced only to prepare its file list or to pause a
+                // transfer it still runs; otherwise its sources are not asked again every pass.
+                if (!allowTransfer && job.Files is { Count: > 0 } && job.State != "transferring") continue;
                 try
                 {
                     var result = await AdvanceAsync(job, PersistJob, allowTransfer, ct);

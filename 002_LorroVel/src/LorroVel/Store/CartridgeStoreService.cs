@@ -160,7 +160,9 @@ public sealed class CartridgeStoreService : BackgroundService, ICartridgeStoreSe
         // explanation.
         catch (DownloadSourceException ex) { return new CartridgeReply(false, ex.Code, ex.Message); }
         catch (DownloadRateLimitedException ex) { return new CartridgeReply(false, "torbox_rate_limit", ex.Message); }
-        catch (HttpRequestException) { return new CartridgeReply(false, "source_unavailable", "Kilden svarer ikke lige nu. Prøv igen om lidt."); }
+        // A source that times out (HttpClient cancels on its own timeout) is unavailable, not a
+        // cancelled request.
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested) { return new CartridgeReply(false, "source_unavailable", "Kilden svarer ikke lige nu. Prøv igen om lidt."); }
         catch (ArgumentException ex) { return new CartridgeReply(false, "invalid_request", ex.Message); }
         catch (InvalidDataException ex) { return new CartridgeReply(false, "download_conflict", ex.Message); }
         catch (InvalidOperationException ex) { return new CartridgeReply(false, "operation_refused", ex.Message); }

@@ -9,7 +9,7 @@ using LorroVel;
 namespace QualeZo.Windows;
 
 /// <summary>
-/// Serves only the caller's mutable RealDebrid source snapshot on loopback for transfer connections. Aria never receives the debrid URL or key.
+/// Serves only the caller's mutable debrid or file-host source snapshot on loopback for transfer connections. Aria never receives the source URL, cookie or key.
 /// </summary>
 internal sealed partial class TransferSourceGateway : IAsyncDisposable
 {
@@ -34,7 +34,7 @@ internal sealed partial class TransferSourceGateway : IAsyncDisposable
     }
 
     /// <summary>
-    /// Creates the sole loopback URI and its operation-scoped RealDebrid snapshot. The secret path token is the routing authority; the snapshot remains private in this process.
+    /// Creates the sole loopback URI and its operation-scoped source snapshot. The secret path token is the routing authority; the snapshot remains private in this process.
     /// </summary>
     public string Add(string gid, DirectDownloadFile file, TransferSource source)
     {
