@@ -26,7 +26,7 @@ public static class PackagePaths
 		Directory.CreateDirectory(Path.GetDirectoryName(path)!); var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
 		// Flush(true) forces the data to disk before the move. If anything fails, the finally
 		// block deletes the leftover temp file.
-		try { using var s = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None); JsonSerializer.Serialize(s, data); s.Flush(true); File.Move(temp, path, true); }
+		try { using (var s = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { JsonSerializer.Serialize(s, data); s.Flush(true); } File.Move(temp, path, true); }
 		finally { if (File.Exists(temp)) File.Delete(temp); }
 	}
 	/// <summary>
