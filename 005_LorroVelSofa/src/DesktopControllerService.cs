@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using QualeZo.Desktop;
+using QualeZo.Windows;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -178,7 +179,7 @@ internal static class DesktopKeyboardPolicy
     public static bool BlocksDesktopInput(string? processPath, IEnumerable<Game> games) =>
         string.IsNullOrWhiteSpace(processPath) || games.Any(game => MatchesGame(processPath, game));
 
-    public static bool MatchesGame(string processPath, Game game) => processPath.Equals(game.LaunchReference, StringComparison.OrdinalIgnoreCase);
+    public static bool MatchesGame(string processPath, Game game) => WindowsGameWindow.MatchesGame(processPath, game);
 }
 
 internal sealed class GuidePressTracker

@@ -54,7 +54,10 @@ public static partial class InstallationQuiescence
         Scalar(path, "SELECT EXISTS(SELECT 1 FROM actions WHERE state='intent' AND started_utc >= $since)",
             ("$since", (DateTimeOffset.UtcNow - ActionWindow).ToString("O")));
 
-    /// <summary>Like Count, with parameters for the values.</summary>
+    /// <summary>
+    /// Opens read-only and without pooling, with a one-second busy timeout, so a locked database
+    /// fails fast. The file handle is released on return.
+    /// </summary>
     private static long Scalar(string path, string sql, params (string Name, object Value)[] values)
     {
         var builder = new SqliteConnectionStringBuilder

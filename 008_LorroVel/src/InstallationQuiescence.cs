@@ -21,16 +21,5 @@ public static partial class InstallationQuiescence
     /// Opens read-only and without pooling, with a one-second busy timeout, so a locked database
     /// fails fast. The file handle is released on return.
     /// </summary>
-    private static long Count(string path, string sql)
-    {
-        var builder = new SqliteConnectionStringBuilder
-        {
-            DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false, DefaultTimeout = 1
-        };
-        using var connection = new SqliteConnection(builder.ToString());
-        connection.Open();
-        using var cmd = connection.CreateCommand();
-        cmd.CommandText = sql;
-        return Convert.ToInt64(cmd.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture);
-    }
+    private static long Count(string path, string sql) => Scalar(path, sql);
 }

@@ -11,8 +11,6 @@ namespace QualeZo.Windows;
 /// </summary>
 public static class WindowsGameWindow
 {
-    private const int RestoreCommand = 9;
-    private const uint CloseMessage = 0x0010;
     private const uint QueryLimitedInformation = 0x1000;
 
     public static string? ExecutablePath(int processId)
@@ -47,57 +45,31 @@ public static class WindowsGameWindow
     public static nint Find(Game game)
     {
         if (!OperatingSystem.IsWindows()) return 0;
-        var processIds = new HashSet<uint>();
+        var processIds = new HashSet<int>();
         foreach (var process in CartridgeGameRuntime.Candidates(game))
         {
             using (process)
             {
                 var path = ExecutablePath(process.Id);
-                if (path is null || path.Equals(game.LaunchReference, StringComparison.OrdinalIgnoreCase))
-                    processIds.Add((uint)process.Id);
+                if (path is null || MatchesGame(path, game)) processIds.Add(process.Id);
             }
         }
-        if (processIds.Count == 0) return 0;
-        nint found = 0;
-        EnumWindows((window, _) =>
-        {
-            GetWindowThreadProcessId(window, out var owner);
-            if (!processIds.Contains(owner) || !IsWindowVisible(window) || GetWindow(window, 4) != 0) return true;
-            found = window;
-            return false;
-        }, 0);
-        return found;
+        return TopLevelWindows.Of(processIds).FirstOrDefault();
     }
 
-    public static bool TryFocus(Game game)
-    {
-        var window = Find(game);
-        if (window == 0) return false;
-        if (IsIconic(window)) ShowWindow(window, RestoreCommand);
-        return SetForegroundWindow(window);
-    }
+    /// <summary>True when a process's program file is the game's start file.</summary>
+    public static bool MatchesGame(string processPath, Game game) =>
+        processPath.Equals(game.LaunchReference, StringComparison.OrdinalIgnoreCase);
 
-    public static bool RequestClose(Game game)
-    {
-        var window = Find(game);
-        return window != 0 && PostMessage(window, CloseMessage, 0, 0);
-    }
+    public static bool TryFocus(Game game) => TopLevelWindows.Focus(Find(game));
+
+    public static bool RequestClose(Game game) => TopLevelWindows.RequestClose(Find(game));
 
     public static void AllowActivation(int processId)
     {
         if (OperatingSystem.IsWindows()) AllowSetForegroundWindow((uint)processId);
     }
 
-    private delegate bool EnumWindowsProc(nint window, nint parameter);
-
-    [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc callback, nint parameter);
-    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint window, out uint processId);
-    [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint window);
-    [DllImport("user32.dll")] private static extern nint GetWindow(nint window, uint command);
-    [DllImport("user32.dll")] private static extern bool IsIconic(nint window);
-    [DllImport("user32.dll")] private static extern bool ShowWindow(nint window, int command);
-    [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint window);
-    [DllImport("user32.dll")] private static extern bool PostMessage(nint window, uint message, nint wParam, nint lParam);
     [DllImport("user32.dll")] private static extern bool AllowSetForegroundWindow(uint processId);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern nint OpenProcess(uint access, bool inherit, int processId);
     [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);

@@ -1,5 +1,8 @@
 using System.Net;
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using LorroVel;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,8 +20,10 @@ namespace Kit.Tests.Kit;
 /// </summary>
 public static class KitWindow
 {
+    // Each dispatch gets an App of its own, so one test can start it as Program.Main does.
     private static readonly Lazy<HeadlessUnitTestSession> Session =
-        new(() => HeadlessUnitTestSession.StartNew(typeof(KitWindow), AvaloniaTestIsolationLevel.PerAssembly));
+        new(() => HeadlessUnitTestSession.StartNew(typeof(KitWindow), AvaloniaTestIsolationLevel.PerTest));
+    private static ClassicDesktopStyleApplicationLifetime? _desktop;
 
     static KitWindow()
     {
@@ -32,7 +37,18 @@ public static class KitWindow
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+        WithLifetime(AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true }));
+
+    /// <summary>
+    /// The headless session has no way to give its App a lifetime, so the builder's lifetime is set
+    /// as SetupWithLifetime sets it; the App then starts with it as under Program.Main.
+    /// </summary>
+    private static AppBuilder WithLifetime(AppBuilder builder)
+    {
+        if (_desktop is not null)
+            typeof(AppBuilder).GetField("_lifetime", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(builder, _desktop);
+        return builder;
+    }
 
     public static Task<KitHost> StartHostAsync(string[]? modules = null, IDictionary<string, string?>? settings = null,
         Action<string>? prepare = null, Action<IServiceCollection>? services = null) =>
@@ -45,6 +61,19 @@ public static class KitWindow
     /// <summary>Runs <paramref name="body"/> on the UI thread.</summary>
     public static Task Ui(Func<Task> body) =>
         Session.Value.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+
+    /// <summary>
+    /// Runs <paramref name="body"/> on the UI thread of an App started with a desktop lifetime, as
+    /// Program.Main starts it (App.Backend and the other hooks must be set first).
+    /// </summary>
+    public static async Task WithDesktopApp(Func<App, MainWindow, Task> body)
+    {
+        var opened = new List<MainWindow>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler(typeof(MainWindow), (sender, _) => opened.Add((MainWindow)sender!));
+        _desktop = new ClassicDesktopStyleApplicationLifetime();
+        try { await Ui(() => body((App)Application.Current!, Assert.Single(opened))); }
+        finally { _desktop = null; }
+    }
 
     /// <summary>
     /// Runs <paramref name="body"/> on the UI thread with a view model over the host's backend, once
