@@ -16,6 +16,15 @@ public static class Program
     [DllImport("user32.dll")]
     private static extern bool AllowSetForegroundWindow(uint processId);
 
+    private static bool AnotherCopyRuns(string[] args)
+    {
+        if (args.Any(arg => arg.StartsWith("--resume-setup=", StringComparison.Ordinal))) return false;
+        var preview = args.Contains("--cartridge-preview", StringComparer.OrdinalIgnoreCase);
+        if (!Mutex.TryOpenExisting(RalnodorInstallation.Current.Scope(preview ? "QualeZo.Cartridge.PreviewAgent" : "QualeZo.Agent"), out var running)) return false;
+        running.Dispose();
+        return true;
+    }
+
     /// <summary>Starts the Windows desktop host.</summary>
     [STAThread]
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
@@ -27,8 +36,10 @@ public static class Program
         }
 
         // An installed copy loads the program and its modules from verified packages; the loaded
-        // program comes back here through its entry point with the binding set.
-        if (CartridgeApplicationBinding.Current is null && LorroVel.ModuleRuntime.InstalledCartridgeStart.Installed(AppContext.BaseDirectory))
+        // program comes back here through its entry point with the binding set. A second start
+        // while a copy runs goes on below, where it hands its request to the running copy.
+        if (CartridgeApplicationBinding.Current is null && LorroVel.ModuleRuntime.InstalledCartridgeStart.Installed(AppContext.BaseDirectory) &&
+            !AnotherCopyRuns(args))
         {
             Environment.ExitCode = LorroVel.ModuleRuntime.InstalledCartridgeStart.Run(args);
             return;
