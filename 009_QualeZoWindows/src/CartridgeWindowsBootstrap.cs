@@ -114,7 +114,7 @@ public static class CartridgeWindowsBootstrap
 
         // GameCatalog og SessionJournal er singletons, så alle brugere
         // i processen deler samme forbindelse.
-        services.AddSingleton(_ => new GameCatalog(Path.Combine(CartridgeRuntimeData.Root(root), "catalog.sqlite")));
+        services.AddSingleton(_ => new GameCatalog(Path.Combine(CartridgeRuntimeData.Root(root), "catalog.sqlite"), root));
         services.AddSingleton(_ => new SessionJournal(Path.Combine(root, "sessions.sqlite")));
         services.AddSingleton(p => new ArchiveLibrary(root, p.GetRequiredService<GameCatalog>()));
         // Player data mode is chosen once at registration: an opened player data binding wins,

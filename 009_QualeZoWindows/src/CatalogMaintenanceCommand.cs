@@ -15,7 +15,7 @@ public static class CatalogMaintenanceCommand
         // modules resolved for the sharing feature.
         var services = new ServiceCollection();
         services.AddSingleton(new StoreCatalog(CartridgePaths.DataRoot));
-        services.AddSingleton(new GameCatalog(CartridgePaths.Catalog));
+        services.AddSingleton(new GameCatalog(CartridgePaths.Catalog, CartridgePaths.DataRoot));
         var plan = CartridgeModules.Resolve(new[]
         {
             CartridgeModules.Definition("basis", "0.2.0"),

@@ -179,7 +179,7 @@ public static class Program
                     {
                         CartridgeSetupLifecycle.ActivateInReplacement(setup, resumeId, new WindowsSetupRestartProcess(),
                             new SessionJournal(Path.Combine(setup.DeviceRoot, "sessions.sqlite"), null),
-                            new GameCatalog(Path.Combine(CartridgeRuntimeData.Root(setup.DeviceRoot), "catalog.sqlite")),
+                            new GameCatalog(Path.Combine(CartridgeRuntimeData.Root(setup.DeviceRoot), "catalog.sqlite"), setup.DeviceRoot),
                             new CartridgeGameRuntime());
                     }
                     catch (Exception)

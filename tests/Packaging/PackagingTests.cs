@@ -213,4 +213,36 @@ public sealed class PackagingTests
         Assert.Contains("System.Runtime", names);
         Assert.DoesNotContain("LorroVel.Packaging", names);
     }
+
+    // J17: a shared library whose reference to a framework assembly carries the full public key
+    // (not just its token) still matches that assembly and loads.
+    [Fact]
+    public async Task Shared_library_loads_when_a_reference_carries_the_full_public_key()
+    {
+        using var fixture = new PackageFixture();
+        var name = "Kit.FullKey" + Guid.NewGuid().ToString("N");
+        var runtime = System.Reflection.Assembly.Load("System.Runtime").GetName();
+        var md = new System.Reflection.Metadata.Ecma335.MetadataBuilder();
+        md.AddModule(0, md.GetOrAddString(name + ".dll"), md.GetOrAddGuid(Guid.NewGuid()), default, default);
+        md.AddAssembly(md.GetOrAddString(name), new Version(1, 0, 0, 0), default, default, 0, System.Reflection.AssemblyHashAlgorithm.Sha1);
+        md.AddAssemblyReference(md.GetOrAddString("System.Runtime"), runtime.Version!, default, md.GetOrAddBlob(runtime.GetPublicKey()!),
+            System.Reflection.AssemblyFlags.PublicKey, default);
+        md.AddTypeDefinition(default, default, md.GetOrAddString("<Module>"), default,
+            System.Reflection.Metadata.Ecma335.MetadataTokens.FieldDefinitionHandle(1), System.Reflection.Metadata.Ecma335.MetadataTokens.MethodDefinitionHandle(1));
+        var pe = new System.Reflection.Metadata.BlobBuilder();
+        new System.Reflection.PortableExecutable.ManagedPEBuilder(System.Reflection.PortableExecutable.PEHeaderBuilder.CreateLibraryHeader(),
+            new System.Reflection.Metadata.Ecma335.MetadataRootBuilder(md), new System.Reflection.Metadata.BlobBuilder()).Serialize(pe);
+        var manifest = PackageFixture.Archive(fixture.Seed, "cartridge.fullkey", "1.0.0", PackageKind.Shared, PackageFixture.Compatibility,
+            [("code/" + name + ".dll", pe.ToArray())], [], []);
+        var catalog = new PackageCatalog(1, "stable", 1, PackageFixture.Issued, PackageFixture.Issued.AddDays(30), [.. fixture.Manifests, manifest],
+            [new PackageCombination("features-0", [.. fixture.Manifests[..3].Append(manifest).Select(m => new PackageReference(m.Id, m.Version))])]);
+        var plan = PackagePlan.Select(fixture.Verifier.VerifyInstalled(PackageCatalogSigner.Sign(catalog, fixture.Key)), "features-0", PackageFixture.Compatibility);
+        var installed = await new PackageStore(fixture.Store, fixture.Verifier).ImportSeedAsync(plan, fixture.Seed);
+
+        var loaded = VerifiedSharedAssemblyLoader.Load(new PackageActiveSelection(
+            new PackageActiveRegistry(1, 1, Guid.NewGuid().ToString("N"), new string('a', 64), PackageFixture.Compatibility.DataSchema),
+            plan, installed.Packages.Where(p => p.Manifest.Id == "cartridge.fullkey").ToArray(), [], "ready"));
+
+        Assert.Equal(name, Assert.Single(loaded).GetName().Name);
+    }
 }
