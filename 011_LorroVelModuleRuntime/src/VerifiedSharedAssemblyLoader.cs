@@ -44,7 +44,7 @@ public static class VerifiedSharedAssemblyLoader {
         // Assemblies the runtime already provides are never loaded from a package.
         if(frameworks.ContainsKey(identity.Name!)) continue;
         if(!paths.TryAdd(identity.Name!,(path,identity)) || paths.Count>256) throw new PackageException("module_shared_inventory_invalid");
-        foreach(var handle in md.AssemblyReferences){var r=md.GetAssemblyReference(handle);var reference=new AssemblyName{Name=md.GetString(r.Name),Version=r.Version,CultureName=r.Culture.IsNil?null:md.GetString(r.Culture)};reference.SetPublicKeyToken(r.PublicKeyOrToken.IsNil?[]:md.GetBlobBytes(r.PublicKeyOrToken));references.Add(reference);}
+        foreach(var handle in md.AssemblyReferences){var r=md.GetAssemblyReference(handle);var reference=new AssemblyName{Name=md.GetString(r.Name),Version=r.Version,CultureName=r.Culture.IsNil?null:md.GetString(r.Culture)};var key=r.PublicKeyOrToken.IsNil?[]:md.GetBlobBytes(r.PublicKeyOrToken);if((r.Flags&AssemblyFlags.PublicKey)!=0)reference.SetPublicKey(key);else reference.SetPublicKeyToken(key);references.Add(reference);}
       }
     foreach(var r in references){
       bool framework=frameworks.TryGetValue(r.Name!,out var known);
