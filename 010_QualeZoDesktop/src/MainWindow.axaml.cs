@@ -36,7 +36,10 @@ public sealed partial class MainWindow : Window
         Opened+=(_,_)=>
         {
             UpdateScrollCue();
-            StartSetupIfRequiredAsync();
+            // After a restart that finished a data task the folders show its result; otherwise a
+            // setup left unfinished opens again.
+            if(App.OpenDataStatusAfterRestart) _=ShowSetupIfNeededAsync();
+            else StartSetupIfRequiredAsync();
         };
         Closed+=(_,_)=>HideSetup();
         SizeChanged+=(_,_)=>UpdateScrollCue();

@@ -12,7 +12,7 @@ namespace ReleaseStub;
 
 public sealed class ReleaseServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
     private readonly ConcurrentDictionary<string, byte[]> _files = new(StringComparer.Ordinal);
     private readonly ConcurrentQueue<object> _releases = new();
     private readonly Task _loop;
@@ -27,15 +27,15 @@ public sealed class ReleaseServer : IDisposable
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _listener.Prefixes.Clear();
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            try { _listener.Start(); Address = new Uri($"http://127.0.0.1:{port}/"); break; }
-            catch (HttpListenerException) when (attempt < 5) { }
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            try { listener.Start(); _listener = listener; Address = new Uri($"http://127.0.0.1:{port}/"); break; }
+            catch (HttpListenerException) when (attempt < 5) { listener.Close(); }
         }
         _loop = Task.Run(LoopAsync);
     }
 
-    public Uri Address { get; private set; } = null!;
+    public Uri Address { get; }
 
     /// <summary>The value for Updates:ReleasesUrl.</summary>
     public Uri Releases => new(Address, "releases");

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Styling;
@@ -45,12 +44,12 @@ public sealed class KitAppTests
                 await model.ToggleCartridgeCommand.ExecuteAsync(null);
                 Assert.Equal("Cartridge kunne ikke ændres: cartridge_missing", model.StatusMessage);
                 Assert.False(model.IsCartridgeOpen);
+                model.ToggleApplicationsCommand.Execute(null);
                 foreach (var (page, heading) in new[] { ("buttons", "Knapper"), ("devices", "Enheder og apps"), ("history", "Historik") })
                 {
                     model.NavigateCommand.Execute(page);
                     Assert.Equal([heading], VisibleHeadings(window));
                 }
-                model.ToggleApplicationsCommand.Execute(null);
                 model.NavigateCommand.Execute("buttons");
                 model.NewWorkflowCommand.Execute(model.DashboardSections[0]);
                 model.AddApplicationStepCommand.Execute(null);
@@ -107,42 +106,55 @@ public sealed class KitAppTests
     }
 
     [Fact]
-    public async Task The_app_as_started_by_the_program_applies_the_theme_is_hidden_by_a_workflow_and_exits_for_an_update()
+    public async Task The_app_as_started_by_the_program_shows_the_data_status_applies_the_theme_is_hidden_by_a_workflow_and_exits_for_an_update()
     {
         await using var kit = await KitWindow.StartHostAsync(["home-assistant"],
             settings: new Dictionary<string, string?> { ["Agent:Mode"] = "live" });
-        var exits = 0;
         // Program.Main sets the hooks and starts the desktop lifetime; the App builds the window.
+        // Its ExitRequested stops the host; here it stays pending, so the lifetime is not shut down
+        // under the test.
+        var exit = new TaskCompletionSource();
         App.Backend = kit.Services.GetRequiredService<WindowsDesktopBackend>();
         App.StartHidden = false;
+        App.OpenDataStatusAfterRestart = true;
         App.ExitBlockReason = () => "Et spil installeres. Vent, til det er færdigt.";
-        App.ExitRequested = () => { exits++; return Task.CompletedTask; };
-        await KitWindow.WithDesktopApp(async (app, window) =>
+        App.ExitRequested = () => { exit.TrySetResult(); return new TaskCompletionSource().Task; };
+        try
         {
-            var model = (MainWindowViewModel)window.DataContext!;
-            Assert.True(window.IsVisible);
-            model.ChooseThemeCommand.Execute("Mørkt");
-            Assert.Equal(ThemeVariant.Dark, app.RequestedThemeVariant);
+            await KitWindow.WithDesktopApp(async (app, window) =>
+            {
+                var model = (MainWindowViewModel)window.DataContext!;
+                Assert.True(window.IsVisible);
+                // After a restart that finished a data task the window opens on the folders.
+                Assert.Equal(("settings", "folders", false), (model.CurrentPage, model.SettingsCategory, App.OpenDataStatusAfterRestart));
+                model.ChooseThemeCommand.Execute("Mørkt");
+                Assert.Equal(ThemeVariant.Dark, app.RequestedThemeVariant);
 
-            // A button whose step closes the Kit hides the window through KitWindowControl.
-            var workflow = new ApplicationProfile(ApplicationProfileStore.CreateId(), "Skjul Kit",
-                [new ApplicationProfileAction(ApplicationTargetType.Kit, "kit", ApplicationTargetAction.Close)]);
-            await kit.Services.GetRequiredService<ApplicationProfileStore>().SaveAsync(workflow);
-            var publisher = new Published();
-            await kit.Services.GetRequiredService<AgentCommandHandler>().HandleApplicationAsync(
-                new ApplicationCommand(4, Guid.NewGuid(), "execute_application_action", workflow.Id, "kit", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddMinutes(1)),
-                publisher, new AgentIdentity("0.2.0", Guid.NewGuid(), TimeProvider.System), default);
-            Assert.Equal("kit_hidden", publisher.Detail);
-            Assert.False(window.IsVisible);
+                // A button whose step closes the Kit hides the window through KitWindowControl.
+                var workflow = new ApplicationProfile(ApplicationProfileStore.CreateId(), "Skjul Kit",
+                    [new ApplicationProfileAction(ApplicationTargetType.Kit, "kit", ApplicationTargetAction.Close)]);
+                await kit.Services.GetRequiredService<ApplicationProfileStore>().SaveAsync(workflow);
+                var publisher = new Published();
+                await kit.Services.GetRequiredService<AgentCommandHandler>().HandleApplicationAsync(
+                    new ApplicationCommand(4, Guid.NewGuid(), "execute_application_action", workflow.Id, "kit", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddMinutes(1)),
+                    publisher, new AgentIdentity("0.2.0", Guid.NewGuid(), TimeProvider.System), default);
+                Assert.Equal("kit_hidden", publisher.Detail);
+                Assert.False(window.IsVisible);
 
-            // An update asks the App to exit; a running installation refuses and shows the window.
-            App.RequestExitForUpdate();
-            await KitWindow.Until(() => window.IsVisible, "the refused exit");
-            Assert.Equal("Et spil installeres. Vent, til det er færdigt.", model.StatusMessage);
-            App.ExitBlockReason = null;
-            App.RequestExitForUpdate();
-            await KitWindow.Until(() => exits == 1 && !window.IsVisible, "the exit");
-        });
+                // An update asks the App to exit: refused while an installation runs (the window
+                // shows why), then carried out.
+                App.RequestExitForUpdate();
+                await KitWindow.Until(() => window.IsVisible, "the refused exit");
+                Assert.Equal("Et spil installeres. Vent, til det er færdigt.", model.StatusMessage);
+                App.ExitBlockReason = null;
+                App.RequestExitForUpdate();
+                await exit.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            });
+        }
+        finally
+        {
+            (App.Backend, App.StartHidden, App.OpenDataStatusAfterRestart, App.ExitBlockReason, App.ExitRequested) = (null, true, false, null, null);
+        }
     }
 
     private sealed class Published : IAgentPublisher

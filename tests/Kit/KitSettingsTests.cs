@@ -55,6 +55,8 @@ public sealed class KitSettingsTests
             model.CreateCartridgeProfileCommand.Execute(null);
             Assert.Equal("Gæst", model.CartridgeProfileName);
             model.CartridgeProfileName = "Gæster";
+            await model.RefreshAsync();
+            Assert.Equal("Gæster", model.CartridgeProfileName);
             model.RenameCartridgeProfileCommand.Execute(null);
             model.SelectCartridgeProfileCommand.Execute(model.CartridgeProfiles.Single(profile => profile.Name == "Gæster"));
             Assert.False(model.StatusIsError, model.StatusMessage);
@@ -62,7 +64,6 @@ public sealed class KitSettingsTests
             model.NewCartridgeProfileName = " ";
             model.CreateCartridgeProfileCommand.Execute(null);
             Assert.True(model.StatusIsError);
-            await Task.CompletedTask;
         });
         var profiles = new CartridgeProfileStore(Path.Combine(kit.Root, "profiles.sqlite")).All();
         var guest = Assert.Single(profiles, profile => profile.Name == "Gæster");
@@ -93,6 +94,9 @@ public sealed class KitSettingsTests
                 Assert.Contains("separat backupmappe", model.StatusMessage);
                 Assert.Equal(Path.Combine(kit.Root, "backup"), model.CartridgeBackupFolder);
                 model.CartridgeBackupFolder = outside;
+                // The periodic refresh leaves a folder being typed alone.
+                await model.RefreshAsync();
+                Assert.Equal(outside, model.CartridgeBackupFolder);
                 model.SaveBackupFolderCommand.Execute(null);
                 model.RefreshSaveBackupStatusCommand.Execute(null);
                 Assert.False(model.StatusIsError, model.StatusMessage);
@@ -124,7 +128,7 @@ public sealed class KitSettingsTests
             Assert.Equal("Henter Appforges katalog i baggrunden.", model.HubMessage);
             model.HubEndpoint = "http://example.com/";
             await model.SaveHubCommand.ExecuteAsync(null);
-            Assert.NotEqual("Henter Appforges katalog i baggrunden.", model.HubMessage);
+            Assert.Equal("Cartridge Hub kunne ikke kontaktes.", model.HubMessage);
         });
         var status = await KitWindow.SendAsync(new CartridgeRequest(1, "hub.status"));
         Assert.Equal("http://127.0.0.1:9/", status.Hub!.Endpoint);

@@ -13,17 +13,16 @@ using QualeZo.Windows;
 namespace Kit.Tests.Kit;
 
 /// <summary>
-/// The Kit window's side of the host tests: one headless Avalonia session with the desktop App (no
-/// screen, no drawing) for the whole run, the host composed by KitHost with its pipes under the
-/// names Program.Main uses (the window's backend sends setup and hub requests there), and the view
-/// model over the WindowsDesktopBackend that host built, on the UI thread.
+/// The Kit window's side of the host tests: one headless Avalonia session (no screen, no drawing)
+/// for the whole run, the host composed by KitHost with its pipes under the names Program.Main uses
+/// (the window's backend sends setup and hub requests there), and the view model over the
+/// WindowsDesktopBackend that host built, on the UI thread.
 /// </summary>
 public static class KitWindow
 {
     // Each dispatch gets an App of its own, so one test can start it as Program.Main does.
     private static readonly Lazy<HeadlessUnitTestSession> Session =
         new(() => HeadlessUnitTestSession.StartNew(typeof(KitWindow), AvaloniaTestIsolationLevel.PerTest));
-    private static ClassicDesktopStyleApplicationLifetime? _desktop;
 
     static KitWindow()
     {
@@ -36,19 +35,17 @@ public static class KitWindow
         HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{closed}/", BypassOnLocal: true);
     }
 
+    /// <summary>Called once by the session, which sets up a new App from the builder for each dispatch.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
-        WithLifetime(AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true }));
+        _builder = AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+    private static AppBuilder? _builder;
 
     /// <summary>
     /// The headless session has no way to give its App a lifetime, so the builder's lifetime is set
-    /// as SetupWithLifetime sets it; the App then starts with it as under Program.Main.
+    /// as SetupWithLifetime sets it; the next App then starts with it as under Program.Main.
     /// </summary>
-    private static AppBuilder WithLifetime(AppBuilder builder)
-    {
-        if (_desktop is not null)
-            typeof(AppBuilder).GetField("_lifetime", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(builder, _desktop);
-        return builder;
-    }
+    private static void SetLifetime(IApplicationLifetime? lifetime) =>
+        typeof(AppBuilder).GetField("_lifetime", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(_builder, lifetime);
 
     public static Task<KitHost> StartHostAsync(string[]? modules = null, IDictionary<string, string?>? settings = null,
         Action<string>? prepare = null, Action<IServiceCollection>? services = null) =>
@@ -68,11 +65,12 @@ public static class KitWindow
     /// </summary>
     public static async Task WithDesktopApp(Func<App, MainWindow, Task> body)
     {
+        _ = Session.Value;
         var opened = new List<MainWindow>();
         using var watch = Window.WindowOpenedEvent.AddClassHandler(typeof(MainWindow), (sender, _) => opened.Add((MainWindow)sender!));
-        _desktop = new ClassicDesktopStyleApplicationLifetime();
+        SetLifetime(new ClassicDesktopStyleApplicationLifetime());
         try { await Ui(() => body((App)Application.Current!, Assert.Single(opened))); }
-        finally { _desktop = null; }
+        finally { SetLifetime(null); }
     }
 
     /// <summary>
@@ -82,7 +80,7 @@ public static class KitWindow
     public static Task WithViewModel(KitHost kit, Func<MainWindowViewModel, Task> body) => Ui(async () =>
     {
         using var model = new MainWindowViewModel(kit.Services.GetRequiredService<WindowsDesktopBackend>());
-        await Until(() => model.Runtime.Version != "–" && !model.IsBusy, "the first refresh " + model.StatusMessage);
+        await Until(() => model.Runtime.Version != "–" && !model.IsBusy, "the first refresh");
         await body(model);
     });
 
