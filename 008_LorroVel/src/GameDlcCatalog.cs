@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace LorroVel;
 
 /// <summary>One DLC of a game's store listing; Id is the DLC's Steam app id.</summary>

@@ -37,17 +37,9 @@ public sealed partial class CartridgeCoordinator:IDisposable
         // The active session's game is excluded here because FinishLockedAsync backs it up under
         // its own journal entry.
         foreach(var game in running.Concat(resumable).Where(game=>game.Id!=active?.Game.Id))_exitBackups.TryAdd(game.Id,(game,SaveProfile.ForSaves(root)));
-        foreach(var game in running)
-        {
-            string intent=journal.Begin("exit_close:"+game.Id);
-            bool closed=_runtime.RequestClose(game);journal.Complete(intent,closed);
-            if(!closed)return ExitCloseManually();
-        }
         // Polls every 200 ms for up to 8 seconds; games still open after that must be closed by
         // the user.
-        var deadline=DateTimeOffset.UtcNow.AddSeconds(8);
-        while(running.Any(_runtime.IsRunning)&&DateTimeOffset.UtcNow<deadline)await Task.Delay(200,ct).ConfigureAwait(false);
-        if(running.Any(_runtime.IsRunning))return ExitCloseManually();
+        if(!await CloseRunningAsync(running,journal,"exit_close:",ct).ConfigureAwait(false))return ExitCloseManually();
         if(active!=null)
         {var result=await FinishLockedAsync(active.Game.Id,ct,requireBackup:true).ConfigureAwait(false);
             if(!result.Success)return result.Code=="profile_backup_failed"

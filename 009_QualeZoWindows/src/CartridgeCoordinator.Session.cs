@@ -93,19 +93,9 @@ public sealed partial class CartridgeCoordinator : IDisposable
                 }
                 _pendingProfile = null;
                 var journal = new CartridgeActionJournal(Path.Combine(_deviceRoot, "actions.sqlite"));
-                foreach (var game in running)
-                {
-                    var intent = journal.Begin("profile_close:" + game.Id);
-                    var closed = _runtime.RequestClose(game);
-                    journal.Complete(intent, closed);
-                    if (!closed) return CloseManually();
-                }
-                // The same 8-second wait as an exit; a game still open after that is closed by the
-                // player.
-                var deadline = DateTimeOffset.UtcNow.AddSeconds(8);
-                while (running.Any(_runtime.IsRunning) && DateTimeOffset.UtcNow < deadline)
-                    await Task.Delay(200, ct).ConfigureAwait(false);
-                if (running.Any(_runtime.IsRunning)) return CloseManually();
+                // The same close and 8-second wait as an exit; a game still open after that is
+                // closed by the player.
+                if (!await CloseRunningAsync(running, journal, "profile_close:", ct).ConfigureAwait(false)) return CloseManually();
                 // Games opened outside a session are backed up here, under the players they were
                 // played by; the session's own game is backed up by FinishLockedAsync below.
                 foreach (var game in running.Where(game => game.Id != active?.Game.Id))
@@ -132,6 +122,26 @@ public sealed partial class CartridgeCoordinator : IDisposable
             return new(false, "invalid_profile_id", exception.Message);
         }
         finally { _effects.Release(); }
+    }
+
+    /// <summary>
+    /// Asks each running game to close, journaled under the prefix and the game id, and polls every
+    /// 200 ms for up to 8 seconds until all have exited. False when a game refused the request or is
+    /// still open after the wait; the player then closes it.
+    /// </summary>
+    private async Task<bool> CloseRunningAsync(Game[] running, CartridgeActionJournal journal, string intentPrefix, CancellationToken ct)
+    {
+        foreach (var game in running)
+        {
+            var intent = journal.Begin(intentPrefix + game.Id);
+            var closed = _runtime.RequestClose(game);
+            journal.Complete(intent, closed);
+            if (!closed) return false;
+        }
+        var deadline = DateTimeOffset.UtcNow.AddSeconds(8);
+        while (running.Any(_runtime.IsRunning) && DateTimeOffset.UtcNow < deadline)
+            await Task.Delay(200, ct).ConfigureAwait(false);
+        return !running.Any(_runtime.IsRunning);
     }
 
     /// <summary>

@@ -183,8 +183,11 @@ public sealed partial class GitHubUpdateService
     private static bool Allowed(Uri uri) =>
         uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback;
 
-    /// <summary>Missing components count as zero, so every version has four and prints with three or four.</summary>
-    private static Version Normalize(Version version) =>
+    /// <summary>
+    /// Missing components count as zero, so every version has four and prints with three or four,
+    /// and 0.2.1 and 0.2.1.0 compare equal.
+    /// </summary>
+    internal static Version Normalize(Version version) =>
         new(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
 
     private static string Text(Version version) => version.ToString(version.Revision > 0 ? 4 : 3);

@@ -73,13 +73,9 @@ internal static class UpdateRestartState
         }
         if (snapshot is null || snapshot.KitPage is null
             || !Version.TryParse(snapshot.TargetVersion, out var target)
-            || Normalize(installedVersion) < Normalize(target))
+            || GitHubUpdateService.Normalize(installedVersion) < GitHubUpdateService.Normalize(target))
             return null;
         var age = now - snapshot.CreatedAtUtc;
         return age >= -TimeSpan.FromMinutes(5) && age <= MaximumAge ? snapshot : null;
     }
-
-    /// <summary>Missing components count as zero, so 0.2.1 and 0.2.1.0 compare equal.</summary>
-    private static Version Normalize(Version version) =>
-        new(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
 }

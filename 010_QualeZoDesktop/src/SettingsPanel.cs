@@ -1,4 +1,3 @@
-using System;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -8,7 +7,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using QualeZo.Desktop.ViewModels;
 
 namespace QualeZo.Desktop;
 

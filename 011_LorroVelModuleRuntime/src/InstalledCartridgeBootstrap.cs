@@ -77,11 +77,7 @@ public sealed class InstalledCartridgeBootstrap : IDisposable
             {
                 // AcceptReplacement refuses while the parent lives; it may release its lock a
                 // moment before it has exited.
-                var parent = new PackageProcessIdentity(
-                    intent.GetProperty("parentId").GetInt32(),
-                    intent.GetProperty("parentStartedUtcTicks").GetInt64(),
-                    intent.GetProperty("executable").GetString()!,
-                    intent.GetProperty("executableSha256").GetString()!.ToLowerInvariant());
+                var parent = ParentOf(intent);
                 while (DateTime.UtcNow < deadline && PackageProcessLease.IsAlive(parent))
                     Thread.Sleep(100);
                 var active = _registry.ActiveAsync(_compatibility).GetAwaiter().GetResult()
@@ -130,33 +126,25 @@ public sealed class InstalledCartridgeBootstrap : IDisposable
             throw new PackageException("package_startup_review");
         return root;
     }
+    /// <summary>The identity of the process that asked for the setup restart, as its intent records it.</summary>
+    private static PackageProcessIdentity ParentOf(JsonElement intent) => new(
+        intent.GetProperty("parentId").GetInt32(),
+        intent.GetProperty("parentStartedUtcTicks").GetInt64(),
+        intent.GetProperty("executable").GetString()!,
+        intent.GetProperty("executableSha256").GetString()!.ToLowerInvariant());
     private string AcceptReplacement(string argument, PackageActiveRegistry active)
     {
         const string setup = "--resume-setup=";
         if (argument is null || _owner is null)
             throw new PackageException("package_startup_review");
-        var id = argument[setup.Length..];
-        var scope = Path.Combine(_dataRoot, "setup-restart");
-        var pointer = PackageJson.Read<JsonElement>(
-            ReadBounded(Path.Combine(scope, "active.json"), 16384), 16384);
-        if (pointer.GetProperty("formatVersion").GetInt32() != 1 ||
-            pointer.GetProperty("id").GetString() != id)
-            throw new PackageException("package_startup_review");
-        var root = PackageJson.Read<JsonElement>(
-            ReadBounded(Path.Combine(scope, id, "intent.json"), 65536), 65536);
-        if (root.GetProperty("formatVersion").GetInt32() != 1 ||
-            root.GetProperty("id").GetString() != id ||
-            root.GetProperty("packageActivationId").GetString() != active.OperationId)
+        var root = ReadResumeIntent(argument[setup.Length..]);
+        if (root.GetProperty("packageActivationId").GetString() != active.OperationId)
             throw new PackageException("package_startup_review");
         var state = root.GetProperty("state").GetString();
         if (state is not ("launching" or "started"))
             throw new PackageException("package_startup_review");
         var owner = _owner.Identity;
-        var parent = new PackageProcessIdentity(
-            root.GetProperty("parentId").GetInt32(),
-            root.GetProperty("parentStartedUtcTicks").GetInt64(),
-            root.GetProperty("executable").GetString()!,
-            root.GetProperty("executableSha256").GetString()!.ToLowerInvariant());
+        var parent = ParentOf(root);
         // The operating system can reuse PIDs after the old parent has exited.
         // The restart manifest binds the old parent's process-start identity and
         // executable digest; a matching PID from another process, executable, or

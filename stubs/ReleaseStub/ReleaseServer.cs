@@ -2,40 +2,19 @@
 // HTTP server on a free loopback port, not GitHub. GET /releases answers with the published
 // releases in GitHub's JSON shape (tag_name, draft, prerelease, assets with name,
 // browser_download_url, size and "sha256:" digest); GET /download/<name> serves an installer.
+// The listener itself is the shared stand-in server of StoreStubs (StubServer).
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
+using StoreStubs;
 
 namespace ReleaseStub;
 
-public sealed class ReleaseServer : IDisposable
+public sealed class ReleaseServer : StubServer
 {
-    private readonly HttpListener _listener;
     private readonly ConcurrentDictionary<string, byte[]> _files = new(StringComparer.Ordinal);
     private readonly ConcurrentQueue<object> _releases = new();
-    private readonly Task _loop;
-
-    public ReleaseServer()
-    {
-        // A free port is found by binding port 0; another process may take it before the listener
-        // starts, so a few ports are tried.
-        for (var attempt = 0; ; attempt++)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            try { listener.Start(); _listener = listener; Address = new Uri($"http://127.0.0.1:{port}/"); break; }
-            catch (HttpListenerException) when (attempt < 5) { listener.Close(); }
-        }
-        _loop = Task.Run(LoopAsync);
-    }
-
-    public Uri Address { get; }
 
     /// <summary>The value for Updates:ReleasesUrl.</summary>
     public Uri Releases => new(Address, "releases");
@@ -70,22 +49,9 @@ public sealed class ReleaseServer : IDisposable
         });
     }
 
-    private async Task LoopAsync()
+    protected override async Task HandleAsync(HttpListenerRequest request, HttpListenerResponse response, CancellationToken ct)
     {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) when (!_listener.IsListening) { return; }
-            catch (HttpListenerException) { continue; }
-            _ = Task.Run(() => Serve(context));
-        }
-    }
-
-    private void Serve(HttpListenerContext context)
-    {
-        using var response = context.Response;
-        var path = context.Request.Url!.AbsolutePath;
+        var path = request.Url!.AbsolutePath;
         byte[] body;
         if (path == "/releases")
         {
@@ -104,13 +70,6 @@ public sealed class ReleaseServer : IDisposable
             return;
         }
         response.ContentLength64 = body.Length;
-        response.OutputStream.Write(body);
-    }
-
-    public void Dispose()
-    {
-        _listener.Stop();
-        _listener.Close();
-        try { _loop.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
+        await response.OutputStream.WriteAsync(body, ct);
     }
 }

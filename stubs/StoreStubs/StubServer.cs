@@ -1,5 +1,6 @@
 // Stand-in infrastructure for the Store module's tests: a small HTTP server on a free loopback port
-// (HttpListener) that the stand-ins below build on. It is not any real service. It logs every
+// (HttpListener) that the stand-ins below, and the release feed stand-in (stubs/ReleaseStub), build
+// on. It is not any real service. It logs every
 // request ("GET /path?query bytes=a-b") and serves files with single byte ranges, a strong ETag, optional
 // throttling and HEAD.
 using System.Collections.Concurrent;

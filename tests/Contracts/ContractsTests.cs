@@ -1,6 +1,5 @@
 using System.Text;
 using QualeZo.Contracts;
-using Xunit;
 
 namespace Kit.Tests.Contracts;
 

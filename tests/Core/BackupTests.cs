@@ -1,6 +1,5 @@
 using LorroVel;
 using Microsoft.Data.Sqlite;
-using Xunit;
 
 namespace Kit.Tests.Core;
 

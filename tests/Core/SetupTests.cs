@@ -1,5 +1,4 @@
 using LorroVel;
-using Xunit;
 
 namespace Kit.Tests.Core;
 

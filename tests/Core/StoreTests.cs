@@ -3,7 +3,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using LorroVel;
-using Xunit;
 
 namespace Kit.Tests.Core;
 

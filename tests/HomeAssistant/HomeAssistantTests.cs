@@ -15,7 +15,6 @@ using MQTTnet.Protocol;
 using MQTTnet.Server;
 using QualeZo.Contracts;
 using QualeZo.Windows;
-using Xunit;
 
 namespace Kit.Tests;
 

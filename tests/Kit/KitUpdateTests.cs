@@ -12,7 +12,7 @@ public sealed class KitUpdateTests
     [Fact]
     public async Task A_newer_release_is_downloaded_verified_and_handed_to_the_update_launcher_and_a_false_digest_is_refused()
     {
-        using var releases = new ReleaseServer();
+        await using var releases = new ReleaseServer();
         var installer = Enumerable.Range(0, 70_000).Select(index => (byte)(index * 7)).ToArray();
         releases.Publish("0.3.0", installer);
         var downloads = Directory.CreateTempSubdirectory("kit-updates-").FullName;

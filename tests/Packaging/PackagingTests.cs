@@ -1,9 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using LorroVel.ModuleRuntime;
 using LorroVel.Packaging;
-using Xunit;
 
 namespace Kit.Tests.Packaging;
 

@@ -4,7 +4,6 @@ using LorroVel.ModuleContracts;
 using LorroVel.Sharing;
 using Microsoft.Extensions.DependencyInjection;
 using QualeZo.Windows;
-using Xunit;
 
 namespace Kit.Tests;
 

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using QualeZo.Windows;
 
 namespace LorroVel;
 
@@ -80,10 +81,7 @@ public sealed class DirectDownloadClient(HttpClient http) : IDirectDownloadClien
     {
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new DirectDownloadInteractionException();
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
-        {
-            var wait = response.Headers.RetryAfter?.Delta ?? (response.Headers.RetryAfter?.Date is { } when ? when - DateTimeOffset.UtcNow : TimeSpan.FromMinutes(1));
-            throw new DownloadSourceException("source_rate_limit", "Filhosten beder om ventetid. Downloaden genoptages efter pausen.", false, wait <= TimeSpan.Zero ? TimeSpan.FromSeconds(1) : wait);
-        }
+            throw new DownloadSourceException("source_rate_limit", "Filhosten beder om ventetid. Downloaden genoptages efter pausen.", false, TransferSourceProbe.RetryWait(response));
         if (!response.IsSuccessStatusCode) throw new HttpRequestException("Filhosten svarer ikke.", null, response.StatusCode);
     }
 

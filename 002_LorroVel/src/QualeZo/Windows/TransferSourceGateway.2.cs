@@ -97,8 +97,7 @@ internal sealed partial class TransferSourceGateway
             return (new("source_auth", "Downloadlinket er udløbet eller kræver en ny browserkontrol."), 403);
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
         {
-            var wait = response.Headers.RetryAfter?.Delta ?? (response.Headers.RetryAfter?.Date is { } when ? when - DateTimeOffset.UtcNow : TimeSpan.FromMinutes(1));
-            if (wait <= TimeSpan.Zero) wait = TimeSpan.FromSeconds(1);
+            var wait = TransferSourceProbe.RetryWait(response);
             _saveCooldown(host, wait);
             return (new("source_rate_limit", "Filhosten beder om ventetid. Downloaden genoptages efter pausen.", false, wait), 503);
         }

@@ -29,6 +29,17 @@ internal sealed class TransferSourceProbe(System.Net.Http.HttpClient http, bool 
             }).Order(StringComparer.Ordinal));
         return Hash(uri.GetLeftPart(UriPartial.Path) + "?" + query);
     }
+    /// <summary>
+    /// The wait a 429 answer asks for. Retry-After is read as a delta first, then as a date, and
+    /// defaults to one minute. A date already in the past gives a zero or negative wait, which is
+    /// raised to one second.
+    /// </summary>
+    internal static TimeSpan RetryWait(HttpResponseMessage response)
+    {
+        var wait = response.Headers.RetryAfter?.Delta ?? (response.Headers.RetryAfter?.Date is { } when ? when - DateTimeOffset.UtcNow :
+            TimeSpan.FromMinutes(1));
+        return wait <= TimeSpan.Zero ? TimeSpan.FromSeconds(1) : wait;
+    }
     internal void ValidateUri(string url)
     {
         // Links with user info are refused. Plain http is allowed only for loopback hosts, and
@@ -91,17 +102,8 @@ internal sealed class TransferSourceProbe(System.Net.Http.HttpClient http, bool 
                 throw new DownloadSourceException("source_auth",
                     "Downloadlinket er udløbet eller kræver en ny browserkontrol.");
             if (response.StatusCode == HttpStatusCode.TooManyRequests)
-            {
-                var retry = response.Headers.RetryAfter?.Delta;
-                // Retry-After is read as a delta first, then as a date, and defaults to one
-                // minute. A date already in the past gives a zero or negative wait, which is
-                // raised to one second.
-                var wait = retry ?? ((response.Headers.RetryAfter?.Date is { } when ? when - DateTimeOffset.UtcNow :
-                    TimeSpan.FromMinutes(1)));
                 throw new DownloadSourceException("source_rate_limit",
-                    "Filhosten beder om ventetid. Downloaden genoptages efter pausen.", retryAfter: wait <= TimeSpan.Zero
-                        ? TimeSpan.FromSeconds(1) : wait);
-            }
+                    "Filhosten beder om ventetid. Downloaden genoptages efter pausen.", retryAfter: RetryWait(response));
             if (response.StatusCode is not (HttpStatusCode.OK or HttpStatusCode.PartialContent))
                 throw new DownloadSourceException("source_unavailable",
                     "Filkilden svarer ikke med en brugbar fil.");
