@@ -29,11 +29,11 @@ public sealed partial class CartridgeBackup
             {
                 // The same path claimed twice throws here. A path the manifest lists as missing
                 // under this kind must be absent from the files; any other path must not already
-                // be expected and must match a manifest file entry exactly. Absolute, backslashed,
+                // be expected and must match a manifest file entry's hash and size. Absolute, backslashed,
                 // empty-segment, dot, colon and "corrupt" segments are rejected before any lookup.
                 if (type.Length > 128 || path.Length is <= 0 or > 4096 || path.StartsWith('/') || path.StartsWith('\\') || path.Contains("//") || path.Contains('\\') || path.Split('/').Any(part => part is "" or "." or ".." or "corrupt" || part.IndexOf(':') >= 0) || !claimed.Add(path)) throw new InvalidDataException("Backupindholdet er ugyldigt.");
                 PlayerDataFormat.RelativePath(path);
-                if (missing.Contains((path, type)) ? present.ContainsKey(path) : !expected.Add(path) || !present.TryGetValue(path, out var expectedFile) || expectedFile != file) throw new InvalidDataException("Backupindholdet er ugyldigt.");
+                if (missing.Contains((path, type)) ? present.ContainsKey(path) : !expected.Add(path) || !present.TryGetValue(path, out var expectedFile) || expectedFile.Bytes != file.Bytes || !expectedFile.Sha256.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Backupindholdet er ugyldigt.");
             }
 
             // Only files placed as player documents are parsed; control files under .cartridge and

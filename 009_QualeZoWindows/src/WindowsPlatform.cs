@@ -225,5 +225,6 @@ public sealed class WindowsPlatform(
     private static extern bool CloseDesktop(nint desktop);
 
     [DllImport("powrprof.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool SetSuspendState(bool hibernate, bool forceCritical, bool disableWakeEvent);
 }

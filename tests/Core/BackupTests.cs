@@ -29,16 +29,30 @@ public sealed class BackupTests : IDisposable
         return device;
     }
 
-    // S3/S4: a backup is built and verified, published to a USB folder, imported on a new device,
+    /// <summary>Anna's current save of one game captured into the device's local outbox.</summary>
+    private async Task CaptureSaveAsync(string device)
+    {
+        var ludusavi = new LudusaviClient(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ludusavi.exe" : "ludusavi"),
+            device, new ProcessCommandRunner(), Path.Combine(device, "save-discovery-preview"), 255, false);
+        var saves = new CurrentPlayerSaves(device, new PlayerDataSync(PlayerDataBinding.Open(device, true)!, new PlayerSaveOutbox(device)), ludusavi, ludusavi);
+        var game = new Game("game-1", "Testspil", "manual", "game-1", Dir("Games", "game-1"), "", true, null, "Ukendt");
+        File.WriteAllText(Path.Combine(Dir("Saves"), "slot1.sav"), "første");
+        Assert.True((await saves.ConfigureAsync(game, Path.Combine(_root, "Saves"), default)).Success);
+        Assert.True((await saves.BackupAsync(game)).Success);
+    }
+
+    // S3/S4: a backup of a device with a captured save is built and verified, published to a USB folder, imported on a new device,
     // prepared as an isolated runtime and activated there.
     [Fact]
-    public void Backup_is_built_published_and_restored_on_another_device()
+    public async Task Backup_is_built_published_and_restored_on_another_device()
     {
         var device = ActiveDevice();
+        await CaptureSaveAsync(device);
         var backup = new CartridgeBackup(device);
         var manifest = backup.PrepareAfterWritersStopped(true, true);
         Assert.Equal(("ready", true), (backup.Status(manifest.BackupId).State, manifest.CompleteCurrentData));
         Assert.Contains(manifest.Files, p => p.Path.StartsWith("Spillerdata/Profiler/", StringComparison.Ordinal));
+        Assert.Contains(manifest.Files, p => p.Path.EndsWith("/slot1.sav", StringComparison.Ordinal));
 
         var copy = backup.Publish(manifest.BackupId, Dir("USB"));
         Assert.Equal("published", backup.Status(manifest.BackupId).State);

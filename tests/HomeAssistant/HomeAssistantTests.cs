@@ -100,7 +100,7 @@ public sealed class HomeAssistantTests
         // A claim left open by an earlier run that stopped.
         var interrupted = Guid.NewGuid();
         await new CommandJournal(new ConfigurationBuilder().AddInMemoryCollection(settings).Build())
-            .ClaimAsync(interrupted, "StartContinue", DateTimeOffset.UtcNow, CancellationToken.None);
+            .ClaimAsync(interrupted, "start_continue", DateTimeOffset.UtcNow, CancellationToken.None);
 
         // DPAPI holds the MQTT password only on Windows; the test hands the worker its password.
         var kit = await KitHost.StartAsync([CartridgeModules.HomeAssistant], settings, preview: false,
@@ -145,6 +145,7 @@ public sealed class HomeAssistantTests
             Assert.Equal(("failed", "observation_mode"), (Assert.Single(history).State, history[0].DetailCode));
             var desktop = await kit.Services.GetRequiredService<WindowsDesktopBackend>().LoadAsync();
             Assert.Equal(3, desktop.History.Count);
+            Assert.Contains(desktop.History, item => item.Title == "Åbn Cartridge mislykkedes");
             Assert.True(desktop.Runtime.Connected);
         }
         finally

@@ -34,6 +34,7 @@ public sealed class StoreModuleTests
         var details = await store.SendAsync(new CartridgeRequest(1, "store.details", StoreId: 11));
         Assert.Equal([Magnet], details.StoreEntry!.Sources);
         Assert.Equal("All about Elden Ring.", details.StoreEntry.Description);
+        Assert.Equal("store_entry_not_found", (await store.SendAsync(new CartridgeRequest(1, "store.details", StoreId: 99))).Code);
         Assert.Contains(store.Site.Requests, r => r.StartsWith("GET /feed/", StringComparison.Ordinal));
     }
 

@@ -212,7 +212,7 @@ public sealed class CartridgeStoreService : BackgroundService, ICartridgeStoreSe
         if (entry is null || entry.DetailSchema < StorePresentation.Schema)
         {
             try { await _catalog.DetailsAsync(id, ct); }
-            catch (HttpRequestException) when (entry is not null) { }
+            catch (HttpRequestException error) when (entry is not null || error.StatusCode == System.Net.HttpStatusCode.NotFound) { }
             entry = _store.Find(id);
         }
         if (entry is null) return new CartridgeReply(false, "store_entry_not_found", "Spillet findes ikke i butikken.");

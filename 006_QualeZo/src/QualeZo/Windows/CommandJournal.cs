@@ -54,7 +54,7 @@ public sealed class CommandJournal : ICommandHistory
 
     public async Task<ClaimResult> ClaimAsync(AgentCommand command, DateTimeOffset now, CancellationToken ct)
     {
-        return await ClaimAsync(command.CommandId, command.Action.ToString(), now, ct);
+        return await ClaimAsync(command.CommandId, System.Text.Json.JsonSerializer.Serialize(command.Action, ProtocolJson.Options).Trim('"'), now, ct);
     }
 
     public async Task<ClaimResult> ClaimAsync(Guid commandId, string actionKey,
