@@ -14,9 +14,10 @@ using PackageManifest = LorroVel.Packaging.PackageManifest;
 namespace Kit.Tests.Packaging;
 
 /// <summary>
-/// Packages of the real build output, zipped once: the program (cartridge.base, QualeZo.Windows
-/// with CartridgeWindowsEntryPoint), the four modules, the bootstrap libraries (contracts, runtime)
-/// and every other library the program and the modules reference (cartridge.libraries). A second
+/// Packages of the program's build output, zipped once: the program (cartridge.base, QualeZo.Windows
+/// with CartridgeWindowsEntryPoint), the four modules with the files of their Modules/&lt;id&gt;/ folders,
+/// the bootstrap libraries (contracts, runtime) and every other library of the program folder that the
+/// program and the modules reference (cartridge.libraries). A second
 /// program package holds a probe entry point made here, which hands the verified context to the
 /// test, since the real entry stops at its Windows guard on this system.
 /// </summary>
@@ -31,7 +32,7 @@ public sealed class PackagedSeed : IDisposable
 
     public PackagedSeed()
     {
-        var bin = AppContext.BaseDirectory;
+        var bin = typeof(PackagedSeed).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "KitProgramDir").Value!;
         Directory.CreateDirectory(Path.Combine(Root, "probe"));
         string[] bootstrap = ["LorroVel.ModuleContracts.dll", "Microsoft.Extensions.DependencyInjection.Abstractions.dll",
             "LorroVel.Packaging.dll", "LorroVel.ModuleRuntime.dll"];
@@ -45,9 +46,11 @@ public sealed class PackagedSeed : IDisposable
         IEnumerable<(string, byte[])> Read(IEnumerable<string> names) => names.Select(n => (n, File.ReadAllBytes(Path.Combine(bin, n))));
         _packages.Add(Zip(Root, "cartridge.contracts", PackageKind.Shared, Read(bootstrap[..2])));
         _packages.Add(Zip(Root, "cartridge.runtime", PackageKind.Shared, Read(bootstrap[2..])));
-        _packages.Add(Zip(Root, "cartridge.libraries", PackageKind.Shared, Read(References(bin, modules.Append("QualeZo.Windows.dll"), own))));
+        _packages.Add(Zip(Root, "cartridge.libraries", PackageKind.Shared, Read(References(bin,
+            ModuleNames.Select(m => Path.Combine(bin, "Modules", m.Id, $"LorroVel.{m.Type}.dll")).Append("QualeZo.Windows.dll"), own))));
         foreach (var (id, type, _) in ModuleNames)
-            _packages.Add(Zip(Root, "cartridge." + id, PackageKind.Module, Read([$"LorroVel.{type}.dll"]),
+            _packages.Add(Zip(Root, "cartridge." + id, PackageKind.Module,
+                Directory.GetFiles(Path.Combine(bin, "Modules", id), "*.dll").Select(f => (Path.GetFileName(f), File.ReadAllBytes(f))),
                 [new PackageReference(PackageIds.Base, Version)], $"LorroVel.{type}.dll", $"LorroVel.{type}.{type}ModuleEntryPoint"));
         _program = Zip(Root, PackageIds.Base, PackageKind.Base, Read(["QualeZo.Windows.dll"]),
             entry: "QualeZo.Windows.dll", type: "QualeZo.Windows.CartridgeWindowsEntryPoint");
@@ -89,7 +92,7 @@ public sealed class PackagedSeed : IDisposable
         return (application, data, store);
     }
 
-    /// <summary>The libraries beside the test that the given assemblies reference, followed transitively.</summary>
+    /// <summary>The libraries in the program folder that the given assemblies reference, followed transitively.</summary>
     private static IEnumerable<string> References(string bin, IEnumerable<string> roots, HashSet<string> own)
     {
         var found = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
