@@ -12,14 +12,16 @@ public sealed class BackupTests : IDisposable
     private string Dir(params string[] parts) => Directory.CreateDirectory(Path.Combine([_root, .. parts])).FullName;
 
     /// <summary>A started device whose setup is activated: player data bound, profile "Anna" selected.</summary>
-    private string ActiveDevice()
+    private string ActiveDevice() => Activate(Dir("Kit", "Cartridge"), Dir("Spil"), Path.Combine(_root, "Spillerdata"));
+
+    /// <summary>The setup answered (downloads later, no features) and activated as the setup restart leaves it.</summary>
+    internal static string Activate(string device, string games, string players)
     {
-        var device = Dir("Kit", "Cartridge");
         var setup = new CartridgeSetup(device);
         var state = setup.Start();
         state = setup.Answer(new(CartridgeSetupSteps.Packages, state.Revision, Mode: "later"));
-        state = setup.Answer(new(CartridgeSetupSteps.Games, state.Revision, Root: Dir("Spil")));
-        state = setup.Answer(new(CartridgeSetupSteps.Players, state.Revision, Root: Path.Combine(_root, "Spillerdata")));
+        state = setup.Answer(new(CartridgeSetupSteps.Games, state.Revision, Root: games));
+        state = setup.Answer(new(CartridgeSetupSteps.Players, state.Revision, Root: players));
         state = setup.Answer(new(CartridgeSetupSteps.Profile, state.Revision, Name: "Anna"));
         state = setup.Answer(new(CartridgeSetupSteps.Features, state.Revision, Features: []));
         setup.RequestActivation(state.Revision);
@@ -32,8 +34,7 @@ public sealed class BackupTests : IDisposable
     /// <summary>Anna's current save of one game captured into the device's local outbox.</summary>
     private async Task CaptureSaveAsync(string device)
     {
-        var ludusavi = new LudusaviClient(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ludusavi.exe" : "ludusavi"),
-            device, new ProcessCommandRunner(), Path.Combine(device, "save-discovery-preview"), 255, false);
+        var ludusavi = new LudusaviClient(SavesTests.Ludusavi, device, new ProcessCommandRunner(), Path.Combine(device, "save-discovery-preview"), 255, false);
         var saves = new CurrentPlayerSaves(device, new PlayerDataSync(PlayerDataBinding.Open(device, true)!, new PlayerSaveOutbox(device)), ludusavi, ludusavi);
         var game = new Game("game-1", "Testspil", "manual", "game-1", Dir("Games", "game-1"), "", true, null, "Ukendt");
         File.WriteAllText(Path.Combine(Dir("Saves"), "slot1.sav"), "første");

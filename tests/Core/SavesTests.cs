@@ -8,7 +8,7 @@ public sealed class SavesTests : IDisposable
     private static readonly CartridgeProfile Anna = new("anna", "Anna");
 
     // The Ludusavi stand-in (stubs/ludusavi) is built beside the tests through its project reference.
-    private static readonly string Ludusavi = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ludusavi.exe" : "ludusavi");
+    internal static readonly string Ludusavi = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ludusavi.exe" : "ludusavi");
 
     public void Dispose() => Directory.Delete(_root, true);
 

@@ -59,16 +59,7 @@ public sealed class HostSetupDataTests : IDisposable
     /// <summary>A device with its setup activated and a backup built while no writer runs, as the setup restart leaves it.</summary>
     private string ActiveDeviceBackup(string root)
     {
-        var setup = new CartridgeSetup(root);
-        var state = setup.Start();
-        state = setup.Answer(new(CartridgeSetupSteps.Packages, state.Revision, Mode: "later"));
-        state = setup.Answer(new(CartridgeSetupSteps.Games, state.Revision, Root: Directory.CreateDirectory(Path.Combine(_outside, "Spil")).FullName));
-        state = setup.Answer(new(CartridgeSetupSteps.Players, state.Revision, Root: Path.Combine(_outside, "Spillerdata")));
-        state = setup.Answer(new(CartridgeSetupSteps.Profile, state.Revision, Name: "Anna"));
-        state = setup.Answer(new(CartridgeSetupSteps.Features, state.Revision, Features: []));
-        setup.RequestActivation(state.Revision);
-        setup.ActivateAfterWritersStopped(true);
-        PlayerDataBinding.Open(root, true);
+        Core.BackupTests.Activate(root, Directory.CreateDirectory(Path.Combine(_outside, "Spil")).FullName, Path.Combine(_outside, "Spillerdata"));
         return new CartridgeBackup(root).PrepareAfterWritersStopped(true, true).BackupId;
     }
 }
