@@ -31,16 +31,16 @@ public sealed class PackageRegistry(
             throw Review();
         ValidateJobs(originalJobs, allowRunning: true);
         originalJobs = Freeze(originalJobs);
-        if (plan.Packages.Any(p => p.Manifest.Kind == PackageKind.ProtectedHelper))
-            throw new PackageException("package_protected_installer_required");
-        // This manager never migrates data. Every package must write the current schema, and the
-        // active registry must already use it.
-        if (plan.Packages.Any(p => p.Manifest.WriteSchema != compatibility.DataSchema) ||
-            previous is not null && previous.DataSchema != compatibility.DataSchema)
-            throw new PackageException("package_data_migration_required");
         // The plan is selected again from its catalog so the packages match this compatibility and
         // not what the caller passed.
         var checkedPlan = PackagePlan.Select(plan.Catalog, plan.Combination.Id, compatibility);
+        if (checkedPlan.Packages.Any(p => p.Manifest.Kind == PackageKind.ProtectedHelper))
+            throw new PackageException("package_protected_installer_required");
+        // This manager never migrates data. Every package must write the current schema, and the
+        // active registry must already use it.
+        if (checkedPlan.Packages.Any(p => p.Manifest.WriteSchema != compatibility.DataSchema) ||
+            previous is not null && previous.DataSchema != compatibility.DataSchema)
+            throw new PackageException("package_data_migration_required");
         await RequireInstalledAsync(checkedPlan, ct);
         if (previous is not null)
         {
@@ -175,8 +175,10 @@ public sealed class PackageRegistry(
         var rollback = operation.Progress.State == "rolling_back";
         var registry = rollback ? RollbackRegistry(operation.Header)
             : operation.Header.Desired;
-        RequireRegistry(registry);
         await ResolveAsync(registry, operation.Header.Compatibility, ct);
+        var source = rollback ? operation.Header.Desired : operation.Header.Previous;
+        if (ReadRegistry() == source) WriteRegistry(source, registry);
+        RequireRegistry(registry);
         var progress = operation.Progress with { State = rollback ? "rolled_back" : "published" };
         SaveProgress(id, progress);
         return Status(operation.Header, progress);
@@ -384,12 +386,13 @@ public sealed class PackageRegistry(
         var selectionSha = Hash(bytes);
         var directory = _paths.Under("selections", selectionSha);
         if (!Directory.Exists(directory))
-        {
             _paths.Create(directory);
+        // Files missing after a crash are written again; existing ones are checked below.
+        if (!File.Exists(_paths.Under("selections", selectionSha, "catalog.signed.json")))
             PackagePaths.WriteNew(_paths.Under("selections", selectionSha, "catalog.signed.json"),
                 plan.Catalog.SignedBytes.Span);
+        if (!File.Exists(_paths.Under("selections", selectionSha, "selection.json")))
             PackagePaths.WriteNew(_paths.Under("selections", selectionSha, "selection.json"), bytes);
-        }
         var storedSelection = PackagePaths.ReadMetadata(
             _paths.Under("selections", selectionSha, "selection.json"));
         var storedCatalog = PackagePaths.ReadMetadata(
