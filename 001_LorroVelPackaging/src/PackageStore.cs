@@ -131,8 +131,10 @@ public sealed class PackageStore(string root, PackageCatalogVerifier verifier, T
         var versionDirectory = _paths.Under("packages", manifest.Id, manifest.Version);
         if (!Directory.Exists(versionDirectory)) return null;
         var versionEntries = Directory.GetFileSystemEntries(versionDirectory);
-        // Exactly one child, named by the archive digest, is allowed. Any other shape means this
-        // id and version were published with different bytes.
+        // An empty folder, left by an interrupted publish, counts as never published.
+        if (versionEntries.Length == 0) return null;
+        // Otherwise exactly one child, named by the archive digest, is allowed. Any other shape
+        // means this id and version were published with different bytes.
         if (versionEntries.Length != 1 ||
             Path.GetFileName(versionEntries[0]) != manifest.ArchiveSha256 ||
             !Directory.Exists(versionEntries[0]))
