@@ -106,6 +106,7 @@ public sealed class Aria2TransferEngine(string executable, string dataRoot, long
         // finally block whatever the outcome.
         var reservation = "probe:" + Guid.NewGuid().ToString("N");
         var host = new Uri(file.Url).IdnHost;
+        Reserve(reservation, host, 1, "");
         // Redirect destinations must not borrow another host's 8-connection budget.
         probe = new(_sourceHttp, _allowLoopbackHttp, redirect => {
             host = redirect.IdnHost;
