@@ -155,7 +155,7 @@ internal sealed class DesktopInputFocusGate
     public DesktopFocusDecision Decide(bool connected, bool cartridge, bool game, bool native, bool foregroundMissing, bool switcherOpen, DateTimeOffset now, bool switcherVisible = true)
     {
         if (!switcherOpen) { _missingSince = null; _seenSwitcher = false; }
-        if (connected && !cartridge && !game && switcherVisible && !foregroundMissing) { _seenSwitcher = switcherOpen; _missingSince = null; return DesktopFocusDecision.NativeSwitcher; }
+        if (connected && !cartridge && !game && native && switcherVisible && !foregroundMissing) { _seenSwitcher = switcherOpen; _missingSince = null; return DesktopFocusDecision.NativeSwitcher; }
         // Fires once after the switcher was seen and is no longer the result, so the mapper can
         // resynchronize.
         if (_seenSwitcher) { _seenSwitcher = false; _missingSince = null; return DesktopFocusDecision.Pause; }
