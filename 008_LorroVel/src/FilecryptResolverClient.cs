@@ -54,8 +54,8 @@ public sealed class FilecryptResolverClient(HttpClient http)
         {
             return null;
         }
-        // A plain urls field takes precedence over the jk and crypted pair.
-        if (fields.TryGetValue("urls", out var urls))
+        // A non-empty plain urls field takes precedence over the jk and crypted pair.
+        if (fields.TryGetValue("urls", out var urls) && !string.IsNullOrWhiteSpace(urls))
         {
             return new(FilecryptLinkResolver.Decode(urls, null, null), passwords.SingleOrDefault());
         }
