@@ -67,7 +67,7 @@ public sealed class GameContentReader(string dataRoot) {
             // A fresh read replaces the registration receipt's content; if the archive cannot be
             // read, the receipt's manifest stays and a warning is shown.
             try { package = ReadPackage(archive.Path); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) {
                 warning = "Pakken kan ikke læses lige nu. Eventuelle tidligere oplysninger vises.";
             }
         }
