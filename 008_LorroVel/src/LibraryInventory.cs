@@ -45,7 +45,7 @@ public sealed class LibraryGameVersions
                 // A reported problem clears the version and keeps the problem; evidence with no
                 // version keeps the snapshot's name-derived version.
                 var version = evidence?.Problem is null ? evidence?.Version is null ? snapshot with { Available = true } : snapshot with { Version = evidence.Version, Origin = evidence.Origin, Available = true } : snapshot with { Version = null, Origin = evidence.Origin, Problem = evidence.Problem };
-                _cache[archive.Path] = (information.Length, information.LastWriteTimeUtc, snapshot, version); result.Add(version);
+                _cache[archive.Path] = (information.Exists ? information.Length : 0, information.LastWriteTimeUtc, snapshot, version); result.Add(version);
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or SecurityException or JsonException)
                 { result.Add(snapshot with { Problem = "Pakkens versionsoplysninger kunne ikke læses." }); }
