@@ -201,8 +201,8 @@ public sealed class LudusaviClient(string executable, string dataRoot, ICommandR
         // This method takes the command semaphore itself because it calls the runner directly
         // instead of going through InvokeAsync; calling InvokeAsync while holding it would
         // deadlock.
-        await _commands.WaitAsync(ct);try{
-            var (code,stdout)=await _runner.RunAsync(_executable,new[]{"--config",ConfigurationFor(name),"--no-manifest-update","manifest","show","--api"},ct);if(code!=0)return Array.Empty<string>();
+        await _commands.WaitAsync(ct);string? configuration=null;try{
+            configuration=ConfigurationFor(name);var (code,stdout)=await _runner.RunAsync(_executable,new[]{"--config",configuration,"--no-manifest-update","manifest","show","--api"},ct);if(code!=0)return Array.Empty<string>();
             using var document=JsonDocument.Parse(stdout);if(!document.RootElement.TryGetProperty(name,out var game_)||!game_.TryGetProperty("files",out var files))return Array.Empty<string>();
             var folders=new List<string>();foreach(var file in files.EnumerateObject()){
                 // A file rule with "when" conditions is skipped unless at least one condition has
@@ -215,7 +215,7 @@ public sealed class LudusaviClient(string executable, string dataRoot, ICommandR
                 if(value.IndexOfAny(new[]{'<','>','*','?','[',']'})<0&&Path.IsPathFullyQualified(value)){if(Path.HasExtension(value))value=Path.GetDirectoryName(value)!;folders.Add(value);}
             }
             return folders.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        }finally{_commands.Release();}
+        }finally{try{if(configuration is not null&&Path.GetFileName(configuration).StartsWith("auto-",StringComparison.Ordinal))Directory.Delete(configuration,true);}finally{_commands.Release();}}
     }
     public Task<SaveResult> BackupsAsync(string manifestGame,CancellationToken ct=default)
         =>InvokeAsync(new[]{"backups","--api","--path",Archive,manifestGame},manifestGame,ct);
