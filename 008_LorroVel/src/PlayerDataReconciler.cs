@@ -127,7 +127,11 @@ public sealed class PlayerDataReconciler
 
 		try
 		{
-			await Task.WhenAll(ProcessAsync(), TickAsync());
+			var process = ProcessAsync();
+			var tick = TickAsync();
+			if (await Task.WhenAny(process, tick) == process)
+				await process;
+			await Task.WhenAll(process, tick);
 		}
 		catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
 		finally
