@@ -568,7 +568,10 @@ public sealed class PlaythroughLibrary
     {
         // Syncs within this instance run one at a time.
         await _sync.WaitAsync(ct);
-        var destination = new SaveBackupSettingsStore(_dataRoot).Load().Destination;
+        string? destination;
+        // A settings file that cannot be read must not keep the sync slot taken.
+        try { destination = new SaveBackupSettingsStore(_dataRoot).Load().Destination; }
+        catch { _sync.Release(); throw; }
         try
         {
             if (destination == null)
