@@ -25,7 +25,7 @@ public sealed class StoreArtworkCache(string root, HttpClient http, Func<string,
         // The file name is the SHA-256 hex of the normalized URL, so equal links share one file.
         // Images on the retired host are served only from an existing cache file and never
         // fetched.
-        url=Normalize(url); if (url is null) return null; var file=Path.Combine(Root,Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(url)))+".image"); if(RetiredImage(url)) return File.Exists(file)?file:null; if(!TrustedUrl(url))return null; await _gate.WaitAsync(ct); try
+        url=Normalize(url)??TrustedForm(url); if (url is null) return null; var file=Path.Combine(Root,Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(url)))+".image"); if(RetiredImage(url)) return File.Exists(file)?file:null; if(!TrustedUrl(url))return null; await _gate.WaitAsync(ct); try
         {
             if (File.Exists(file)) return file;
             for (int i=0;i<5;i++)
@@ -37,7 +37,7 @@ public sealed class StoreArtworkCache(string root, HttpClient http, Func<string,
                 if(code is >= 300 and < 400 && r.Headers.Location is {} l){url=new Uri(new Uri(url),l).AbsoluteUri;if(!TrustedUrl(url))return null;continue;}
                 // The final request URI is checked again, since the handler may have followed
                 // redirects itself.
-                if(!r.IsSuccessStatusCode||!Allowed(r.RequestMessage?.RequestUri?.AbsoluteUri??url)||r.Content.Headers.ContentLength>MaxImageBytes||r.Content.Headers.ContentType?.MediaType?.StartsWith("image/",StringComparison.Ordinal)!=true)return null;
+                if(!r.IsSuccessStatusCode||!TrustedUrl(r.RequestMessage?.RequestUri?.AbsoluteUri??url)||r.Content.Headers.ContentLength>MaxImageBytes||r.Content.Headers.ContentType?.MediaType?.StartsWith("image/",StringComparison.Ordinal)!=true)return null;
                 await using var input=await r.Content.ReadAsStreamAsync(ct); using var ms=new MemoryStream(); var b=new byte[81920];int got;
                 // The length header can be absent or wrong, so the running total is capped while
                 // reading; anything over the limit is discarded.
@@ -68,4 +68,10 @@ public sealed class StoreArtworkCache(string root, HttpClient http, Func<string,
         return null;
     }
     bool TrustedUrl(string value)=>Allowed(value)||Trusted?.Invoke(value)==true;
+    private string? TrustedForm(string? url)
+    {
+        url=WebUtility.HtmlDecode(url); if(url?.StartsWith("//",StringComparison.Ordinal)==true)url="https:"+url;
+        if(Uri.TryCreate(url,UriKind.Absolute,out var u)&&u.Scheme=="http"&&u.IsDefaultPort)url=new UriBuilder(u){Scheme="https",Port=-1}.Uri.AbsoluteUri;
+        return url is not null&&Trusted?.Invoke(url)==true?url:null;
+    }
 }
