@@ -342,7 +342,7 @@ public sealed partial class StoreCatalog(string dataRoot)
     public InstalledGameVersion? InstalledVersion(string gameId) => Read<InstalledGameVersion>("state", "game-version-" + gameId);
 
     internal void RecordVersion(string gameId, InstalledGameVersion version) => Write("state", "game-version-" + gameId, version);
-    public IReadOnlyList<LibraryPackageVersion> LibraryVersions(string gameId) => Read<LibraryPackageVersion[]>("state", "library-version-" + gameId)!;
+    public IReadOnlyList<LibraryPackageVersion> LibraryVersions(string gameId) => Read<LibraryPackageVersion[]>("state", "library-version-" + gameId) ?? [];
     internal void RecordLibraryVersions(string gameId, IReadOnlyList<LibraryPackageVersion> versions) =>
         Write("state", "library-version-" + gameId, versions);
     /// <summary>

@@ -349,7 +349,7 @@ public sealed class CartridgeStoreService : BackgroundService, ICartridgeStoreSe
         if (string.IsNullOrWhiteSpace(request.GameId)) throw new ArgumentException("Vælg et spil.");
         var game = _games.Find(request.GameId);
         if (game is null) return new CartridgeReply(false, "game_not_found");
-        var versions = _versions.Read(_archives.All().Where(a => a.GameId == game.Id), _store.LibraryVersions(game.Id) ?? [], ct);
+        var versions = _versions.Read(_archives.All().Where(a => a.GameId == game.Id), _store.LibraryVersions(game.Id), ct);
         var source = _store.Source(game.Id);
         var entry = source is null ? null : _store.Find(source.PostId);
         return new CartridgeReply(true, "library_versions", LibraryGameVersions.KnownVersion(versions),
