@@ -185,7 +185,7 @@ public sealed class WebGameArtworkClient(HttpClient http, string? metadataRoot =
             File.Move(temporary, path, true);
             return new GameArtworkCandidate(id, path, image.Width, image.Height, source, label, page);
         }
-        catch (Exception exception) when (exception is HttpRequestException or IOException or ArgumentException or OutOfMemoryException or ExternalException) { return null; }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or InvalidDataException or ArgumentException or OutOfMemoryException or ExternalException) { return null; }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
 
