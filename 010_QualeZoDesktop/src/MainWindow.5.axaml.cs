@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
         {
             ColumnDefinitions = new ColumnDefinitions("*,*"),
             ColumnSpacing = 12,
-            RowDefinitions = new RowDefinitions("Auto,Auto,Auto")
+            RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto")
         };
         editor.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsExpanded"));
         content.Children.Add(editor);
@@ -142,9 +142,9 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(0, 12, 0, 0),
             Content = "Fjern"
         };
-        // Row 2 is also where the path panel sits. The remove button's top margin of 12 only
-        // separates them when the path panel is hidden.
-        Grid.SetRow(remove, 2);
+        // Row 3 sits below the path panel. The remove button's top margin of 12 separates it
+        // from the fields above.
+        Grid.SetRow(remove, 3);
         Grid.SetColumn(remove, 0);
         remove.Classes.Add("Danger");
         remove.Bind(AutomationProperties.NameProperty, new ReflectionBinding("Title") { StringFormat = "Fjern handlingen {0}" });
