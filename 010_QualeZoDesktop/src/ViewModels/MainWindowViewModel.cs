@@ -480,10 +480,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private async Task EditWorkflowAsync(string id)
     {
         // Single throws when the id is no longer in the loaded state.
+        try
+        {
         var state = await _backend.LoadAsync(); var workflow = state.Workflows.Single(item => item.Id == id); _catalog = state.Catalog;
         _editingId = workflow.Id; _originalWorkflow = workflow; _creatingInSection = null; EditingName = workflow.Name; EditingSteps.Clear();
         foreach (var step in workflow.Steps) EditingSteps.Add(new WorkflowStepViewModel(_catalog, step));
         IsEditing = true; CurrentPage = "buttons"; DismissStatus(); NotifyWorkflowSaveState();
+        }
+        catch (Exception exception) { ShowStatus("Knappen kunne ikke åbnes: " + exception.Message, true); }
     }
 
     [RelayCommand(CanExecute = nameof(CanModifyButtons))]
@@ -834,8 +838,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Names are trimmed before validation and saving, but each button's group uses the untrimmed
-    /// section name.
+    /// Names are trimmed before validation and saving, and ToModel trims each button's group the
+    /// same way.
     /// </summary>
     private async Task PersistLayoutAsync()
     {
