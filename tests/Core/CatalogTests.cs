@@ -170,13 +170,17 @@ public sealed class CatalogTests : IDisposable
         var published = Dir("Cartridge-pkg");
         File.WriteAllText(Path.Combine(published, "cartridge-package.json"), Manifest("v3.1"));
 
+        var unpublished = Dir("Game C v4.2");
+
         var versions = new LibraryGameVersions().Read(
-            new[] { agreeing, conflicting, published }.Select(p => new GameArchive("g", p, 1, DateTime.UtcNow)).ToArray(), [], default);
+            new[] { agreeing, conflicting, published, unpublished }.Select(p => new GameArchive("g", p, 1, DateTime.UtcNow)).ToArray(), [], default);
 
         Assert.Equal(("v1.5.78", "package-version-file", null), (versions[0].Version, versions[0].Origin, versions[0].Problem));
         Assert.Null(versions[1].Version);
         Assert.Contains("modstridende", versions[1].Problem);
         Assert.Equal(("v3.1.0", "package-metadata"), (versions[2].Version, versions[2].Origin));
+        // A folder without a package manifest keeps the version its name gives.
+        Assert.Equal(("v4.2", null), (versions[3].Version, versions[3].Problem));
         Assert.Null(LibraryGameVersions.KnownVersion(versions));
     }
 
@@ -206,5 +210,9 @@ public sealed class CatalogTests : IDisposable
         Assert.Equal(("01 Theme", "audio", "Bonus/Soundtrack/01 Theme.mp3", "Bonus"),
             Assert.Single(view.Media!) is var m ? (m.Name, m.Kind, m.Path, m.Collection) : default);
         Assert.Null(view.Warning);
+
+        // A damaged package gives a warning instead of failing the read.
+        var broken = Touch(Path.Combine(_root, "Broken.zip"), "PK not a zip");
+        Assert.NotNull(reader.Read(game, [new GameArchive(game.Id, broken, 12, DateTime.UtcNow)]).Warning);
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using LorroVel;
 
 namespace Kit.Tests.Core;
@@ -71,6 +72,13 @@ public sealed class SavesTests : IDisposable
         await saves.SelectAsync(game, first.Id, default);
         Assert.Equal("første", File.ReadAllText(save));
         Assert.Equal(first.Id, saves.CurrentSavedGame(game)!.Id);
+
+        // A damaged backup settings file fails one synchronization and does not block the next.
+        var settings = Path.Combine(device, "save-backup-settings.json");
+        File.WriteAllText(settings, "{");
+        await Assert.ThrowsAnyAsync<JsonException>(() => saves.SynchronizeAsync(default));
+        File.Delete(settings);
+        await saves.SynchronizeAsync(default).WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     /// <summary>A device bound to the shared player data, as the host opens it at start-up.</summary>

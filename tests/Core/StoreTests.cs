@@ -233,7 +233,7 @@ public sealed class StoreTests : IDisposable
         var crypted = Convert.ToBase64String(aes.EncryptCbc(plain, aes.Key, PaddingMode.None)).Replace('+', ' ');
         var http = new Stub(uri => (HttpStatusCode.OK, uri.AbsolutePath.Contains("PLAIN")
             ? """<input name="urls" value="https://pixeldrain.com/u/1"><input name="passwords" value="fitgirl">"""
-            : $$"""<INPUT TYPE="hidden" NAME="jk" VALUE="function f(){ return &#39;00112233445566778899aabbccddeeff&#39;;}"><input name="crypted" value="{{crypted}}">"""));
+            : $$"""<input name="urls" value=""><INPUT TYPE="hidden" NAME="jk" VALUE="function f(){ return &#39;00112233445566778899aabbccddeeff&#39;;}"><input name="crypted" value="{{crypted}}">"""));
         var client = new FilecryptResolverClient(new HttpClient(http));
 
         var resolved = (await client.TryResolvePackageAsync("https://filecrypt.cc/Container/PLAIN1.html", CancellationToken.None))!;

@@ -91,6 +91,8 @@ public sealed class PackagingTests
         using var fixture = new PackageFixture();
         var store = new PackageStore(fixture.Store, fixture.Verifier);
         var plan = fixture.Plan("features-2");
+        // An empty version folder left by an interrupted publish does not block the import.
+        Directory.CreateDirectory(Path.Combine(fixture.Store, "packages", "cartridge.base", "1.0.0"));
 
         var imported = await store.ImportSeedAsync(plan, fixture.Seed);
 
@@ -158,7 +160,12 @@ public sealed class PackagingTests
         registry.BeginQuiesce(second.Id);
         quiet = PackageFixture.Quiet();
         registry.ConfirmQuiescence(second.Id, quiet);
-        await registry.PublishAsync(second.Id, quiet);
+        // A crash after "publishing" is saved but before active.json is replaced is finished by
+        // reconciling.
+        registry.Boundary = state => { if (state == "publishing") throw new IOException("crash"); };
+        await Assert.ThrowsAsync<IOException>(() => registry.PublishAsync(second.Id, quiet));
+        registry.Boundary = null;
+        Assert.Equal("published", (await registry.ReconcilePublicationAsync(second.Id)).State);
         Assert.Equal("features-2", (await registry.ActiveAsync(compatibility))!.Plan.Combination.Id);
 
         registry.BeginRollbackQuiesce(second.Id, []);
