@@ -50,9 +50,9 @@ public sealed class CartridgeModuleRuntime
         // Accepted activation representations.
         var readySet = new HashSet<string>(StringComparer.Ordinal) { "ready", "rollback_ready", "restarting", "rollback_restarting" };
         if (!readySet.Contains(active.ActivationState)) throw new PackageException("module_activation_review");
-        // Phase 1: verify the shared assemblies against the installed selection.
+        // Verify the shared assemblies against the installed selection.
         VerifiedModuleLoadContext.VerifySharedAssemblies(active.Installed, _shared.Values);
-        // Phase 1b: create a private load context for every module with an entry for this process.
+        // Create a private load context for every module with an entry for this process.
         var modules = new List<(InstalledPackage Package, PackageEntryPoint Entry, VerifiedModuleLoadContext Context)>();
         // Modules are ordered by ordinal id, so contexts and construction always follow the same
         // order.
@@ -77,7 +77,7 @@ public sealed class CartridgeModuleRuntime
             _contexts.Add(context);
             modules.Add((p, entry, context));
         }
-        // Phase 2: preflight references before any entry assembly is loaded.
+        // Preflight references before any entry assembly is loaded.
         foreach (var m in modules) m.Context.PreflightReferences();
         return new PreparedCartridgeModules(active.Registry, process, modules);
     }
@@ -109,7 +109,7 @@ internal sealed class PreparedCartridgeModules
             var instance = (ICartridgeModuleEntryPoint)Activator.CreateInstance(t)!;
             // The instance must report API version 1 and the exact id and version from its
             // manifest. Otherwise the module is rejected after it has been constructed.
-            if (instance.ApiVersion != 1 || instance.PackageId != m.Package.Manifest.Id || instance.Version != m.Package.Manifest.Version) throw new PackageException("module_entry_identity_invalid");
+            if (instance.ApiVersion != CartridgeModuleApi.Version || instance.PackageId != m.Package.Manifest.Id || instance.Version != m.Package.Manifest.Version) throw new PackageException("module_entry_identity_invalid");
             loaded.Add(new LoadedCartridgeModule(m.Package.Manifest.Id, m.Package.Manifest.Version, instance));
         }
         return new LoadedCartridgeModules(_registry, _process, Array.AsReadOnly(loaded.ToArray()));

@@ -19,7 +19,7 @@ public sealed class ContractsTests
 
     private static ApplicationCatalogEntry Workflow(params ApplicationDeviceAction[] actions) => new("movie", "Film", actions);
 
-    // C1: the records travel as strict camelCase JSON with snake_case enum names and come back equal;
+    // The records travel as strict camelCase JSON with snake_case enum names and come back equal;
     // derived and null optional members stay off the wire, unknown or miscased properties are refused.
     [Fact]
     public void Wire_schema_round_trips_and_refuses_unknown_properties()
@@ -57,7 +57,7 @@ public sealed class ContractsTests
         Assert.Equal("invalid_json", Refusal(() => MessageValidator.ParseCommand(Utf8("null"), Now)));
     }
 
-    // C2: each incoming message kind is accepted when well formed and refused with a stable code otherwise.
+    // Each incoming message kind is accepted when well formed and refused with a stable code otherwise.
     [Fact]
     public void Parsers_accept_valid_messages_and_refuse_bad_ones()
     {
@@ -81,7 +81,7 @@ public sealed class ContractsTests
         Assert.Equal("duplicate_target_id", Refusal(() => MessageValidator.ParseEnvironmentCatalog(Utf8(Environment("switch.pc", mediaId: "pc")))));
     }
 
-    // C3: workflow rules. Every local target (cartridge, kit, application) takes Open/Close, kit and
+    // Workflow rules. Every local target (cartridge, kit, application) takes Open/Close, kit and
     // cartridge need their literal ids, and a sleeping workflow may not open anything locally.
     [Fact]
     public void Application_workflow_rules()

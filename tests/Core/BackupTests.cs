@@ -42,7 +42,7 @@ public sealed class BackupTests : IDisposable
         Assert.True((await saves.BackupAsync(game)).Success);
     }
 
-    // S3/S4: a backup of a device with a captured save is built and verified, published to a USB folder, imported on a new device,
+    // A backup of a device with a captured save is built and verified, published to a USB folder, imported on a new device,
     // prepared as an isolated runtime and activated there.
     [Fact]
     public async Task Backup_is_built_published_and_restored_on_another_device()

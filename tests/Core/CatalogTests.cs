@@ -31,7 +31,7 @@ public sealed class CatalogTests : IDisposable
     private static string Manifest(string version) =>
         JsonSerializer.Serialize(new PackageManifest(1, "pkg", "job", 1, "Game", "base", version, "FitGirl", []));
 
-    // G1: games from several providers, a legacy archive entry linked to the manual install in its
+    // Games from several providers, a legacy archive entry linked to the manual install in its
     // folder (alias, receipt and sort name follow), user/source titles, and play history per profile.
     [Fact]
     public void Catalog_lists_links_archive_aliases_keeps_titles_and_play_history()
@@ -64,7 +64,7 @@ public sealed class CatalogTests : IDisposable
         Assert.Null(Assert.Single(catalog.ForProfile("p2")).LastPlayedUtc);
     }
 
-    // G2 + G3: a folder of repack ZIPs (with one still arriving) becomes archive games; organising
+    // A folder of repack ZIPs (with one still arriving) becomes archive games; organising
     // files each ZIP into "<Game>/Grundspil" with a cartridge-game.json, and a rescan finds them there.
     [Fact]
     public void Archive_scan_registers_zips_and_organise_files_them_into_game_folders()
@@ -160,7 +160,7 @@ public sealed class CatalogTests : IDisposable
         Assert.Equal("""["-game","ep2"]""", GameExecutableDiscovery.LaunchArguments(Touch(Path.Combine(source, "hl2.exe"))));
     }
 
-    // G5: a package's own version comes from its version file or manifest; statements that disagree
+    // A package's own version comes from its version file or manifest; statements that disagree
     // give a problem instead of a version.
     [Fact]
     public void Package_versions_come_from_package_content_and_conflicts_are_problems()
@@ -184,7 +184,7 @@ public sealed class CatalogTests : IDisposable
         Assert.Null(LibraryGameVersions.KnownVersion(versions));
     }
 
-    // G4: a repack's optional and language payloads, DLCs registered in the installed game's
+    // A repack's optional and language payloads, DLCs registered in the installed game's
     // emulator config (not in redistributables), the stored DLC list, and bonus media.
     [Fact]
     public void Content_reader_lists_payloads_installed_dlc_and_bonus_media()

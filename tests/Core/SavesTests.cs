@@ -31,7 +31,7 @@ public sealed class SavesTests : IDisposable
         archive => new LudusaviClient(Ludusavi, device, new ProcessCommandRunner(), archive, 255, false),
         new SaveBackupTransfer(device), () => Anna);
 
-    // V5: a profile's backup goes into its own archive through Ludusavi and is restored from a version token.
+    // A profile's backup goes into its own archive through Ludusavi and is restored from a version token.
     [Fact]
     public async Task Profiled_saves_back_up_and_restore_the_save_folder()
     {
@@ -51,7 +51,7 @@ public sealed class SavesTests : IDisposable
         Assert.Equal("første", File.ReadAllText(save));
     }
 
-    // V6: a playthrough is captured as a revision, another playthrough empties the folder, and selecting
+    // A playthrough is captured as a revision, another playthrough empties the folder, and selecting
     // the first again restores its files through Ludusavi's portable restore.
     [Fact]
     public async Task Playthroughs_capture_switch_and_restore_the_save_folder()
@@ -103,7 +103,7 @@ public sealed class SavesTests : IDisposable
         return (shared, seed.Scan().LibraryId);
     }
 
-    // V1/V2: current saves are captured into the local outbox and a previewed earlier progress is
+    // Current saves are captured into the local outbox and a previewed earlier progress is
     // restored into the live folder.
     [Fact]
     public async Task Current_player_saves_back_up_and_restore_the_save_folder()
@@ -122,7 +122,7 @@ public sealed class SavesTests : IDisposable
         Assert.Equal("første", File.ReadAllText(save));
     }
 
-    // P2/P4/P5: one device's capture is queued, published to the shared folder with a receipt and
+    // One device's capture is queued, published to the shared folder with a receipt and
     // acknowledged; the other device indexes it and prepares it into its own save folder.
     [Fact]
     public async Task Player_data_syncs_current_saves_between_two_devices()
@@ -148,7 +148,7 @@ public sealed class SavesTests : IDisposable
         Assert.Equal("første", File.ReadAllText(bSave));
     }
 
-    // P1/P2 rules: a write based on an old hash is refused, and a document gone from the folder in two
+    // Rules: a write based on an old hash is refused, and a document gone from the folder in two
     // scans of the same folder state becomes a deletion in the index.
     [Fact]
     public void Player_data_refuses_stale_writes_and_tombstones_confirmed_deletions()
@@ -172,7 +172,7 @@ public sealed class SavesTests : IDisposable
         Assert.Equal(library, files.Index.State().LibraryId);
     }
 
-    // V9: a profile backup is staged, copied into the chosen backup folder, and after the local
+    // A profile backup is staged, copied into the chosen backup folder, and after the local
     // archive is lost the newest copy is downloaded back and restored as a version of its own.
     [Fact]
     public async Task Save_backups_are_copied_to_the_backup_folder_and_downloaded_back()

@@ -27,7 +27,7 @@ public sealed class SetupTests : IDisposable
         return setup.Answer(new(CartridgeSetupSteps.Features, state.Revision, Features: ["sharing", "sofa"]));
     }
 
-    // V13: sessions, their side effects, crash recovery and playtime per profile and playthrough.
+    // Sessions, their side effects, crash recovery and playtime per profile and playthrough.
     [Fact]
     public void Session_journal_records_recovers_and_sums_playtime()
     {
@@ -68,7 +68,7 @@ public sealed class SetupTests : IDisposable
             PlaytimeText.Details(choice).Split('\n')[1]);
     }
 
-    // C1/S1 setup: answers with revisions, then activation builds and binds the player library.
+    // Setup: answers with revisions, then activation builds and binds the player library.
     [Fact]
     public void Setup_answers_are_revisioned_and_activation_binds_player_data()
     {
@@ -111,7 +111,7 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(state.Revision, setup.ActivateAfterWritersStopped(true).Revision);
     }
 
-    // S1: the durable hand-over between the setup process and its replacement.
+    // The durable hand-over between the setup process and its replacement.
     [Fact]
     public void Setup_restart_intent_moves_forward_only_and_checks_the_candidate()
     {
@@ -149,7 +149,7 @@ public sealed class SetupTests : IDisposable
         Assert.Throws<ArgumentException>(() => (command with { Resume = true }).Validate());
     }
 
-    // H8: the controller keyboard's layout and its editing buffer.
+    // The controller keyboard's layout and its editing buffer.
     [Fact]
     public void Console_keyboard_edits_whole_text_elements()
     {
@@ -167,7 +167,7 @@ public sealed class SetupTests : IDisposable
         Assert.Equal("An", keyboard.Text);
     }
 
-    // S8: the restricted browser stays inside its root and shows folders and the chosen file types.
+    // The restricted browser stays inside its root and shows folders and the chosen file types.
     [Fact]
     public void File_browser_lists_only_folders_and_allowed_files_under_its_root()
     {
@@ -184,7 +184,7 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(["Spil"], new CartridgeFileBrowser(root, true, [".zip"]).Read(root).Select(e => e.Name));
     }
 
-    // H10: directional focus prefers the control in the same row or column.
+    // Directional focus prefers the control in the same row or column.
     [Fact]
     public void Directional_focus_moves_to_the_nearest_control_in_line()
     {
@@ -196,7 +196,7 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(1, DirectionalFocus.Move(grid, 9, "up"));
     }
 
-    // V14: Danish playtime text.
+    // Danish playtime text.
     [Fact]
     public void Playtime_text_is_danish()
     {
@@ -204,7 +204,7 @@ public sealed class SetupTests : IDisposable
         Assert.Equal("Ikke registreret endnu", PlaytimeText.LastPlayed(null));
     }
 
-    // S2: Danish texts for the setup steps, folders and features.
+    // Danish texts for the setup steps, folders and features.
     [Fact]
     public void Setup_texts_name_every_step_folder_and_feature()
     {
@@ -219,7 +219,7 @@ public sealed class SetupTests : IDisposable
         Assert.Throws<ArgumentException>(() => CartridgeSetupPresentation.FeatureName("hub"));
     }
 
-    // H9: controllers get the lowest free player slot and hold one profile each.
+    // Controllers get the lowest free player slot and hold one profile each.
     [Fact]
     public void Controller_players_take_free_slots_and_unique_profiles()
     {

@@ -49,7 +49,7 @@ public sealed class StoreTests : IDisposable
         "author":{"@type":"Person","name":"Ann"},"publisher":{"@type":"Organization","name":"PC Weekly"},"reviewRating":{"ratingValue":90}}]}</script></html>
         """;
 
-    // D1/D2: catalogue posts parsed from store pages are stored, found by full-text search, browsed by
+    // Catalogue posts parsed from store pages are stored, found by full-text search, browsed by
     // genre and weekly ranking (hypervisor and non-game posts hidden), and exported as a change feed.
     [Fact]
     public void Store_catalogue_from_posts_is_searched_browsed_and_fed()
@@ -95,7 +95,7 @@ public sealed class StoreTests : IDisposable
         Assert.Equal(state.Epoch, catalog.FeedState().Epoch);
     }
 
-    // M6/M7/M4: the LaunchBox import, the store post and the Metacritic page merge into one game in
+    // The LaunchBox import, the store post and the Metacritic page merge into one game in
     // information.sqlite; the result is kept per game in the metadata store.
     [Fact]
     public async Task Metadata_from_launchbox_post_and_metacritic_merge_into_the_metadata_store()

@@ -12,7 +12,7 @@ public sealed class HostGameTests : IDisposable
 
     public void Dispose() => Directory.Delete(_outside, true);
 
-    // J13: a game added to the library is listed, launched for the current players, and once it
+    // A game added to the library is listed, launched for the current players, and once it
     // exits the monitor finishes the session: playtime recorded, saves backed up through Ludusavi.
     [Fact]
     public async Task Added_game_is_launched_and_its_session_finished_with_playtime()
@@ -36,7 +36,7 @@ public sealed class HostGameTests : IDisposable
         Assert.Equal(1, Assert.Single(current.SavedGames!).Branches.Single().Files);
     }
 
-    // J13 saves: a manual backup becomes a revision; a copy of an earlier revision, once selected,
+    // Saves: a manual backup becomes a revision; a copy of an earlier revision, once selected,
     // is restored into the game's save folder by Ludusavi.
     [Fact]
     public async Task Saves_are_backed_up_and_restored_through_ludusavi()

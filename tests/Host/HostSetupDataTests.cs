@@ -9,7 +9,7 @@ public sealed class HostSetupDataTests : IDisposable
 
     public void Dispose() => Directory.Delete(_outside, true);
 
-    // J16: the wizard reads the setup (starting it on a fresh device) and answers a step against
+    // The wizard reads the setup (starting it on a fresh device) and answers a step against
     // the revision it was shown; a stale revision or a stray field is refused.
     [Fact]
     public async Task Setup_is_read_and_answered_over_the_pipe()
@@ -27,7 +27,7 @@ public sealed class HostSetupDataTests : IDisposable
         Assert.Equal("invalid_setup_request", (await kit.SendAsync(new CartridgeRequest(1, "setup.status", "spil"))).Code);
     }
 
-    // J15: a ready device backup is published to a folder (USB) and imported on another device,
+    // A ready device backup is published to a folder (USB) and imported on another device,
     // both copies running in the data service's background queue.
     [Fact]
     public async Task Device_backup_is_exported_and_imported_on_another_device()

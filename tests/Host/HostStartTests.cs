@@ -32,7 +32,7 @@ public sealed class HostStartTests
         Assert.Equal("unknown_operation", (await kit.SendAsync("game.ukendt", "spil")).Code);
     }
 
-    // J21 and display.list: the Kit's buttons are listed and only steam_machine_ buttons toggle;
+    // kit.buttons and display.list: the Kit's buttons are listed and only steam_machine_ buttons toggle;
     // displays come with the television list (none without Home Assistant).
     [Fact]
     public async Task Host_lists_and_toggles_kit_buttons_and_lists_displays()
@@ -52,7 +52,7 @@ public sealed class HostStartTests
         Assert.Empty(displays.Televisions!);
     }
 
-    // J4: --cartridge-preview --verify-modules composes every bundled module with validation and
+    // --cartridge-preview --verify-modules composes every bundled module with validation and
     // prints the modules and the assemblies that supply the module services.
     [Fact]
     public void Composition_check_resolves_every_bundled_module()
@@ -82,7 +82,7 @@ public sealed class HostStartTests
             report.RootElement.GetProperty("assemblies").EnumerateArray().Select(a => a.GetString()));
     }
 
-    // J9 as Program.Main runs it: old installers are removed, the install flag and the update
+    // As Program.Main runs it: old installers are removed, the install flag and the update
     // restart snapshot are consumed once.
     [Fact]
     public void Startup_housekeeping_cleans_installers_and_consumes_flags_once()

@@ -12,7 +12,7 @@ public sealed class PackagingTests
     private static async Task<string> RefusalAsync(Func<Task> action) =>
         (await Assert.ThrowsAsync<PackageException>(action)).Message;
 
-    // J1/J2: a catalog signed with a P-256 key verifies against that key's SPKI, on the install
+    // A catalog signed with a P-256 key verifies against that key's SPKI, on the install
     // path and on the download path, and comes back as the catalog that was signed.
     [Fact]
     public void Signed_catalog_verifies_with_the_trusted_key()
@@ -29,7 +29,7 @@ public sealed class PackagingTests
         Assert.Equal("cartridge.store", installed.GetPackage("cartridge.store", "1.0.0").Manifest.Id);
     }
 
-    // J1 refusals: changed payload, changed signature, an untrusted key, an older sequence than
+    // Refusals: changed payload, changed signature, an untrusted key, an older sequence than
     // already seen and an expired or future catalog on the download path.
     [Fact]
     public void Tampered_replayed_expired_or_foreign_catalogs_are_refused()
@@ -58,7 +58,7 @@ public sealed class PackagingTests
             Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(fixture.Signed).Replace("{", "{\"formatVersion\":1,")))));
     }
 
-    // J3: the feature mask names the combination; the plan keeps the pinned packages, and a host
+    // The feature mask names the combination; the plan keeps the pinned packages, and a host
     // whose platform, contract or schema does not fit is refused.
     [Fact]
     public void Plan_selects_the_feature_combination_and_refuses_incompatible_hosts()
@@ -83,7 +83,7 @@ public sealed class PackagingTests
             PackagePlan.Select(catalog, "features-2", PackageFixture.Compatibility with { DataSchema = 4 })));
     }
 
-    // J5/J7: the seed folder's archives are checked and published into the store; inspecting an
+    // The seed folder's archives are checked and published into the store; inspecting an
     // installed package re-hashes every file and notices one that changed afterwards.
     [Fact]
     public async Task Seed_import_installs_packages_and_inspection_catches_a_changed_file()
@@ -112,7 +112,7 @@ public sealed class PackagingTests
         Assert.Equal("package_file_extra", await RefusalAsync(() => store.InspectAsync(package)));
     }
 
-    // J5 refusals: a seed archive whose bytes differ from the manifest, or one that is missing,
+    // Refusals: a seed archive whose bytes differ from the manifest, or one that is missing,
     // stops the import before anything is published.
     [Fact]
     public async Task Seed_import_refuses_changed_or_missing_archives()
@@ -130,7 +130,7 @@ public sealed class PackagingTests
         Assert.Equal("package_seed_missing", await RefusalAsync(() => store.ImportSeedAsync(fixture.Plan("features-2"), fixture.Seed)));
     }
 
-    // J9/J11/J13: a selection goes prepared -> quiescing -> quiesced -> published -> restarting ->
+    // A selection goes prepared -> quiescing -> quiesced -> published -> restarting ->
     // ready and reads back as active; a second selection is published and then rolled back, after
     // which the first one is active again under a new revision.
     [Fact]
@@ -180,7 +180,7 @@ public sealed class PackagingTests
         Assert.Equal("rollback_ready", registry.Status()!.State);
     }
 
-    // J9 refusals: a stale revision, readiness that does not list exactly the base and the
+    // Refusals: a stale revision, readiness that does not list exactly the base and the
     // modules, and a witness whose data changed between quiescence and publish.
     [Fact]
     public async Task Registry_refuses_stale_revisions_wrong_readiness_and_changed_data()
@@ -207,7 +207,7 @@ public sealed class PackagingTests
         Assert.Equal("ready", registry.Status()!.State);
     }
 
-    // J16: the framework inventory comes from the runtime's deps.json, with identities (and
+    // The framework inventory comes from the runtime's deps.json, with identities (and
     // public-key tokens) read from the runtime files themselves.
     [Fact]
     public void Framework_inventory_lists_the_running_shared_framework()
@@ -219,7 +219,7 @@ public sealed class PackagingTests
         Assert.DoesNotContain("LorroVel.Packaging", names);
     }
 
-    // J17: a shared library whose reference to a framework assembly carries the full public key
+    // A shared library whose reference to a framework assembly carries the full public key
     // (not just its token) still matches that assembly and loads.
     [Fact]
     public async Task Shared_library_loads_when_a_reference_carries_the_full_public_key()

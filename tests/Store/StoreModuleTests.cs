@@ -14,7 +14,7 @@ public sealed class StoreModuleTests
 {
     private const string Magnet = "magnet:?xt=urn:btih:0123456789abcdef0123456789abcdef01234567&dn=hollow";
 
-    // S1/S9: the catalogue is synced from the site (posts, feed, hypervisor list, popularity) and
+    // The catalogue is synced from the site (posts, feed, hypervisor list, popularity) and
     // browsed, searched, filtered and opened over the pipe; hypervisor repacks stay hidden.
     [Fact]
     public async Task Catalogue_is_synced_from_the_site_and_browsed_searched_and_opened()
@@ -38,7 +38,7 @@ public sealed class StoreModuleTests
         Assert.Contains(store.Site.Requests, r => r.StartsWith("GET /feed/", StringComparison.Ordinal));
     }
 
-    // S2/S3/S8/S10: a container's link list and archive password are stored, the parts come from the
+    // A container's link list and archive password are stored, the parts come from the
     // direct host through the gateway, are hashed and published with cartridge-package.json, the
     // game is registered in the library, and the password reads back.
     [Fact]
@@ -66,7 +66,7 @@ public sealed class StoreModuleTests
         Assert.Equal("fg-secret", (await store.SendAsync(new CartridgeRequest(1, "download.password", JobId: job.Id))).Message);
     }
 
-    // S3 through TorBox: a torrent job waits for the key, then TorBox's files (one in a folder) are
+    // Through TorBox: a torrent job waits for the key, then TorBox's files (one in a folder) are
     // fetched through the gateway and published.
     [Fact]
     public async Task Torrent_download_waits_for_the_TorBox_key_and_is_published()
@@ -84,7 +84,7 @@ public sealed class StoreModuleTests
         Assert.NotNull(store.Kit.Services.GetRequiredService<GameCatalog>().Find(job.GameId!));
     }
 
-    // S2: with one transfer slot, pausing a running transfer and resuming it continues the partial
+    // With one transfer slot, pausing a running transfer and resuming it continues the partial
     // file; prioritising and moving reorder the queue; cancel, remove and restore act on the journal.
     [Fact]
     public async Task Queue_is_paused_resumed_cancelled_and_reordered()
@@ -128,7 +128,7 @@ public sealed class StoreModuleTests
         Assert.Contains(store.Files.Requests, r => r.StartsWith("GET /api/file/slow", StringComparison.Ordinal) && r.Contains(" bytes=") && !r.Contains("bytes=0-"));
     }
 
-    // S6/S7: a source that answers 429 puts the job in waiting_source until its Retry-After has
+    // A source that answers 429 puts the job in waiting_source until its Retry-After has
     // passed, and the job is then fetched.
     [Fact]
     public async Task Rate_limited_source_is_retried_after_its_wait()
@@ -145,7 +145,7 @@ public sealed class StoreModuleTests
         Assert.Equal(1, store.Files.RateLimitAnswers);
     }
 
-    // S2: a file host that shows a check page hands its link out for the browser; the captured
+    // A file host that shows a check page hands its link out for the browser; the captured
     // browser download then carries the job.
     [Fact]
     public async Task Host_link_needing_a_browser_check_takes_the_captured_download()

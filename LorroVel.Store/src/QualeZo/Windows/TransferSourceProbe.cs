@@ -57,7 +57,7 @@ internal sealed class TransferSourceProbe(System.Net.Http.HttpClient http, bool 
             throw new InvalidDataException("Ugyldige downloadheaders.");
         var current = new Uri(file.Url);
         var emptyProbe = false;
-        // Passes 0 to 5 allow five redirects; a sixth redirect ends at line 68.
+        // Passes 0 to 5 allow five redirects; a sixth redirect ends below.
         for (var redirect = 0; redirect <= 5; redirect++)
         {
             // Every hop, including each redirect target, is passed to reserveHost before it is
@@ -68,7 +68,7 @@ internal sealed class TransferSourceProbe(System.Net.Http.HttpClient http, bool 
             if (!emptyProbe)
                 request.Headers.Range = new RangeHeaderValue(offset, offset);
             // Asking for identity encoding keeps byte offsets equal to file offsets. Any other
-            // encoding is rejected at line 90.
+            // encoding is rejected below.
             request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("identity"));
             // The cookie is sent only to the original host.
             if (file.UserAgent is { Length: > 0 } userAgent)
