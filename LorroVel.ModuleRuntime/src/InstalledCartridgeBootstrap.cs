@@ -190,7 +190,7 @@ public sealed class InstalledCartridgeBootstrap : IDisposable
             throw new PackageException("package_startup_review");
         if (process != CartridgeModuleProcess.Host)
             throw new PackageException("package_host_initialization_required");
-        var signed = ReadBounded(Path.Combine(seed, "catalog.signed.json"), 4194304);
+        var signed = ReadBounded(Path.Combine(seed, "catalog.signed.json"), PackageJson.DefaultMaximumBytes);
         var newer = _verifier.VerifyInstalled(signed);
         if (_expectedChannel is not null && newer.Catalog.Channel != _expectedChannel)
             throw new PackageException("installation_catalog_channel_mismatch");
@@ -202,8 +202,7 @@ public sealed class InstalledCartridgeBootstrap : IDisposable
             active?.Plan.Combination.Id ?? $"features-{mask}", _compatibility);
         if (active is not null)
         {
-            var state = active.ActivationState;
-            if (state is not ("ready" or "rollback_ready") ||
+            if (active.ActivationState is not ("ready" or "rollback_ready") ||
                 _registry.Status()?.State is not ("ready" or "rollback_ready"))
                 throw new PackageException("package_startup_review");
             if (!explicitChannelUnblock &&

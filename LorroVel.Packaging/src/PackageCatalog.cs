@@ -47,7 +47,7 @@ public sealed class PackageCatalogVerifier
     {
         // The outer envelope may be up to 4 MiB, since base64 inflates the 2 MiB payload by about
         // a third plus field overhead.
-        var signed = PackageJson.Read<SignedPackageCatalog>(signedBytes, 4194304);
+        var signed = PackageJson.Read<SignedPackageCatalog>(signedBytes, PackageJson.DefaultMaximumBytes);
         if (signed.FormatVersion != 1 || signed.KeyId is null || !_keys.TryGetValue(signed.KeyId, out var key))
             throw new PackageException("package_key_untrusted");
         byte[] payload, signature;
@@ -88,8 +88,7 @@ public sealed class PackageCatalogVerifier
     internal static bool IsP256(ECDsa key)
     {
         if (key.KeySize != 256) return false;
-        var parameters = key.ExportParameters(false);
-        return parameters.Curve.Oid.Value == "1.2.840.10045.3.1.7";
+        return key.ExportParameters(false).Curve.Oid.Value == "1.2.840.10045.3.1.7";
     }
 
     internal static byte[] SigningBytes(ReadOnlySpan<byte> payload)
@@ -205,7 +204,7 @@ public sealed class PackageFeed
     public async Task<PackageFeedUpdate> CheckAsync(PackagePlan current, IPackageTransport transport, CancellationToken ct = default)
     {
         using var buffer = new MemoryStream();
-        await transport.CopyAsync(PackageRules.Https(_catalogUri.AbsoluteUri, false), buffer, 4194304L, ct);
+        await transport.CopyAsync(PackageRules.Https(_catalogUri.AbsoluteUri, false), buffer, PackageJson.DefaultMaximumBytes, ct);
         // The current sequence is the floor, so an older catalog is rejected as a replay.
         var verified = _verifier.VerifyForDownload(buffer.ToArray(), current.Catalog.Catalog.Sequence, DateTimeOffset.UtcNow);
         if (verified.Catalog.Channel != current.Catalog.Catalog.Channel) throw new PackageException("package_channel_changed");

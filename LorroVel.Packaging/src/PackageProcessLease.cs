@@ -24,8 +24,7 @@ public sealed class PackageProcessLease : IDisposable
         if(process is not (PackageProcess.Host or PackageProcess.Shell))
             throw new PackageException("package_process_invalid");
         PackagePaths paths=new(storeRoot);
-        string directory=paths.Under("processes");
-        paths.Create(directory);
+        paths.Create(paths.Under("processes"));
         string label=process==PackageProcess.Host?"host":"shell";
         // FileShare.None makes this handle the exclusive lock, so a second host or shell fails
         // here while the first holds it.

@@ -90,13 +90,12 @@ public sealed class PackageStore(string root, PackageCatalogVerifier verifier, T
         if (!installedSeed && catalog.Catalog.ExpiresUtc <= _time.GetUtcNow() ||
             catalog.Catalog.IssuedUtc > _time.GetUtcNow().AddMinutes(5))
             throw new PackageException("package_catalog_expired");
-        var directory = _paths.Under("catalogs");
-        _paths.Create(directory);
+        _paths.Create(_paths.Under("catalogs"));
         var activePath = _paths.Under("catalogs", catalog.Catalog.Channel + ".json");
         if (File.Exists(activePath))
         {
             var active = _verifier.VerifyInstalled(
-                PackagePaths.ReadMetadata(activePath, 4194304));
+                PackagePaths.ReadMetadata(activePath, PackageJson.DefaultMaximumBytes));
             if (active.Catalog.Channel != catalog.Catalog.Channel ||
                 active.Catalog.Sequence > catalog.Catalog.Sequence)
                 throw new PackageException("package_catalog_replay");
@@ -143,9 +142,9 @@ public sealed class PackageStore(string root, PackageCatalogVerifier verifier, T
         var receiptPath = _paths.Under("packages", manifest.Id, manifest.Version,
             manifest.ArchiveSha256, "catalog.signed.json");
         var receipt = new FileInfo(receiptPath);
-        if (!receipt.Exists || receipt.Length > 4194304) throw new PackageException("package_receipt_missing");
+        if (!receipt.Exists || receipt.Length > PackageJson.DefaultMaximumBytes) throw new PackageException("package_receipt_missing");
         var installedCatalog = _verifier.VerifyInstalled(
-            PackagePaths.ReadMetadata(receiptPath, 4194304)).GetPackage(
+            PackagePaths.ReadMetadata(receiptPath, PackageJson.DefaultMaximumBytes)).GetPackage(
                 manifest.Id, manifest.Version);
         if (!PackageJson.Write(installedCatalog.Manifest).SequenceEqual(PackageJson.Write(manifest)))
             throw new PackageException("package_version_reused");
@@ -170,8 +169,7 @@ public sealed class PackageStore(string root, PackageCatalogVerifier verifier, T
     {
         var manifest = package.Manifest;
         var operation = Guid.NewGuid().ToString("N");
-        var work = _paths.Under("cache", "incoming", operation);
-        _paths.Create(work);
+        _paths.Create(_paths.Under("cache", "incoming", operation));
         // The intent and the signed catalog are written before any download, so startup cleanup
         // can recognise this folder as one of ours and validate it.
         PackagePaths.WriteNew(
@@ -265,8 +263,8 @@ public sealed class PackageStore(string root, PackageCatalogVerifier verifier, T
                 : _paths.Under("cache", "incoming", name, "catalog.signed.json");
             if (!File.Exists(intentPath) || !File.Exists(receiptPath)) continue;
             var intent = PackageJson.Read<PackageDownloadIntent>(
-                PackagePaths.ReadMetadata(intentPath, 4194304), 4194304);
-            var receiptBytes = PackagePaths.ReadMetadata(receiptPath, 4194304);
+                PackagePaths.ReadMetadata(intentPath, PackageJson.DefaultMaximumBytes), PackageJson.DefaultMaximumBytes);
+            var receiptBytes = PackagePaths.ReadMetadata(receiptPath, PackageJson.DefaultMaximumBytes);
             var receipt = _verifier.VerifyInstalled(receiptBytes);
             if (intent.FormatVersion != 1 ||
                 intent.OperationId != name ||

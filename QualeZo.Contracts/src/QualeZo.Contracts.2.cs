@@ -35,7 +35,7 @@ namespace QualeZo.Contracts
         public static CartridgeTelevisionRequest ParseCartridgeTelevisionRequest(ReadOnlySpan<byte> utf8, DateTimeOffset now)
         {
             var request = Deserialize<CartridgeTelevisionRequest>(utf8);
-            if (request.ProtocolVersion != 4) throw new ProtocolException("unsupported_version");
+            if (request.ProtocolVersion != ApplicationProtocol.Version) throw new ProtocolException("unsupported_version");
             if (request.RequestId == Guid.Empty) throw new ProtocolException("invalid_cartridge_request");
             // The issue time must lie within two minutes either side of the receiver's clock. This
             // request carries no expiry, so this window is its only freshness check.
@@ -57,7 +57,7 @@ namespace QualeZo.Contracts
             try { command = JsonSerializer.Deserialize<AgentCommand>(utf8, ProtocolJson.Options) ?? throw new ProtocolException("invalid_json"); }
             catch (ProtocolException) { throw; }
             catch (JsonException ex) { throw new ProtocolException("invalid_json", ex); }
-            if (command.ProtocolVersion != 1) throw new ProtocolException("unsupported_version");
+            if (command.ProtocolVersion != Protocol.Version) throw new ProtocolException("unsupported_version");
             if (command.CommandId == Guid.Empty) throw new ProtocolException("invalid_command_id");
             // Only the three actions the agent handler carries out are accepted (open the
             // cartridge, open Codex, sleep), so enum values outside that set, including numeric
@@ -79,7 +79,7 @@ namespace QualeZo.Contracts
         public static ApplicationCommand ParseApplicationCommand(ReadOnlySpan<byte> utf8, DateTimeOffset now)
         {
             var command = Deserialize<ApplicationCommand>(utf8);
-            if (command.ProtocolVersion != 4) throw new ProtocolException("unsupported_version");
+            if (command.ProtocolVersion != ApplicationProtocol.Version) throw new ProtocolException("unsupported_version");
             if (command.CommandId == Guid.Empty) throw new ProtocolException("invalid_command_id");
             if (command.Action != "execute_application_action") throw new ProtocolException("unsupported_action");
             ValidateApplicationId(command.ApplicationId);
@@ -91,7 +91,7 @@ namespace QualeZo.Contracts
         public static ApplicationCatalog ParseApplicationCatalog(ReadOnlySpan<byte> utf8)
         {
             var catalog = Deserialize<ApplicationCatalog>(utf8);
-            if (catalog.ProtocolVersion != 4) throw new ProtocolException("unsupported_version");
+            if (catalog.ProtocolVersion != ApplicationProtocol.Version) throw new ProtocolException("unsupported_version");
             // Revision is opaque here; it must hold some non-whitespace text and be at most 64
             // characters.
             if (string.IsNullOrWhiteSpace(catalog.Revision) || catalog.Revision.Length > 64) throw new ProtocolException("invalid_revision");
@@ -144,7 +144,7 @@ namespace QualeZo.Contracts
         public static HomeAssistantEnvironmentCatalog ParseEnvironmentCatalog(ReadOnlySpan<byte> utf8)
         {
             var catalog = Deserialize<HomeAssistantEnvironmentCatalog>(utf8);
-            if (catalog.ProtocolVersion != 4) throw new ProtocolException("unsupported_version");
+            if (catalog.ProtocolVersion != ApplicationProtocol.Version) throw new ProtocolException("unsupported_version");
             if (string.IsNullOrWhiteSpace(catalog.Revision) || catalog.Revision.Length > 64) throw new ProtocolException("invalid_revision");
             if (catalog.WakeTargets.Count > 100 || catalog.MediaTargets.Count > 100) throw new ProtocolException("catalog_too_large");
             var ids = new HashSet<string>(StringComparer.Ordinal);

@@ -108,8 +108,7 @@ public sealed partial class MainWindow : Window
         // panel.
         if(await CartridgeSetupPanel.WaitForDeferredSetupAsync()
             is not CartridgeSetupSnapshot setup) return;
-        var folders=SetupRequest.IsFoldersComplete(setup);
-        await ShowSetupAsync(folders,setup);
+        await ShowSetupAsync(SetupRequest.IsFoldersComplete(setup),setup);
     }
 
     private void SetupRequested(bool folders)

@@ -20,7 +20,6 @@ internal sealed class GuideControllerInput
         var time = now ?? Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
         for (uint id = 0; id < 4; id++)
         {
-            ushort raw;
             ushort? observed = _read(id);
             if (observed is null)
             {
@@ -28,10 +27,9 @@ internal sealed class GuideControllerInput
                 _pads.Remove(id);
                 continue;
             }
-            raw = observed.Value;
             // Keeps only the four direction bits and the two bits read as accept and back;
             // everything else is dropped before edge detection.
-            var pad = (ushort)(raw & 0x300F);
+            var pad = (ushort)(observed.Value & 0x300F);
             if (!_pads.TryGetValue(id, out var state)) _pads[id] = state = new Pad();
             // A pad seen for the first time, or reconnected, stays silent until every masked
             // button is up, so a button held at connect never fires.
