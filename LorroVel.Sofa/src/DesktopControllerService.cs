@@ -121,8 +121,7 @@ internal sealed class DesktopGamepadReader : IDisposable
             finally { if (instances != 0) Free(instances); }
         }
         if (_gamepad == 0) return null;
-        var type = GamepadType(_gamepad);
-        IsPlayStation = type is 4 or 5 or 6;
+        IsPlayStation = GamepadType(_gamepad) is 4 or 5 or 6;
 
         // The argument order must match the DesktopControllerFrame constructor. Button 5 comes
         // last, out of sequence.

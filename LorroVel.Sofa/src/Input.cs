@@ -286,8 +286,7 @@ public sealed class WindowsDesktopInputActions : IDesktopInputActions
 
     public bool IsCartridgeForeground()
     {
-        string? name = ForegroundProcessName();
-        return name?.Equals(
+        return ForegroundProcessName()?.Equals(
             "LorroVel",
             StringComparison.OrdinalIgnoreCase) == true;
     }

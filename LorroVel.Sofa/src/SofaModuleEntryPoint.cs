@@ -6,7 +6,7 @@ namespace LorroVel.Sofa;
 
 public sealed class SofaModuleEntryPoint : ICartridgeModuleEntryPoint
 {
-    public int ApiVersion => 1;
+    public int ApiVersion => CartridgeModuleApi.Version;
     public string PackageId => "cartridge.sofa";
     public string Version { get { var v = typeof(SofaModuleEntryPoint).Assembly.GetName().Version!; return $"{v.Major}.{v.Minor}.{v.Build}"; } }
 

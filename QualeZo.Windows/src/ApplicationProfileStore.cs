@@ -89,7 +89,7 @@ public sealed class ApplicationProfileStore : IApplicationProfiles
         string revision = Convert.ToHexString(SHA256.HashData(
             JsonSerializer.SerializeToUtf8Bytes(new { entries, layout, cartridgeOpensOnTelevision, cartridgeAutomaticTelevisionPowerOn }, ProtocolJson.Options)))
             .ToLowerInvariant()[..16];
-        return new ApplicationCatalog(4, revision, now, entries, layout,
+        return new ApplicationCatalog(ApplicationProtocol.Version, revision, now, entries, layout,
             cartridgeOpensOnTelevision, cartridgeAutomaticTelevisionPowerOn);
     }
     /// <summary>
@@ -141,8 +141,8 @@ public sealed class ApplicationProfileStore : IApplicationProfiles
         // Writes to a side file and then moves it over the target, so a failed write leaves the
         // previous applications.json in place.
         string temporary = _path + ".tmp";
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(profiles, new JsonSerializerOptions(ProtocolJson.Options) { WriteIndented = true });
-        await File.WriteAllBytesAsync(temporary, bytes, ct);
+        await File.WriteAllBytesAsync(temporary,
+            JsonSerializer.SerializeToUtf8Bytes(profiles, new JsonSerializerOptions(ProtocolJson.Options) { WriteIndented = true }), ct);
         File.Move(temporary, _path, overwrite: true);
     }
 

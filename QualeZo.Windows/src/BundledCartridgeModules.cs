@@ -48,7 +48,7 @@ public static class BundledCartridgeModules
             var entry = (ICartridgeModuleEntryPoint)Activator.CreateInstance(assembly.GetType(assemblyName + "." + type + "ModuleEntryPoint", true)!)!;
             // Only API version 1 is accepted, and the entry point must report the package id and
             // version that the plan selected.
-            if (entry.ApiVersion != 1 || entry.PackageId != "cartridge." + module.Id || entry.Version != module.Version) throw new InvalidDataException("Module identity/version mismatch: " + module.Id);
+            if (entry.ApiVersion != CartridgeModuleApi.Version || entry.PackageId != "cartridge." + module.Id || entry.Version != module.Version) throw new InvalidDataException("Module identity/version mismatch: " + module.Id);
             entry.RegisterServices(services, new(CartridgeModuleProcess.Host, root, preview));
         }
     }

@@ -66,7 +66,7 @@ public sealed class CartridgeDataBackend
 			// The guards repeat those above, so the fallback arm is reached only if the two
 			// switches drift apart. A prepare request runs only while the data service reports it
 			// is available.
-			CartridgeReply reply = request.Operation switch
+			return request.Operation switch
 			{
 				"data.status" => new CartridgeReply(true, "data", Data: data.Status()),
 				"data.import" when request.Source is not null => data.BeginImport(request.Source, request.AlphaIncludePlayers),
@@ -77,7 +77,6 @@ public sealed class CartridgeDataBackend
 					: new CartridgeReply(false, "data_copy_unavailable", "Kontrolleret dataarbejde er ikke tilgængeligt i denne session."),
 				_ => new CartridgeReply(false, "invalid_data_request")
 			};
-			return reply;
 		}
 		catch (OperationCanceledException) when (ct.IsCancellationRequested)
 		{

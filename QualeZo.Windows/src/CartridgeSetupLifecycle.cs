@@ -407,7 +407,7 @@ public sealed class CartridgeSetupLifecycle
             "setup_restart_ready",
             "Valgene er gemt. Genstarten er klargjort.",
             ConfirmationId: intent.Id,
-            Setup: new(state, [.. all.Take(64)], all.Count, 0, setup.SuggestedPlayerRoot)
+            Setup: new(state, [.. all.Take(CartridgeSetupBackend.ProfilePageSize)], all.Count, 0, setup.SuggestedPlayerRoot)
         );
     }
 

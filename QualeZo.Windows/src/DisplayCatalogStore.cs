@@ -68,8 +68,7 @@ public sealed class DisplayCatalogStore
         // Writing to a side file and moving it over the target keeps a half-written catalog from
         // replacing the old one.
         var temporary = _path + ".tmp";
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(displays, new JsonSerializerOptions { WriteIndented = true });
-        File.WriteAllBytes(temporary, bytes);
+        File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(displays, new JsonSerializerOptions { WriteIndented = true }));
         File.Move(temporary, _path, overwrite: true);
     }
 

@@ -15,7 +15,7 @@ public static class HomeAssistantEnvironmentDefaults
     /// Binary TV actions fail as configuration errors; no implicit Home or Living Room target.
     /// </summary>
     public static HomeAssistantEnvironmentCatalog NotSelected =>
-        new(4, "not_selected", DateTimeOffset.UtcNow, [], []);
+        new(ApplicationProtocol.Version, "not_selected", DateTimeOffset.UtcNow, [], []);
 }
 
 public interface IHomeAssistantTelevision

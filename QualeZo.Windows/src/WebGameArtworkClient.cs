@@ -204,7 +204,7 @@ public sealed class WebGameArtworkClient(HttpClient http, string? metadataRoot =
         }
         return output.ToArray();
     }
-    private static IEnumerable<Match> Matches(string text, string pattern) => Regex.Matches(text, pattern, RegexOptions.IgnoreCase, RegexTimeout).Cast<Match>();
+    private static IEnumerable<Match> Matches(string text, string pattern) => Regex.Matches(text, pattern, RegexOptions.IgnoreCase, RegexTimeout);
     private static string Attribute(string tag, string name)
     {
         // Only quoted attribute values are found; the leading boundary stops "data-src" matching

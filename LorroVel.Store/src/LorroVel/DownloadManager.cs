@@ -644,9 +644,8 @@ public sealed class DownloadManager(string dataRoot, ITorBoxClient torbox, ITran
             // is repaired.
             if (publishedPath != Path.Combine(job.DestinationRoot, "Cartridge-" + job.PackageId))
             {
-                var repairedJob = job with { PublishedPath = publishedPath };
                 publishedPath = folders.Publish(
-                    repairedJob, Path.Combine(job.DestinationRoot, ".cartridge-incoming", job.Id), ct);
+                    job with { PublishedPath = publishedPath }, Path.Combine(job.DestinationRoot, ".cartridge-incoming", job.Id), ct);
             }
             Register(job, publishedPath);
             return job with

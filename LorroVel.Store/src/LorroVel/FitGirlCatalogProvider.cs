@@ -35,7 +35,7 @@ public sealed class FitGirlCatalogProvider(HttpClient http, StoreCatalog catalog
             var ids = json.RootElement.EnumerateArray().Select(p => p.GetProperty("id").GetInt64()).ToArray();
             // Posts that are absent from the catalog or stored under an older schema are refetched
             // in groups of 50.
-            foreach (var batch in ids.Where(id => catalog.Find(id)?.DetailSchema != 2).Chunk(50)) await EnrichAsync(batch, ct);
+            foreach (var batch in ids.Where(id => catalog.Find(id)?.DetailSchema != StorePresentation.Schema).Chunk(50)) await EnrichAsync(batch, ct);
             // A missing page-count header leaves the short-page test as the only stop.
             var total = response.Headers.TryGetValues("X-WP-TotalPages", out var values) && int.TryParse(values.First(), out var parsedTotal) ? parsedTotal : int.MaxValue;
             if (ids.Length < 100 || page >= total) return;
@@ -56,7 +56,7 @@ public sealed class FitGirlCatalogProvider(HttpClient http, StoreCatalog catalog
             if (items.Count == 0) throw new InvalidDataException("Popularitetslisten kunne ikke læses.");
             // The known set is rebuilt for each ranking source because the previous source's
             // batches may have added entries.
-            var known = catalog.Entries().Where(e => e.DetailSchema == 2).Select(e => e.Url).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var known = catalog.Entries().Where(e => e.DetailSchema == StorePresentation.Schema).Select(e => e.Url).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var slugs = items.Where(i => !known.Contains(i.Item1)).Select(i => StoreLinks.Page(i.Item1).AbsolutePath.Trim('/')).ToArray();
             // Groups of 100 slugs match per_page=100, so one request returns every match.
             foreach (var batch in slugs.Chunk(100))
@@ -90,7 +90,7 @@ public sealed class FitGirlCatalogProvider(HttpClient http, StoreCatalog catalog
         var anchor = state.Anchor ?? DateTimeOffset.UtcNow;
         // A catalog written under any other detail schema is discarded as a resume point, and a
         // full import restarts from page 1 so every entry is re-read in schema 2.
-        if (state.DetailSchema != 2) { anchor = DateTimeOffset.UtcNow; state = state with { NextPage = 1, Anchor = anchor, Complete = false, FullImport = true, DetailSchema = 2 }; }
+        if (state.DetailSchema != StorePresentation.Schema) { anchor = DateTimeOffset.UtcNow; state = state with { NextPage = 1, Anchor = anchor, Complete = false, FullImport = true, DetailSchema = StorePresentation.Schema }; }
         // A finished run starts a new pass. It is a full import when no full pass has finished yet
         // or the last one is more than 30 days older than the new anchor; otherwise it is
         // incremental.

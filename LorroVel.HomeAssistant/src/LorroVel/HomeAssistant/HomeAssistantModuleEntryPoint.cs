@@ -7,7 +7,7 @@ namespace LorroVel.HomeAssistant;
 
 public sealed class HomeAssistantModuleEntryPoint : ICartridgeModuleEntryPoint
 {
-    public int ApiVersion => 1;
+    public int ApiVersion => CartridgeModuleApi.Version;
     public string PackageId => "cartridge.home-assistant";
     public string Version => typeof(HomeAssistantModuleEntryPoint).Assembly.GetName().Version!.ToString(3);
 

@@ -71,9 +71,8 @@ public sealed class AgentCommandHandler(CommandJournal journal, IApplicationProf
                     "accepted"), ct);
                 await publisher.StatusAsync(identity.Status(command.CommandId, "opening_cartridge",
                     "display_found"), ct);
-                var cartridgeOpen = _cartridgeLauncher?.Open()
+                var detail = _cartridgeLauncher?.Open()
                     ?? throw new InvalidOperationException("cartridge_unavailable");
-                var detail = cartridgeOpen;
                 await _journal.CompleteAsync(command.CommandId, "completed", detail, _time.GetUtcNow(), ct);
                 await publisher.ResultAsync(identity.Result(command.CommandId, "completed", detail), ct);
                 return;

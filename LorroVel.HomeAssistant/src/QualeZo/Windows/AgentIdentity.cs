@@ -12,18 +12,18 @@ public sealed record AgentIdentity(string Version, Guid BootId, TimeProvider Tim
     /// tell the two formats apart by this number.
     /// </summary>
     public AgentStatus Status(Guid commandId, string phase, string detailCode) =>
-        new(1, commandId, phase, Time.GetUtcNow(),
+        new(Protocol.Version, commandId, phase, Time.GetUtcNow(),
             detailCode, Version, BootId);
 
     public AgentResult Result(Guid commandId, string phase, string detailCode) =>
-        new(1, commandId, phase, Time.GetUtcNow(),
+        new(Protocol.Version, commandId, phase, Time.GetUtcNow(),
             detailCode, Version, BootId);
 
     public ApplicationStatus ApplicationStatus(Guid commandId, string phase, string detailCode) =>
-        new(4, commandId, phase, Time.GetUtcNow(),
+        new(ApplicationProtocol.Version, commandId, phase, Time.GetUtcNow(),
             detailCode, Version, BootId);
 
     public ApplicationResult ApplicationResult(Guid commandId, string phase, string detailCode) =>
-        new(4, commandId, phase, Time.GetUtcNow(),
+        new(ApplicationProtocol.Version, commandId, phase, Time.GetUtcNow(),
             detailCode, Version, BootId);
 }

@@ -187,7 +187,7 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
     /// </summary>
     public Task PublishCartridgeTelevisionAsync(string entityId, bool powerOn, string? source, CancellationToken ct) =>
         PublishAsync(ApplicationProtocol.CartridgeTelevisionRequestTopic,
-            new CartridgeTelevisionRequest(4, Guid.NewGuid(),
+            new CartridgeTelevisionRequest(ApplicationProtocol.Version, Guid.NewGuid(),
                 entityId, powerOn, _time.GetUtcNow(), source), false, ct);
 
     /// <summary>
@@ -275,7 +275,7 @@ public sealed class AgentWorker : BackgroundService, IAgentPublisher, IHomeAssis
         PublishAsync(Protocol.AvailabilityTopic, Availability(state), true, ct);
 
     private AgentAvailability Availability(AvailabilityState state) =>
-        new(1, state, _identity.Version, _identity.BootId, _time.GetUtcNow());
+        new(Protocol.Version, state, _identity.Version, _identity.BootId, _time.GetUtcNow());
 
     /// <summary>
     /// Throws when disconnected instead of queueing; callers either catch it or let the loop's

@@ -62,7 +62,7 @@ public sealed class HomeAssistantEnvironmentStore : IHomeAssistantEnvironment
     }
 
     private static HomeAssistantEnvironmentCatalog Empty(DateTimeOffset now) =>
-        new(4, "empty", now,
+        new(ApplicationProtocol.Version, "empty", now,
             Array.Empty<HomeAssistantWakeTarget>(), Array.Empty<HomeAssistantMediaTarget>());
 
 }

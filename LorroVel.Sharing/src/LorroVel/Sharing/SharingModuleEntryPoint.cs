@@ -10,7 +10,7 @@ public sealed class SharingModuleEntryPoint : ICartridgeModuleEntryPoint
 {
     private sealed record ModuleMode(CartridgeModuleEnvironment Environment);
 
-    public int ApiVersion => 1;
+    public int ApiVersion => CartridgeModuleApi.Version;
     public string PackageId => "cartridge.sharing";
     public string Version => typeof(SharingModuleEntryPoint).Assembly.GetName().Version!.ToString(3);
 

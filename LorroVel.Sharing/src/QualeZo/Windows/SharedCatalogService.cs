@@ -344,7 +344,7 @@ public sealed class SharedCatalogService : BackgroundService, ISharedCatalogServ
     {
         foreach (var image in LocalArtwork(game))
         {
-            if (new FileInfo(image.Path).Length > 64_000_000) throw new InvalidDataException("Et biblioteksbillede er større end 64 MB.");
+            if (new FileInfo(image.Path).Length > LibraryCatalog.MaxArtworkBytes) throw new InvalidDataException("Et biblioteksbillede er større end 64 MB.");
             var local = await File.ReadAllBytesAsync(image.Path, ct);
             if (LibraryCatalog.ImageType(local) is null) throw new InvalidDataException("Et biblioteksbillede kunne ikke læses.");
             var hash = Convert.ToHexStringLower(SHA256.HashData(local));
@@ -366,18 +366,18 @@ public sealed class SharedCatalogService : BackgroundService, ISharedCatalogServ
         download.Headers.Add("X-Cartridge-Library-Key", secret);
         using var result = await http.SendAsync(download, HttpCompletionOption.ResponseHeadersRead, ct);
         result.EnsureSuccessStatusCode();
-        if (result.Content.Headers.ContentLength > 64_000_000) throw new InvalidDataException("Library image is too large.");
+        if (result.Content.Headers.ContentLength > LibraryCatalog.MaxArtworkBytes) throw new InvalidDataException("Library image is too large.");
         await using var stream = await result.Content.ReadAsStreamAsync(ct);
         using var memory = new MemoryStream(); var buffer = new byte[81_920]; int read;
         while ((read = await stream.ReadAsync(buffer, ct)) > 0)
         {
-            if (memory.Length + read > 64_000_000) throw new InvalidDataException("Library image is too large.");
+            if (memory.Length + read > LibraryCatalog.MaxArtworkBytes) throw new InvalidDataException("Library image is too large.");
             memory.Write(buffer, 0, read);
         }
         var bytes = memory.ToArray();
         // The downloaded bytes must be a recognised image whose SHA-256 matches the hash the
         // server advertised.
-        if (bytes.Length > 64_000_000 || LibraryCatalog.ImageType(bytes) is null || Convert.ToHexStringLower(SHA256.HashData(bytes)) != cover.Hash)
+        if (bytes.Length > LibraryCatalog.MaxArtworkBytes || LibraryCatalog.ImageType(bytes) is null || Convert.ToHexStringLower(SHA256.HashData(bytes)) != cover.Hash)
             throw new InvalidDataException("Invalid library image.");
         var path = Path.Combine(games.DataRoot, "shared-artwork", LibraryCatalog.Hash(game.Id) + ".image");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -426,7 +426,7 @@ public sealed class SharedCatalogService : BackgroundService, ISharedCatalogServ
                 var image = library.ReadArtwork(scope, item.Game.Key, key);
                 if (image is null
                     && await StoreArtworkCache.DownloadAsync(http, remoteCover, ct,
-                        64_000_000) is { } found)
+                        LibraryCatalog.MaxArtworkBytes) is { } found)
                 {
                     downloaded = found;
                     library.SaveArtwork(scope, item.Game.Key, key, "cover", downloaded.Item1);
@@ -444,7 +444,7 @@ public sealed class SharedCatalogService : BackgroundService, ISharedCatalogServ
             }
             foreach (var image in LocalArtwork(game))
             {
-                if (new FileInfo(image.Path).Length > 64_000_000) throw new InvalidDataException("Et biblioteksbillede er større end 64 MB.");
+                if (new FileInfo(image.Path).Length > LibraryCatalog.MaxArtworkBytes) throw new InvalidDataException("Et biblioteksbillede er større end 64 MB.");
                 var local = await File.ReadAllBytesAsync(image.Path, ct);
                 // Only recognised images are stored, and only when the same key and hash are not
                 // already present.

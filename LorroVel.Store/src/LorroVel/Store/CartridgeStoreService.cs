@@ -278,8 +278,7 @@ public sealed class CartridgeStoreService : BackgroundService, ICartridgeStoreSe
 
     private async Task<CartridgeReply> IntentAsync(CartridgeRequest request, string intent, CancellationToken ct)
     {
-        var id = JobId(request);
-        await _downloads.IntentAsync(id, intent, ct);
+        await _downloads.IntentAsync(JobId(request), intent, ct);
         Wake(_downloadWake);
         return Queue(intent switch { "running" => "download_resumed", "paused" => "download_paused", _ => "download_cancelled" });
     }

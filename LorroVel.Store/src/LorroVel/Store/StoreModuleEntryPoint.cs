@@ -8,7 +8,7 @@ namespace LorroVel.Store;
 
 public sealed class StoreModuleEntryPoint : ICartridgeModuleEntryPoint
 {
-    public int ApiVersion => 1;
+    public int ApiVersion => CartridgeModuleApi.Version;
 
     public string PackageId => "cartridge.store";
 
