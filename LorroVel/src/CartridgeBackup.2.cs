@@ -86,8 +86,8 @@ public sealed partial class CartridgeBackup
         // The cached index is used only if it has at most 25,000 documents, every document
         // re-parses to itself, and there is exactly one library document naming this library.
         // SingleOrDefault throws if there are two library documents.
-        if(documents.Length<=25_000&&!documents.Any(p=>PlayerDataFormat.Parse(p.RelativePath,p.Json)!=p)&&documents.SingleOrDefault(p=>p.Kind=="library") is{} libraryDocument&&PlayerDataFormat.Deserialize<PlayerLibraryDocument>(libraryDocument.Json).LibraryId==library)
-            return new(library,documents,new(1,library,index.Tombstones()),PlayerDataFormat.Hash(string.Join('\n',documents.Select(p=>p.Sha256))));
+        if(documents.Length<=PlayerDataFormat.MaximumDocuments&&!documents.Any(p=>PlayerDataFormat.Parse(p.RelativePath,p.Json)!=p)&&documents.SingleOrDefault(p=>p.Kind=="library") is{} libraryDocument&&PlayerDataFormat.Deserialize<PlayerLibraryDocument>(libraryDocument.Json).LibraryId==library)
+            return new(library,documents,new(PlayerDataFormat.Version,library,index.Tombstones()),PlayerDataFormat.Hash(string.Join('\n',documents.Select(p=>p.Sha256))));
         throw new InvalidDataException("De lokale spillerfiler kræver genopbygning før backup.");
     }
     private LocalSave[] ReadLocalSaves(string recovery,string library)

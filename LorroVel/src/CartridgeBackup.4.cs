@@ -108,7 +108,7 @@ public sealed partial class CartridgeBackup
             string hash=reader.GetString(0);byte[] data=(byte[])reader[2];
             // The stored media type and hash must both match the bytes themselves, and each image
             // is limited to 64,000,000 bytes.
-            if(!HashValid(hash) || data.Length>64_000_000 || LibraryCatalog.ImageType(data)!=reader.GetString(1) || PlayerDataFormat.Hash(data)!=hash)throw new InvalidDataException("Bibliotekets billeddata stemmer ikke med deres beskrivelse.");
+            if(!HashValid(hash) || data.Length>LibraryCatalog.MaxArtworkBytes || LibraryCatalog.ImageType(data)!=reader.GetString(1) || PlayerDataFormat.Hash(data)!=hash)throw new InvalidDataException("Bibliotekets billeddata stemmer ikke med deres beskrivelse.");
             string path=Child(root,"Assets/library/"+hash+".img");
             using(new PlayerDataDirectoryLease(Path.GetDirectoryName(path)!,true))
             using(FileStream output=new(path,FileMode.CreateNew,FileAccess.Write,FileShare.None)){output.Write(data);output.Flush(true);}
@@ -216,7 +216,7 @@ public sealed partial class CartridgeBackup
             using(new PlayerDataDirectoryLease(Child(runtime,"current-player-data/operations/"+operation.OperationId+"/Saves"),true)){}
         var outbox=new PlayerSaveOutbox(runtime);outbox.RestoreProjection(manifest.LibraryId,copiedPending,manifest.LocalSaves);
         Boundary?.Invoke("restore_prepare_outbox");
-        var location=new PlayerDataLocation(1,manifest.LibraryId,Path.Combine(runtime,"Spillerdata"),PlayerDataBinding.IndexName(manifest.LibraryId));
+        var location=new PlayerDataLocation(PlayerDataFormat.Version,manifest.LibraryId,Path.Combine(runtime,"Spillerdata"),PlayerDataBinding.IndexName(manifest.LibraryId));
         var index=new PlayerDataIndex(PlayerDataBinding.IndexPath(runtime,location),true);
         // The scanned index must report the manifest's library id before it is published as ready.
         var files=new PlayerDataFiles(location.Root,index);var built=files.Scan(null);if(built.LibraryId!=manifest.LibraryId)throw InvalidRestore();index.Publish(built,"ready");
@@ -224,8 +224,7 @@ public sealed partial class CartridgeBackup
         WriteNew(PlayerDataBinding.LocationPath(runtime),PlayerDataFormat.Serialize(location));
         foreach(string database in Directory.EnumerateFiles(runtime,"*.sqlite",SearchOption.AllDirectories))
         {
-            var op=new SqliteConnectionStringBuilder{DataSource=database,Mode=SqliteOpenMode.ReadWrite,Pooling=false};
-            using var db=new SqliteConnection(op.ToString());db.Open();using var check=db.CreateCommand();
+            using var db=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=database,Mode=SqliteOpenMode.ReadWrite,Pooling=false}.ToString());db.Open();using var check=db.CreateCommand();
             check.CommandText="PRAGMA integrity_check";if(check.ExecuteScalar() as string!="ok")throw InvalidRestore();
             // Each database is checkpointed and switched out of WAL mode, so the data lies in the
             // main file that the inventory hashes.

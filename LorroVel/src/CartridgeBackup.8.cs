@@ -42,7 +42,7 @@ public sealed partial class CartridgeBackup
                 .Select(file => PlayerDataFormat.Parse(file.Path["Spillerdata/".Length..], ReadHeld(Child(root, file.Path), PlayerDataFormat.MaximumDocumentBytes))).ToArray();
             // Duplicate (Kind, Id) pairs or more than 25000 player documents leave library null,
             // so both cases fail with the same error as a missing or foreign library document.
-            var library = playerDocuments.Length > 25000 || playerDocuments.Select(document => (document.Kind, document.Id)).Distinct().Count() != playerDocuments.Length
+            var library = playerDocuments.Length > PlayerDataFormat.MaximumDocuments || playerDocuments.Select(document => (document.Kind, document.Id)).Distinct().Count() != playerDocuments.Length
                 ? null : playerDocuments.SingleOrDefault(document => document.Kind == "library");
             if (library is null || PlayerDataFormat.Deserialize<PlayerLibraryDocument>(library.Json).LibraryId != manifest.LibraryId) throw new InvalidDataException("Backupfilerne har ukendte eller gentagne spilleridentiteter.");
             foreach (var document in playerDocuments)
@@ -55,8 +55,8 @@ public sealed partial class CartridgeBackup
             }
             const string tombstonePath = "Spillerdata/.cartridge/tombstones.json";
             expected.Add(tombstonePath);
-            var tombstones = PlayerDataFormat.Deserialize<PlayerTombstonesDocument>(ReadHeld(Child(root, tombstonePath), 1024 * 1024));
-            if (tombstones.FormatVersion != 1 || tombstones.LibraryId != manifest.LibraryId || tombstones.Entries is null || tombstones.Entries.Length > 25000) throw new InvalidDataException("Backuppens sletningsmarkeringer kræver gennemgang.");
+            var tombstones = PlayerDataFormat.Deserialize<PlayerTombstonesDocument>(ReadHeld(Child(root, tombstonePath), PlayerDataFormat.MaximumDocumentBytes));
+            if (tombstones.FormatVersion != PlayerDataFormat.Version || tombstones.LibraryId != manifest.LibraryId || tombstones.Entries is null || tombstones.Entries.Length > PlayerDataFormat.MaximumDocuments) throw new InvalidDataException("Backuppens sletningsmarkeringer kræver gennemgang.");
             // Only the listed tombstone kinds are accepted, and a (Kind, Id) pair may appear once.
             if (tombstones.Entries.Any(entry => entry.Kind != "settings" && entry.Kind != "profile" && entry.Kind != "profile-deletion" && entry.Kind != "profile-deletion-origin" && entry.Kind != "group" && entry.Kind != "group-deletion" && entry.Kind != "playthrough" && entry.Kind != "playthrough-deletion" && entry.Kind != "franchise-view") || tombstones.Entries.Select(entry => (entry.Kind, entry.Id)).Distinct().Count() != tombstones.Entries.Length) throw new InvalidDataException("Backuppens sletningsmarkeringer er ukendte eller gentagne.");
             foreach (var value in tombstones.Entries) { PlayerDataFormat.Identifier(value.Id, 128); PlayerDataFormat.Identifier(value.OperationId, 128); }

@@ -109,7 +109,7 @@ public sealed partial class CartridgeBackup
                 throw new InvalidOperationException("Afslut først den allerede godkendte opsætningsgenstart.");
             var prepared = new PlayerDataIndex(Path.Combine(PreparedRuntime(importId), PlayerDataBinding.IndexName(preparation.LibraryId)), false);
             var choice = CartridgeSetup.RestoredChoice(before,
-                new(1, preparation.LibraryId, destination, PlayerDataBinding.IndexName(preparation.LibraryId)), prepared);
+                new(PlayerDataFormat.Version, preparation.LibraryId, destination, PlayerDataBinding.IndexName(preparation.LibraryId)), prepared);
             // The new player folders must be separate from the device root both by path and by
             // physical location.
             CartridgeFolderValidation.Separate(choice.Folders, _deviceRoot);
@@ -221,7 +221,7 @@ public sealed partial class CartridgeBackup
             if (!File.Exists(path)) continue;
             using var migration = new MigrationReadFile(path, true);
             using var database = ReadDatabase(path);
-            // LIMIT 257 is one row past the 256-table cap. That lets line 187 detect an oversized
+            // LIMIT 257 is one row past the 256-table cap. That lets the check below detect an oversized
             // schema without reading every name.
             using var found = database.CreateCommand(); found.CommandText = "SELECT name FROM sqlite_master WHERE type='table' LIMIT 257";
             var names = new List<string>(); using (var reader = found.ExecuteReader()) while (reader.Read()) names.Add(reader.GetString(0));
@@ -234,7 +234,7 @@ public sealed partial class CartridgeBackup
             {
                 if (table == "sqlite_sequence" || auxiliary.Contains(table, StringComparer.Ordinal)) continue;
                 // Only table names from the known lists get past this check. Those names are then
-                // used inside the quoted identifier on line 195.
+                // used inside the quoted identifier below.
                 if (!tables.Contains(table, StringComparer.Ordinal))
                     throw new InvalidOperationException("En eksisterende database har et ukendt skema. Den og importkopien er bevaret til gennemgang.");
                 using var count = database.CreateCommand(); count.CommandText = "SELECT EXISTS(SELECT 1 FROM \"" + table + "\" LIMIT 1)";
@@ -313,7 +313,7 @@ public sealed partial class CartridgeBackup
         var tombstones = includePlayers
             ? PlayerDataFormat.Deserialize<PlayerTombstonesDocument>(ReadHeld(Child(restore.Root, "Spillerdata/.cartridge/tombstones.json"))).Entries
             : [];
-        WriteNew(Child(content, "Spillerdata/.cartridge/tombstones.json"), PlayerDataFormat.Serialize(new PlayerTombstonesDocument(1, library, tombstones)));
+        WriteNew(Child(content, "Spillerdata/.cartridge/tombstones.json"), PlayerDataFormat.Serialize(new PlayerTombstonesDocument(PlayerDataFormat.Version, library, tombstones)));
         var files2 = LegacyPlayerDataExport.Inventory(content);
         // Missing entries of kind "asset" are always kept. Entries of kind "remote_save" are kept
         // only when players are included.

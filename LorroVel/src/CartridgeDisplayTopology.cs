@@ -126,7 +126,7 @@ public static class CartridgeDisplayTopology
         selected.Target.ModeIndex = uint.MaxValue;
         // Marks the single supplied path active; all other displays are left out and so are turned
         // off.
-        selected.Flags = 1;
+        selected.Flags = Active;
         // Zeroed refresh and scanline values leave timing to the system rather than reusing the
         // old path's values.
         selected.Target.RefreshNumerator = 0;

@@ -24,15 +24,14 @@ public sealed class PlayerDataProfiles
         var generated = creationId;
         if (creationId is null)
         {
-            Guid id = Guid.NewGuid();
-            generated = id.ToString("N");
+            generated = Guid.NewGuid().ToString("N");
         }
         var createId = generated;
         // Only 32-hex-digit "N" format ids are accepted, so a caller-supplied id with dashes or
         // braces is rejected.
         if (!Guid.TryParseExact(createId, "N", out _))
             throw new ArgumentException("Profilens oprettelses-id er ugyldigt.");
-        var doc = new PlayerProfileDocument(1, createId, name, 0);
+        var doc = new PlayerProfileDocument(PlayerDataFormat.Version, createId, name, 0);
         var existing = Index.Find("profile", createId);
         // An id already used by a profile with a different name is refused instead of overwriting
         // it.
@@ -44,7 +43,7 @@ public sealed class PlayerDataProfiles
         if (existing is null)
             files.Write($"{path}/profil.json", PlayerDataFormat.Serialize(doc));
         if (Index.Find("settings", createId) is null)
-            files.Write($"{path}/indstillinger.json", PlayerDataFormat.Serialize(new PlayerSettingsDocument(1, doc.Id, [], null)));
+            files.Write($"{path}/indstillinger.json", PlayerDataFormat.Serialize(new PlayerSettingsDocument(PlayerDataFormat.Version, doc.Id, [], null)));
         return new(doc.Id, doc.Name);
     }
 
@@ -61,7 +60,7 @@ public sealed class PlayerDataProfiles
     {
         // Order matters: it is compared with the library's stored order and decides the order of
         // MarkSelected calls.
-        if (ids.Count is < 1 or > 4 || ids.Distinct(StringComparer.Ordinal).Count() != ids.Count)
+        if (ids.Count is < 1 or > PlayerGroups.MaximumPlayers || ids.Distinct(StringComparer.Ordinal).Count() != ids.Count)
             throw new ArgumentException("Vælg 1–4 forskellige spillerprofiler.");
         var profiles = Index.Profiles();
         var owners = ids.Select(id => profiles.SingleOrDefault(p => p.Id == id) ?? throw new ArgumentException("Profilen findes ikke.")).ToArray();
@@ -76,10 +75,10 @@ public sealed class PlayerDataProfiles
         if (owners.Length > 1 && Index.Find("group", owner.Id) is null)
         {
             var groupFolder = $"Spillergrupper/{PlayerDataFormat.Named(owner.Name, owner.Id)}";
-            files.Write($"{groupFolder}/gruppe.json", PlayerDataFormat.Serialize(new PlayerGroupDocument(1, owner.Id, owner.Name, owners.Select(p => p.Id).ToArray())));
+            files.Write($"{groupFolder}/gruppe.json", PlayerDataFormat.Serialize(new PlayerGroupDocument(PlayerDataFormat.Version, owner.Id, owner.Name, owners.Select(p => p.Id).ToArray())));
         }
         if (owners.Length > 1 && Index.Find("settings", owner.Id) is null)
-            files.Write($"{OwnerFolder(owner.Id)}/indstillinger.json", PlayerDataFormat.Serialize(new PlayerSettingsDocument(1, owner.Id, [], null)));
+            files.Write($"{OwnerFolder(owner.Id)}/indstillinger.json", PlayerDataFormat.Serialize(new PlayerSettingsDocument(PlayerDataFormat.Version, owner.Id, [], null)));
         var changed = currentLibrary with {PlayerIds = ids.ToArray()};
         files.Write(library.RelativePath, PlayerDataFormat.Serialize(changed), library.Sha256);
         // Reversed so the first chosen id receives the highest LastActive value.
@@ -108,7 +107,7 @@ public sealed class PlayerDataProfiles
     public void SaveSettings(string owner, Dictionary<string, System.Text.Json.JsonElement> values)
     {
         PlayerDataDocument? old = Index.Find("settings", owner);
-        var doc = old is null ? new PlayerSettingsDocument(1, owner, [], null) : PlayerDataFormat.Deserialize<PlayerSettingsDocument>(old.Json);
+        var doc = old is null ? new PlayerSettingsDocument(PlayerDataFormat.Version, owner, [], null) : PlayerDataFormat.Deserialize<PlayerSettingsDocument>(old.Json);
         // Values are replaced as a whole, not merged; a new settings file is created when none
         // exists.
         files.Write(old?.RelativePath ?? $"{OwnerFolder(owner)}/indstillinger.json", PlayerDataFormat.Serialize(doc with {Values = values}), old?.Sha256);
@@ -121,7 +120,7 @@ public sealed class PlayerDataProfiles
         if (parsed.OwnerId != owner || parsed.GameId != game)
             throw new ArgumentException("Gennemspilningen tilhører et andet spil eller en anden spiller.");
         PlayerDataDocument? old = Index.Find("settings", owner);
-        var doc = old is null ? new PlayerSettingsDocument(1, owner, [], null) : PlayerDataFormat.Deserialize<PlayerSettingsDocument>(old.Json);
+        var doc = old is null ? new PlayerSettingsDocument(PlayerDataFormat.Version, owner, [], null) : PlayerDataFormat.Deserialize<PlayerSettingsDocument>(old.Json);
         // Keeps at most one selected playthrough per game: any earlier choice for the same game is
         // replaced.
         var selected = doc.SelectedPlaythroughs.Where(p => p.GameId != game).Append(new SelectedPlaythrough(game, run)).ToArray();

@@ -544,7 +544,7 @@ public sealed class CartridgeSetup
             throw new InvalidDataException("Spillerdatamappen indeholder et andet bibliotek end det valgte.");
         else if (folder.Mode == "existing" && state.Profile.Create)
             AddProfile(root, state.Profile);
-        var location = new PlayerDataLocation(1, libraryId, root, PlayerDataBinding.IndexName(libraryId));
+        var location = new PlayerDataLocation(PlayerDataFormat.Version, libraryId, root, PlayerDataBinding.IndexName(libraryId));
         var pointer = PlayerDataBinding.LocationPath(DeviceRoot);
         PlaythroughLibrary.CheckPath(pointer);
         if (PlayerDataBinding.Location(DeviceRoot) is { } bound)
@@ -561,8 +561,8 @@ public sealed class CartridgeSetup
         var folder = "Profiler/" + PlayerDataFormat.Named(profile.Name, profile.Id);
         foreach (var (relative, json) in new[]
         {
-            (folder + "/profil.json", PlayerDataFormat.Serialize(new PlayerProfileDocument(1, profile.Id, profile.Name, 0))),
-            (folder + "/indstillinger.json", PlayerDataFormat.Serialize(new PlayerSettingsDocument(1, profile.Id, [])))
+            (folder + "/profil.json", PlayerDataFormat.Serialize(new PlayerProfileDocument(PlayerDataFormat.Version, profile.Id, profile.Name, 0))),
+            (folder + "/indstillinger.json", PlayerDataFormat.Serialize(new PlayerSettingsDocument(PlayerDataFormat.Version, profile.Id, [])))
         })
         {
             PlayerDataFormat.Parse(relative, json);

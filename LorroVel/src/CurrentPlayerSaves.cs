@@ -322,7 +322,7 @@ public sealed class CurrentPlayerSaves(
         string operation)
     {
         var run = PlayerDataFormat.Deserialize<PlayerPlaythroughDocument>(document.Json);
-        return new ActiveCurrentSave(1, Library, game.Id, run.OwnerId, run.Id,
+        return new ActiveCurrentSave(PlayerDataFormat.Version, Library, game.Id, run.OwnerId, run.Id,
             run.Progress[0].Id, document, operation);
     }
 
@@ -413,7 +413,7 @@ public sealed class CurrentPlayerSaves(
     {
         PlayerDataFormat.Name(name, 60);
         var id = Guid.NewGuid().ToString("N");
-        var run = new PlayerPlaythroughDocument(1, id, owner, GameKey(game), name, game.Name,
+        var run = new PlayerPlaythroughDocument(PlayerDataFormat.Version, id, owner, GameKey(game), name, game.Name,
             "current", [new CurrentProgress(Guid.NewGuid().ToString("N"),
                 Environment.MachineName, DateTimeOffset.UtcNow, "Saves", [])]);
         // Layout: owner folder, then "/Spil/", then the named game folder, the named run folder,

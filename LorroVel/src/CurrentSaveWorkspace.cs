@@ -229,7 +229,7 @@ public sealed class CurrentSaveWorkspace
         // The journal is written in the staging state, listing hashes of both sides, before any
         // copy exists. A crash from here on leaves an operation folder that Interrupted reports
         // and RecoverAsync can judge.
-        var intent = new Intent(1, next.OperationId, next.GameId, "staging", before, next, [.. items]);
+        var intent = new Intent(PlayerDataFormat.Version, next.OperationId, next.GameId, "staging", before, next, [.. items]);
         Validate(intent, next.GameId);
         // replace is false, so a reused operation id fails instead of overwriting an existing
         // journal.
@@ -290,7 +290,7 @@ public sealed class CurrentSaveWorkspace
         string operation = Operation(next.GameId, next.OperationId);
         // A capture record changes only the owner record, so its journal has no items and starts
         // directly in prepared. Validate rejects MetadataOnly journals that carry files.
-        var intent = new Intent(1, next.OperationId, next.GameId, "prepared", expected, next, [], true);
+        var intent = new Intent(PlayerDataFormat.Version, next.OperationId, next.GameId, "prepared", expected, next, [], true);
         Validate(intent, next.GameId);
         Write(Path.Combine(operation, "intent.json"), PlayerDataFormat.Serialize(intent), false);
         Boundary?.Invoke("workspace_intent_persisted");

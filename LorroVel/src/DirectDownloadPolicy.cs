@@ -38,10 +38,9 @@ public static class DirectDownloadPolicy
         string sourceHost = new Uri(source).Host;
         string targetHost = new Uri(target).Host;
         // Only hosts in this list can ever match; a shared host outside it returns false.
-        string[] providers = Hosts;
         // Subdomains match through the dot suffix check, so "cdn.gofile.io" and "gofile.io" share
         // a provider, while "evilgofile.io" matches neither. Comparison is ordinal and
         // case-sensitive.
-        return providers.Any(h => (sourceHost == h || sourceHost.EndsWith("." + h, StringComparison.Ordinal)) && (targetHost == h || targetHost.EndsWith("." + h, StringComparison.Ordinal)));
+        return Hosts.Any(h => (sourceHost == h || sourceHost.EndsWith("." + h, StringComparison.Ordinal)) && (targetHost == h || targetHost.EndsWith("." + h, StringComparison.Ordinal)));
     }
 }

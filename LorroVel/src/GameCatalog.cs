@@ -29,8 +29,7 @@ public sealed class GameCatalog
     Microsoft.Data.Sqlite.SqliteConnection Open()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_databasePath))!);
-        var b = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = _databasePath, Pooling = false };
-        var c = new Microsoft.Data.Sqlite.SqliteConnection(b.ToString());
+        var c = new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = _databasePath, Pooling = false }.ToString());
         try
         {
             c.Open();

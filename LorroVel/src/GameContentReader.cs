@@ -44,8 +44,7 @@ public sealed class GameContentReader(string dataRoot) {
         }
         var manifest = new GameContentManifest(
             info.FullName, info.Length, info.LastWriteTimeUtc, [.. items], DateTimeOffset.UtcNow);
-        var dir = Path.GetDirectoryName(cache)!;
-        Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
         // The manifest is written to a uniquely named temp file and then moved over the cache, so
         // a concurrent reader sees either the old or the new JSON, never a partial file.
         var temp = cache + "." + Guid.NewGuid().ToString("N") + ".tmp";

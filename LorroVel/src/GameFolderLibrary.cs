@@ -458,8 +458,7 @@ public sealed class GameFolderLibrary(string dataRoot, GameCatalog games, StoreC
 			var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
 		try {
 			using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-					var bytes = Encoding.UTF8.GetBytes(json);
-					stream.Write(bytes);
+					stream.Write(Encoding.UTF8.GetBytes(json));
 					stream.Flush(true);
 				}
 				File.Move(temporary, path, true);

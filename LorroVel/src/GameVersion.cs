@@ -206,8 +206,7 @@ public static class GameVersion
 
         if (receipt is not null && !receipt.DirectPatchCompleted)
         {
-            var pre = receipt.VersionEvidence;
-            if (pre?.Problem is not null)
+            if (receipt.VersionEvidence?.Problem is not null)
                 return details with
                 {
                     Version = null, Origin = "conflicting-version", Problem = receipt.VersionEvidence!.Problem

@@ -70,8 +70,7 @@ public static class LaunchBoxMetadata
         {
             // Aliases are set on a copy so the stored row stays unchanged. At most 60 distinct
             // aliases are kept.
-            var row = pair.Value with { Aliases = aliases.GetValueOrDefault(pair.Key)?.Distinct().Take(60).ToArray() };
-            return row;
+            return pair.Value with { Aliases = aliases.GetValueOrDefault(pair.Key)?.Distinct().Take(60).ToArray() };
         }));
         return rows.Count;
     }

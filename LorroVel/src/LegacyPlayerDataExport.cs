@@ -64,7 +64,7 @@ internal static class LegacyPlayerDataExport
         var owners = new Dictionary<string, (string FinalName, string Name)>(StringComparer.Ordinal);
         var profiles = ReadProfiles(source, recovery);
         // A newly selected profile is added with activity 0 only when the snapshot lacks its id.
-        if (selection.Create && profiles.All(p => p.Profile.Id != selection.Id)) profiles.Add((new(1, selection.Id, selection.Name, 0), false));
+        if (selection.Create && profiles.All(p => p.Profile.Id != selection.Id)) profiles.Add((new(PlayerDataFormat.Version, selection.Id, selection.Name, 0), false));
         if (profiles.Count == 0) throw new InvalidDataException("Opret eller vælg en profil først.");
         var settings = new Dictionary<string, List<SelectedPlaythrough>>(StringComparer.Ordinal);
         try
@@ -175,7 +175,7 @@ internal static class LegacyPlayerDataExport
                         else if (conflictCount > 1 && selectedLive != current.Id) throw new InvalidDataException("To forskellige aktuelle legacykopier kræver gennemgang.");
                     }
 
-                var item = new PlayerPlaythroughDocument(1, first.PlaythroughId, first.ProfileId, first.GameKey, first.Name, first.GameName,
+                var item = new PlayerPlaythroughDocument(PlayerDataFormat.Version, first.PlaythroughId, first.ProfileId, first.GameKey, first.Name, first.GameName,
                     conflictCount == 1 ? "current" : "conflict", [.. progress], selectedLive);
                 var gameJson = title + "/gennemspilning.json"; PlayerDataFormat.Parse(gameJson, PlayerDataFormat.Serialize(item));
                 Write(gameJson, PlayerDataFormat.Serialize(item));
@@ -184,10 +184,10 @@ internal static class LegacyPlayerDataExport
                 if (legacyLibrary.Selected(first.ProfileId, first.GameKey) == first.PlaythroughId) settings[first.ProfileId].Add(new(first.GameKey, first.PlaythroughId));
             }
 
-            foreach (var owner in owners) Write(owner.Value.FinalName + "/indstillinger.json", PlayerDataFormat.Serialize(new PlayerSettingsDocument(1, owner.Key, [.. settings[owner.Key]])));
+            foreach (var owner in owners) Write(owner.Value.FinalName + "/indstillinger.json", PlayerDataFormat.Serialize(new PlayerSettingsDocument(PlayerDataFormat.Version, owner.Key, [.. settings[owner.Key]])));
             string[] playerIds = selection.PlayerIds ?? [selection.Id];
             if (playerIds.Any(p => !owners.ContainsKey(p) || PlayerGroups.IsGroup(p))) throw new InvalidDataException("De bevarede spillere findes ikke i eksporten.");
-            Write("cartridge.json", PlayerDataFormat.Serialize(new PlayerLibraryDocument(1, library, playerIds)));
+            Write("cartridge.json", PlayerDataFormat.Serialize(new PlayerLibraryDocument(PlayerDataFormat.Version, library, playerIds)));
             // Repeating the unfinished-publish audit after the export catches a legacy publish
             // that started while the export was running.
             AuditUnfinished(legacyLibrary.Root);
@@ -214,7 +214,7 @@ internal static class LegacyPlayerDataExport
         {
             var base0 = (group ? "Spillergrupper/" : "Profiler/") + PlayerDataFormat.Named(name, id);
             owners.Add(id, (base0, name)); settings.Add(id, []);
-            Write(base0 + (group ? "/gruppe.json" : "/profil.json"), group ? PlayerDataFormat.Serialize(new PlayerGroupDocument(1, id, name, players)) : PlayerDataFormat.Serialize(new PlayerProfileDocument(1, id, name, activity)));
+            Write(base0 + (group ? "/gruppe.json" : "/profil.json"), group ? PlayerDataFormat.Serialize(new PlayerGroupDocument(PlayerDataFormat.Version, id, name, players)) : PlayerDataFormat.Serialize(new PlayerProfileDocument(PlayerDataFormat.Version, id, name, activity)));
         }
         void Write(string relative, string json)
         {
@@ -222,7 +222,7 @@ internal static class LegacyPlayerDataExport
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var buffer = Encoding.UTF8.GetBytes(json);
             // Metadata documents larger than 1 MiB are refused before anything is written.
-            if (buffer.Length > 1_048_576) throw new InvalidDataException("En spillerdatafil er for stor.");
+            if (buffer.Length > PlayerDataFormat.MaximumDocumentBytes) throw new InvalidDataException("En spillerdatafil er for stor.");
             // CreateNew means the output folder must not already contain this document; a rerun
             // into a used folder fails instead of mixing exports.
             using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
@@ -288,7 +288,7 @@ internal static class LegacyPlayerDataExport
         using var reader = command.ExecuteReader();
         while (reader.Read())
         {
-            var profile = new PlayerProfileDocument(1, reader.GetString(0), reader.GetString(1), reader.GetInt64(2));
+            var profile = new PlayerProfileDocument(PlayerDataFormat.Version, reader.GetString(0), reader.GetString(1), reader.GetInt64(2));
             PlayerDataFormat.Parse("Profiler/Review/profil.json", PlayerDataFormat.Serialize(profile));
             values.Add((profile, true));
         }

@@ -138,8 +138,7 @@ public sealed class LudusaviClient(string executable, string dataRoot, ICommandR
         // collision in the file name. Freshly detected repack folders replace the remembered extra
         // folders when any are found.
         if(remembered is not null&&remembered.GameId==game.Id){RememberInstallRoot(game,remembered.ManifestGame,repack.Folders.Count>0?repack.Folders:remembered.AdditionalFolders??Array.Empty<string>());return new(true,"Gemt saveplacering",remembered.ManifestGame);}
-        var args=new[]{"find","--api","--backup","--normalized",game.Name};
-        var result = await InvokeAsync(args,null,ct);
+        var result = await InvokeAsync(new[]{"find","--api","--backup","--normalized",game.Name},null,ct);
         if(!result.Success||result.Json is null)return result;
         using var document=JsonDocument.Parse(result.Json);
         if(!document.RootElement.TryGetProperty("games",out var games)||games.ValueKind!=JsonValueKind.Object)return new(false,"Intet entydigt save-match");

@@ -112,8 +112,7 @@ public static class PlayerDataFormat
         // limit sooner.
         if (Encoding.UTF8.GetByteCount(json) > MaximumDocumentBytes)
             throw new InvalidDataException("Spillerdatafilen er for stor.");
-        var filename = relative.Split('/')[^1];
-        var kind = KindFor(filename);
+        var kind = KindFor(relative.Split('/')[^1]);
         var parts = relative.Split('/');
         // Placement rules by kind: library sits at the root alone; profile, group and settings
         // files sit three segments deep; a playthrough sits six deep with "Spil" as the third
@@ -139,7 +138,7 @@ public static class PlayerDataFormat
                 var document = Deserialize<PlayerLibraryDocument>(json);
                 Format(document.FormatVersion);
                 Identifier(document.LibraryId);
-                Unique(document.PlayerIds, 4);
+                Unique(document.PlayerIds, PlayerGroups.MaximumPlayers);
                 identity = document.LibraryId;
                 break;
             }
@@ -163,7 +162,7 @@ public static class PlayerDataFormat
                 Format(document.FormatVersion);
                 Identifier(document.Id);
                 Name(document.Name);
-                Unique(document.PlayerIds, 4);
+                Unique(document.PlayerIds, PlayerGroups.MaximumPlayers);
                 identity = document.Id;
                 // A group needs at least two members, and its id must equal the identity derived
                 // from its member ids, so a renamed or edited member list cannot keep an old group

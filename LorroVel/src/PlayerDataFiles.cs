@@ -116,8 +116,8 @@ public sealed class PlayerDataFiles
         using var _ = WriteLock();
         if (File.Exists(Child("cartridge.json"))) return;
         var libraryId = PlaythroughLibrary.Slug(libraryName) + "-" + Guid.NewGuid().ToString("N");
-        WriteFile(Path.Combine(Private, "tombstones.json"), PlayerDataFormat.Serialize(new PlayerTombstonesDocument(1, libraryId, [])), false);
-        var library = WriteCore("cartridge.json", PlayerDataFormat.Serialize(new PlayerLibraryDocument(1, libraryId, [])), null);
+        WriteFile(Path.Combine(Private, "tombstones.json"), PlayerDataFormat.Serialize(new PlayerTombstonesDocument(PlayerDataFormat.Version, libraryId, [])), false);
+        var library = WriteCore("cartridge.json", PlayerDataFormat.Serialize(new PlayerLibraryDocument(PlayerDataFormat.Version, libraryId, [])), null);
         Mirror(library);
     }
 
@@ -330,7 +330,7 @@ public sealed class PlayerDataFiles
     {
         var state = Index.State();
         var libraryId = document.Kind == "library" ? document.Id : state.LibraryId ?? LibraryId();
-        Index.Publish(new PlayerDataSnapshot(libraryId, [document], new PlayerTombstonesDocument(1, libraryId, []), ""), state.Status);
+        Index.Publish(new PlayerDataSnapshot(libraryId, [document], new PlayerTombstonesDocument(PlayerDataFormat.Version, libraryId, []), ""), state.Status);
     }
 
     private string LibraryId() =>
@@ -340,7 +340,7 @@ public sealed class PlayerDataFiles
     {
         var path = Path.Combine(Private, "tombstones.json");
         PlaythroughLibrary.CheckPath(path);
-        if (!File.Exists(path)) return new PlayerTombstonesDocument(1, libraryId, []);
+        if (!File.Exists(path)) return new PlayerTombstonesDocument(PlayerDataFormat.Version, libraryId, []);
         var tombstones = PlayerDataFormat.Deserialize<PlayerTombstonesDocument>(ReadDocument(path));
         PlayerDataFormat.Format(tombstones.FormatVersion);
         if (tombstones.LibraryId != libraryId || tombstones.Entries is null || tombstones.Entries.Length > PlayerDataFormat.MaximumDocuments ||

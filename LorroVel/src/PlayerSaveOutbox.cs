@@ -346,7 +346,7 @@ CREATE INDEX IF NOT EXISTS save_outbox_state ON save_outbox(library_id,state);
         };
         var serialized = PlayerDataFormat.Serialize(run);
         var metadata = PlayerDataFormat.Parse(relative, serialized);
-        var intent = new PendingCurrentSave(1, Guid.NewGuid().ToString("N"), libraryId, relative,
+        var intent = new PendingCurrentSave(PlayerDataFormat.Version, Guid.NewGuid().ToString("N"), libraryId, relative,
             serialized, metadata.Sha256, expectedRemoteHash, previousLocalOperationId, "capturing", files.ToArray());
         // The intent is written with state "capturing" before any payload byte is copied, so a
         // crash mid-copy leaves a journal entry that RecoverLocal or RebuildIndex can find. A

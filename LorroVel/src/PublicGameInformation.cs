@@ -58,7 +58,7 @@ public sealed partial class PublicGameInformation
         {
             seed ?? new MetadataContribution("FitGirl", entry.Id.ToString(), title,
                 entry.Description, null, entry.Genres, null, null, [entry.Title], null, null, null,
-                null, entry.CoverUrl, null, entry.Url, null, null, null, null, 2)
+                null, entry.CoverUrl, null, entry.Url, null, null, null, null, Revision)
         };
         if (catalog.MatchProvider("LaunchBox", title) is { } launch) parts.Add(launch);
         var failed = false;
@@ -233,8 +233,7 @@ public sealed partial class PublicGameInformation
                     "&languages=en&ids=" + string.Join('|', needed), ct);
                 string? Label(string id)
                 {
-                    var values = labels.RootElement.GetProperty("entities");
-                    return values.TryGetProperty(id, out var item) && item.TryGetProperty("labels", out var all)
+                    return labels.RootElement.GetProperty("entities").TryGetProperty(id, out var item) && item.TryGetProperty("labels", out var all)
                         && all.TryGetProperty("en", out var label) ? Text(label, "value") : null;
                 }
                 developers = developerIds.Select(Label).OfType<string>().ToArray();

@@ -190,8 +190,7 @@ public sealed class SaveBackupTransfer
         RejectLink(path);
         await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920,
             FileOptions.Asynchronous | FileOptions.SequentialScan);
-        byte[] hash = await SHA256.HashDataAsync(input, ct);
-        return Convert.ToHexString(hash) == file.Hash;
+        return Convert.ToHexString(await SHA256.HashDataAsync(input, ct)) == file.Hash;
     }
 
     public async Task CopyPendingAsync(CancellationToken ct)

@@ -54,8 +54,7 @@ public sealed record SharedCatalogSettings(string Endpoint = "")
     {
         // Any runtime location or restored-runtime file means no catalog cover is trusted.
         if (CartridgeRuntimeData.Location(root) is not null) return false;
-        var hasCheckpoint = File.Exists(Path.Combine(root, ".cartridge-restored-runtime.json"));
-        if (hasCheckpoint) return false;
+        if (File.Exists(Path.Combine(root, ".cartridge-restored-runtime.json"))) return false;
         var endpoint = Load(root).Endpoint;
         if (string.IsNullOrWhiteSpace(endpoint)) return false;
         // Validate throws on a stored endpoint that fails its rules, so this method can throw as

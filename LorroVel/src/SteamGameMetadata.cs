@@ -118,8 +118,7 @@ public sealed class SteamGameMetadata(HttpClient http)
     /// </summary>
     public static bool SafeImage(string? url)
     {
-        var u = SafeUri(url);
-        return u?.Host is "cdn.cloudflare.steamstatic.com" or "cdn.akamai.steamstatic.com"
+        return SafeUri(url)?.Host is "cdn.cloudflare.steamstatic.com" or "cdn.akamai.steamstatic.com"
             or "shared.fastly.steamstatic.com" or "shared.akamai.steamstatic.com"
             or "steamcdn-a.akamaihd.net";
     }
