@@ -62,21 +62,21 @@ public sealed class PlayerDataReads
                 "Spillergruppen er ændret. Åbn Gemte spil igen.");
         }
         IReadOnlyList<SavedGameChoice> savedGames = view.SavedGames;
-        PlaytimeSummary? playback = null;
+        PlaytimeSummary? playtime = null;
         // Game reads take per-save and total playtime from the session
         // journal; the larger of the stored and journalled value wins, and
         // the later last-played time is kept.
         if (request.Operation.StartsWith("game.", StringComparison.Ordinal)
             && sessionJournal is not null)
         {
-            SessionPlaybackView playbackView = sessionJournal.ReadPlayback(request.GameId);
+            SessionPlaytimeView playtimeView = sessionJournal.ReadPlaytime(request.GameId);
             // ToArray runs the projection once here, so the reply carries fixed values rather than
             // a query over the journal view.
             savedGames = savedGames.Select(p =>
             {
-                PlaytimeSummary? runTime = playbackView.Runs.GetValueOrDefault(
+                PlaytimeSummary? runTime = playtimeView.Runs.GetValueOrDefault(
                     (p.ProfileId, p.Id));
-                PlaytimeSummary? ownerTime = playbackView.Owners.GetValueOrDefault(
+                PlaytimeSummary? ownerTime = playtimeView.Owners.GetValueOrDefault(
                     p.ProfileId);
                 return p with
                 {
@@ -91,8 +91,8 @@ public sealed class PlayerDataReads
                 };
             }).ToArray();
             // Falls back to the active owner when no profile is named; with neither, the lookup
-            // uses an empty key and playback stays null unless the journal holds that key.
-            playback = playbackView.Owners.GetValueOrDefault(
+            // uses an empty key and playtime stays null unless the journal holds that key.
+            playtime = playtimeView.Owners.GetValueOrDefault(
                 request.ProfileId ?? view.ActiveOwner?.Id ?? "");
         }
 
@@ -108,7 +108,7 @@ public sealed class PlayerDataReads
                 "current_saved_game",
                 SavedGames: savedGames,
                 PlayerData: view.State,
-                Playtime: playback),
+                Playtime: playtime),
             _ => new CartridgeReply(true, "saved_games", SavedGames: savedGames, PlayerData: view.State),
         };
     }

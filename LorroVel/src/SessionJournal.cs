@@ -213,7 +213,7 @@ OR EXISTS(SELECT 1 FROM effects e JOIN sessions s ON s.id=e.session_id
         return Convert.ToInt32(command.ExecuteScalar()) != 0;
     }
 
-    public void StartPlayback(string sessionId, string gameId, string profileId, string? playthroughId)
+    public void StartPlaytime(string sessionId, string gameId, string profileId, string? playthroughId)
     {
         lock (_gate)
         {
@@ -223,12 +223,12 @@ OR EXISTS(SELECT 1 FROM effects e JOIN sessions s ON s.id=e.session_id
         // start time is kept.
         command.CommandText = "INSERT OR IGNORE INTO playtime VALUES ($session,$game,$profile,$run,$now,$now,NULL)";
         command.Parameters.AddWithValue("$session", sessionId); command.Parameters.AddWithValue("$game", gameId);
-        // A null playthrough id is stored as NULL, and BindPlayback can fill it in later.
+        // A null playthrough id is stored as NULL, and BindPlaytime can fill it in later.
         command.Parameters.AddWithValue("$profile", profileId); command.Parameters.AddWithValue("$run", (object?)playthroughId ?? DBNull.Value);
         command.Parameters.AddWithValue("$now", _clock.GetUtcNow().ToString("O")); command.ExecuteNonQuery();
         }
     }
-    public void ObservePlayback(string sessionId, bool ended = false, bool confirmed = true)
+    public void ObservePlaytime(string sessionId, bool ended = false, bool confirmed = true)
     {
         lock (_gate)
         {
@@ -248,7 +248,7 @@ UPDATE playtime SET observed_utc=CASE WHEN $confirmed=1 AND observed_utc<$now TH
         command.ExecuteNonQuery();
         }
     }
-    public PlaytimeSummary Playback(string gameId, string profileId, string? playthroughId = null)
+    public PlaytimeSummary Playtime(string gameId, string profileId, string? playthroughId = null)
     {
         lock (_gate)
         {
@@ -282,7 +282,7 @@ SELECT started_utc,observed_utc,ended_utc FROM playtime
         return new PlaytimeSummary(total, last);
         }
     }
-    public void BindPlayback(string sessionId, string playthroughId)
+    public void BindPlaytime(string sessionId, string playthroughId)
     {
         lock (_gate)
         {
@@ -296,20 +296,20 @@ SELECT started_utc,observed_utc,ended_utc FROM playtime
         command.ExecuteNonQuery();
         }
     }
-    public SavedGameChoice WithPlayback(string gameId, SavedGameChoice choice)
+    public SavedGameChoice WithPlaytime(string gameId, SavedGameChoice choice)
     {
         // With choice.Id as the run, only that playthrough's rows are summed. Without a run, the
         // whole profile is summed.
-        var run = Playback(gameId, choice.ProfileId, choice.Id);
-        var owner = Playback(gameId, choice.ProfileId);
+        var run = Playtime(gameId, choice.ProfileId, choice.Id);
+        var owner = Playtime(gameId, choice.ProfileId);
         return choice with { PlayedSeconds = run.Seconds, TotalPlayedSeconds = owner.Seconds, LastPlayedUtc = run.LastPlayedUtc };
     }
 
-    internal SessionPlaybackView ReadPlayback(string game)
+    internal SessionPlaytimeView ReadPlaytime(string game)
     {
         var owners = new Dictionary<string, PlaytimeSummary>(StringComparer.Ordinal);
         var runs = new Dictionary<(string Owner, string Run), PlaytimeSummary>();
-        if (!File.Exists(_path)) return new SessionPlaybackView(owners, runs);
+        if (!File.Exists(_path)) return new SessionPlaytimeView(owners, runs);
         var builder = new SqliteConnectionStringBuilder
         { DataSource = _path, Mode = SqliteOpenMode.ReadOnly, Pooling = false, DefaultTimeout = 1 };
         using var connection = new SqliteConnection(builder.ToString());
@@ -338,7 +338,7 @@ SELECT started_utc,observed_utc,ended_utc FROM playtime
             // out of the per-run totals.
             if (run is not null) runs[(profile, run)] = Add(runs.GetValueOrDefault((profile, run)), seconds, last);
         }
-        return new SessionPlaybackView(owners, runs);
+        return new SessionPlaytimeView(owners, runs);
     }
 
     /// <summary>
@@ -350,5 +350,5 @@ SELECT started_utc,observed_utc,ended_utc FROM playtime
 }
 
 public sealed record PlaytimeSummary(long Seconds, DateTimeOffset? LastPlayedUtc);
-internal sealed record SessionPlaybackView(Dictionary<string, PlaytimeSummary> Owners,
+internal sealed record SessionPlaytimeView(Dictionary<string, PlaytimeSummary> Owners,
     Dictionary<(string Profile, string Run), PlaytimeSummary> Runs);

@@ -7,7 +7,7 @@ namespace QualeZo.Windows;
 public sealed partial class CartridgeCoordinator : IDisposable
 {
     /// <summary>
-    /// Reports the chosen game's current saved game and the active profile's playback; expected
+    /// Reports the chosen game's current saved game and the active profile's playtime; expected
     /// storage, access and JSON failures become an unavailable reply instead of throwing.
     /// </summary>
     private async Task<CartridgeReply> CurrentSavedGameAsync(string gameId, CancellationToken ct)
@@ -21,10 +21,10 @@ public sealed partial class CartridgeCoordinator : IDisposable
             var game = FindGame(gameId);
             if (game is null) return new(false, "game_not_found");
             // If _saves lacks either capability, the reply still succeeds, with an empty
-            // saved-game list or null playback.
+            // saved-game list or null playtime.
             var current = (_saves as ICartridgePlaythroughs)?.CurrentSavedGame(game);
             var profileId = (_saves as ICartridgeSaveProfiles)?.CurrentProfile.Id;
-            return new(true, "current_saved_game", SavedGames: current is null ? [] : [_journal.WithPlayback(game.Id, current)], Playtime: profileId is null ? null : _journal.Playback(game.Id, profileId, null));
+            return new(true, "current_saved_game", SavedGames: current is null ? [] : [_journal.WithPlaytime(game.Id, current)], Playtime: profileId is null ? null : _journal.Playtime(game.Id, profileId, null));
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException or JsonException) { return new(false, "current_saved_game_unavailable"); }
         finally { _effects.Release(); }

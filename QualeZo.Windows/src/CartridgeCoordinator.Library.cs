@@ -84,7 +84,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
     }
 
     private IReadOnlyList<SavedGameChoice> SavedGames(ICartridgePlaythroughs playthroughs, Game game) =>
-        playthroughs.List(game).Select(choice => _journal.WithPlayback(game.Id, choice)).ToArray();
+        playthroughs.List(game).Select(choice => _journal.WithPlaytime(game.Id, choice)).ToArray();
 
     /// <summary>
     /// archive.organize files every available archive of the ZIP library into its game's package

@@ -232,7 +232,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
             }
             _journal.SetState(session.Id, "running", "game_started");
             if (profile is not null)
-                _journal.StartPlayback(session.Id, game.Id, profile.Id, (_saves as ICartridgePlaythroughs)?.CurrentSavedGame(game)?.Id);
+                _journal.StartPlaytime(session.Id, game.Id, profile.Id, (_saves as ICartridgePlaythroughs)?.CurrentSavedGame(game)?.Id);
             lock (_stateGate) _active = new ActiveSession(session.Id, game, profile);
             _ = Task.Run(() => MonitorAsync(session.Id, game));
             return new(true, "game_started", "Spillet er startet.", "running");

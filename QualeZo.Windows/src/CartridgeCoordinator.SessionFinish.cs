@@ -23,7 +23,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
         if (_runtime.IsRunning(active.Game)) return new(false, "game_still_running");
         // The session is marked exited only after the running check above, so a still-running game
         // leaves the journal untouched and the call can be retried.
-        _journal.ObservePlayback(active.Id, ended: true, confirmed: true);
+        _journal.ObservePlaytime(active.Id, ended: true, confirmed: true);
         if (active.Profile is not null)
             _catalog.RecordPlayed(active.Profile.Id, active.Game.Id, DateTimeOffset.UtcNow);
         _journal.SetState(active.Id, "stopped", "game_exit_confirmed");
@@ -34,7 +34,7 @@ public sealed partial class CartridgeCoordinator : IDisposable
             backup = await _saves.BackupAsync(active.Game, ct);
             var savedGame = (_saves as ICartridgePlaythroughs)?.CurrentSavedGame(active.Game);
             if (savedGame is not null)
-                _journal.BindPlayback(active.Id, savedGame.Id);
+                _journal.BindPlaytime(active.Id, savedGame.Id);
             _journal.CompleteEffect(effect, backup.Success ? "completed" : "failed", backup.Success ? "backup_saved" : "backup_unprotected");
         }
         catch (OperationCanceledException)

@@ -50,20 +50,20 @@ public sealed partial class CartridgeCoordinator : IDisposable
         {
             // Wakes every ten seconds to record a heartbeat while the game still runs.
             await Task.WhenAny(stopped, Task.Delay(TimeSpan.FromSeconds(10)));
-            if (!stopped.IsCompleted && _runtime.IsRunning(game)) _journal.ObservePlayback(sessionId, false, true);
+            if (!stopped.IsCompleted && _runtime.IsRunning(game)) _journal.ObservePlaytime(sessionId, false, true);
         }
         if (await stopped)
         {
-            _journal.ObservePlayback(sessionId, true, true);
+            _journal.ObservePlaytime(sessionId, true, true);
             await FinishAsync(game.Id, CancellationToken.None);
             return;
         }
         // A stop that was not confirmed is logged as ended but not finished.
-        _journal.ObservePlayback(sessionId, true, false);
+        _journal.ObservePlaytime(sessionId, true, false);
     }
     catch (Exception)
     {
-        _journal.ObservePlayback(sessionId, true, false);
+        _journal.ObservePlaytime(sessionId, true, false);
         lock (_stateGate)
         {
             // Only the still-active session is marked unknown; a replaced or acknowledged one is

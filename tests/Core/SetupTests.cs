@@ -36,10 +36,10 @@ public sealed class SetupTests : IDisposable
         var journal = new SessionJournal(path, clock);
         var session = journal.Begin("game-1");
         var effect = journal.BeginEffect(session.Id, "save_backup");
-        journal.StartPlayback(session.Id, "game-1", "anna", null);
-        journal.BindPlayback(session.Id, "run-1");
+        journal.StartPlaytime(session.Id, "game-1", "anna", null);
+        journal.BindPlaytime(session.Id, "run-1");
         clock.Now = clock.Now.AddMinutes(62);
-        journal.ObservePlayback(session.Id, ended: true);
+        journal.ObservePlaytime(session.Id, ended: true);
         journal.CompleteEffect(effect, "completed", "");
         journal.SetState(session.Id, "completed", "exited");
         Assert.Equal("completed", journal.Latest("game-1")!.State);
@@ -50,9 +50,9 @@ public sealed class SetupTests : IDisposable
         clock.Now = clock.Now.AddHours(1);
         var crashed = journal.Begin("game-1");
         journal.BeginEffect(crashed.Id, "save_restore");
-        journal.StartPlayback(crashed.Id, "game-1", "anna", "run-2");
+        journal.StartPlaytime(crashed.Id, "game-1", "anna", "run-2");
         clock.Now = clock.Now.AddMinutes(10);
-        journal.ObservePlayback(crashed.Id);
+        journal.ObservePlaytime(crashed.Id);
         clock.Now = clock.Now.AddHours(5);
         Assert.Equal("Et spil kører eller afsluttes stadig. Luk spillet først.", InstallationQuiescence.BlockReason(_root));
         var restarted = new SessionJournal(path, clock);
@@ -60,9 +60,9 @@ public sealed class SetupTests : IDisposable
         Assert.Equal("unknown", restarted.Latest("game-1")!.State);
         Assert.True(restarted.RequiresMigrationReview());
 
-        Assert.Equal(62 * 60, restarted.Playback("game-1", "anna", "run-1").Seconds);
-        Assert.Equal(72 * 60, restarted.Playback("game-1", "anna").Seconds);
-        var choice = restarted.WithPlayback("game-1", new SavedGameChoice("run-2", "Anden", "anna", "Anna", true, []));
+        Assert.Equal(62 * 60, restarted.Playtime("game-1", "anna", "run-1").Seconds);
+        Assert.Equal(72 * 60, restarted.Playtime("game-1", "anna").Seconds);
+        var choice = restarted.WithPlaytime("game-1", new SavedGameChoice("run-2", "Anden", "anna", "Anna", true, []));
         Assert.Equal((10 * 60, 72 * 60), (choice.PlayedSeconds, choice.TotalPlayedSeconds));
         Assert.Equal("Denne gennemspilning: 10 min. · Alle gennemspilninger: 1 t. 12 min.",
             PlaytimeText.Details(choice).Split('\n')[1]);
