@@ -47,9 +47,9 @@ public sealed class PackageStore(string root, PackageCatalogVerifier verifier, T
         var downloaded = new List<string>();
         // Every planned package is inspected first, so a corrupt or reused installed version
         // throws before any catalog is recorded or download started.
-        foreach (var sharedPackage in plan.Packages)
+        foreach (var package in plan.Packages)
         {
-            var current = await InspectAsync(sharedPackage, cancellationToken);
+            var current = await InspectAsync(package, cancellationToken);
             if (current is not null) installed.Add(current);
         }
         var pending = plan.Packages.Where(p =>

@@ -96,8 +96,8 @@ public sealed class ArchiveLibrary
             ct.ThrowIfCancellationRequested();
             // Any path segment named .cartridge-incoming is skipped, since those files are still
             // arriving.
-            var full = Path.GetRelativePath(source, path);
-            if (full.Split(
+            var relative = Path.GetRelativePath(source, path);
+            if (relative.Split(
                     Path.DirectorySeparatorChar,
                     Path.AltDirectorySeparatorChar)
                 .Any(part => part.Equals(

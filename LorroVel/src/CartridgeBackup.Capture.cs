@@ -109,15 +109,15 @@ public sealed partial class CartridgeBackup
                 while(reader.Read()){var saveIntent=PlayerDataFormat.Deserialize<PendingCurrentSave>(reader.GetString(0));
                     PlayerSaveOutbox.Validate(saveIntent);
                     if(saveIntent.LibraryId!=library||reader.GetString(2)!=library||reader.GetString(3)!=PlayerDataFormat.Deserialize<PlayerPlaythroughDocument>(saveIntent.Payload).Id||reader.GetString(4)!=saveIntent.State)throw new InvalidDataException("Udestående saves til andre spillerdata kræver særskilt backup.");
-                    var headJson=ReadLocalIntent(saveIntent.OperationId);
+                    var headIntent=ReadLocalIntent(saveIntent.OperationId);
                     // The outbox row and the per-operation intent.json must agree. A head whose
                     // journal is still "capturing" or already "superseded" is treated as
                     // inconsistent.
-                    if(headJson.LibraryId!=saveIntent.LibraryId||
-                        headJson.PayloadHash!=saveIntent.PayloadHash||headJson.PreviousLocalOperationId!=saveIntent.PreviousLocalOperationId||
-                        (headJson.State=="capturing"&&saveIntent.State!="capturing")||
-                        (reader.GetBoolean(1)&&headJson.State is "capturing" or "superseded"))throw new InvalidDataException("Savejournalen og det lokale indeks er uenige. Begge originaler er bevaret.");
-                    saves.Add(headJson.OperationId,new(headJson,reader.GetString(3),reader.GetBoolean(1),false));
+                    if(headIntent.LibraryId!=saveIntent.LibraryId||
+                        headIntent.PayloadHash!=saveIntent.PayloadHash||headIntent.PreviousLocalOperationId!=saveIntent.PreviousLocalOperationId||
+                        (headIntent.State=="capturing"&&saveIntent.State!="capturing")||
+                        (reader.GetBoolean(1)&&headIntent.State is "capturing" or "superseded"))throw new InvalidDataException("Savejournalen og det lokale indeks er uenige. Begge originaler er bevaret.");
+                    saves.Add(headIntent.OperationId,new(headIntent,reader.GetString(3),reader.GetBoolean(1),false));
                     if(saves.Count>25_000)throw new InvalidDataException("Den lokale savejournal er for stor.");
                 }
             }}

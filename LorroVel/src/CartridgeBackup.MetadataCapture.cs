@@ -216,10 +216,10 @@ public sealed partial class CartridgeBackup
             // file exists, and it must still be flagged as needing media relocation.
             if (!File.Exists(native))
             {
-                var format = Path.Combine(_storageRoot, "imported-media", "music", GameSaveSettingsStore.Key(owner) + ".json");
-                if (File.Exists(format))
+                var importedBookmark = Path.Combine(_storageRoot, "imported-media", "music", GameSaveSettingsStore.Key(owner) + ".json");
+                if (File.Exists(importedBookmark))
                 {
-                    var data = PlayerDataFormat.Deserialize<BackupMusicBookmark>(ReadHeld(format, 8192));
+                    var data = PlayerDataFormat.Deserialize<BackupMusicBookmark>(ReadHeld(importedBookmark, 8192));
                     if (data.OwnerId != owner || data.RequiresMediaRelocation is false)
                         throw new InvalidDataException("Det importerede musikvalg kræver gennemgang.");
                     PlayerDataFormat.Identifier(data.GameId, 512); PlayerDataFormat.RelativePath(data.TrackRelativePath);

@@ -158,8 +158,8 @@ public sealed partial class CartridgeBackup
     }
     private void ValidateDeviceImport(string id, string source, string destination)
     {
-        var operation = Path.Combine(ImportOperation(id), "content");
-        if (!destination.Equals(operation, PathComparison)
+        var expectedContent = Path.Combine(ImportOperation(id), "content");
+        if (!destination.Equals(expectedContent, PathComparison)
             || CartridgeFolderValidation.Overlaps(source, _deviceRoot))
             throw new InvalidDataException("Den lokale import peger uden for sin egen arbejdsmappe.");
         PlaythroughLibrary.CheckPath(destination);

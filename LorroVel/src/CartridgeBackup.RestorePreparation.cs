@@ -59,7 +59,7 @@ public sealed partial class CartridgeBackup
                 row[i]=JsonSerializer.SerializeToElement(value);
                 bytes+=Encoding.UTF8.GetByteCount(row[i].GetRawText());
                 // The running byte count covers every serialized cell across all rows, capped at
-                // twice MaximumManifestBytes; with a 4 MB manifest limit the table stops at 8 MB.
+                // twice MaximumManifestBytes; with a 32 MiB manifest limit the table stops at 64 MiB.
                 if(bytes>MaximumManifestBytes*2L)throw new InvalidDataException("Metadataoversigten er for stor.");
             }
             rows.Add(row);

@@ -10,7 +10,7 @@ public sealed partial class CartridgeBackup
     /// </summary>
     private static void ValidateRestoration(CartridgeBackupManifest manifest, IReadOnlyDictionary<string, string> metadata)
     {
-        var identifiers = manifest.Files.Select(p => p.Path).ToHashSet(StringComparer.Ordinal);
+        var manifestPaths = manifest.Files.Select(p => p.Path).ToHashSet(StringComparer.Ordinal);
         var localDocuments = metadata
             .Where(p => p.Key.StartsWith("Spillerdata/", StringComparison.Ordinal) && p.Key.EndsWith("/gennemspilning.json", StringComparison.Ordinal))
             .Select(p => PlayerDataFormat.Deserialize<PlayerPlaythroughDocument>(p.Value))
@@ -175,7 +175,7 @@ public sealed partial class CartridgeBackup
             if (Path.GetFileName(entry.Path) != GameSaveSettingsStore.Key(metadataValue.GameId) + ".json") throw InvalidRestore();
             referencedGames.Add(metadataValue.GameId);
             PlayerDataFormat.Name(metadataValue.Title, 2000); Strings(metadataValue.Genres, 128); PublicUrl(metadataValue.Website);
-            Asset(metadataValue.ArtworkPath, identifiers, false);
+            Asset(metadataValue.ArtworkPath, manifestPaths, false);
             ValidateIdentity(metadataValue.SelectedSource);
             if (metadataValue.Information is not null) ValidateInformation(metadataValue.Information);
             if (metadataValue.LegacyInformation is not null) ValidateInformation(metadataValue.LegacyInformation);
@@ -195,7 +195,7 @@ public sealed partial class CartridgeBackup
                     // The file name determines the expected source: steam-gallery.json must say
                     // Steam and gallery.json must say RAWG.
                     if (gallery.SourceId <= 0 || gallery.Source != (parts[3] == "steam-gallery.json" ? "Steam" : "RAWG")) throw InvalidRestore();
-                    ValidateGallery(gallery.Images, identifiers);
+                    ValidateGallery(gallery.Images, manifestPaths);
                 }
                 else
                 {
@@ -203,7 +203,7 @@ public sealed partial class CartridgeBackup
                     // Web galleries are named after their source, so Source plus ".json" must
                     // equal the file name.
                     if (gallery.Source + ".json" != parts[3]) throw InvalidRestore();
-                    PublicUrl(gallery.PageUrl, true); ValidateGallery(gallery.Images, identifiers);
+                    PublicUrl(gallery.PageUrl, true); ValidateGallery(gallery.Images, manifestPaths);
                 }
             }
             else if (parts.Length == 3 && parts[1] == "Dlc")
@@ -213,7 +213,7 @@ public sealed partial class CartridgeBackup
                 // DLC ids must be positive and unique, with at most 2500 items.
                 if (parts[2] != GameSaveSettingsStore.Key(dlc.GameId) + ".json" || dlc.SteamId <= 0 || dlc.Items is null || dlc.Items.Length > 2500 ||
                     dlc.Items.Any(p => p is null || p.Id <= 0) || dlc.Items.Select(p => p.Id).Distinct().Count() != dlc.Items.Length) throw InvalidRestore();
-                foreach (var item in dlc.Items) { PlayerDataFormat.Name(item.Name, 2000); PublicUrl(item.ImageUrl); Asset(item.ArtworkPath, identifiers, false); }
+                foreach (var item in dlc.Items) { PlayerDataFormat.Name(item.Name, 2000); PublicUrl(item.ImageUrl); Asset(item.ArtworkPath, manifestPaths, false); }
             }
             else if (parts.Length == 3 && parts[1] == "Trailers")
             {
@@ -253,7 +253,7 @@ public sealed partial class CartridgeBackup
                 foreach (var reference in values)
                 {
                     PlayerDataFormat.Identifier(reference.GameId, 512);
-                    Asset(reference.RelativePath, identifiers, true);
+                    Asset(reference.RelativePath, manifestPaths, true);
                     var key = GameSaveSettingsStore.Key(reference.GameId);
                     // Each reference must fit exactly one naming pattern for its kind; store
                     // artwork belongs to the pseudo game "store", while all other kinds need a

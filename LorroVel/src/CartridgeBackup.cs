@@ -314,12 +314,12 @@ public sealed partial class CartridgeBackup
             ? PlayerDataFormat.Deserialize<PlayerTombstonesDocument>(ReadHeld(Child(restore.Root, "Spillerdata/.cartridge/tombstones.json"))).Entries
             : [];
         WriteNew(Child(content, "Spillerdata/.cartridge/tombstones.json"), PlayerDataFormat.Serialize(new PlayerTombstonesDocument(PlayerDataFormat.Version, library, tombstones)));
-        var files2 = LegacyPlayerDataExport.Inventory(content);
+        var inventory = LegacyPlayerDataExport.Inventory(content);
         // Missing entries of kind "asset" are always kept. Entries of kind "remote_save" are kept
         // only when players are included.
         var missing = restore.Manifest.Missing.Where(p => p.Kind == "asset" || includePlayers && p.Kind == "remote_save").ToArray();
         var manifest = new CartridgeBackupManifest(1, Guid.NewGuid().ToString("N"), library, DateTimeOffset.UtcNow,
-            "source_and_local", [], missing, files2);
+            "source_and_local", [], missing, inventory);
         // The manifest must verify before its hash is recorded in alpha-fork.json. ReadAlphaFork
         // checks that hash and the library id again on every read.
         WriteNew(Path.Combine(content, ManifestName), PlayerDataFormat.Serialize(manifest)); Verify(content);

@@ -392,11 +392,11 @@ public sealed class CurrentPlayerSaves(
         }
         // Each real capture gets a new progress id and clears LastPublishedProgressId, marking the
         // snapshot as unpublished local progress.
-        var run2 = run with { State = "current",
+        var captured = run with { State = "current",
             LastPublishedProgressId = null,
             Progress = [new CurrentProgress(Guid.NewGuid().ToString("N"),
                 Environment.MachineName, DateTimeOffset.UtcNow, "Saves", snapshot)] };
-        var document = await sync.CaptureAsync(basis, run2, inputs, ct).ConfigureAwait(false);
+        var document = await sync.CaptureAsync(basis, captured, inputs, ct).ConfigureAwait(false);
         await Workspace.RecordCapturedAsync(active,
             Active(game, PendingDocument(document), Guid.NewGuid().ToString("N")), ct)
             .ConfigureAwait(false);
@@ -518,11 +518,11 @@ public sealed class CurrentPlayerSaves(
             // Only the first "/" is split, so "local/G/sub/s.sav" gives root "local" and the rest
             // "G/sub/s.sav".
             var parts = file.Path.Split('/', 2);
-            if (parts.Length != 2 || !roots.TryGetValue(parts[0], out var base0))
+            if (parts.Length != 2 || !roots.TryGetValue(parts[0], out var root))
                 throw new InvalidOperationException(
                     "Vælg spillets save-mappe på denne pc, før du åbner gennemspilningen.");
             var target = ProfileSaveWorkspace.Validate(
-                PlaythroughLibrary.SafeChild(base0, parts[1]));
+                PlaythroughLibrary.SafeChild(root, parts[1]));
             // A target must lie strictly inside an allowed folder and outside both data areas.
             // Otherwise the whole restore input is refused.
             if (!allowed.Any(p => target.StartsWith(

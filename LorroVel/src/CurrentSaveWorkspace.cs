@@ -300,7 +300,7 @@ public sealed class CurrentSaveWorkspace
     void Apply(Intent intent, string operation, IReadOnlyList<LiveFile> held, List<PlayerDataDirectoryLease> parents,
         LiveFile activeFile, bool forward, CancellationToken ct)
     {
-        var removed = new List<FileStream>();
+        var written = new List<FileStream>();
         try
         {
             for (int i = 0; i < intent.Items.Length; i++)
@@ -318,7 +318,7 @@ public sealed class CurrentSaveWorkspace
                     // CreateNew never overwrites. If another file appears at the target between
                     // the removal and this line, the step throws instead of clobbering it.
                     var target = new FileStream(item.Target, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read);
-                    removed.Add(target);
+                    written.Add(target);
                     using (var source = new FileStream(PlaythroughLibrary.SafeChild(operation,
                         copy.Path), FileMode.Open, FileAccess.Read, FileShare.Read)) source.CopyTo(target);
                     target.Flush(true);
@@ -343,7 +343,7 @@ public sealed class CurrentSaveWorkspace
                 State = forward ? "committed" : "reverted" }), true);
             Boundary?.Invoke("workspace_committed");
         }
-        finally { foreach (var stream in removed) stream.Dispose(); }
+        finally { foreach (var stream in written) stream.Dispose(); }
     }
     public Task RecoverAsync(string game, string operationId, IReadOnlyList<string> allowedFolders,
         CancellationToken ct = default)

@@ -172,10 +172,10 @@ ON CONFLICT(profile_id,game_id) DO UPDATE SET last_played_utc=$when";
             // link.
             if (!legacy.Installed && legacy.InstallState is "idle" or "available" or "needs_input" or "unsupported") continue;
             if (legacy.LastPlayedUtc is not null) continue;
-            using var userGame = connection.CreateCommand();
-            userGame.CommandText = "SELECT COUNT(*) FROM profile_history WHERE game_id=$id";
-            userGame.Parameters.AddWithValue("$id", legacy.Id);
-            if (Convert.ToInt64(userGame.ExecuteScalar()) != 0) continue;
+            using var history = connection.CreateCommand();
+            history.CommandText = "SELECT COUNT(*) FROM profile_history WHERE game_id=$id";
+            history.Parameters.AddWithValue("$id", legacy.Id);
+            if (Convert.ToInt64(history.ExecuteScalar()) != 0) continue;
             var root = RecordedRoot(legacy, settings);
             if (root == null) continue;
             var matches = games.Where(g => g.Provider == "manual" && !aliases.ContainsKey(g.Id) && Inside(root, g.LaunchReference)).ToArray();
@@ -274,10 +274,10 @@ ON CONFLICT(profile_id,game_id) DO UPDATE SET last_played_utc=$when";
         // The name is checked after trimming, so it must be 1 to 120 characters.
         if (name.Length is < 1 or > 120) throw new ArgumentException("Ugyldigt spilnavn.");
         using var connection = Open();
-        using var exists = connection.CreateCommand();
-        exists.CommandText = "UPDATE game_titles SET user_title=$name WHERE game_id=$id"; exists.Parameters.AddWithValue("$id", id); exists.Parameters.AddWithValue("$name", name);
+        using var update = connection.CreateCommand();
+        update.CommandText = "UPDATE game_titles SET user_title=$name WHERE game_id=$id"; update.Parameters.AddWithValue("$id", id); update.Parameters.AddWithValue("$name", name);
         // Zero rows updated means no title row exists for the canonical id.
-        if (exists.ExecuteNonQuery() != 1) throw new ArgumentException("Spillet findes ikke.");
+        if (update.ExecuteNonQuery() != 1) throw new ArgumentException("Spillet findes ikke.");
     }
 
     public void UpdateSourceTitle(string id, string name)

@@ -212,17 +212,17 @@ public sealed class GameFolderLibrary(string dataRoot, GameCatalog games, StoreC
 			// over game id, fingerprint and path, so the same archive in the same place always
 			// gets the same id.
 			var packageId = archive.PackageId ?? "legacy-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(game.Id + "|" + fingerprint + "|" + archive.Path)))[..24];
-			var relative = PackagePaths.SafeFile(folder.Path, "Grundspil/" + Path.GetFileName(archive.Path));
+			var destination = PackagePaths.SafeFile(folder.Path, "Grundspil/" + Path.GetFileName(archive.Path));
 			var source = store.Source(game.Id);
-			var package = new GameFolderPackage(packageId, "base", Relative(folder.Path, relative), archive.PackageVersion,
+			var package = new GameFolderPackage(packageId, "base", Relative(folder.Path, destination), archive.PackageVersion,
 				null, source?.Variant ?? (Path.GetFileName(archive.Path).Contains("DODI", StringComparison.OrdinalIgnoreCase) ? "DODI" : "unknown"),
-				new[] { new GameFolderFile(Relative(folder.Path, relative), archive.Bytes, fingerprint) }, null);
+				new[] { new GameFolderFile(Relative(folder.Path, destination), archive.Bytes, fingerprint) }, null);
 			// The package is registered before the move, so an interrupted move leaves a manifest
 			// that points at the destination and RecoverMoves can finish it.
 			if (!folder.Manifest.Packages.Any(p => p.PackageId == packageId))
 				SaveManifest(folder.Path, folder.Manifest with { Packages = [.. folder.Manifest.Packages, package] });
-			Move(game.Id, archive.Path, relative, fingerprint, false, root, ct);
-			archives.Relocate(archive.Path, relative, packageId, archive.PackageVersion, package.Variant);
+			Move(game.Id, archive.Path, destination, fingerprint, false, root, ct);
+			archives.Relocate(archive.Path, destination, packageId, archive.PackageVersion, package.Variant);
 			SavePaths(root, Discover(root, ct));
 		}
 		// Repair downloads created before every published archive had a complete folder identity.
@@ -410,14 +410,14 @@ public sealed class GameFolderLibrary(string dataRoot, GameCatalog games, StoreC
 		if (Directory.Exists(target) || File.Exists(target)) target = PackagePaths.SafeFile(root, name + " - " + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(game.Id))).Substring(0, 8));
 		if (Directory.Exists(target) || File.Exists(target)) throw new InvalidDataException("Spilmappen findes allerede uden en entydig identitet.");
 		var source = store.Source(game.Id);
-		var fitGirl = Path.GetFileName(packagePath).Contains("DODI", StringComparison.OrdinalIgnoreCase) ? "DODI"
+		var provider = Path.GetFileName(packagePath).Contains("DODI", StringComparison.OrdinalIgnoreCase) ? "DODI"
 			: Path.GetFileName(packagePath).Contains("FitGirl", StringComparison.OrdinalIgnoreCase) ? "FitGirl" : "unknown";
-		var variant = fitGirl == "FitGirl" && Path.GetFileName(packagePath).Contains("Hypervisor", StringComparison.OrdinalIgnoreCase)
-			? "FitGirl-HV" : fitGirl;
-		var storeId = source is null ? new GameFolderSource(fitGirl, null, null, variant)
+		var variant = provider == "FitGirl" && Path.GetFileName(packagePath).Contains("Hypervisor", StringComparison.OrdinalIgnoreCase)
+			? "FitGirl-HV" : provider;
+		var folderSource = source is null ? new GameFolderSource(provider, null, null, variant)
 			: new GameFolderSource("FitGirl", source.PostId, source.Url, source.Variant);
 		var manifest = new GameFolderManifest(1, game.Id, game.Name, game.SortName, game.SourceTitle ?? game.Name,
-			storeId, []);
+			folderSource, []);
 		SaveManifest(target, manifest);
 		return new(target, manifest);
 	}

@@ -38,10 +38,10 @@ public static class GameTitleMatch
 
         var queryWords = Words(query);
         var titleWords = Words(candidate.Title);
-        var words = queryWords.Intersect(titleWords).Count();
+        var sharedWords = queryWords.Intersect(titleWords).Count();
         // Word overlap is Jaccard-scaled to 0–100: query {half, life, 2} against title {half,
         // life, 2, episode} shares 3 of 4 distinct words, giving 75.
-        var score = 100.0 * words / Math.Max(1, queryWords.Union(titleWords).Count());
+        var score = 100.0 * sharedWords / Math.Max(1, queryWords.Union(titleWords).Count());
         var queryPairs = Bigrams(requestedTitle);
         var titlePairs = Bigrams(candidateTitle);
         // Dice coefficient of character bigrams, scaled to 0–50. Keys of one character have no

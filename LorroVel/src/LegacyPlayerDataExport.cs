@@ -70,14 +70,14 @@ internal static class LegacyPlayerDataExport
         try
         {
 
-            foreach (var source0 in revisions)
+            foreach (var scanned in revisions)
             {
-                var revision = source0.Revision;
-                var rs = Path.Combine(source0.Folder, "revision.json");
-                files.Add(new MigrationReadFile(rs));
+                var revision = scanned.Revision;
+                var revisionPath = Path.Combine(scanned.Folder, "revision.json");
+                files.Add(new MigrationReadFile(revisionPath));
                 // Each revision.json is held open and re-read, then compared as serialised JSON
                 // with the scanned copy; a difference means the legacy data moved during setup.
-                if (JsonSerializer.Serialize(ReadLegacy<PlaythroughRevision>(rs)) != JsonSerializer.Serialize(revision))
+                if (JsonSerializer.Serialize(ReadLegacy<PlaythroughRevision>(revisionPath)) != JsonSerializer.Serialize(revision))
                     throw new IOException("Legacyoversigten er ændret under klargøringen.");
             }
             foreach (var dir in new[] { "playthrough-state", "player-groups" })
@@ -105,13 +105,13 @@ internal static class LegacyPlayerDataExport
                     throw new InvalidDataException("Spillergruppens gemte identitet kræver gennemgang.");
                 groups.Add(identity.Id, saved);
             }
-            foreach (var source0 in revisions.Where(p => PlayerGroups.IsGroup(p.Revision.ProfileId)))
+            foreach (var scanned in revisions.Where(p => PlayerGroups.IsGroup(p.Revision.ProfileId)))
             {
                 // A stored group file and a revision's player list must name the same members,
                 // compared in sorted order; the revision's list then wins.
-                if (groups.TryGetValue(source0.Revision.ProfileId, out var saved)
-                    && !saved.Select(p => p.Id).Order().SequenceEqual(source0.Revision.Players.Select(p => p.Id).Order())) throw new InvalidDataException("Spillergruppens historiske ejerskab kræver gennemgang.");
-                groups[source0.Revision.ProfileId] = source0.Revision.Players;
+                if (groups.TryGetValue(scanned.Revision.ProfileId, out var saved)
+                    && !saved.Select(p => p.Id).Order().SequenceEqual(scanned.Revision.Players.Select(p => p.Id).Order())) throw new InvalidDataException("Spillergruppens historiske ejerskab kræver gennemgang.");
+                groups[scanned.Revision.ProfileId] = scanned.Revision.Players;
             }
             foreach (var group in groups)
             {
@@ -212,9 +212,9 @@ internal static class LegacyPlayerDataExport
         }
         void AddOwner(string id, string name, bool group, string[]? players = null, long activity = 0)
         {
-            var base0 = (group ? "Spillergrupper/" : "Profiler/") + PlayerDataFormat.Named(name, id);
-            owners.Add(id, (base0, name)); settings.Add(id, []);
-            Write(base0 + (group ? "/gruppe.json" : "/profil.json"), group ? PlayerDataFormat.Serialize(new PlayerGroupDocument(PlayerDataFormat.Version, id, name, players)) : PlayerDataFormat.Serialize(new PlayerProfileDocument(PlayerDataFormat.Version, id, name, activity)));
+            var folder = (group ? "Spillergrupper/" : "Profiler/") + PlayerDataFormat.Named(name, id);
+            owners.Add(id, (folder, name)); settings.Add(id, []);
+            Write(folder + (group ? "/gruppe.json" : "/profil.json"), group ? PlayerDataFormat.Serialize(new PlayerGroupDocument(PlayerDataFormat.Version, id, name, players)) : PlayerDataFormat.Serialize(new PlayerProfileDocument(PlayerDataFormat.Version, id, name, activity)));
         }
         void Write(string relative, string json)
         {

@@ -294,10 +294,10 @@ WHERE r.game_id=$game AND ($owner IS NULL OR r.owner_id=$owner) AND ($selected=0
         using var db = Open(false); using var transaction = db.BeginTransaction(); using var command = db.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = "SELECT library_id FROM player_state WHERE singleton=1";
-        var locked = command.ExecuteScalar() as string;
+        var boundLibraryId = command.ExecuteScalar() as string;
         // Once a library id has been recorded, a snapshot from another library is refused instead
         // of being merged. The first Publish sets the id because the stored value starts as NULL.
-        if (locked != null && locked != snapshot.LibraryId) throw new InvalidOperationException("Denne pc er knyttet til andre spillerdata. Vælg bevidst den nye placering.");
+        if (boundLibraryId != null && boundLibraryId != snapshot.LibraryId) throw new InvalidOperationException("Denne pc er knyttet til andre spillerdata. Vælg bevidst den nye placering.");
         void Execute(string sql, params (string, object)[] args)
         { command.Parameters.Clear(); command.CommandText = sql; foreach (var arg in args) command.Parameters.AddWithValue(arg.Item1, arg.Item2); command.ExecuteNonQuery(); }
         using var tombstoned = db.CreateCommand();

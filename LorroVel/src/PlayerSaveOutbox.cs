@@ -431,19 +431,19 @@ CREATE INDEX IF NOT EXISTS save_outbox_state ON save_outbox(library_id,state);
     {
         var playthroughId = PlayerDataFormat.Parse(old.RelativePath, old.Payload).Id;
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        var relative = current.PreviousLocalOperationId;
-        while (relative is not null)
+        var ancestorId = current.PreviousLocalOperationId;
+        while (ancestorId is not null)
         {
             // Returns true only if old is reached by following parent links from current;
             // unrelated sets of the same playthrough give false.
-            if (relative == old.OperationId) return true;
+            if (ancestorId == old.OperationId) return true;
             // The seen set stops the walk on a cycle, and 25,000 bounds a long chain.
-            if (!seen.Add(relative) || seen.Count > 25_000) throw new InvalidDataException("Savejournalens relationer er ugyldige.");
-            current = ReadIntent(relative);
+            if (!seen.Add(ancestorId) || seen.Count > 25_000) throw new InvalidDataException("Savejournalens relationer er ugyldige.");
+            current = ReadIntent(ancestorId);
             if (current.LibraryId != old.LibraryId ||
                 PlayerDataFormat.Parse(current.RelativePath, current.Payload).Id != playthroughId)
                 throw new InvalidDataException("Savejournalens relation tilhører andre data.");
-            relative = current.PreviousLocalOperationId;
+            ancestorId = current.PreviousLocalOperationId;
         }
         return false;
     }

@@ -245,8 +245,8 @@ public sealed class PlaythroughSaves :
 			backupId = versions[0].Id;
 			// Saves are re-read after the backup; any difference means the game changed files
 			// while they were copied, and the archive may not match the recorded hashes.
-			var restoredProgress = await ProgressAsync(game, await DiscoverAsync(game, ct), ct);
-			if (!progress.SequenceEqual(restoredProgress)) throw new IOException("Spillet ændrede saves under kopieringen. Luk spillet og prøv igen.");
+			var progressAfterBackup = await ProgressAsync(game, await DiscoverAsync(game, ct), ct);
+			if (!progress.SequenceEqual(progressAfterBackup)) throw new IOException("Spillet ændrede saves under kopieringen. Luk spillet og prøv igen.");
 		}
 		var revision = await _library.AddAsync(
 			New(game, owner, run, name, applied is null ? Array.Empty<string>() : new[] { applied.Value.Item1.Id },

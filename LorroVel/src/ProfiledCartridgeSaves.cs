@@ -146,13 +146,13 @@ public sealed class ProfiledCartridgeSaves : ICartridgeSaves,
             parts[2].Length != 24 || !parts[2].All(Uri.IsHexDigit) ||
             (gameId is not null && parts[2] != Key(gameId)))
             throw new ArgumentException("Backupversionen tilhører en anden profil eller et andet spil.");
-        string game = Path.Combine(dataRoot, "profile-saves", parts[1], parts[2]);
+        string gameFolder = Path.Combine(dataRoot, "profile-saves", parts[1], parts[2]);
         // The first part picks the source folder: "p" is the profile archive, "l" the shared
         // legacy folder, and "r-"/"h-" plus 64 hex digits a downloaded copy for this profile or
         // for the legacy owner.
         return (parts[0] switch
         {
-            "p" => Path.Combine(game, "archive"),
+            "p" => Path.Combine(gameFolder, "archive"),
             "l" => Legacy,
             _ when parts[0].Length == 66 && parts[0].StartsWith("r-", StringComparison.Ordinal) &&
                    parts[0][2..].All(Uri.IsHexDigit) =>

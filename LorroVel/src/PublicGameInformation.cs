@@ -86,7 +86,7 @@ public sealed partial class PublicGameInformation
         // title.
         var official = parts.FirstOrDefault(p => p.Provider == "Steam");
         if (official != null && !parts.Any(p => p.Provider == "LaunchBox")
-            && catalog.MatchProvider("LaunchBox", official.Title) is { } wiki) parts.Add(wiki);
+            && catalog.MatchProvider("LaunchBox", official.Title) is { } launchBoxBySteamTitle) parts.Add(launchBoxBySteamTitle);
         await Run("Metacritic", () => MetacriticAsync(official?.Title ?? title,
             parts.Select(p => p.MetacriticUrl).FirstOrDefault(u => u != null), ct));
         // Keyed providers run only when their key is non-blank. Their request URLs rely on key()
@@ -198,7 +198,7 @@ public sealed partial class PublicGameInformation
         var developers = Array.Empty<string>();
         var publishers = Array.Empty<string>();
         DateOnly? released = null;
-        string? reviews = null;
+        string? metacriticUrl = null;
         var entityId = Text(page.GetProperty("pageprops"), "wikibase_item");
         if (entityId != null && Regex.IsMatch(entityId, "^Q[0-9]+$"))
         {
@@ -218,7 +218,7 @@ public sealed partial class PublicGameInformation
             // The Metacritic slug is used only if it is lowercase letters, digits and dashes,
             // since it is pasted into the URL.
             if (refs.TryGetValue("Metacritic", out var slug) && Regex.IsMatch(slug, "^[a-z0-9-]+$"))
-                reviews = "https://www.metacritic.com/game/" + slug + "/";
+                metacriticUrl = "https://www.metacritic.com/game/" + slug + "/";
             var dates = Claims("P577").Select(v => Text(v, "time")).OfType<string>()
                 .Select(v => Date(v.TrimStart('+')[..Math.Min(10, v.TrimStart('+').Length)])).OfType<DateOnly>().ToArray();
             if (dates.Length > 0) released = dates.Min();
@@ -251,7 +251,7 @@ public sealed partial class PublicGameInformation
         return new MetadataContribution("Wikipedia", Number(page, "pageid")!.Value.ToString(),
             Regex.Replace(article, "\\s*\\(video game\\)$", "", RegexOptions.IgnoreCase),
             Plain(Text(page, "extract")), released, Developers: developers, Publishers: publishers,
-            ExternalIds: refs, MetacriticUrl: reviews,
+            ExternalIds: refs, MetacriticUrl: metacriticUrl,
             Url: "https://en.wikipedia.org/wiki/" + Uri.EscapeDataString(article.Replace(' ', '_')),
             License: "CC BY-SA 4.0");
     }

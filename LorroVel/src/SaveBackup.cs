@@ -81,8 +81,8 @@ public static class SaveProfile {
         CartridgeSetup.RequirePlayerData(dataRoot);
         // Når player-data er bundet, læses profil og gruppe derfra; ellers bruges
         // de lokale filer active-players.json og active-profile.json.
-        PlayerDataFiles? em = PlayerDataBinding.Open(dataRoot);
-        if (em is not null) return PlayerDataBinding.Players(em.Index);
+        PlayerDataFiles? playerData = PlayerDataBinding.Open(dataRoot);
+        if (playerData is not null) return PlayerDataBinding.Players(playerData.Index);
         var profiles = new CartridgeProfileStore(Path.Combine(dataRoot, "profiles.sqlite")).All();
         string groupFile = Path.Combine(dataRoot, "active-players.json");
         if (File.Exists(groupFile)) {
@@ -106,9 +106,9 @@ public static class SaveProfile {
     public static void Select(string dataRoot, string profileId) => SelectPlayers(dataRoot, [profileId]);
     public static void SelectPlayers(string dataRoot, IReadOnlyList<string> profileIds) {
         CartridgeSetup.RequirePlayerData(dataRoot);
-        PlayerDataFiles? em = PlayerDataBinding.Open(dataRoot);
-        if (em is not null) {
-            new PlayerDataProfiles(em).SelectPlayers(profileIds);
+        PlayerDataFiles? playerData = PlayerDataBinding.Open(dataRoot);
+        if (playerData is not null) {
+            new PlayerDataProfiles(playerData).SelectPlayers(profileIds);
             return;
         }
         var store = new CartridgeProfileStore(Path.Combine(dataRoot, "profiles.sqlite"));

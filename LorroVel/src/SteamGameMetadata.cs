@@ -69,7 +69,7 @@ public sealed class SteamGameMetadata(HttpClient http)
             ? gs.EnumerateArray().Select(v => Text(v, "description")).OfType<string>().Take(30).ToArray()
             : Array.Empty<string>();
         var metacritic = item.TryGetProperty("metacritic", out var mc) ? mc : default;
-        var low = Plain(Text(item, "short_description"));
+        var shortText = Plain(Text(item, "short_description"));
         var detailed = Plain(Text(item, "detailed_description"));
         DateOnly? release = null;
         // A date is kept only when it parses invariantly, is not flagged coming soon, and lies
@@ -100,7 +100,7 @@ public sealed class SteamGameMetadata(HttpClient http)
         // the detailed one.
         var information = new MetadataContribution(
             "Steam", id.ToString(CultureInfo.InvariantCulture), name,
-            detailed.Length >= low.Length ? detailed : low,
+            detailed.Length >= shortText.Length ? detailed : shortText,
             release, [..genres],
             Names(item, "developers"), Names(item, "publishers"),
             Metacritic: Number(metacritic, "score"),
@@ -108,7 +108,7 @@ public sealed class SteamGameMetadata(HttpClient http)
             ScorePlatform: "PC",
             CoverUrl: candidates.FirstOrDefault(SafeImage), TrailerUrl: movie,
             Url: "https://store.steampowered.com/app/" + id + "/",
-            ShortDescription: low);
+            ShortDescription: shortText);
         return new(information, candidates.Where(SafeImage).OfType<string>().Distinct().Take(8).ToArray());
     }
 

@@ -83,8 +83,8 @@ public sealed partial class StoreCatalog(string dataRoot)
         var all = VisibleEntries();
         // Counts visible entries with at least one source whose name differs from "FitGirl";
         // entries without Information or sources are not counted.
-        var adultCount = all.Count(e => e.Information?.Sources.Any(s => s.Name != "FitGirl") == true);
-        return new CatalogFeedState(Read<string>("state", "export-epoch"), (long)cmd.ExecuteScalar()!, all.Count, adultCount, State().Complete, message,
+        var enrichedCount = all.Count(e => e.Information?.Sources.Any(s => s.Name != "FitGirl") == true);
+        return new CatalogFeedState(Read<string>("state", "export-epoch"), (long)cmd.ExecuteScalar()!, all.Count, enrichedCount, State().Complete, message,
             Rankings(), ExcludedUrls(), ActiveSourceStatuses());
     }
 

@@ -109,12 +109,12 @@ namespace QualeZo.Contracts
             if (catalog.Layout is { } layout)
             {
                 if (layout.Count > 600) throw new ProtocolException("layout_too_large");
-                var migrationIds = new HashSet<string>(StringComparer.Ordinal);
+                var layoutIds = new HashSet<string>(StringComparer.Ordinal);
                 foreach (var entry in layout)
                 {
                     // Layout ids must start with "steam_machine_" and be unique within the layout;
                     // both failures share one error code with empty or over-long ids.
-                    if (string.IsNullOrWhiteSpace(entry.Id) || entry.Id.Length > 120 || !entry.Id.StartsWith("steam_machine_", StringComparison.Ordinal) || !migrationIds.Add(entry.Id)) throw new ProtocolException("invalid_layout_id");
+                    if (string.IsNullOrWhiteSpace(entry.Id) || entry.Id.Length > 120 || !entry.Id.StartsWith("steam_machine_", StringComparison.Ordinal) || !layoutIds.Add(entry.Id)) throw new ProtocolException("invalid_layout_id");
                     if (string.IsNullOrWhiteSpace(entry.Group) || entry.Group.Length > 60 || entry.Group.Any(char.IsControl)) throw new ProtocolException("invalid_layout_group");
                     if (entry.Width is not ("small" or "half" or "full")) throw new ProtocolException("invalid_layout_width");
                     // "exe" is accepted as a bare icon name; any other icon must be an "mdi:" name

@@ -31,7 +31,7 @@ public sealed class CartridgeSetupPanel : UserControl, IDisposable
     private readonly Func<CartridgeRequest, CancellationToken, Task<CartridgeReply>> _setup;
     private readonly Func<string, string?, Task<string?>> _pickFolder;
     private readonly Func<string, string, Task<string?>> _askText;
-    private readonly Action<CartridgeSetupPanel, string, bool> _addTutorial;
+    private readonly Action<CartridgeSetupPanel, string, bool> _addButton;
     private readonly Action _close;
     private readonly double _helpFontSize, _statusFontSize, _fieldFontSize;
     private readonly CancellationTokenSource _lifetime = new();
@@ -50,14 +50,14 @@ public sealed class CartridgeSetupPanel : UserControl, IDisposable
         Func<CartridgeRequest, CancellationToken, Task<CartridgeReply>> setup,
         Func<string, string?, Task<string?>> pickFolder,
         Func<string, string, Task<string?>> askText,
-        Action<CartridgeSetupPanel, string, bool> addTutorial,
+        Action<CartridgeSetupPanel, string, bool> addButton,
         Action close,
         double padding, double helpFontSize, double statusFontSize, double fieldFontSize)
     {
         _setup = setup;
         _pickFolder = pickFolder;
         _askText = askText;
-        _addTutorial = addTutorial;
+        _addButton = addButton;
         _close = close;
         _helpFontSize = helpFontSize;
         _statusFontSize = statusFontSize;
@@ -145,11 +145,11 @@ public sealed class CartridgeSetupPanel : UserControl, IDisposable
     /// Adds a button to the part of the page being built. The default button is the one Enter
     /// presses and the one that gets the focus when the page appears.
     /// </summary>
-    public Button AddTutorialButton(string message, bool setDefault, IBrush foreground, IBrush background)
+    public Button AddSetupButton(string label, bool setDefault, IBrush foreground, IBrush background)
     {
         var button = new Button
         {
-            Content = message,
+            Content = label,
             IsDefault = setDefault,
             Foreground = foreground,
             Background = background,
@@ -160,7 +160,7 @@ public sealed class CartridgeSetupPanel : UserControl, IDisposable
             HorizontalContentAlignment = HorizontalAlignment.Left
         };
         button.Classes.Add("Setup");
-        AutomationProperties.SetName(button, message);
+        AutomationProperties.SetName(button, label);
         (_target ?? _content).Children.Add(button);
         _buttons.Add(button);
         // Pointer and keyboard focus count too, so the controller continues from where it is.
@@ -490,13 +490,13 @@ public sealed class CartridgeSetupPanel : UserControl, IDisposable
     }
 
     /// <summary>
-    /// The host creates the button (AddTutorialButton through the callback); the panel attaches
+    /// The host creates the button (AddSetupButton through the callback); the panel attaches
     /// the work, which runs one at a time and rebuilds the page when it ends.
     /// </summary>
     private void AddAction(string text, bool isDefault, Func<Task> work)
     {
         var count = _buttons.Count;
-        _addTutorial(this, text, isDefault);
+        _addButton(this, text, isDefault);
         if (_buttons.Count == count) return;
         _buttons[^1].Click += (_, _) => _ = RunAsync(work);
     }

@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
     }
     private async Task StartSetupIfRequiredAsync()
     {
-        if(QualeZoTranslator.IsSafetyCheckRequired) return;
+        if(SetupSafetyCheck.IsSafetyCheckRequired) return;
         // A null snapshot means no deferred setup is waiting, and the window opens without the
         // panel.
         if(await CartridgeSetupPanel.WaitForDeferredSetupAsync()
@@ -136,8 +136,8 @@ public sealed partial class MainWindow : Window
             _observedViewModel.SetupBackend.SetupAsync,
             PickSetupFolderAsync,
             SetupTextAsync,
-            (panel,localeMessage,setDefault)=>panel.AddTutorialButton(
-                localeMessage,setDefault,Avalonia.Media.Brushes.White,Avalonia.Media.Brushes.Transparent),
+            (panel,label,setDefault)=>panel.AddSetupButton(
+                label,setDefault,Avalonia.Media.Brushes.White,Avalonia.Media.Brushes.Transparent),
             ()=>{HideSetup();_observedViewModel?.ShowSettingsOverviewCommand.Execute(null);},
             padding:24,helpFontSize:16,statusFontSize:14,fieldFontSize:16);
         content.Content=_setupPanel;

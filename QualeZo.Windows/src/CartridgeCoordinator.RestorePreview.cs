@@ -10,13 +10,13 @@ namespace QualeZo.Windows; public sealed partial class CartridgeCoordinator:IDis
 async Task<CartridgeReply> CreateRestorePreviewAsync(string id,string backupId,CancellationToken ct)
 {
  if(string.IsNullOrWhiteSpace(backupId)||backupId.Length>256)return Rejected("invalid_backup_id");
- var g=FindGame(id);if(g is null)return Rejected("game_not_found");
+ var game=FindGame(id);if(game is null)return Rejected("game_not_found");
  if(_journal.Latest(id)?.State=="unknown")return Rejected("previous_execution_unknown");
  // This checks the active session only at this moment; the lock is released before planning, so a
  // session can start before the token is stored.
  lock(_stateGate)if(_active is not null)return Rejected("session_already_active");
- if(_runtime.IsRunning(g))return Rejected("game_still_running");
- var plan=await _saves.PlanRestoreAsync(g,backupId,ct);
+ if(_runtime.IsRunning(game))return Rejected("game_still_running");
+ var plan=await _saves.PlanRestoreAsync(game,backupId,ct);
  if(!plan.Success||plan.ManifestGame is null)return new(false,"restore_preview_failed",Message:plan.Status);
  // The token expires five minutes after planning.
  var pending=new PendingRestore(Guid.NewGuid().ToString("N"),id,backupId,plan.ManifestGame,plan.ChangedItems,DateTimeOffset.UtcNow.AddMinutes(5),_saves is ICartridgeSaveProfiles profiles?profiles.CurrentProfile.Id:null);

@@ -48,11 +48,11 @@ public sealed class CartridgeDataService(
     {
         var restart = new CartridgeSetupRestart(setup).Read();
         var root = setup.DeviceRoot;
-        var commerce = PlayerSaveOutbox.ReadCounts(setup.DeviceRoot);
+        var outboxCounts = PlayerSaveOutbox.ReadCounts(setup.DeviceRoot);
         var dataRestart = restart?.DataTask;
         return new CartridgeDataSnapshot(
             root,
-            commerce,
+            outboxCounts,
             dataRestart is null
                 ? null
                 : new CartridgeDataRestartStatus(restart!.Id, restart.State, dataRestart),

@@ -24,7 +24,7 @@ public sealed class CartridgeDisplayModeService : BackgroundService, ICartridgeP
     private readonly CartridgePcDisplayGuard _pcDisplayGuard = new();
 
     public CartridgeDisplayModeService(
-        IHomeAssistantTelevision worker,
+        IHomeAssistantTelevision television,
         IHomeAssistantEnvironment environment,
         IWindowsPlatform platform,
         IConfiguration configuration,
@@ -32,7 +32,7 @@ public sealed class CartridgeDisplayModeService : BackgroundService, ICartridgeP
         CartridgeActionJournal? actionJournal = null,
         CartridgeAudioRouter? audioRouter = null)
     {
-        _television = worker;
+        _television = television;
         _environment = environment;
         _platform = platform;
         _configuration = configuration;
@@ -441,7 +441,7 @@ public sealed class CartridgeDisplayModeService : BackgroundService, ICartridgeP
                   && !tvOffAlreadySent;
         var televisionHardwareId = _configuration["Agent:MonitorHardwareId"] ?? "GSMC0A0";
 
-        async Task ActivateTelevisionOffPathAsync()
+        async Task ActivateTelevisionAndWaitAsync()
         {
             try
             {
@@ -476,7 +476,7 @@ public sealed class CartridgeDisplayModeService : BackgroundService, ICartridgeP
                 displayTarget,
                 displays,
                 () => CartridgeDisplayTopology.PcDisplayAvailable(televisionHardwareId),
-                ActivateTelevisionOffPathAsync,
+                ActivateTelevisionAndWaitAsync,
                 TimeSpan.FromSeconds(2),
                 22,
                 ct);

@@ -66,9 +66,9 @@ public sealed class CartridgeLauncher(IWindowsPlatform platform) : ICartridgeLau
             // no second copy is started.
             throw new InvalidOperationException("cartridge_activation_unavailable");
         }
-        var arguments = new ProcessStartInfo(executable) { UseShellExecute = true };
-        if (dataStatus) arguments.ArgumentList.Add("--data-status");
-        using var startedProcess = Process.Start(arguments) ?? throw new InvalidOperationException("cartridge_start_failed");
+        var startInfo = new ProcessStartInfo(executable) { UseShellExecute = true };
+        if (dataStatus) startInfo.ArgumentList.Add("--data-status");
+        using var startedProcess = Process.Start(startInfo) ?? throw new InvalidOperationException("cartridge_start_failed");
         WaitReady(startedProcess);
         return "cartridge_opened";
     }
@@ -79,8 +79,8 @@ public sealed class CartridgeLauncher(IWindowsPlatform platform) : ICartridgeLau
     private static void WaitReady(Process process)
     {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("windows_required");
-        var timeout = Stopwatch.StartNew();
-        while (timeout.Elapsed < TimeSpan.FromSeconds(60))
+        var waited = Stopwatch.StartNew();
+        while (waited.Elapsed < TimeSpan.FromSeconds(60))
         {
             try
             {

@@ -261,7 +261,7 @@ public sealed class CartridgeSetupLifecycle
                 && (childId != witness.Id || intent.ChildStartedUtcTicks != witness.StartedUtcTicks))
             throw RestartReview();
 
-        var deadline = Stopwatch.StartNew();
+        var waited = Stopwatch.StartNew();
         // The parent is matched on id, start ticks and executable together, so a later process
         // that reuses the parent's id does not keep this loop waiting.
         while (process.IsAlive(
@@ -272,7 +272,7 @@ public sealed class CartridgeSetupLifecycle
         {
             // Timing out throws instead of going ahead, because activating while the parent may
             // still write would break the stopped-writers rule.
-            if (deadline.Elapsed >= timeout) throw RestartReview();
+            if (waited.Elapsed >= timeout) throw RestartReview();
             await Task.Delay(100, ct);
         }
     }

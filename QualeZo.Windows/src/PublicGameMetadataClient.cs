@@ -123,7 +123,7 @@ public sealed class PublicGameMetadataClient : IDisposable, IPublicGameMetadata
     }
 
     [SupportedOSPlatform("windows")]
-    private async Task<GameArtworkCandidate?> DownloadCandidateAsync(Game game, string url, int selectedId, CancellationToken ct)
+    private async Task<GameArtworkCandidate?> DownloadCandidateAsync(Game game, string url, int steamAppId, CancellationToken ct)
     {
         if (!SteamGameMetadata.SafeImage(url) || !Uri.TryCreate(url, UriKind.Absolute, out var uri)) return null;
         // The file name is the first 24 hex chars of the URL's SHA-256, so the same URL always
@@ -159,7 +159,7 @@ public sealed class PublicGameMetadataClient : IDisposable, IPublicGameMetadata
             // file at path.
             await File.WriteAllBytesAsync(temporary, buffer.ToArray(), ct);
             File.Move(temporary, path, true);
-            return new GameArtworkCandidate(id, path, image.Width, image.Height, "Steam", null, "https://store.steampowered.com/app/" + selectedId + "/");
+            return new GameArtworkCandidate(id, path, image.Width, image.Height, "Steam", null, "https://store.steampowered.com/app/" + steamAppId + "/");
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException or UnauthorizedAccessException or TaskCanceledException or ArgumentException or OutOfMemoryException or System.Runtime.InteropServices.ExternalException)
         {
@@ -206,24 +206,24 @@ public sealed class PublicGameMetadataClient : IDisposable, IPublicGameMetadata
     }
     public Task<IReadOnlyList<MetadataCandidate>> SearchAsync(string query, int page, CancellationToken ct) => _provider.SearchAsync(query, page, ct);
     public Task<SteamMetadataDetails?> DetailsAsync(int id, CancellationToken ct) => _provider.DetailsAsync(id, ct);
-    public async Task<GameMetadata> SelectAsync(Game game, int gameId, CancellationToken ct)
+    public async Task<GameMetadata> SelectAsync(Game game, int steamAppId, CancellationToken ct)
     {
         await _metadataGate.WaitAsync(ct);
-        try { return await SelectCoreAsync(game, gameId, ct); }
+        try { return await SelectCoreAsync(game, steamAppId, ct); }
         finally { _metadataGate.Release(); }
     }
-    private async Task<GameMetadata> SelectCoreAsync(Game game, int gameId, CancellationToken ct)
+    private async Task<GameMetadata> SelectCoreAsync(Game game, int steamAppId, CancellationToken ct)
     {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-        if (gameId <= 0) throw new ArgumentException("Ugyldigt spilvalg.");
+        if (steamAppId <= 0) throw new ArgumentException("Ugyldigt spilvalg.");
         // Preflight before changing records or artwork; cancellation must leave the previous assignment intact.
-        var details = await DetailsAsync(gameId, ct) ?? throw new InvalidDataException("Det valgte Steam-spil kunne ikke læses.");
+        var details = await DetailsAsync(steamAppId, ct) ?? throw new InvalidDataException("Det valgte Steam-spil kunne ikke læses.");
         var previous = _load(game.Id);
         var information = details.Information;
         // Artwork is kept only when the same Steam app is chosen again; a new app starts from zero
         // pixels, so any usable image replaces the old cover.
-        var preserveArtwork = previous?.SelectedSource == new MetadataIdentity("Steam", gameId.ToString());
-        var artwork = await DownloadArtworkAsync(game, details.ArtworkUrls, ct, preserveArtwork, gameId);
+        var preserveArtwork = previous?.SelectedSource == new MetadataIdentity("Steam", steamAppId.ToString());
+        var artwork = await DownloadArtworkAsync(game, details.ArtworkUrls, ct, preserveArtwork, steamAppId);
         var supplemental = _supplement is null
             ? Array.Empty<MetadataContribution>()
             : await _supplement(information, ct);
@@ -239,7 +239,7 @@ public sealed class PublicGameMetadataClient : IDisposable, IPublicGameMetadata
         var metadata = new GameMetadata(game.Id, merged.Title, merged.Description,
             merged.Released?.ToString("yyyy-MM-dd"), merged.Genres, information.Url,
             artwork ?? previous?.ArtworkPath, DateTimeOffset.UtcNow, previous?.SourceId,
-            merged, new MetadataIdentity("Steam", gameId.ToString()), legacy);
+            merged, new MetadataIdentity("Steam", steamAppId.ToString()), legacy);
         _save(metadata);
         return metadata;
     }
@@ -257,7 +257,7 @@ public sealed class PublicGameMetadataClient : IDisposable, IPublicGameMetadata
         return new UriBuilder(uri) { Path = path }.Uri.AbsoluteUri;
     }
     [SupportedOSPlatform("windows")]
-    private async Task<string?> DownloadArtworkAsync(Game game, string[] sources, CancellationToken ct, bool preserveExisting, int selectedId)
+    private async Task<string?> DownloadArtworkAsync(Game game, string[] sources, CancellationToken ct, bool preserveExisting, int steamAppId)
     {
         var existing = preserveExisting ? _load(game.Id) : null;
         var artworkPath = existing?.ArtworkPath is { } existingPath && File.Exists(existingPath) ? existingPath : null;
@@ -298,7 +298,7 @@ public sealed class PublicGameMetadataClient : IDisposable, IPublicGameMetadata
                 // Portrait images are skipped, and an image must have more pixels than the current
                 // best to replace it.
                 if (image.Width < image.Height || pixels <= bestPixels) continue;
-                var path = Path.ChangeExtension(GameMetadataStore.ArtworkPath(game.Id, _galleryRoot), null) + "-steam-" + selectedId + ".jpg";
+                var path = Path.ChangeExtension(GameMetadataStore.ArtworkPath(game.Id, _galleryRoot), null) + "-steam-" + steamAppId + ".jpg";
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 await File.WriteAllBytesAsync(path + ".tmp", buffer.ToArray(), ct);
                 File.Move(path + ".tmp", path, true);

@@ -5,7 +5,7 @@ namespace QualeZo.Windows;
 public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
 {
     private readonly IAgentRuntimeStatus? _runtime;
-    private readonly ICommandHistory? _journal;
+    private readonly ICommandHistory? _history;
     private readonly GitHubUpdateService _updates;
     private readonly ApplicationProfileStore _profiles;
     private readonly IHomeAssistantEnvironment? _environment;
@@ -21,10 +21,10 @@ public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
     private readonly CartridgeSetupLifecycle? _setupLifecycle;
     public event Action? Changed;
 
-    public WindowsDesktopBackend(IAgentRuntimeStatus? runtime, ICommandHistory? journal, GitHubUpdateService updates, ApplicationProfileStore profiles, IHomeAssistantEnvironment? environment, DashboardLayoutStore dashboard, InstalledApplicationDiscovery installedApplications, IWindowsPlatform platform, ICartridgeLauncher cartridgeLauncher, CartridgeSettingsBackend cartridgeSettings, IDesktopControllerService desktopControl, LorroVel.CartridgeBootstrapPlan modules, CartridgeDisplayModeService? displayMode = null, LorroVel.ModuleContracts.ICartridgePackageLifecycle? packages = null, CartridgeSetupLifecycle? setupLifecycle = null)
+    public WindowsDesktopBackend(IAgentRuntimeStatus? runtime, ICommandHistory? history, GitHubUpdateService updates, ApplicationProfileStore profiles, IHomeAssistantEnvironment? environment, DashboardLayoutStore dashboard, InstalledApplicationDiscovery installedApplications, IWindowsPlatform platform, ICartridgeLauncher cartridgeLauncher, CartridgeSettingsBackend cartridgeSettings, IDesktopControllerService desktopControl, LorroVel.CartridgeBootstrapPlan modules, CartridgeDisplayModeService? displayMode = null, LorroVel.ModuleContracts.ICartridgePackageLifecycle? packages = null, CartridgeSetupLifecycle? setupLifecycle = null)
     {
         _runtime = runtime;
-        _journal = journal;
+        _history = history;
         _updates = updates;
         _profiles = profiles;
         _environment = environment;
@@ -81,7 +81,7 @@ public sealed class WindowsDesktopBackend : IDesktopBackend, IDisposable
         var summaries = workflows.Select(workflow => new DesktopWorkflowSummary(workflow.Id, workflow.Name, string.Join(" → ",
             workflow.Steps.Select(step => StepDescription(step, environment, displayChoices))))).ToArray();
         // Without a command journal the history is empty and is not treated as an error.
-        var history = _journal is null ? [] : (await _journal.ListHistoryAsync(cancellationToken)).Select(ToHistory).ToArray();
+        var history = _history is null ? [] : (await _history.ListHistoryAsync(cancellationToken)).Select(ToHistory).ToArray();
         // Without a runtime status the snapshot reports not connected, with the current time as
         // the start time.
         var snapshot = _runtime?.Snapshot() ?? new AgentRuntimeSnapshot(DateTimeOffset.UtcNow, false, "På denne pc");

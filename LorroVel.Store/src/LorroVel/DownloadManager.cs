@@ -574,7 +574,7 @@ public sealed class DownloadManager(string dataRoot, ITorBoxClient torbox, ITran
             for (int part = 0; part < sources.Count; part++)
             {
                 if (jobs[index].Files?.ElementAtOrDefault(part)?.Complete != true && !_directFiles.ContainsKey(sources[part]) &&
-                    (ProtectedLinks.Load(_dataRoot, $"{id}-direct-{part}") is not [string saved1, _] || saved1 != sources[part]))
+                    (ProtectedLinks.Load(_dataRoot, $"{id}-direct-{part}") is not [string savedSource, _] || savedSource != sources[part]))
                 {
                     next = part;
                     break;
@@ -785,13 +785,13 @@ public sealed class DownloadManager(string dataRoot, ITorBoxClient torbox, ITran
         // Names are compared after path checks and without case, so two files can never land on
         // the same path on a case-insensitive disk.
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var entry2 in expectedArray)
+        foreach (var expectedFile in expectedArray)
         {
             // A file may not take the manifest name or the .aria2 suffix, because both are used by
             // this code in the incoming folder.
-            if (entry2.File.Bytes < 0 || Path.GetFileName(entry2.File.Name).Equals("cartridge-package.json", StringComparison.OrdinalIgnoreCase) ||
-                entry2.File.Name.EndsWith(".aria2", StringComparison.OrdinalIgnoreCase) ||
-                !names.Add(PackagePaths.SafeFile(incoming, entry2.File.Name))) throw new InvalidDataException("Kilden har dublerede eller ugyldige filer.");
+            if (expectedFile.File.Bytes < 0 || Path.GetFileName(expectedFile.File.Name).Equals("cartridge-package.json", StringComparison.OrdinalIgnoreCase) ||
+                expectedFile.File.Name.EndsWith(".aria2", StringComparison.OrdinalIgnoreCase) ||
+                !names.Add(PackagePaths.SafeFile(incoming, expectedFile.File.Name))) throw new InvalidDataException("Kilden har dublerede eller ugyldige filer.");
         }
         // Rejects a source file named like another file's ".partial" or ".partial.aria2" temporary
         // file.

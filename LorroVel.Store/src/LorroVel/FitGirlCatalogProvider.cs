@@ -45,14 +45,14 @@ public sealed class FitGirlCatalogProvider(HttpClient http, StoreCatalog catalog
     }
     public async Task RefreshDiscoveryAsync(CancellationToken ct)
     {
-        var hyper = await http.GetStringAsync("https://fitgirl-repacks.site/all-hypervisor-bypassed-repacks-a-z/", ct);
-        var hypervisorSlugs = StorePresentation.HypervisorUrls(hyper);
-        if (hypervisorSlugs.Length == 0) throw new InvalidDataException("Hypervisor-listen kunne ikke læses.");
-        catalog.Hypervisors(hypervisorSlugs);
-        foreach (var source in new[] { ("week", ""), ("month", "pop-repacks/"), ("year", "popular-repacks-of-the-year/") })
+        var hypervisorPage = await http.GetStringAsync("https://fitgirl-repacks.site/all-hypervisor-bypassed-repacks-a-z/", ct);
+        var hypervisorUrls = StorePresentation.HypervisorUrls(hypervisorPage);
+        if (hypervisorUrls.Length == 0) throw new InvalidDataException("Hypervisor-listen kunne ikke læses.");
+        catalog.Hypervisors(hypervisorUrls);
+        foreach (var source in new (string Period, string Path)[] { ("week", ""), ("month", "pop-repacks/"), ("year", "popular-repacks-of-the-year/") })
         {
-            var html = await http.GetStringAsync(Root + source.Item2, ct);
-            var items = StorePresentation.Popular(html, source.Item1);
+            var html = await http.GetStringAsync(Root + source.Path, ct);
+            var items = StorePresentation.Popular(html, source.Period);
             if (items.Count == 0) throw new InvalidDataException("Popularitetslisten kunne ikke læses.");
             // The known set is rebuilt for each ranking source because the previous source's
             // batches may have added entries.
@@ -65,7 +65,7 @@ public sealed class FitGirlCatalogProvider(HttpClient http, StoreCatalog catalog
                     + "&_fields=id,link,date_gmt,modified_gmt,title,content", ct);
                 catalog.Batch(batchJson.RootElement.EnumerateArray().Select(Parse).ToArray());
             }
-            catalog.Ranking(new(source.Item1, Root + source.Item2, items.Select(i => i.Item1).ToArray(), DateTimeOffset.UtcNow));
+            catalog.Ranking(new(source.Period, Root + source.Path, items.Select(i => i.Item1).ToArray(), DateTimeOffset.UtcNow));
         }
     }
     public async Task EnrichAsync(IEnumerable<long> ids, CancellationToken ct)

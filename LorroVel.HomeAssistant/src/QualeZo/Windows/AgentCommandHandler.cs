@@ -168,8 +168,8 @@ public sealed class AgentCommandHandler(CommandJournal journal, IApplicationProf
                 return;
             }
             // SingleOrDefault throws when a profile has two matching actions, and that exception
-            // becomes a failure code. Because && binds tighter than or, the TargetId check applies
-            // only to the Kit alternative.
+            // becomes a failure code. The && is not part of the or pattern, so the TargetId check
+            // applies to all three target types.
             var action = profile.Actions.SingleOrDefault(candidate =>
                 candidate.TargetType is ApplicationTargetType.Application or ApplicationTargetType.Cartridge
                     or ApplicationTargetType.Kit

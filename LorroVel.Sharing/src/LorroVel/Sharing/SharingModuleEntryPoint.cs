@@ -25,18 +25,18 @@ public sealed class SharingModuleEntryPoint : ICartridgeModuleEntryPoint
         // A relative data root is fixed against the current directory at registration time.
         var dataRoot = Path.GetFullPath(environment.DataRoot);
         var preview = environment.Preview;
-        services.AddSingleton(_ => {
-            var stores = _.GetRequiredService<StoreCatalog>();
-            var games = _.GetRequiredService<GameCatalog>();
+        services.AddSingleton(provider => {
+            var store = provider.GetRequiredService<StoreCatalog>();
+            var games = provider.GetRequiredService<GameCatalog>();
             // Redirects are not followed; responses time out after 30 seconds.
             var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip }) { Timeout = TimeSpan.FromSeconds(30) };
-            return new SharedCatalogService(stores, games, http, null, dataRoot);
+            return new SharedCatalogService(store, games, http, null, dataRoot);
         });
         // The hosted service resolves the same singleton, so the background loop and
         // ISharedCatalogService share one instance; in preview it is built on demand but never
         // started.
-        if (!preview) services.AddHostedService(_ => _.GetRequiredService<SharedCatalogService>());
-        services.AddSingleton<ISharedCatalogService>(_ => _.GetRequiredService<SharedCatalogService>());
+        if (!preview) services.AddHostedService(provider => provider.GetRequiredService<SharedCatalogService>());
+        services.AddSingleton<ISharedCatalogService>(provider => provider.GetRequiredService<SharedCatalogService>());
     }
 
     public ValueTask<CartridgeModuleStatus> ReadinessAsync(IServiceProvider services, CancellationToken cancellationToken)

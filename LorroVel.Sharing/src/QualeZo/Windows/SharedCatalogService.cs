@@ -263,9 +263,9 @@ public sealed class SharedCatalogService : BackgroundService, ISharedCatalogServ
     private LibraryGameUpload Upload(Game game)
     {
         var metadata = GameMetadataStore.Load(game.Id, MetadataRoot);
-        var scope = LibraryCatalog.Hash(game.Id);
-        var source = catalog.Source(game.Id)?.PostId;
-        return new(scope, game.SourceTitle ?? metadata?.Title ?? game.Name, source,
+        var key = LibraryCatalog.Hash(game.Id);
+        var postId = catalog.Source(game.Id)?.PostId;
+        return new(key, game.SourceTitle ?? metadata?.Title ?? game.Name, postId,
             metadata is null
                 ? new(game.SourceTitle ?? game.Name, "", null, [], null, null, null,
                     game.UserTitle, game.SortName)
@@ -358,7 +358,7 @@ public sealed class SharedCatalogService : BackgroundService, ISharedCatalogServ
         }
         var metadata = GameMetadataStore.Load(game.Id, MetadataRoot);
         // A local cover that already exists wins; a cover is downloaded only when none is present.
-        if (metadata?.ArtworkPath is { } local2 && File.Exists(local2)) return;
+        if (metadata?.ArtworkPath is { } existingCover && File.Exists(existingCover)) return;
         var cover = remote.Artwork.FirstOrDefault(a => a.Key == LibraryCatalog.Hash("metadata-cover"))
             ?? remote.Artwork.FirstOrDefault(a => a.Kind == "cover");
         if (cover is null) return;

@@ -216,17 +216,17 @@ public sealed class Aria2TransferEngine(string executable, string dataRoot, long
         lock (_budget)
         {
             var now = DateTimeOffset.UtcNow;
-            var number = PackagePaths.Read<Dictionary<string, DateTimeOffset>>(CooldownPath) ?? [];
+            var cooldowns = PackagePaths.Read<Dictionary<string, DateTimeOffset>>(CooldownPath) ?? [];
             // The delay is clamped so the deadline cannot pass DateTimeOffset.MaxValue. A
             // 30-second wait at now gives now plus 30 s.
             var requested = now + TimeSpan.FromTicks(Math.Clamp(delay.Ticks, TimeSpan.TicksPerSecond, (DateTimeOffset.MaxValue - now).Ticks));
             var hostHash = TransferSourceProbe.Hash(host);
             // A shorter wait never replaces a longer one already stored for the host.
-            if (!number.TryGetValue(hostHash, out var existing) || requested > existing)
-                number[hostHash] = requested;
+            if (!cooldowns.TryGetValue(hostHash, out var existing) || requested > existing)
+                cooldowns[hostHash] = requested;
             // Expired entries are dropped on every write, so the file only holds hosts still
             // waiting.
-            PackagePaths.Write(CooldownPath, number.Where(pair => pair.Value > now).ToDictionary());
+            PackagePaths.Write(CooldownPath, cooldowns.Where(pair => pair.Value > now).ToDictionary());
         }
     }
 
@@ -236,12 +236,12 @@ public sealed class Aria2TransferEngine(string executable, string dataRoot, long
         if (_process is null || _process.HasExited) { Release(gid); return null; }
         try
         {
-            var s = await RpcAsync("aria2.tellStatus", [gid, new[] { "status", "completedLength", "totalLength", "downloadSpeed", "errorCode" }], ct);
-            var state = s.GetProperty("status").GetString();
-            var bytes = long.Parse(s.GetProperty("completedLength").GetString()!);
-            var speed = long.Parse(s.GetProperty("downloadSpeed").GetString()!);
-            var code = s.TryGetProperty("errorCode", out var raw) ? raw.GetString() : null;
-            return new TransferStatus(state, bytes, speed, code, s.TryGetProperty("totalLength", out var total) && long.TryParse(total.GetString(), out var length) && length > 0 ? length : null);
+            var status = await RpcAsync("aria2.tellStatus", [gid, new[] { "status", "completedLength", "totalLength", "downloadSpeed", "errorCode" }], ct);
+            var state = status.GetProperty("status").GetString();
+            var bytes = long.Parse(status.GetProperty("completedLength").GetString()!);
+            var speed = long.Parse(status.GetProperty("downloadSpeed").GetString()!);
+            var code = status.TryGetProperty("errorCode", out var raw) ? raw.GetString() : null;
+            return new TransferStatus(state, bytes, speed, code, status.TryGetProperty("totalLength", out var total) && long.TryParse(total.GetString(), out var length) && length > 0 ? length : null);
         }
         catch (TransferNotFoundException) { Release(gid); return null; }
     }

@@ -9,7 +9,7 @@ using LorroVel;
 namespace QualeZo.Windows;
 
 /// <summary>
-/// Serves only the caller's mutable debrid or file-host source snapshot on loopback for transfer connections. Aria never receives the source URL, cookie or key.
+/// Serves only the caller's mutable debrid or file-host source snapshot on loopback for transfer connections. aria2 never receives the source URL, cookie or key.
 /// </summary>
 internal sealed partial class TransferSourceGateway : IAsyncDisposable
 {

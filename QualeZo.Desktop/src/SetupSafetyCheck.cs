@@ -5,7 +5,7 @@ namespace QualeZo.Desktop;
 /// <summary>
 /// Safety checks that take precedence over the setup wizard opening by itself.
 /// </summary>
-internal static class QualeZoTranslator
+internal static class SetupSafetyCheck
 {
     /// <summary>
     /// True while a controlled setup restart is pending in the data root: the restart hand-over
