@@ -16,8 +16,10 @@ public sealed class StoreArtworkCache(string root, HttpClient http, Func<string,
     /// Protocol-relative links gain https, and plain http on the default port is upgraded, before
     /// the host check.
     /// </summary>
-    public static string? Normalize(string? url) { url = WebUtility.HtmlDecode(url); if (url?.StartsWith("//", StringComparison.Ordinal) == true) url = "https:" + url; if (Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == "http" && u.IsDefaultPort) url = new UriBuilder(u){Scheme="https",Port=-1}.Uri.AbsoluteUri;
+    public static string? Normalize(string? url) { url = Canonical(url);
         return Allowed(url) || RetiredImage(url) ? url : null; }
+    private static string? Canonical(string? url) { url = WebUtility.HtmlDecode(url); if (url?.StartsWith("//", StringComparison.Ordinal) == true) url = "https:" + url; if (Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == "http" && u.IsDefaultPort) url = new UriBuilder(u){Scheme="https",Port=-1}.Uri.AbsoluteUri;
+        return url; }
     private static bool RetiredImage(string? url) => Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme=="https" && u.UserInfo.Length==0 && u.IsDefaultPort && u.Host=="media.rawg.io";
     public static bool Allowed(string? url) => Uri.TryCreate(WebUtility.HtmlDecode(url), UriKind.Absolute, out var u) && u.Scheme=="https" && u.UserInfo.Length==0 && u.IsDefaultPort && new[]{"imageban.ru","wp.com","fitgirl-repacks.site","riotpixels.com","riotpixels.net","imgur.com","imgbox.com","fastpic.org","fastpic.ru","abload.de","cdn.cloudflare.steamstatic.com","cdn.akamai.steamstatic.com","shared.fastly.steamstatic.com","shared.akamai.steamstatic.com","steamcdn-a.akamaihd.net","images.launchbox-app.com"}.Any(h=>u.Host==h||u.Host.EndsWith("."+h,StringComparison.Ordinal));
     public async Task<string?> GetAsync(string? url, CancellationToken ct)
@@ -25,7 +27,7 @@ public sealed class StoreArtworkCache(string root, HttpClient http, Func<string,
         // The file name is the SHA-256 hex of the normalized URL, so equal links share one file.
         // Images on the retired host are served only from an existing cache file and never
         // fetched.
-        url=Normalize(url)??TrustedForm(url); if (url is null) return null; var file=Path.Combine(Root,Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(url)))+".image"); if(RetiredImage(url)) return File.Exists(file)?file:null; if(!TrustedUrl(url))return null; await _gate.WaitAsync(ct); try
+        url=Canonical(url); if (url is null) return null; var file=Path.Combine(Root,Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(url)))+".image"); if(RetiredImage(url)) return File.Exists(file)?file:null; if(!TrustedUrl(url))return null; await _gate.WaitAsync(ct); try
         {
             if (File.Exists(file)) return file;
             for (int i=0;i<5;i++)
@@ -68,10 +70,4 @@ public sealed class StoreArtworkCache(string root, HttpClient http, Func<string,
         return null;
     }
     bool TrustedUrl(string value)=>Allowed(value)||Trusted?.Invoke(value)==true;
-    private string? TrustedForm(string? url)
-    {
-        url=WebUtility.HtmlDecode(url); if(url?.StartsWith("//",StringComparison.Ordinal)==true)url="https:"+url;
-        if(Uri.TryCreate(url,UriKind.Absolute,out var u)&&u.Scheme=="http"&&u.IsDefaultPort)url=new UriBuilder(u){Scheme="https",Port=-1}.Uri.AbsoluteUri;
-        return url is not null&&Trusted?.Invoke(url)==true?url:null;
-    }
 }
