@@ -387,16 +387,13 @@ public sealed class PackageRegistry(
         var directory = _paths.Under("selections", selectionSha);
         if (!Directory.Exists(directory))
             _paths.Create(directory);
+        var catalogPath = _paths.Under("selections", selectionSha, "catalog.signed.json");
+        var selectionPath = _paths.Under("selections", selectionSha, "selection.json");
         // Files missing after a crash are written again; existing ones are checked below.
-        if (!File.Exists(_paths.Under("selections", selectionSha, "catalog.signed.json")))
-            PackagePaths.WriteNew(_paths.Under("selections", selectionSha, "catalog.signed.json"),
-                plan.Catalog.SignedBytes.Span);
-        if (!File.Exists(_paths.Under("selections", selectionSha, "selection.json")))
-            PackagePaths.WriteNew(_paths.Under("selections", selectionSha, "selection.json"), bytes);
-        var storedSelection = PackagePaths.ReadMetadata(
-            _paths.Under("selections", selectionSha, "selection.json"));
-        var storedCatalog = PackagePaths.ReadMetadata(
-            _paths.Under("selections", selectionSha, "catalog.signed.json"));
+        if (!File.Exists(catalogPath)) PackagePaths.WriteNew(catalogPath, plan.Catalog.SignedBytes.Span);
+        if (!File.Exists(selectionPath)) PackagePaths.WriteNew(selectionPath, bytes);
+        var storedSelection = PackagePaths.ReadMetadata(selectionPath);
+        var storedCatalog = PackagePaths.ReadMetadata(catalogPath);
         // The stored selection is read back even if the directory already existed, so a reused
         // directory must match byte for byte and its catalog must match by hash.
         if (!storedSelection.AsSpan().SequenceEqual(bytes) || Hash(storedCatalog) != catalogSha)
