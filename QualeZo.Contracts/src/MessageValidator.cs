@@ -255,10 +255,10 @@ namespace QualeZo.Contracts
 
         private static void ValidateTarget(string id, string name, string entityId)
         {
-            // Id and entityId are typed as non-null, but a null in either passes here unchecked.
-            // The StartsWith calls that follow in the callers then operate on entityId.
-            ValidateOptionalTargetId(id);
-            ValidateOptionalTargetId(entityId);
+            // Id and entityId are required, so a missing one is refused before the callers'
+            // StartsWith calls operate on entityId.
+            ValidateTargetId(id);
+            ValidateTargetId(entityId);
             if (string.IsNullOrWhiteSpace(name) || name.Length > 120) throw new ProtocolException("invalid_target_name");
         }
 

@@ -79,6 +79,7 @@ public sealed class ContractsTests
         Assert.Equal(new[] { "HDMI 1" }, environment.MediaTargets[0].Sources);
         Assert.Equal("wake_domain_mismatch", Refusal(() => MessageValidator.ParseEnvironmentCatalog(Utf8(Environment("button.pc")))));
         Assert.Equal("duplicate_target_id", Refusal(() => MessageValidator.ParseEnvironmentCatalog(Utf8(Environment("switch.pc", mediaId: "pc")))));
+        Assert.Equal("invalid_target_id", Refusal(() => MessageValidator.ParseEnvironmentCatalog(Utf8(Environment("switch.pc").Replace("\"entityId\":\"switch.pc\",", "")))));
     }
 
     // Workflow rules. Every local target (cartridge, kit, application) takes Open/Close, kit and
