@@ -163,9 +163,9 @@ public sealed class CartridgeDisplayMoveStore(string root)
     public CartridgeDisplayMove? Completed(CartridgeProcessIdentity process, string consumedId)
     {
         var current = Read();
-        // The result is returned only when its id differs from the caller's consumedId, so the
-        // request the caller already consumed is never reported back to it as fresh.
-        return current is not null && current.Process == process && current.Id != consumedId &&
+        // The result is returned only for the caller's own consumedId, so an outcome of another
+        // request is never reported back to it.
+        return current is not null && current.Process == process && current.Id == consumedId &&
             current.State is "ready" or "failed" ? current : null;
     }
 

@@ -50,6 +50,13 @@ public sealed class HostStartTests
         Assert.Equal("displays", displays.Code);
         Assert.NotNull(displays.Displays);
         Assert.Empty(displays.Televisions!);
+
+        // The window that moved reports back, and the launcher that asked sees its own request finished.
+        var moves = new CartridgeDisplayMoveStore(kit.Root);
+        var self = CartridgeProcessIdentity.Read(Environment.ProcessId);
+        var move = moves.Request(self, "tv", true);
+        Assert.True(moves.Complete(moves.Begin(self)!, true));
+        Assert.Equal("ready", moves.Completed(self, move.Id)?.State);
     }
 
     // --cartridge-preview --verify-modules composes every bundled module with validation and
