@@ -231,7 +231,7 @@ public sealed class CartridgeSetupLifecycle
             // proof that a child may exist.
             Journal.Advance(id, "ready", "launching");
             if (runtimeId is not null) (packages ?? throw RestartReview()).BeginRestart(runtimeId);
-            var child = this.process.Start(id);
+            var child = this.process.Start(id, intent.ExecutableSha256);
             Journal.Advance(id, "launching", "started", child.Id, child.StartedUtcTicks);
         }
         finally

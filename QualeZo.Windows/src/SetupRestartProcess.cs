@@ -7,7 +7,7 @@ public interface ISetupRestartProcess
     SetupProcessWitness Current();
     bool IsAlive(int id, long startedUtcTicks, string executable);
     bool ShellIsRunning();
-    SetupProcessWitness Start(string restartId);
+    SetupProcessWitness Start(string restartId, string executableSha256);
 }
 public sealed class WindowsSetupRestartProcess : ISetupRestartProcess
 {
@@ -40,26 +40,26 @@ public sealed class WindowsSetupRestartProcess : ISetupRestartProcess
 
     public bool ShellIsRunning() => CartridgeProcess.IsRunning();
 
-    public SetupProcessWitness Start(string restartId)
+    public SetupProcessWitness Start(string restartId, string executableSha256)
     {
         // Only a 32-digit hex id without dashes ("N" format) is accepted before it goes onto the
         // command line.
         if (!Guid.TryParseExact(restartId, "N", out _)) throw new ArgumentException("Ugyldig genstart.");
         string executable = OwnApplicationPath.Kit;
-        var current = Current();
+        Current();
         // The file stays open with read-only sharing from hashing until launch, so no writer can
         // replace it between the check and the start.
         using (var stream = new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read))
         {
             // The program file must still hash to the value taken when setup began; otherwise the
             // restart is refused.
-            if (!Convert.ToHexString(SHA256.HashData(stream)).Equals(current.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (!Convert.ToHexString(SHA256.HashData(stream)).Equals(executableSha256, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Appen er ændret under genstarten.");
             var info = new ProcessStartInfo(executable) { UseShellExecute = false, WorkingDirectory = CartridgePaths.ApplicationRoot };
             info.ArgumentList.Add("--resume-setup=" + restartId);
             info.ArgumentList.Add("--show");
             using var process = Process.Start(info) ?? throw new IOException("Cartridge kunne ikke genstartes.");
-            return new SetupProcessWitness(process.Id, process.StartTime.ToUniversalTime().Ticks, executable, current.Sha256);
+            return new SetupProcessWitness(process.Id, process.StartTime.ToUniversalTime().Ticks, executable, executableSha256);
         }
     }
     private static SetupProcessWitness Witness(Process process, string executable)
