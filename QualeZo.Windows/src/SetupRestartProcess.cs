@@ -46,6 +46,7 @@ public sealed class WindowsSetupRestartProcess : ISetupRestartProcess
         // command line.
         if (!Guid.TryParseExact(restartId, "N", out _)) throw new ArgumentException("Ugyldig genstart.");
         string executable = OwnApplicationPath.Kit;
+        // Current refuses any host other than the installed app; its witness is not needed here.
         Current();
         // The file stays open with read-only sharing from hashing until launch, so no writer can
         // replace it between the check and the start.
